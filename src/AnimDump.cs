@@ -23,10 +23,10 @@ namespace ArmorSet;
 // skeleton and the skin of every enabled skinned renderer. For the first row
 // it also writes per-frame bone matrices for every clip on the body's
 // animator. A "live" row asks for a timed recording of the player's own
-// poses. Output goes to C:\OblitusEsArmor\debug\animdump\.
+// poses. Output goes to C:\PeltaLixArmor\debug\animdump\.
 internal static class AnimDump
 {
-    private const string Root = @"C:\OblitusEsArmor\debug";
+    private const string Root = @"C:\PeltaLixArmor\debug";
     /// <summary>
     /// Set when a run starts and cleared only at the end of Run, so Poll ignores the trigger while
     /// a dump is in progress.

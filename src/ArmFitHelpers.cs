@@ -74,7 +74,7 @@ namespace ArmorSet
         // The smooth-out pass: vertices near a shoulder joint that are partly on the arm get
         // their weights averaged with their neighbours' over several passes; locked vertices
         // are left alone.
-        private static int SmoothArmpits(Mesh mesh, Transform[] bones,
+        internal static int SmoothArmpits(Mesh mesh, Transform[] bones,
             Vector3[] v, BoneWeight[] bw, bool[] locked)
         {
             int n = v.Length;

@@ -271,7 +271,7 @@ namespace ArmorSet
         }
 
         /// <summary>
-        /// Debug: write both meshes into C:\ElridorEsArmor\debug (when deployed) or
+        /// Debug: write both meshes into C:\PeltaLixArmor\debug (when deployed) or
         /// BepInEx\config\ArmorSetDebug as Wavefront OBJ, with the armor pushed through the chosen
         /// conversion, so fit issues can be compared without a visual render.
         /// </summary>
@@ -281,7 +281,7 @@ namespace ArmorSet
             {
                 // If a fixed folder exists on disk, the files go into a debug subfolder there.
                 // Otherwise they go into a folder under the BepInEx config path.
-                string dir = Directory.Exists(@"C:\ElridorEsArmor") ? @"C:\ElridorEsArmor\debug" : Path.Combine(Paths.ConfigPath, "ArmorSetDebug");
+                string dir = Directory.Exists(@"C:\PeltaLixArmor") ? @"C:\PeltaLixArmor\debug" : Path.Combine(Paths.ConfigPath, "ArmorSetDebug");
                 Directory.CreateDirectory(dir);
                 Vector3[] bv = body.sharedMesh.vertices;
                 WriteObj(Path.Combine(dir, "body_" + body.sharedMesh.name + ".obj"), bv, body.sharedMesh.triangles);
@@ -577,8 +577,8 @@ namespace ArmorSet
         {
             try
             {
-                string dir = Directory.Exists(@"C:\ElridorEsArmor")
-                    ? Path.Combine(@"C:\ElridorEsArmor", "debug")
+                string dir = Directory.Exists(@"C:\PeltaLixArmor")
+                    ? Path.Combine(@"C:\PeltaLixArmor", "debug")
                     : Path.Combine(Paths.ConfigPath, "ArmorSetDebug");
                 Directory.CreateDirectory(dir);
                 Vector3[] bodyV = Bake(body, out int[] bodyT);

@@ -23,7 +23,7 @@ using UnityEngine;
 
 namespace ArmorSet
 {
-    // Trigger-file driven in-game tester. A trigger in C:\TalneVex\debug\agent starts the
+    // Trigger-file driven in-game tester. A trigger in C:\PeltaLixArmor\debug\agent starts the
     // matching test once a world is loaded. A test dresses the character in test outfits,
     // renders them and writes its pictures, mesh dumps and inventory dumps under the debug
     // folder.
@@ -33,7 +33,7 @@ namespace ArmorSet
         /// Base folder for everything here: triggers are read from its agent subfolder, and each
         /// test writes into its own subfolder beside it.
         /// </summary>
-        private const string Root = @"C:\TalneVex\debug";
+        private const string Root = @"C:\PeltaLixArmor\debug";
         /// <summary>
         /// True from the moment Poll starts a test coroutine until that coroutine clears it. While
         /// it is true, Poll only watches for the save-and-quit trigger. SaveAndQuit never clears
@@ -41,7 +41,7 @@ namespace ArmorSet
         /// </summary>
         private static bool _running;
         // Set when the test trigger reads "review": the review outfits are rendered into
-        // C:\TalneVex\debug\review\ with the extra clean views.
+        // C:\PeltaLixArmor\debug\review\ with the extra clean views.
         private static bool _review;
         /// <summary>
         /// Guards AutoStart so the main-menu auto-start runs at most once per session, even if the
@@ -811,7 +811,7 @@ namespace ArmorSet
             new string[] { "glodvard", "HelmetGlodvard", "ArmorGlodvardChest", "ArmorGlodvardLegs" },
             new string[] { "norse", "HelmetNorseBone", "ArmorNorseBoneChest", "ArmorNorseBoneLegs" },
             new string[] { "blackforest", "HelmetNoreBlackForest", "ArmorNoreBlackForestChest", "ArmorNoreBlackForestLegs", "CapeNoreBlackForest" },
-            new string[] { "mire", "HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs", "CapeMirewarden" },
+            new string[] { "mirewarden", "HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs", "CapeMirewarden" },
         };
 
         /// <summary>

@@ -139,7 +139,7 @@ namespace ArmorSet
             }
             // The report is written only if that folder already exists, and any write error is
             // ignored.
-            try { if (Directory.Exists(@"C:\ElridorEsArmor\debug\agent")) File.WriteAllLines(@"C:\ElridorEsArmor\debug\agent\upgraders_report.txt", report.ToArray()); } catch (Exception) { }
+            try { if (Directory.Exists(@"C:\PeltaLixArmor\debug\agent")) File.WriteAllLines(@"C:\PeltaLixArmor\debug\agent\upgraders_report.txt", report.ToArray()); } catch (Exception) { }
         }
 
         /// <summary>

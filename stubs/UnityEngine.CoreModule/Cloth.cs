@@ -1,0 +1,118 @@
+// Stand-in for UnityEngine.Cloth, ClothSkinningCoefficient and ClothSphereColliderPair. Plain: the
+// component keeps the settings the mod gives it and no cloth is simulated, so its vertices stay
+// where skinning puts them (the SkinnedMeshRenderer beside it, posed, in that renderer's local space).
+using System;
+
+namespace UnityEngine
+{
+    public struct ClothSkinningCoefficient
+    {
+        public float maxDistance;
+        public float collisionSphereDistance;
+    }
+
+    public struct ClothSphereColliderPair
+    {
+        public SphereCollider first { get; set; }
+        public SphereCollider second { get; set; }
+
+        public ClothSphereColliderPair(SphereCollider a, SphereCollider b)
+        {
+            first = a;
+            second = b;
+        }
+    }
+
+    [RequireComponent(typeof(SkinnedMeshRenderer))]
+    public sealed class Cloth : Component
+    {
+        private ClothSkinningCoefficient[] m_Coefficients;
+        private CapsuleCollider[] m_CapsuleColliders = new CapsuleCollider[0];
+        private ClothSphereColliderPair[] m_SphereColliders = new ClothSphereColliderPair[0];
+
+        public bool enabled { get; set; } = true;
+        public bool useGravity { get; set; } = true;
+        public float damping { get; set; }
+        public float stretchingStiffness { get; set; } = 1f;
+        public float bendingStiffness { get; set; } = 1f;
+        public float friction { get; set; } = 0.5f;
+        public float worldVelocityScale { get; set; } = 0.5f;
+        public float worldAccelerationScale { get; set; } = 1f;
+        public bool useTethers { get; set; } = true;
+        public float clothSolverFrequency { get; set; } = 120f;
+        public Vector3 externalAcceleration { get; set; }
+        public Vector3 randomAcceleration { get; set; }
+
+        /// <summary>The skinned positions of the renderer's mesh, in the renderer's local space.</summary>
+        public Vector3[] vertices
+        {
+            get
+            {
+                SkinnedMeshRenderer smr = GetComponent<SkinnedMeshRenderer>();
+                if (smr == null || smr.sharedMesh == null || !smr.sharedMesh.isReadable) return new Vector3[0];
+                var baked = new Mesh();
+                smr.BakeMesh(baked, false);
+                return baked.vertices;
+            }
+        }
+
+        public Vector3[] normals
+        {
+            get
+            {
+                SkinnedMeshRenderer smr = GetComponent<SkinnedMeshRenderer>();
+                if (smr == null || smr.sharedMesh == null || !smr.sharedMesh.isReadable) return new Vector3[0];
+                var baked = new Mesh();
+                smr.BakeMesh(baked, false);
+                return baked.normals;
+            }
+        }
+
+        /// <summary>One per vertex; new ones let every vertex move freely.</summary>
+        public ClothSkinningCoefficient[] coefficients
+        {
+            get
+            {
+                int n = VertexCount();
+                if (m_Coefficients == null || m_Coefficients.Length != n)
+                {
+                    m_Coefficients = new ClothSkinningCoefficient[n];
+                    for (int i = 0; i < n; i++) m_Coefficients[i] = new ClothSkinningCoefficient { maxDistance = float.MaxValue, collisionSphereDistance = float.MaxValue };
+                }
+                return (ClothSkinningCoefficient[])m_Coefficients.Clone();
+            }
+            set
+            {
+                if (value == null || value.Length != VertexCount())
+                {
+                    Debug.LogError("Number of coefficients must match number of vertices!");
+                    return;
+                }
+                m_Coefficients = (ClothSkinningCoefficient[])value.Clone();
+            }
+        }
+
+        public CapsuleCollider[] capsuleColliders
+        {
+            get => (CapsuleCollider[])m_CapsuleColliders.Clone();
+            set => m_CapsuleColliders = value == null ? new CapsuleCollider[0] : (CapsuleCollider[])value.Clone();
+        }
+
+        public ClothSphereColliderPair[] sphereColliders
+        {
+            get => (ClothSphereColliderPair[])m_SphereColliders.Clone();
+            set => m_SphereColliders = value == null ? new ClothSphereColliderPair[0] : (ClothSphereColliderPair[])value.Clone();
+        }
+
+        /// <summary>Forgets the transform's motion so a teleport doesn't fling the cloth (nothing moves here).</summary>
+        public void ClearTransformMotion()
+        {
+        }
+
+        private int VertexCount()
+        {
+            SkinnedMeshRenderer smr = GetComponent<SkinnedMeshRenderer>();
+            return smr != null && smr.sharedMesh != null ? smr.sharedMesh.vertexCount : 0;
+        }
+    }
+}

@@ -1,0 +1,138 @@
+// Stand-in for UnityEngine.Object: instance ids, names, equality with null once destroyed,
+// Instantiate (deep copy of a GameObject hierarchy and its components' fields), Destroy and Find.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61
+    }
+
+    public enum FindObjectsSortMode
+    {
+        None = 0,
+        InstanceID = 1
+    }
+
+    public enum FindObjectsInactive
+    {
+        Exclude = 0,
+        Include = 1
+    }
+
+    public class Object
+    {
+        private static int s_NextInstanceID;
+
+        private int m_InstanceID;
+        internal string m_Name = "";
+        /// <summary>Set once the object is destroyed; from then on it compares equal to null.</summary>
+        internal bool m_Destroyed;
+
+        public Object()
+        {
+            m_InstanceID = ++s_NextInstanceID;
+        }
+
+        public string name
+        {
+            get => this is Component c && !(c.m_GameObject is null) ? c.m_GameObject.m_Name : m_Name;
+            set
+            {
+                if (this is Component c && !(c.m_GameObject is null)) c.m_GameObject.m_Name = value;
+                else m_Name = value ?? "";
+            }
+        }
+
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => m_InstanceID;
+
+        public override int GetHashCode() => m_InstanceID;
+
+        public override bool Equals(object other)
+        {
+            if (other is Object o) return this == o;
+            if (other == null) return m_Destroyed;
+            return false;
+        }
+
+        public static bool operator ==(Object x, Object y)
+        {
+            bool xNull = x is null || x.m_Destroyed;
+            bool yNull = y is null || y.m_Destroyed;
+            if (xNull || yNull) return xNull && yNull;
+            return ReferenceEquals(x, y);
+        }
+
+        public static bool operator !=(Object x, Object y) => !(x == y);
+
+        public static implicit operator bool(Object exists) => !(exists is null) && !exists.m_Destroyed;
+
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+
+        // Instantiate
+
+        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
+        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
+
+        // Destroy
+
+        /// <summary>Destroys at the end of the current frame (or t seconds later), as Unity does.</summary>
+        public static void Destroy(Object obj, float t = 0f)
+        {
+            if (obj == null) return;
+            Engine.ScheduleDestroy(obj, t);
+        }
+
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        {
+            if (obj == null) return;
+            Engine.DestroyNow(obj);
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            // One scene only: nothing is unloaded.
+        }
+
+        // Find
+
+        public static T FindObjectOfType<T>() where T : Object => FindFirst<T>(false);
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirst<T>(includeInactive);
+        public static T FindFirstObjectByType<T>() where T : Object => FindFirst<T>(false);
+        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirst<T>(findObjectsInactive == FindObjectsInactive.Include);
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirst<T>(false);
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindAll<T>(false).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.FindAll<T>(includeInactive).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.FindAll<T>(false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Engine.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
+
+        public static Object[] FindObjectsOfType(Type type) => Engine.FindAll(type, false).ToArray();
+
+        private static T FindFirst<T>(bool includeInactive) where T : Object
+        {
+            List<T> all = Engine.FindAll<T>(includeInactive);
+            return all.Count > 0 ? all[0] : null;
+        }
+    }
+}

@@ -1,0 +1,313 @@
+// Stand-in for UnityEngine.ParticleSystem (main, emission, shape and colour-over-lifetime modules),
+// ParticleSystemRenderer, ParticleSystemForceField, Gradient and their enums. Plain: the settings
+// are kept and no particle is simulated; particleCount follows the emission rate and lifetime over
+// Time.time, so a stopped system empties once its last particles would have expired.
+using System;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemStopBehavior
+    {
+        StopEmittingAndClear = 0,
+        StopEmitting = 1
+    }
+
+    public enum ParticleSystemSimulationSpace
+    {
+        Local = 0,
+        World = 1,
+        Custom = 2
+    }
+
+    public enum ParticleSystemShapeType
+    {
+        Sphere = 0,
+        Hemisphere = 2,
+        Cone = 4,
+        Box = 5,
+        Circle = 10,
+        Edge = 12
+    }
+
+    public enum ParticleSystemRenderMode
+    {
+        Billboard = 0,
+        Stretch = 1,
+        HorizontalBillboard = 2,
+        VerticalBillboard = 3,
+        Mesh = 4,
+        None = 5
+    }
+
+    public enum ParticleSystemCurveMode
+    {
+        Constant = 0,
+        Curve = 1,
+        TwoCurves = 2,
+        TwoConstants = 3
+    }
+
+    public enum ParticleSystemGradientMode
+    {
+        Color = 0,
+        Gradient = 1,
+        TwoColors = 2,
+        TwoGradients = 3,
+        RandomColor = 4
+    }
+
+    public enum ParticleSystemForceFieldShape
+    {
+        Sphere = 0,
+        Hemisphere = 1,
+        Cylinder = 2,
+        Box = 3
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time)
+        {
+            color = col;
+            this.time = time;
+        }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time)
+        {
+            this.alpha = alpha;
+            this.time = time;
+        }
+    }
+
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        /// <summary>The colour at time (0..1): keys blended linearly, held beyond the first and last.</summary>
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            if (colorKeys.Length > 0) c = Blend(colorKeys.Length, i => colorKeys[i].time, i => colorKeys[i].color, time);
+            if (alphaKeys.Length > 0) c.a = Blend(alphaKeys.Length, i => alphaKeys[i].time, i => new Color(0f, 0f, 0f, alphaKeys[i].alpha), time).a;
+            return c;
+        }
+
+        private static Color Blend(int n, Func<int, float> at, Func<int, Color> value, float t)
+        {
+            if (t <= at(0)) return value(0);
+            for (int i = 1; i < n; i++)
+                if (t <= at(i)) return Color.Lerp(value(i - 1), value(i), (t - at(i - 1)) / Mathf.Max(1e-6f, at(i) - at(i - 1)));
+            return value(n - 1);
+        }
+    }
+
+    [RequireComponent(typeof(ParticleSystemRenderer))]
+    public sealed class ParticleSystem : Component
+    {
+        private bool m_Playing;
+        private bool m_Emitting;
+        private float m_PlayStart, m_StopTime;
+        private int m_CountAtStop;
+
+        // The modules' settings.
+        private bool m_Loop = true, m_PlayOnAwake = true;
+        private MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation = 0f, m_GravityModifier = 0f;
+        private MinMaxGradient m_StartColor = Color.white;
+        private ParticleSystemSimulationSpace m_SimulationSpace;
+        private int m_MaxParticles = 1000;
+        private bool m_EmissionEnabled = true;
+        private MinMaxCurve m_RateOverTime = 10f;
+        private bool m_ShapeEnabled = true;
+        private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
+        private float m_Radius = 1f;
+        private bool m_ColorEnabled;
+        private MinMaxGradient m_LifetimeColor = Color.white;
+
+        public struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode { get; set; }
+            public float constant { get => constantMax; set { constantMin = value; constantMax = value; } }
+            public float constantMin { get; set; }
+            public float constantMax { get; set; }
+
+            public MinMaxCurve(float constant) : this()
+            {
+                mode = ParticleSystemCurveMode.Constant;
+                constantMin = constant;
+                constantMax = constant;
+            }
+
+            public MinMaxCurve(float min, float max) : this()
+            {
+                mode = ParticleSystemCurveMode.TwoConstants;
+                constantMin = min;
+                constantMax = max;
+            }
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        public struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode { get; set; }
+            public Color color { get; set; }
+            public Gradient gradient { get; set; }
+
+            public MinMaxGradient(Color color) : this()
+            {
+                mode = ParticleSystemGradientMode.Color;
+                this.color = color;
+            }
+
+            public MinMaxGradient(Gradient gradient) : this()
+            {
+                mode = ParticleSystemGradientMode.Gradient;
+                this.gradient = gradient;
+            }
+
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        public struct MainModule
+        {
+            private readonly ParticleSystem m_System;
+            internal MainModule(ParticleSystem system) { m_System = system; }
+
+            public bool loop { get => m_System.m_Loop; set => m_System.m_Loop = value; }
+            public bool playOnAwake { get => m_System.m_PlayOnAwake; set => m_System.m_PlayOnAwake = value; }
+            public MinMaxCurve startLifetime { get => m_System.m_StartLifetime; set => m_System.m_StartLifetime = value; }
+            public MinMaxCurve startSpeed { get => m_System.m_StartSpeed; set => m_System.m_StartSpeed = value; }
+            public MinMaxCurve startSize { get => m_System.m_StartSize; set => m_System.m_StartSize = value; }
+            public MinMaxCurve startRotation { get => m_System.m_StartRotation; set => m_System.m_StartRotation = value; }
+            public MinMaxCurve gravityModifier { get => m_System.m_GravityModifier; set => m_System.m_GravityModifier = value; }
+            public MinMaxGradient startColor { get => m_System.m_StartColor; set => m_System.m_StartColor = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => m_System.m_SimulationSpace; set => m_System.m_SimulationSpace = value; }
+            public int maxParticles { get => m_System.m_MaxParticles; set => m_System.m_MaxParticles = value; }
+        }
+
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem m_System;
+            internal EmissionModule(ParticleSystem system) { m_System = system; }
+
+            public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
+            public MinMaxCurve rateOverTime { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value; }
+        }
+
+        public struct ShapeModule
+        {
+            private readonly ParticleSystem m_System;
+            internal ShapeModule(ParticleSystem system) { m_System = system; }
+
+            public bool enabled { get => m_System.m_ShapeEnabled; set => m_System.m_ShapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { get => m_System.m_ShapeType; set => m_System.m_ShapeType = value; }
+            public float radius { get => m_System.m_Radius; set => m_System.m_Radius = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem m_System;
+            internal ColorOverLifetimeModule(ParticleSystem system) { m_System = system; }
+
+            public bool enabled { get => m_System.m_ColorEnabled; set => m_System.m_ColorEnabled = value; }
+            public MinMaxGradient color { get => m_System.m_LifetimeColor; set => m_System.m_LifetimeColor = value; }
+        }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+
+        public bool isPlaying => m_Playing;
+        public bool isEmitting => m_Playing && m_Emitting;
+
+        public void Play() => Play(true);
+
+        public void Play(bool withChildren)
+        {
+            if (m_Playing && m_Emitting) return;
+            m_CountAtStop = particleCount;
+            m_Playing = true;
+            m_Emitting = true;
+            m_PlayStart = Time.time;
+        }
+
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            m_CountAtStop = stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear ? 0 : particleCount;
+            m_StopTime = Time.time;
+            m_Emitting = false;
+            m_Playing = m_CountAtStop > 0;
+        }
+
+        public void Clear(bool withChildren = true)
+        {
+            m_CountAtStop = 0;
+            m_PlayStart = Time.time;
+            m_StopTime = Time.time;
+        }
+
+        /// <summary>
+        /// Live particles: while emitting, rate times the time since Play, capped by the longest
+        /// lifetime and maxParticles; after Stop, the count at that moment dwindles to none over the
+        /// longest lifetime.
+        /// </summary>
+        public int particleCount
+        {
+            get
+            {
+                float life = Mathf.Max(0f, m_StartLifetime.constantMax);
+                if (m_Emitting)
+                {
+                    float rate = m_EmissionEnabled ? Mathf.Max(0f, m_RateOverTime.constantMax) : 0f;
+                    float t = Mathf.Min(Time.time - m_PlayStart, life);
+                    return Mathf.Min(m_MaxParticles, m_CountAtStop + Mathf.FloorToInt(rate * t));
+                }
+                if (m_CountAtStop == 0 || life <= 0f) return 0;
+                float left = 1f - (Time.time - m_StopTime) / life;
+                int n = left <= 0f ? 0 : Mathf.CeilToInt(m_CountAtStop * left);
+                if (n == 0) m_Playing = false;
+                return n;
+            }
+        }
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
+    }
+
+    public sealed class ParticleSystemForceField : Behaviour
+    {
+        public ParticleSystemForceFieldShape shape { get; set; } = ParticleSystemForceFieldShape.Sphere;
+        public float startRange { get; set; }
+        public float endRange { get; set; } = 1f;
+        public float length { get; set; }
+        public ParticleSystem.MinMaxCurve directionX { get; set; }
+        public ParticleSystem.MinMaxCurve directionY { get; set; }
+        public ParticleSystem.MinMaxCurve directionZ { get; set; }
+        public ParticleSystem.MinMaxCurve gravity { get; set; }
+        public float gravityFocus { get; set; }
+        public ParticleSystem.MinMaxCurve drag { get; set; }
+    }
+}

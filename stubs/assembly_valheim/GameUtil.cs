@@ -1,0 +1,70 @@
+// Stand-in for small shared game types: the string stable-hash extension, the object id ZDOID and
+// the integer grid position Vector2i.
+using System;
+
+/// <summary>The game's string extensions; GetStableHashCode names items, prefabs and effects.</summary>
+public static class StringExtensionMethods
+{
+    /// <summary>A hash that stays the same across runs and machines (FNV-1a over the UTF-16 code units).</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint h = 2166136261;
+            foreach (char ch in str)
+            {
+                h = (h ^ (byte)ch) * 16777619;
+                h = (h ^ (byte)(ch >> 8)) * 16777619;
+            }
+            return (int)h;
+        }
+    }
+}
+
+/// <summary>The id of a networked object: the owning peer and a running number.</summary>
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0U);
+
+    private readonly long m_userID;
+    private readonly uint m_id;
+
+    public ZDOID(long userID, uint id)
+    {
+        m_userID = userID;
+        m_id = id;
+    }
+
+    public long UserID => m_userID;
+    public uint ID => m_id;
+
+    public bool IsNone() => m_userID == 0L && m_id == 0U;
+
+    public bool Equals(ZDOID other) => m_userID == other.m_userID && m_id == other.m_id;
+    public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
+    public override int GetHashCode() => m_userID.GetHashCode() ^ (int)m_id;
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public override string ToString() => m_userID + ":" + m_id;
+}
+
+/// <summary>An integer pair: inventory grid positions.</summary>
+[Serializable]
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x;
+    public int y;
+
+    public Vector2i(int x, int y)
+    {
+        this.x = x;
+        this.y = y;
+    }
+
+    public bool Equals(Vector2i other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
+    public override int GetHashCode() => x * 397 ^ y;
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public override string ToString() => "(" + x + ", " + y + ")";
+}

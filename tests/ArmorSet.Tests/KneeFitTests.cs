@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using ArmorSet;
+using UnityEngine;
+using Xunit;
+
+namespace ArmorSet.Tests
+{
+    public class KneeFitTests
+    {
+        // The player's skeleton at rest, hips to neck 0.698 so that one body unit is one metre:
+        // 0 Hips, 1 Spine, 2 Neck, 3 Head, 4-6 left thigh, shin, foot, 7-9 the right ones.
+        private static Transform[] Skeleton(GameObject root)
+        {
+            Transform Make(string n, Transform parent, Vector3 world)
+            {
+                var t = new GameObject(n).transform;
+                t.SetParent(parent, false);
+                t.position = world;
+                return t;
+            }
+            Transform hips = Make("Hips", root.transform, new Vector3(0f, 1f, 0f));
+            Transform spine = Make("Spine", hips, new Vector3(0f, 1.15f, 0f));
+            Transform neck = Make("Neck", spine, new Vector3(0f, 1.698f, 0f));
+            Transform head = Make("Head", neck, new Vector3(0f, 1.8f, 0f));
+            Transform upL = Make("LeftUpLeg", hips, new Vector3(-0.1f, 0.95f, 0f));
+            Transform legL = Make("LeftLeg", upL, new Vector3(-0.1f, 0.52f, 0f));
+            Transform footL = Make("LeftFoot", legL, new Vector3(-0.1f, 0.1f, 0f));
+            Transform upR = Make("RightUpLeg", hips, new Vector3(0.1f, 0.95f, 0f));
+            Transform legR = Make("RightLeg", upR, new Vector3(0.1f, 0.52f, 0f));
+            Transform footR = Make("RightFoot", legR, new Vector3(0.1f, 0.1f, 0f));
+            return new[] { hips, spine, neck, head, upL, legL, footL, upR, legR, footR };
+        }
+
+        private static SkinnedMeshRenderer Wear(GameObject root, Transform[] bones, Mesh mesh)
+        {
+            var bind = new Matrix4x4[bones.Length];
+            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix;
+            mesh.bindposes = bind;
+            var smr = root.AddComponent<SkinnedMeshRenderer>();
+            smr.sharedMesh = mesh;
+            smr.bones = bones;
+            return smr;
+        }
+
+        private static BoneWeight On(int bone, float w = 1f, int other = 0, float wo = 0f) =>
+            new BoneWeight { boneIndex0 = bone, weight0 = w, boneIndex1 = other, weight1 = wo };
+
+        // A leg sheet built with a hard seam at the knee (thigh above, shin below) gets the two
+        // blended over 16 cm, half and half at the joint; a stud lying on it takes the weight of the
+        // surface under it.
+        [Fact]
+        public void KneeBlendsThighToShinAndStudsRideTheSurface()
+        {
+            Boot.Ensure();
+            var root = new GameObject("KneeFitTestRig");
+            Transform[] bones = Skeleton(root);
+            var v = new List<Vector3>();
+            var w = new List<BoneWeight>();
+            var t = new List<int>();
+            // A strip in front of the left leg, 2 cm rows from 30 to 80 cm high.
+            for (int r = 0; r <= 25; r++)
+            {
+                float y = 0.30f + 0.02f * r;
+                v.Add(new Vector3(-0.11f, y, 0.08f)); v.Add(new Vector3(-0.09f, y, 0.08f));
+                BoneWeight seam = y >= 0.519f ? On(4) : On(5);
+                w.Add(seam); w.Add(seam);
+                if (r > 0) { int a = 2 * r - 2; t.AddRange(new[] { a, a + 1, a + 3, a, a + 3, a + 2 }); }
+            }
+            // A stud on it at 70 cm, built on Hips.
+            int s = v.Count;
+            v.Add(new Vector3(-0.10f, 0.70f, 0.085f)); v.Add(new Vector3(-0.095f, 0.70f, 0.085f)); v.Add(new Vector3(-0.10f, 0.705f, 0.085f));
+            w.Add(On(0)); w.Add(On(0)); w.Add(On(0));
+            t.AddRange(new[] { s, s + 1, s + 2 });
+            var mesh = new Mesh { name = "KneeFitTestLegs" };
+            mesh.vertices = v.ToArray();
+            mesh.triangles = t.ToArray();
+            mesh.boneWeights = w.ToArray();
+            var smr = Wear(root, bones, mesh);
+
+            KneeFit.Apply(smr);
+            BoneWeight[] bw = mesh.boneWeights;
+            float Share(BoneWeight x, int b) => (x.boneIndex0 == b ? x.weight0 : 0f) + (x.boneIndex1 == b ? x.weight1 : 0f) + (x.boneIndex2 == b ? x.weight2 : 0f) + (x.boneIndex3 == b ? x.weight3 : 0f);
+            // Row 11 is at the knee joint (52 cm), row 15 8 cm above it, row 7 8 cm below.
+            Assert.Equal(0.5f, Share(bw[22], 4), 2);
+            Assert.Equal(0.5f, Share(bw[22], 5), 2);
+            Assert.Equal(1f, Share(bw[30], 4), 2);
+            Assert.Equal(1f, Share(bw[14], 5), 2);
+            float above = Share(bw[24], 4), below = Share(bw[20], 4);
+            Assert.True(above > 0.5f && above < 1f && below > 0f && below < 0.5f, "thigh share 2 cm above " + above + ", 2 cm below " + below);
+            // The stud now rides the thigh, as the surface under it does.
+            Assert.Equal(1f, Share(bw[s], 4), 3);
+            Assert.Equal(bw[s], bw[s + 2]);
+            Object.Destroy(root);
+        }
+    }
+}
