@@ -17,8 +17,8 @@ namespace MagicaCloth2
         /// <summary>What went wrong, for an error.</summary>
         public string Message;
 
-        public static ResultCode Success => new ResultCode { Result = State.Success };
-        public static ResultCode Error(string message) => new ResultCode { Result = State.Error, Message = message };
+        internal static ResultCode Success => new ResultCode { Result = State.Success };
+        internal static ResultCode Error(string message) => new ResultCode { Result = State.Error, Message = message };
 
         public bool IsSuccess() => Result == State.Success;
 

@@ -102,10 +102,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isIdentity => this == identity;
-
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
         public void SetColumn(int index, Vector4 column)
         {
@@ -114,16 +111,6 @@ namespace UnityEngine
             this[2, index] = column.z;
             this[3, index] = column.w;
         }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
         {
@@ -155,21 +142,6 @@ namespace UnityEngine
 
         public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
-        /// <summary>Transforms a position with the full matrix, dividing by w.</summary>
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            Vector3 r;
-            r.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            r.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            r.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = 1f / w;
-            r.x *= w;
-            r.y *= w;
-            r.z *= w;
-            return r;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 point)
         {
             Vector3 r;
@@ -194,16 +166,6 @@ namespace UnityEngine
             m.m03 = vector.x;
             m.m13 = vector.y;
             m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = vector.x;
-            m.m11 = vector.y;
-            m.m22 = vector.z;
-            m.m33 = 1f;
             return m;
         }
 
@@ -232,11 +194,6 @@ namespace UnityEngine
             return m;
         }
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            this = TRS(pos, q, s);
-        }
-
         public Matrix4x4 transpose => Transpose(this);
 
         public static Matrix4x4 Transpose(Matrix4x4 m)
@@ -248,8 +205,6 @@ namespace UnityEngine
             }
             return r;
         }
-
-        public float determinant => Determinant(this);
 
         public static float Determinant(Matrix4x4 m)
         {
@@ -334,8 +289,6 @@ namespace UnityEngine
                 return s;
             }
         }
-
-        public bool ValidTRS() => Mathf.Abs(determinant) > 1E-12f;
 
         public bool Equals(Matrix4x4 other)
         {

@@ -601,67 +601,6 @@ namespace UnityEngine
             m_Bounds = new Bounds();
         }
 
-        /// <summary>
-        /// The built-in mesh of a primitive for GameObject.CreatePrimitive: a sphere of diameter 1
-        /// (24 segments, 16 rings) or, for the other kinds, a unit cube; centred on the origin.
-        /// </summary>
-        internal static Mesh Primitive(PrimitiveType type)
-        {
-            var v = new List<Vector3>();
-            var n = new List<Vector3>();
-            var uv = new List<Vector2>();
-            var t = new List<int>();
-            if (type == PrimitiveType.Sphere)
-            {
-                const int seg = 24, rings = 16;
-                for (int r = 0; r <= rings; r++)
-                {
-                    float phi = Mathf.PI * r / rings;
-                    for (int s = 0; s <= seg; s++)
-                    {
-                        float th = 2f * Mathf.PI * s / seg;
-                        var d = new Vector3(Mathf.Sin(phi) * Mathf.Cos(th), Mathf.Cos(phi), Mathf.Sin(phi) * Mathf.Sin(th));
-                        v.Add(d * 0.5f); n.Add(d); uv.Add(new Vector2((float)s / seg, 1f - (float)r / rings));
-                    }
-                }
-                for (int r = 0; r < rings; r++)
-                    for (int s = 0; s < seg; s++)
-                    {
-                        int a = r * (seg + 1) + s, b = a + seg + 1;
-                        t.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
-                    }
-            }
-            else
-            {
-                Vector3[] axes = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
-                foreach (Vector3 f in axes)
-                {
-                    Vector3 u = Mathf.Abs(f.y) > 0.5f ? Vector3.right : Vector3.up;
-                    Vector3 w = Vector3.Cross(f, u);
-                    int o = v.Count;
-                    for (int k = 0; k < 4; k++)
-                    {
-                        float su = (k == 1 || k == 2) ? 0.5f : -0.5f, sw = k >= 2 ? 0.5f : -0.5f;
-                        v.Add(f * 0.5f + u * su + w * sw); n.Add(f); uv.Add(new Vector2(su + 0.5f, sw + 0.5f));
-                    }
-                    t.AddRange(new[] { o, o + 1, o + 2, o, o + 2, o + 3 });
-                }
-            }
-            // Unity's front faces wind clockwise seen from outside: cross(b - a, c - a) points out.
-            for (int i = 0; i < t.Count; i += 3)
-            {
-                Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
-                if (Vector3.Dot(Vector3.Cross(b - a, c - a), n[t[i]] + n[t[i + 1]] + n[t[i + 2]]) < 0f) { int x = t[i + 1]; t[i + 1] = t[i + 2]; t[i + 2] = x; }
-            }
-            var m = new Mesh { name = type.ToString() };
-            m.SetVertices(v);
-            m.SetNormals(n);
-            m.SetUVs(0, uv);
-            m.SetTriangles(t, 0);
-            m.RecalculateTangents();
-            return m;
-        }
-
         // ---- for the skinning in SkinnedMeshRenderer (no copies) ----
 
         internal Vector3[] RawVertices => m_Vertices;

@@ -114,8 +114,8 @@ namespace UnityEngine
             get
             {
                 if (m_Materials.Length == 0 || m_Materials[0] == null) return null;
-                Material[] m = materials;
-                return m[0];
+                if (!ReferenceEquals(m_Materials[0].m_InstanceOwner, this)) sharedMaterial = Instance(m_Materials[0]);
+                return m_Materials[0];
             }
             set => sharedMaterial = value;
         }
@@ -128,15 +128,19 @@ namespace UnityEngine
                 Material[] m = (Material[])m_Materials.Clone();
                 for (int i = 0; i < m.Length; i++)
                 {
-                    if (m[i] == null || ReferenceEquals(m[i].m_InstanceOwner, this)) continue;
-                    var copy = new Material(m[i]) { name = m[i].name + " (Instance)" };
-                    copy.m_InstanceOwner = this;
-                    m[i] = copy;
+                    if (m[i] != null && !ReferenceEquals(m[i].m_InstanceOwner, this)) m[i] = Instance(m[i]);
                 }
                 m_Materials = m;
                 return (Material[])m.Clone();
             }
             set => sharedMaterials = value;
+        }
+
+        private Material Instance(Material shared)
+        {
+            var copy = new Material(shared) { name = shared.name + " (Instance)" };
+            copy.m_InstanceOwner = this;
+            return copy;
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)

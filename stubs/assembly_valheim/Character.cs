@@ -27,7 +27,6 @@ public class Character : MonoBehaviour
     protected bool m_run;
     protected bool m_blocking;
     protected SEMan m_seman;
-    protected HitData m_lastHit;
     /// <summary>The highest point since the feet last touched ground.</summary>
     protected float m_maxAirAltitude;
 
@@ -227,7 +226,6 @@ public class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || m_dead || InGodMode()) return;
-        m_lastHit = hit;
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier significant);
         // A fall is not something armor stops.
         if (hit.m_hitType != HitData.HitType.Fall) hit.ApplyArmor(GetBodyArmor());

@@ -19,11 +19,6 @@ public class PlayerProfile
 
     public string GetName() => m_playerName;
 
-    public void SetName(string name)
-    {
-        m_playerName = name;
-    }
-
     public long GetPlayerID() => m_playerName.GetStableHashCode() & 0x7fffffffL;
 
     /// <summary>Folder the characters are saved in, under the working folder.</summary>
@@ -71,13 +66,15 @@ public class Game : MonoBehaviour
 
     public int m_worldSeed = 1717;
 
+    internal static PlayerProfile SelectedProfile => m_profile;
+
     /// <summary>The character the next world starts with.</summary>
     public static void SetProfile(PlayerProfile profile)
     {
         m_profile = profile;
     }
 
-    // The world's singletons live beside the game.
+    // The world's singletons and the main camera live beside the game.
     private void Awake()
     {
         instance = this;
@@ -88,6 +85,13 @@ public class Game : MonoBehaviour
         if (GetComponent<ClutterSystem>() == null) gameObject.AddComponent<ClutterSystem>();
         if (GetComponent<Hud>() == null) gameObject.AddComponent<Hud>();
         if (GetComponent<MessageHud>() == null) gameObject.AddComponent<MessageHud>();
+        if (Camera.main == null)
+        {
+            GameObject cam = new GameObject("Main Camera") { tag = "MainCamera" };
+            cam.transform.SetParent(transform, false);
+            cam.transform.localPosition = new Vector3(0f, 40f, -4f);
+            cam.AddComponent<Camera>();
+        }
     }
 
     private void Start()
@@ -130,11 +134,18 @@ public class FejdStartup : MonoBehaviour
     private List<PlayerProfile> m_profiles;
     private int m_profileIndex;
 
+    // The saved characters; the one last chosen (if any) is listed too and selected.
     private void Awake()
     {
         instance = this;
         m_profiles = PlayerProfile.GetAllPlayerProfiles();
         m_profileIndex = 0;
+        PlayerProfile last = Game.SelectedProfile;
+        if (last == null) return;
+        m_profileIndex = m_profiles.FindIndex(p => p.GetName() == last.GetName());
+        if (m_profileIndex >= 0) return;
+        m_profiles.Add(last);
+        m_profileIndex = m_profiles.Count - 1;
     }
 
     private void OnDestroy()
@@ -154,9 +165,10 @@ public class FejdStartup : MonoBehaviour
     public void OnWorldStart()
     {
         Debug.Log("FejdStartup: starting the world.");
-        GameObject main = new GameObject("_GameMain");
-        main.AddComponent<ZNetScene>();
-        main.AddComponent<ObjectDB>();
+        // The databases are loaded once; a menu that already has them keeps them.
+        GameObject main = ZNetScene.instance != null ? ZNetScene.instance.gameObject : new GameObject("_GameMain");
+        if (ZNetScene.instance == null) main.AddComponent<ZNetScene>();
+        if (ObjectDB.instance == null) main.AddComponent<ObjectDB>();
         main.AddComponent<Game>();
         Destroy(gameObject);
     }

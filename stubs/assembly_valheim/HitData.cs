@@ -39,9 +39,7 @@ public class HitData
         Undefined,
         EnemyHit,
         PlayerHit,
-        Fall,
-        Poisoned,
-        Self
+        Fall
     }
 
     [Serializable]
@@ -170,8 +168,6 @@ public class HitData
         public float m_poison;
         public float m_spirit;
 
-        public DamageTypes Clone() => this;
-
         /// <summary>What the hit takes from health; chop and pickaxe only work on trees and rock.</summary>
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -233,15 +229,9 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
-    public bool m_dodgeable;
-    public bool m_blockable;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
     public HitType m_hitType;
-    public Skills.SkillType m_skill;
     public ZDOID m_attacker = ZDOID.None;
 
     public void SetAttacker(Character attacker)
@@ -259,14 +249,10 @@ public class HitData
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
-    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
-
     public void ApplyResistance(DamageModifiers damageMods, out DamageModifier significantModifier)
     {
         significantModifier = m_damage.ApplyResistance(damageMods);
     }
 
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
-
-    public HitData Clone() => (HitData)MemberwiseClone();
 }

@@ -83,13 +83,6 @@ public class ObjectDB : MonoBehaviour
             if (se != null && se.NameHash() == nameHash) return se;
         return null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
 }
 
 public class ZNetScene : MonoBehaviour

@@ -95,7 +95,6 @@ public class Player : Humanoid
         m_playerName = name;
     }
 
-    public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public override bool IsPlayer() => true;
     public override Skills GetSkills() => m_skills;
@@ -152,7 +151,6 @@ public class Player : Humanoid
 
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
-    public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
 
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;

@@ -8,7 +8,6 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
     /// <summary>Duration in seconds; 0 lasts until removed.</summary>
@@ -41,8 +40,6 @@ public class StatusEffect : ScriptableObject
     {
         m_time = 0f;
     }
-
-    public float GetRemaningTime() => m_ttl - m_time;
 
     public virtual void Stop()
     {

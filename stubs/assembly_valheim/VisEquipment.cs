@@ -72,11 +72,6 @@ public class VisEquipment : MonoBehaviour
         UpdateVisuals();
     }
 
-    public void SetModel(int index)
-    {
-        m_modelIndex = index;
-    }
-
     public void SetLeftItem(string name, int variant)
     {
         m_leftItem = name ?? "";

@@ -122,9 +122,6 @@ public class EnvMan : MonoBehaviour
         return Time.time / m_dayLengthSec % 1f;
     }
 
-    /// <summary>The environment in force: the forced one, or plain clear weather.</summary>
-    public string GetCurrentEnvironment() => string.IsNullOrEmpty(m_debugEnv) ? "Clear" : m_debugEnv;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Vector3 GetWindDir()
     {
@@ -163,8 +160,6 @@ public class ClutterSystem : MonoBehaviour
 public class Demister : MonoBehaviour
 {
     public ParticleSystemForceField m_forceField;
-    /// <summary>Seconds the field stays on after the demister is switched off.</summary>
-    public float m_disableForcefieldDelay;
 
     private void Awake()
     {

@@ -2,7 +2,7 @@
  * Starts the host once per test run, through the host's own start code, and runs frames.
  * All tests share one process-wide game, so they run one at a time.
  */
-using ArmorSet.Host;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -19,9 +19,21 @@ namespace ArmorSet.Tests
         {
             lock (Lock)
             {
+                if (Host.Host.Player == null) Seed();
                 Host.Host.Start("tsting");
                 return Host.Host.Player;
             }
+        }
+
+        /// <summary>Config written before the start: an old armor version with an edited armor value, which the start resets.</summary>
+        public const float EditedArmor = 99f;
+
+        private static void Seed()
+        {
+            string dir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "PeltaLix.ArmorSet.cfg"),
+                "[Armor]\n\nArmor values version = 100\n\nHelmetMirewarden armor = " + EditedArmor + "\n");
         }
 
         public static void Frames(int n) => Host.Host.Frames(n);
