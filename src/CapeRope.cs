@@ -63,6 +63,8 @@ namespace ArmorSet
                 return;
             }
             if (!on) return;
+            // A cloak that gave no cord is not searched for again while it is worn.
+            if (Tried.TryGetValue(vis, out SkinnedMeshRenderer was) && was != null) return;
             SkinnedMeshRenderer cloak = null, coat = null;
             foreach (SkinnedMeshRenderer r in vis.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -73,7 +75,20 @@ namespace ArmorSet
             // Both pieces must be attached; a later update tries again, but the same cloak only
             // once.
             if (cloak == null || coat == null) return;
-            if (Tried.TryGetValue(vis, out SkinnedMeshRenderer was) && was == cloak) return;
+            if (!Tried.ContainsKey(vis))
+            {
+                // Characters that are gone are dropped whenever a new one comes in.
+                List<VisEquipment> gone = new List<VisEquipment>();
+                foreach (VisEquipment k in Tried.Keys)
+                {
+                    if (k == null) gone.Add(k);
+                }
+                foreach (VisEquipment k in gone)
+                {
+                    Tried.Remove(k);
+                    Ropes.Remove(k);
+                }
+            }
             Tried[vis] = cloak;
             var key = new KeyValuePair<Mesh, Mesh>(cloak.sharedMesh, coat.sharedMesh);
             if (!Built.TryGetValue(key, out Mesh mesh))

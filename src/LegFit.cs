@@ -80,17 +80,23 @@ namespace ArmorSet
             return i >= 0 ? bones[i] : null;
         }
 
-        // Runs every equipment update; it works only when the legs, their mesh or the coat
-        // changed since the last call for this character.
-        internal static void Sync(VisEquipment vis, string coat)
+        // The character's body renderer, through the game's private field.
+        private static SkinnedMeshRenderer BodyOf(VisEquipment vis)
         {
-            if (vis == null) return;
             if (_body == null)
             {
                 _body = AccessTools.FieldRefAccess<VisEquipment, SkinnedMeshRenderer>("m_bodyModel");
                 _legHash = AccessTools.FieldRefAccess<VisEquipment, int>("m_currentLegItemHash");
             }
-            SkinnedMeshRenderer body = _body(vis);
+            return _body(vis);
+        }
+
+        // Runs every equipment update; it works only when the legs, their mesh or the coat
+        // changed since the last call for this character.
+        internal static void Sync(VisEquipment vis, string coat)
+        {
+            if (vis == null) return;
+            SkinnedMeshRenderer body = BodyOf(vis);
             if (body == null) return;
             Transform hips = Bone(body.bones, "Hips");
             if (hips == null) return;
@@ -143,7 +149,7 @@ namespace ArmorSet
             {
                 Legs = legs,
                 Mesh = legs != null ? legs.sharedMesh : null,
-                Hash = _legHash != null ? _legHash(vis) : 0,
+                Hash = _legHash(vis),
                 Coat = coat,
                 Girth = g,
             };
@@ -157,12 +163,7 @@ namespace ArmorSet
             if (State.TryGetValue(hips, out Worn w) && w.Girth != null) return w.Girth;
             VisEquipment vis = hips.GetComponentInParent<VisEquipment>();
             if (vis == null) return null;
-            if (_body == null)
-            {
-                _body = AccessTools.FieldRefAccess<VisEquipment, SkinnedMeshRenderer>("m_bodyModel");
-                _legHash = AccessTools.FieldRefAccess<VisEquipment, int>("m_currentLegItemHash");
-            }
-            SkinnedMeshRenderer body = _body(vis);
+            SkinnedMeshRenderer body = BodyOf(vis);
             if (body == null) return null;
             return Measure(vis, body, hips, null).Girth;
         }

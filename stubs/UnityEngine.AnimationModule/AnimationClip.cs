@@ -24,9 +24,6 @@ namespace UnityEngine
             name = "";
         }
 
-        public float frameRate { get; set; } = 60f;
-        public bool legacy { get; set; }
-
         /// <summary>The time of the last key of any curve.</summary>
         public float length
         {
@@ -38,8 +35,6 @@ namespace UnityEngine
                 return end;
             }
         }
-
-        public bool empty => m_Bindings.Count == 0;
 
         /// <summary>
         /// Adds (or, with a null curve, removes) the curve of one property. Transform properties are
@@ -53,8 +48,6 @@ namespace UnityEngine
             if (curve != null) bindings.Add(new Binding { Path = relativePath ?? "", Type = type, Property = prop, Curve = curve });
             m_Bindings = bindings;
         }
-
-        public void ClearCurves() => m_Bindings = new List<Binding>();
 
         private static string Normalise(string p)
         {
@@ -94,14 +87,24 @@ namespace UnityEngine
                     string what = b.Property.Substring(0, dot);
                     int axis = "xyzw".IndexOf(b.Property[dot + 1]);
                     if (axis < 0) continue;
-                    if (what == "localPosition" && axis < 3) { p[axis] = v; moved = true; }
-                    else if (what == "localScale" && axis < 3) { s[axis] = v; scaled = true; }
-                    else if (what == "localRotation") { q[axis] = v; turned = true; }
+                    if (what == "localPosition" && axis < 3) { p = Set(p, axis, v); moved = true; }
+                    else if (what == "localScale" && axis < 3) { s = Set(s, axis, v); scaled = true; }
+                    else if (what == "localRotation")
+                    {
+                        if (axis == 0) q.x = v; else if (axis == 1) q.y = v; else if (axis == 2) q.z = v; else q.w = v;
+                        turned = true;
+                    }
                 }
                 if (moved) t.localPosition = p;
                 if (scaled) t.localScale = s;
                 if (turned) t.localRotation = q.normalized;
             }
+        }
+
+        private static Vector3 Set(Vector3 v, int axis, float value)
+        {
+            if (axis == 0) v.x = value; else if (axis == 1) v.y = value; else v.z = value;
+            return v;
         }
     }
 

@@ -84,16 +84,7 @@ namespace UnityEngine
             return b;
         }
 
-        public string[] GetAllAssetNames()
-        {
-            var names = new List<string>();
-            foreach (string p in m_Entries.Keys) names.Add(p.ToLowerInvariant());
-            return names.ToArray();
-        }
-
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
         /// <summary>The asset of that name (or path, any case) whose kind fits type, or null.</summary>
         public Object LoadAsset(string name, Type type)

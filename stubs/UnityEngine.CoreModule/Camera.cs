@@ -31,10 +31,6 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public float aspect { get; set; } = 16f / 9f;
-        public bool orthographic { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
@@ -57,10 +53,6 @@ namespace UnityEngine
             if (other == null) return;
             fieldOfView = other.fieldOfView;
             nearClipPlane = other.nearClipPlane;
-            farClipPlane = other.farClipPlane;
-            depth = other.depth;
-            aspect = other.aspect;
-            orthographic = other.orthographic;
             backgroundColor = other.backgroundColor;
             clearFlags = other.clearFlags;
             cullingMask = other.cullingMask;
@@ -85,9 +77,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public int cullingMask { get; set; } = -1;
     }
 
     public static class RenderSettings

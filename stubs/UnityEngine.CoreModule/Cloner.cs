@@ -98,7 +98,6 @@ namespace UnityEngine
             dst.layer = so.layer;
             dst.tag = so.tag;
             dst.hideFlags = so.hideFlags;
-            dst.isStatic = so.isStatic;
             dst.m_ActiveSelf = so.m_ActiveSelf;
             Transform t = new Transform();
             dst.SetTransformForClone(t);
@@ -153,7 +152,7 @@ namespace UnityEngine
                     }
                     // 0x80 is the NotSerialized flag ([NonSerialized]).
                     if (((int)f.Attributes & 0x80) != 0 || f.IsInitOnly || f.IsLiteral) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) continue;
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (!Serializable(f.FieldType)) continue;
                     list.Add(f);
                 }

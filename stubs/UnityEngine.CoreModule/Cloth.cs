@@ -56,18 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] normals
-        {
-            get
-            {
-                SkinnedMeshRenderer smr = GetComponent<SkinnedMeshRenderer>();
-                if (smr == null || smr.sharedMesh == null || !smr.sharedMesh.isReadable) return new Vector3[0];
-                var baked = new Mesh();
-                smr.BakeMesh(baked, false);
-                return baked.normals;
-            }
-        }
-
         /// <summary>One per vertex; new ones let every vertex move freely.</summary>
         public ClothSkinningCoefficient[] coefficients
         {

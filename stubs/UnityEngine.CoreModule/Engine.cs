@@ -1,5 +1,5 @@
 // Stand-in only (no Unity counterpart): the player loop. Engine.RunFrame runs one frame
-// (Start, FixedUpdate, Update, coroutines, LateUpdate, end of frame, pending Destroy) and keeps
+// (Start, Update, coroutines, LateUpdate, end of frame, pending Destroy) and keeps
 // the scene's objects; Application.Quit sets Engine.QuitRequested.
 using System;
 using System.Collections;
@@ -46,12 +46,6 @@ namespace UnityEngine
                 {
                     Call(b, start);
                 }
-            }
-
-            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1E-06f)
-            {
-                Time.StepFixed();
-                RunPhase(order, c => c.FixedUpdate);
             }
 
             RunPhase(order, c => c.Update);
@@ -113,18 +107,6 @@ namespace UnityEngine
         }
 
         internal static IEnumerable<GameObject> AllGameObjects() => s_GameObjects.ToArray();
-
-        internal static int RootIndex(Transform t)
-        {
-            int i = 0;
-            foreach (GameObject go in s_GameObjects)
-            {
-                if (!(go.transform.m_Parent is null)) continue;
-                if (ReferenceEquals(go.transform, t)) return i;
-                i++;
-            }
-            return -1;
-        }
 
         internal static Component CreateComponent(Type type)
         {
@@ -352,14 +334,6 @@ namespace UnityEngine
             s_Coroutines.Remove(co);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Coroutines.ToArray())
-            {
-                if (ReferenceEquals(co.m_Owner, owner) && co.m_Stack.Count > 0 && co.m_Stack.ToArray()[co.m_Stack.Count - 1] == routine) StopCoroutine(co);
-            }
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_Coroutines.ToArray())
@@ -470,7 +444,6 @@ namespace UnityEngine
             public MethodInfo Start;
             public MethodInfo Update;
             public MethodInfo LateUpdate;
-            public MethodInfo FixedUpdate;
             public MethodInfo OnEnable;
             public MethodInfo OnDisable;
             public MethodInfo OnDestroy;
@@ -485,7 +458,6 @@ namespace UnityEngine
                     Start = Find(type, "Start"),
                     Update = Find(type, "Update"),
                     LateUpdate = Find(type, "LateUpdate"),
-                    FixedUpdate = Find(type, "FixedUpdate"),
                     OnEnable = Find(type, "OnEnable"),
                     OnDisable = Find(type, "OnDisable"),
                     OnDestroy = Find(type, "OnDestroy"),

@@ -5,22 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType
-    {
-        Sphere = 0,
-        Capsule = 1,
-        Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
-    }
-
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
-
     public sealed partial class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
@@ -29,10 +13,6 @@ namespace UnityEngine
         private int m_Layer;
         private string m_Tag = "Untagged";
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             m_Name = name ?? "";
@@ -40,11 +20,6 @@ namespace UnityEngine
             m_Transform.m_GameObject = this;
             m_Components.Add(m_Transform);
             Engine.RegisterGameObject(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
         }
 
         /// <summary>Clone construction: no transform yet, not registered.</summary>
@@ -60,7 +35,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -97,8 +71,6 @@ namespace UnityEngine
             Engine.RefreshActive(this);
         }
 
-        public bool isStatic { get; set; }
-
         // Components
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -108,10 +80,7 @@ namespace UnityEngine
             if (componentType == typeof(Transform)) return m_Transform;
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
-                }
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             }
             Component c = Engine.CreateComponent(componentType);
             c.m_GameObject = this;
@@ -138,43 +107,12 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
             foreach (Component c in m_Components)
             {
-                if (!c.m_Destroyed && c is T t) results.Add(t);
-            }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
+                if (!c.m_Destroyed && c is T t) list.Add(t);
             }
             return list.ToArray();
         }
@@ -188,12 +126,10 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : default(T);
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
+        public Component GetComponentInChildren(Type type)
         {
             List<Component> list = new List<Component>();
-            CollectInChildren(m_Transform, includeInactive, list, true);
+            CollectInChildren(m_Transform, false, list, false);
             foreach (Component c in list)
             {
                 if (type.IsInstanceOfType(c)) return c;
@@ -208,21 +144,6 @@ namespace UnityEngine
             List<T> list = new List<T>();
             CollectInChildren(m_Transform, includeInactive, list, false);
             return list.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectInChildren(m_Transform, includeInactive, results, false);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> all = new List<Component>();
-            CollectInChildren(m_Transform, includeInactive, all, false);
-            return all.FindAll(type.IsInstanceOfType).ToArray();
         }
 
         // Depth first, self first. Without includeInactive an object is skipped when it or a node
@@ -261,31 +182,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInParent(Type type)
-        {
-            for (Transform t = m_Transform; !(t is null); t = t.m_Parent)
-            {
-                if (!t.m_GameObject.m_ActiveSelf) continue;
-                Component c = t.m_GameObject.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            List<T> list = new List<T>();
-            for (Transform t = m_Transform; !(t is null); t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.m_ActiveSelf) continue;
-                foreach (Component c in t.m_GameObject.m_Components)
-                {
-                    if (!c.m_Destroyed && c is T x) list.Add(x);
-                }
-            }
-            return list.ToArray();
-        }
-
         // Find
 
         /// <summary>An active object by name, or by path from a root when the name holds '/'.</summary>
@@ -310,27 +206,6 @@ namespace UnityEngine
                 if (go.m_Name == name && go.activeInHierarchy) return go;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.AllGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> list = new List<GameObject>();
-            foreach (GameObject go in Engine.AllGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) list.Add(go);
-            }
-            return list.ToArray();
         }
     }
 }

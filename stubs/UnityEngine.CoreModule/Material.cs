@@ -110,7 +110,6 @@ namespace UnityEngine
         public int GetPropertyCount() => m_Names.Length;
         public string GetPropertyName(int propertyIndex) => m_Names[Check(propertyIndex)];
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Types[Check(propertyIndex)];
-        public int FindPropertyIndex(string propertyName) => Array.IndexOf(m_Names, propertyName);
 
         private int Check(int i)
         {
@@ -177,7 +176,6 @@ namespace UnityEngine
         }
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing { get; set; }
 
         public Color color
         {
@@ -191,24 +189,11 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
-        }
-
         public bool HasProperty(string name) => m_Shader != null && m_Shader.Has(name);
 
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         public void SetInt(string name, int value) => m_Floats[name] = value;
         public void SetColor(string name, Color value) => m_Vectors[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
 
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
 
@@ -218,11 +203,7 @@ namespace UnityEngine
             return m_Shader != null && m_Shader.TryDefault(name, out Vector4 d) ? d.x : 0f;
         }
 
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public Color GetColor(string name) => GetVector(name);
-
-        public Vector4 GetVector(string name)
+        public Color GetColor(string name)
         {
             if (m_Vectors.TryGetValue(name, out Vector4 v)) return v;
             return m_Shader != null && m_Shader.TryDefault(name, out Vector4 d) ? d : default(Vector4);
@@ -241,9 +222,6 @@ namespace UnityEngine
             Vector4 st = TextureST(name);
             m_TextureST[name] = new Vector4(st.x, st.y, value.x, value.y);
         }
-
-        public Vector2 GetTextureScale(string name) { Vector4 st = TextureST(name); return new Vector2(st.x, st.y); }
-        public Vector2 GetTextureOffset(string name) { Vector4 st = TextureST(name); return new Vector2(st.z, st.w); }
 
         private Vector4 TextureST(string name) => m_TextureST.TryGetValue(name, out Vector4 st) ? st : new Vector4(1f, 1f, 0f, 0f);
 

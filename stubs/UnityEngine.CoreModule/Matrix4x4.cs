@@ -23,14 +23,6 @@ namespace UnityEngine
         public float m23;
         public float m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get => this[row + column * 4];
@@ -125,16 +117,6 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 lhs, Vector4 v)
-        {
-            Vector4 r;
-            r.x = lhs.m00 * v.x + lhs.m01 * v.y + lhs.m02 * v.z + lhs.m03 * v.w;
-            r.y = lhs.m10 * v.x + lhs.m11 * v.y + lhs.m12 * v.z + lhs.m13 * v.w;
-            r.z = lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w;
-            r.w = lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w;
-            return r;
-        }
-
         public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
         {
             return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
@@ -196,7 +178,7 @@ namespace UnityEngine
 
         public Matrix4x4 transpose => Transpose(this);
 
-        public static Matrix4x4 Transpose(Matrix4x4 m)
+        private static Matrix4x4 Transpose(Matrix4x4 m)
         {
             Matrix4x4 r = new Matrix4x4();
             for (int i = 0; i < 4; i++)
@@ -206,7 +188,7 @@ namespace UnityEngine
             return r;
         }
 
-        public static float Determinant(Matrix4x4 m)
+        private static float Determinant(Matrix4x4 m)
         {
             float s0 = m.m00 * m.m11 - m.m10 * m.m01;
             float s1 = m.m00 * m.m12 - m.m10 * m.m02;
@@ -271,7 +253,7 @@ namespace UnityEngine
                 Vector3 f = new Vector3(m02, m12, m22);
                 Vector3 u = new Vector3(m01, m11, m21);
                 if (f.sqrMagnitude < 1E-12f || u.sqrMagnitude < 1E-12f) return Quaternion.identity;
-                f.Normalize();
+                f = f.normalized;
                 Vector3 r = Vector3.Cross(u, f).normalized;
                 u = Vector3.Cross(f, r);
                 return Quaternion.FromAxes(r, u, f);

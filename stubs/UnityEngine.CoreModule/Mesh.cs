@@ -371,8 +371,6 @@ namespace UnityEngine
             return (uint)m_SubMeshes[submesh].Length;
         }
 
-        public MeshTopology GetTopology(int submesh) => m_Topologies[submesh];
-
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
@@ -571,10 +569,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic()
-        {
-        }
-
-        public void Optimize()
         {
         }
 

@@ -39,23 +39,6 @@ namespace UnityEngine
         None = 5
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3
-    }
-
-    public enum ParticleSystemGradientMode
-    {
-        Color = 0,
-        Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4
-    }
-
     public enum ParticleSystemForceFieldShape
     {
         Sphere = 0,
@@ -90,30 +73,13 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        /// <summary>The colour at time (0..1): keys blended linearly, held beyond the first and last.</summary>
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (colorKeys.Length > 0) c = Blend(colorKeys.Length, i => colorKeys[i].time, i => colorKeys[i].color, time);
-            if (alphaKeys.Length > 0) c.a = Blend(alphaKeys.Length, i => alphaKeys[i].time, i => new Color(0f, 0f, 0f, alphaKeys[i].alpha), time).a;
-            return c;
-        }
-
-        private static Color Blend(int n, Func<int, float> at, Func<int, Color> value, float t)
-        {
-            if (t <= at(0)) return value(0);
-            for (int i = 1; i < n; i++)
-                if (t <= at(i)) return Color.Lerp(value(i - 1), value(i), (t - at(i - 1)) / Mathf.Max(1e-6f, at(i) - at(i - 1)));
-            return value(n - 1);
+            m_ColorKeys = colorKeys;
+            m_AlphaKeys = alphaKeys;
         }
     }
 
@@ -139,46 +105,42 @@ namespace UnityEngine
         private bool m_ColorEnabled;
         private MinMaxGradient m_LifetimeColor = Color.white;
 
+        /// <summary>A constant, or a random value between two constants.</summary>
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set { constantMin = value; constantMax = value; } }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
+            internal float m_Min, m_Max;
 
-            public MinMaxCurve(float constant) : this()
+            public MinMaxCurve(float constant)
             {
-                mode = ParticleSystemCurveMode.Constant;
-                constantMin = constant;
-                constantMax = constant;
+                m_Min = constant;
+                m_Max = constant;
             }
 
-            public MinMaxCurve(float min, float max) : this()
+            public MinMaxCurve(float min, float max)
             {
-                mode = ParticleSystemCurveMode.TwoConstants;
-                constantMin = min;
-                constantMax = max;
+                m_Min = min;
+                m_Max = max;
             }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
+        /// <summary>A colour or a gradient.</summary>
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
-            public Gradient gradient { get; set; }
+            internal Color m_Color;
+            internal Gradient m_Gradient;
 
-            public MinMaxGradient(Color color) : this()
+            public MinMaxGradient(Color color)
             {
-                mode = ParticleSystemGradientMode.Color;
-                this.color = color;
+                m_Color = color;
+                m_Gradient = null;
             }
 
-            public MinMaxGradient(Gradient gradient) : this()
+            public MinMaxGradient(Gradient gradient)
             {
-                mode = ParticleSystemGradientMode.Gradient;
-                this.gradient = gradient;
+                m_Color = Color.white;
+                m_Gradient = gradient;
             }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
@@ -235,11 +197,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && m_Emitting;
-
-        public void Play() => Play(true);
-
         public void Play(bool withChildren)
         {
             if (m_Playing && m_Emitting) return;
@@ -249,22 +206,12 @@ namespace UnityEngine
             m_PlayStart = Time.time;
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             m_CountAtStop = stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear ? 0 : particleCount;
             m_StopTime = Time.time;
             m_Emitting = false;
             m_Playing = m_CountAtStop > 0;
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            m_CountAtStop = 0;
-            m_PlayStart = Time.time;
-            m_StopTime = Time.time;
         }
 
         /// <summary>
@@ -276,10 +223,10 @@ namespace UnityEngine
         {
             get
             {
-                float life = Mathf.Max(0f, m_StartLifetime.constantMax);
+                float life = Mathf.Max(0f, m_StartLifetime.m_Max);
                 if (m_Emitting)
                 {
-                    float rate = m_EmissionEnabled ? Mathf.Max(0f, m_RateOverTime.constantMax) : 0f;
+                    float rate = m_EmissionEnabled ? Mathf.Max(0f, m_RateOverTime.m_Max) : 0f;
                     float t = Mathf.Min(Time.time - m_PlayStart, life);
                     return Mathf.Min(m_MaxParticles, m_CountAtStop + Mathf.FloorToInt(rate * t));
                 }
@@ -302,12 +249,5 @@ namespace UnityEngine
         public ParticleSystemForceFieldShape shape { get; set; } = ParticleSystemForceFieldShape.Sphere;
         public float startRange { get; set; }
         public float endRange { get; set; } = 1f;
-        public float length { get; set; }
-        public ParticleSystem.MinMaxCurve directionX { get; set; }
-        public ParticleSystem.MinMaxCurve directionY { get; set; }
-        public ParticleSystem.MinMaxCurve directionZ { get; set; }
-        public ParticleSystem.MinMaxCurve gravity { get; set; }
-        public float gravityFocus { get; set; }
-        public ParticleSystem.MinMaxCurve drag { get; set; }
     }
 }

@@ -23,19 +23,10 @@ namespace UnityEngine
             m_Direction = direction.normalized;
         }
 
-        public Vector3 origin
-        {
-            get => m_Origin;
-            set => m_Origin = value;
-        }
+        public Vector3 origin => m_Origin;
+        public Vector3 direction => m_Direction;
 
-        public Vector3 direction
-        {
-            get => m_Direction;
-            set => m_Direction = value.normalized;
-        }
-
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+        internal Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
     public struct RaycastHit
@@ -46,23 +37,9 @@ namespace UnityEngine
         internal float m_Distance;
 
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Vector3 point
-        {
-            get => m_Point;
-            set => m_Point = value;
-        }
-        public Vector3 normal
-        {
-            get => m_Normal;
-            set => m_Normal = value;
-        }
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
-        }
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public float distance => m_Distance;
     }
 
     public class Collider : Component
@@ -76,8 +53,6 @@ namespace UnityEngine
         }
 
         public bool isTrigger { get; set; }
-
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         /// <summary>World-space box around the shape.</summary>
         public Bounds bounds => WorldBounds(LocalBounds());
@@ -96,8 +71,6 @@ namespace UnityEngine
                 Mathf.Abs(m.m20) * e.x + Mathf.Abs(m.m21) * e.y + Mathf.Abs(m.m22) * e.z);
             return new Bounds(c, we * 2f);
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -132,14 +105,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-
-        internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 position
@@ -148,48 +113,16 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         public Vector3 linearVelocity { get; set; }
-
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-        private static readonly bool[,] s_IgnoreLayers = new bool[32, 32];
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoreLayers[layer1, layer2];
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            s_IgnoreLayers[layer1, layer2] = ignore;
-            s_IgnoreLayers[layer2, layer1] = ignore;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
+        /// <summary>The project's collision matrix turns no layer pair off.</summary>
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -206,19 +139,9 @@ namespace UnityEngine
             return any;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
@@ -226,7 +149,7 @@ namespace UnityEngine
             List<RaycastHit> hits = new List<RaycastHit>();
             Ray ray = new Ray(origin, direction);
             if (ray.direction == Vector3.zero) return hits;
-            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            foreach (Collider c in Engine.FindAll<Collider>(false))
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
@@ -272,15 +195,6 @@ namespace UnityEngine
             names[27] = "character_noenv";
             return names;
         }
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? (s_Names[layer] ?? "") : "";
 

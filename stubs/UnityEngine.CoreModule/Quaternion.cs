@@ -6,7 +6,7 @@ namespace UnityEngine
     [Serializable]
     public struct Quaternion : IEquatable<Quaternion>
     {
-        public const float kEpsilon = 1E-06f;
+        private const float kEpsilon = 1E-06f;
 
         public float x;
         public float y;
@@ -79,6 +79,7 @@ namespace UnityEngine
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
+
         public Quaternion normalized => Normalize(this);
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
@@ -89,6 +90,16 @@ namespace UnityEngine
             float half = angle * Mathf.Deg2Rad * 0.5f;
             float s = (float)Math.Sin(half);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
+        }
+
+        /// <summary>Angle in degrees (0..360, from w as stored) and unit axis.</summary>
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            Quaternion q = Normalize(this);
+            angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
+            float s = (float)Math.Sqrt(Math.Max(0.0, 1.0 - q.w * q.w));
+            if (s < 1E-06f) axis = new Vector3(1f, 0f, 0f);
+            else axis = new Vector3(q.x / s, q.y / s, q.z / s);
         }
 
         /// <summary>Rotation by z degrees about Z, then x about X, then y about Y.</summary>
@@ -102,6 +113,7 @@ namespace UnityEngine
             Quaternion qz = new Quaternion(0f, 0f, (float)Math.Sin(hz), (float)Math.Cos(hz));
             return qy * qx * qz;
         }
+
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
@@ -133,10 +145,6 @@ namespace UnityEngine
                 }
                 return new Vector3(MakePositive(ex * Mathf.Rad2Deg), MakePositive(ey * Mathf.Rad2Deg), MakePositive(ez * Mathf.Rad2Deg));
             }
-            set
-            {
-                this = Euler(value);
-            }
         }
 
         private static float MakePositive(float deg)
@@ -158,12 +166,13 @@ namespace UnityEngine
                 // Half turn about any axis at right angles to a.
                 Vector3 axis = Vector3.Cross(Vector3.right, a);
                 if (axis.sqrMagnitude < 1E-06f) axis = Vector3.Cross(Vector3.up, a);
-                axis.Normalize();
+                axis = axis.normalized;
                 return new Quaternion(axis.x, axis.y, axis.z, 0f);
             }
             Vector3 c = Vector3.Cross(a, b);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
         }
+
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -174,7 +183,7 @@ namespace UnityEngine
             if (f == Vector3.zero) return identity;
             Vector3 r = Vector3.Cross(upwards, f);
             if (r.sqrMagnitude < 1E-10f) return FromToRotation(Vector3.forward, f);
-            r.Normalize();
+            r = r.normalized;
             Vector3 u = Vector3.Cross(f, r);
             return FromAxes(r, u, f);
         }
@@ -212,7 +221,7 @@ namespace UnityEngine
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        private static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float dot = Dot(a, b);
             if (dot < 0f)

@@ -51,15 +51,12 @@ namespace UnityEngine
         internal Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
         internal Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
 
-        public bool isEmpty => m_Floats.Count == 0 && m_Vectors.Count == 0 && m_Textures.Count == 0;
         public void Clear() { m_Floats.Clear(); m_Vectors.Clear(); m_Textures.Clear(); }
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         public void SetColor(string name, Color value) => m_Vectors[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float f) ? f : 0f;
         public Color GetColor(string name) => m_Vectors.TryGetValue(name, out Vector4 v) ? (Color)v : default(Color);
-        public Vector4 GetVector(string name) => m_Vectors.TryGetValue(name, out Vector4 v) ? v : default(Vector4);
         public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out Texture t) ? t : null;
 
         internal void CopyFrom(MaterialPropertyBlock other)
@@ -87,9 +84,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-
-        public bool isVisible => m_Enabled && !forceRenderingOff && !(gameObject is null) && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -156,8 +150,6 @@ namespace UnityEngine
             dest.Clear();
             if (m_PropertyBlock != null) dest.CopyFrom(m_PropertyBlock);
         }
-
-        public bool HasPropertyBlock() => m_PropertyBlock != null && !m_PropertyBlock.isEmpty;
 
         /// <summary>Bounds in the space of BoundsSpace (the renderer's own, or a skinned renderer's root bone).</summary>
         public Bounds localBounds
@@ -232,7 +224,6 @@ namespace UnityEngine
 
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
 
         public Mesh sharedMesh
         {

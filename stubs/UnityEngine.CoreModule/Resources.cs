@@ -5,7 +5,5 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.FindAll<T>(true).ToArray();
-
-        public static Object[] FindObjectsOfTypeAll(System.Type type) => Engine.FindAll(type, true).ToArray();
     }
 }

@@ -48,7 +48,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual bool isReadable => false;
     }
 
@@ -269,7 +268,6 @@ namespace UnityEngine
         }
 
         public void Release() => m_Pixels = null;
-        public bool IsCreated() => m_Pixels != null;
 
         internal void Clear(Color c)
         {
@@ -294,23 +292,14 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
-        /// <summary>pivot is given as a fraction of rect (0.5, 0.5 = centre) and kept in pixels, as Unity does.</summary>
+        /// <summary>A sprite over rect of texture (pivot and scale are not kept: nothing is drawn).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-                name = texture.name,
-            };
+            return new Sprite { texture = texture, rect = rect, name = texture.name };
         }
     }
 }

@@ -6,8 +6,8 @@ namespace UnityEngine
     [Serializable]
     public struct Vector3 : IEquatable<Vector3>
     {
-        public const float kEpsilon = 1E-05f;
-        public const float kEpsilonNormalSqrt = 1E-15f;
+        private const float kEpsilon = 1E-05f;
+        private const float kEpsilonNormalSqrt = 1E-15f;
 
         public float x;
         public float y;
@@ -44,6 +44,11 @@ namespace UnityEngine
             }
         }
 
+        public void Normalize()
+        {
+            this = Normalize(this);
+        }
+
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -55,12 +60,7 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => Normalize(this);
 
-        public void Normalize()
-        {
-            this = Normalize(this);
-        }
-
-        public static Vector3 Normalize(Vector3 value)
+        private static Vector3 Normalize(Vector3 value)
         {
             float m = value.magnitude;
             if (m > kEpsilon) return value / m;
@@ -85,7 +85,7 @@ namespace UnityEngine
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
+        private static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
         {
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
@@ -96,7 +96,7 @@ namespace UnityEngine
             return SlerpUnclamped(a, b, Mathf.Clamp01(t));
         }
 
-        public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
+        private static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
         {
             float la = a.magnitude;
             float lb = b.magnitude;
@@ -112,7 +112,7 @@ namespace UnityEngine
                 // Opposite directions: turn about any axis at right angles to a.
                 axis = Cross(na, right);
                 if (axis.sqrMagnitude < 1E-06f) axis = Cross(na, up);
-                axis.Normalize();
+                axis = axis.normalized;
             }
             else
             {
@@ -167,7 +167,13 @@ namespace UnityEngine
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+        public override string ToString() => ToString("F2");
+
+        public string ToString(string format)
+        {
+            System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InvariantCulture;
+            return "(" + x.ToString(format, ci) + ", " + y.ToString(format, ci) + ", " + z.ToString(format, ci) + ")";
+        }
     }
 
     [Serializable]
@@ -184,12 +190,8 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3Int zero => new Vector3Int(0, 0, 0);
-        public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3Int operator -(Vector3Int a, Vector3Int b) => new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-        public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
 
         public bool Equals(Vector3Int other) => this == other;
         public override bool Equals(object other) => other is Vector3Int v && Equals(v);

@@ -5,18 +5,24 @@ using System;
 /// <summary>The game's string extensions; GetStableHashCode names items, prefabs and effects.</summary>
 public static class StringExtensionMethods
 {
-    /// <summary>A hash that stays the same across runs and machines (FNV-1a over the UTF-16 code units).</summary>
+    /// <summary>
+    /// A hash that stays the same across runs and machines: even and odd characters each fold into
+    /// their own times-33-XOR sum, combined at the end. The mod compares its own copy of this hash
+    /// (BodyCut.StableHash) with VisEquipment's item hashes, so both must agree.
+    /// </summary>
     public static int GetStableHashCode(this string str)
     {
         unchecked
         {
-            uint h = 2166136261;
-            foreach (char ch in str)
+            int h1 = 5381;
+            int h2 = h1;
+            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
             {
-                h = (h ^ (byte)ch) * 16777619;
-                h = (h ^ (byte)(ch >> 8)) * 16777619;
+                h1 = ((h1 << 5) + h1) ^ str[i];
+                if (i == str.Length - 1 || str[i + 1] == '\0') break;
+                h2 = ((h2 << 5) + h2) ^ str[i + 1];
             }
-            return (int)h;
+            return h1 + h2 * 1566083941;
         }
     }
 }

@@ -45,7 +45,6 @@ public class Player : Humanoid
     private Vector3 m_teleportTargetPos;
     private Quaternion m_teleportTargetRot;
     private bool m_distantTeleport;
-    private long m_playerID;
     private string m_playerName = "Stranger";
     private Skills m_skills;
     private ZSyncAnimation m_zanim;
@@ -91,7 +90,6 @@ public class Player : Humanoid
 
     public void SetPlayerID(long playerID, string name)
     {
-        m_playerID = playerID;
         m_playerName = name;
     }
 

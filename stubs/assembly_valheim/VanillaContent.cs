@@ -561,8 +561,7 @@ internal static class VanillaContent
     {
         GameObject root = new GameObject("Player");
         root.transform.SetParent(s_root.transform, false);
-        Rigidbody rb = root.AddComponent<Rigidbody>();
-        rb.isKinematic = true;
+        root.AddComponent<Rigidbody>();
         CapsuleCollider col = root.AddComponent<CapsuleCollider>();
         col.center = new Vector3(0f, 0.9f, 0f);
         col.radius = 0.3f;

@@ -80,7 +80,7 @@ namespace ArmorSet.Tests
             upL.localRotation = Quaternion.AngleAxis(-60f, Vector3.right);
             Boot.Frames(3);
             float open = Quaternion.Angle(hang.rotation, hips.rotation);
-            System.Console.WriteLine("O1DIAG still " + still + " open " + open); Assert.True(open > still + 20f, "flap at rest " + still + " degrees, with the thigh forward " + open);
+            Assert.True(open > still + 20f, "flap at rest " + still + " degrees, with the thigh forward " + open);
             Object.Destroy(root);
         }
     }

@@ -1,0 +1,222 @@
+/*
+ * The coded set and cloak effects, each shown by the host's typed actions on the spawned player:
+ * Mirewarden (no Wet, venom), Fellwalker (glide, stamina), Glodvard (health, fury), the Mistlands
+ * sets (skills, eitr, mist clearing), Vellfari (tar), the Mirewarden mist and the off-hand grip.
+ */
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+using static ArmorSet.Tests.ItemsAndSetsTests;
+
+namespace ArmorSet.Tests
+{
+    public class SetEffectsTests
+    {
+        /// <summary>The number printed after the label in a host reply ("health 20; ...").</summary>
+        private static float After(string reply, string label)
+        {
+            int i = reply.LastIndexOf(label);
+            Assert.True(i >= 0, reply);
+            string rest = reply.Substring(i + label.Length).TrimStart();
+            string num = new string(rest.TakeWhile(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
+            return float.Parse(num, CultureInfo.InvariantCulture);
+        }
+
+        // The host's enemy back to full health, so a hit on it shows whole.
+        private static void HealEnemies()
+        {
+            foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer()))
+                c.SetHealth(c.GetMaxHealth());
+        }
+
+        private static bool Has(Player p, string prefix) =>
+            p.GetSEMan().GetStatusEffects().Any(se => se.name.StartsWith(prefix));
+
+        [Fact]
+        public void MirewardenCloakRefusesWetAndTheSetPoisonsMeleeAttackers()
+        {
+            Player p = Boot.Ensure();
+            int wet = "Wet".GetStableHashCode();
+            p.GetSEMan().RemoveStatusEffect(wet);
+            Dress("CapeMirewarden");
+            try
+            {
+                Assert.EndsWith("refused", Boot.Do("se Wet"));
+                Assert.Null(p.GetSEMan().AddStatusEffect(ObjectDB.instance.GetStatusEffect(wet)));
+                Assert.False(p.GetSEMan().HaveStatusEffect(wet));
+            }
+            finally { Undress("CapeMirewarden"); }
+            Assert.EndsWith("added", Boot.Do("se Wet"));
+            p.GetSEMan().RemoveStatusEffect(wet);
+
+            Dress("HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs");
+            try
+            {
+                Boot.Do("hit slash 5 10");          // too far for melee: no venom
+                HealEnemies();
+                float full = Character.GetAllCharacters().First(c => !c.IsPlayer()).GetMaxHealth();
+                Assert.Equal(full - Plugin.MirewardenVenomDamage.Value, After(Boot.Do("hit slash 5 1.5"), "attacker health"), 2);
+                // Within the second the same attacker is not poisoned again.
+                Assert.Equal(full - Plugin.MirewardenVenomDamage.Value, After(Boot.Do("hit slash 5 1.5"), "attacker health"), 2);
+            }
+            finally
+            {
+                Undress("HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs");
+                p.SetHealth(p.GetMaxHealth());
+            }
+        }
+
+        [Fact]
+        public void FellwalkerWingCloakSoftensFallsAndTheSetAddsStamina()
+        {
+            Player p = Boot.Ensure();
+            p.SetHealth(p.GetMaxHealth());
+            float bare = After(Boot.Do("fall 6"), "m:");
+            p.SetHealth(p.GetMaxHealth());
+            Dress("CapeFellwalker");
+            try
+            {
+                Assert.True(bare > 5f);
+                Assert.Equal(bare * Plugin.FellwalkerGlideFallDamage.Value, After(Boot.Do("fall 6"), "m:"), 1);
+            }
+            finally { Undress("CapeFellwalker"); p.SetHealth(p.GetMaxHealth()); }
+
+            float stamina = p.GetMaxStamina();
+            Dress("HelmetFellwalker", "ArmorFellwalkerChest", "ArmorFellwalkerLegs");
+            try { Assert.Equal(stamina + Plugin.FellwalkerStamina.Value, p.GetMaxStamina()); }
+            finally { Undress("HelmetFellwalker", "ArmorFellwalkerChest", "ArmorFellwalkerLegs"); }
+            Boot.Frames(2);
+            Assert.Equal(stamina, p.GetMaxStamina());
+        }
+
+        [Fact]
+        public void GlodvardAddsHealthAndHitsHarderAsHealthFalls()
+        {
+            Player p = Boot.Ensure();
+            float health = p.GetMaxHealth();
+            Dress("HelmetGlodvard", "ArmorGlodvardChest", "ArmorGlodvardLegs");
+            try
+            {
+                Assert.Equal(health + Plugin.GlodvardHealth.Value, p.GetMaxHealth());
+                p.SetHealth(p.GetMaxHealth());
+                HealEnemies();
+                float atFull = After(Boot.Do("deal slash 10"), "dealt");
+                p.SetHealth(p.GetMaxHealth() * Plugin.GlodvardFuryLowHealth.Value);
+                HealEnemies();
+                float atLow = After(Boot.Do("deal slash 10"), "dealt");
+                Assert.Equal(10f, atFull, 2);
+                Assert.Equal(atFull * (1f + Plugin.GlodvardFuryMax.Value), atLow, 2);
+            }
+            finally
+            {
+                p.SetHealth(p.GetMaxHealth());
+                Undress("HelmetGlodvard", "ArmorGlodvardChest", "ArmorGlodvardLegs");
+            }
+        }
+
+        [Fact]
+        public void MistlandsSetsGiveSkillsEitrAndClearMist()
+        {
+            Player p = Boot.Ensure();
+            Skills skills = p.GetSkills();
+            float knives = skills.GetSkillLevel(Skills.SkillType.Knives), bows = skills.GetSkillLevel(Skills.SkillType.Bows);
+            float wisp = ZNetScene.instance.GetPrefab("demister_ball").GetComponentInChildren<ParticleSystemForceField>(true).endRange;
+            Dress("HelmetHuldr", "ArmorHuldrChest", "ArmorHuldrLegs");
+            try
+            {
+                Assert.Equal(knives + Plugin.HuldrKnivesSkill.Value, skills.GetSkillLevel(Skills.SkillType.Knives));
+                Assert.Equal(bows + Plugin.HuldrBowsSkill.Value, skills.GetSkillLevel(Skills.SkillType.Bows));
+                Boot.Frames(40);
+                Transform mist = p.transform.Find("ArmorSetHuldrDemister");
+                Assert.NotNull(mist);
+                Assert.Equal(wisp * Plugin.HuldrMistRadius.Value, mist.GetComponent<ParticleSystemForceField>().endRange, 3);
+                Assert.NotNull(mist.GetComponent<Demister>());
+                Undress("HelmetHuldr");
+                Boot.Frames(40);
+                Assert.Null(p.transform.Find("ArmorSetHuldrDemister"));
+                Assert.Equal(knives, skills.GetSkillLevel(Skills.SkillType.Knives));
+            }
+            finally { Undress("HelmetHuldr", "ArmorHuldrChest", "ArmorHuldrLegs"); }
+
+            float eitr = p.GetMaxEitr();
+            Dress("HelmetThokufari", "ArmorThokufariChest", "ArmorThokufariLegs");
+            try { Assert.Equal(eitr + Plugin.ThokufariEitr.Value, p.GetMaxEitr()); }
+            finally { Undress("HelmetThokufari", "ArmorThokufariChest", "ArmorThokufariLegs"); }
+        }
+
+        [Fact]
+        public void VellfariRefusesTarAtFullResistanceAndShortensItBelow()
+        {
+            Player p = Boot.Ensure();
+            int tared = "Tared".GetStableHashCode();
+            float resistance = Plugin.VellfariTarResistance.Value;
+            p.GetSEMan().RemoveStatusEffect(tared);
+            Dress("HelmetVellfari", "ArmorVellfariChest", "ArmorVellfariLegs");
+            try
+            {
+                Plugin.VellfariTarResistance.Value = 1f;
+                Assert.EndsWith("refused", Boot.Do("se Tared"));
+                Plugin.VellfariTarResistance.Value = 0.5f;
+                Assert.EndsWith("added", Boot.Do("se Tared"));
+                Assert.Equal(ObjectDB.instance.GetStatusEffect(tared).m_ttl * 0.5f, p.GetSEMan().GetStatusEffect(tared).m_ttl, 3);
+            }
+            finally
+            {
+                Plugin.VellfariTarResistance.Value = resistance;
+                p.GetSEMan().RemoveStatusEffect(tared);
+                Undress("HelmetVellfari", "ArmorVellfariChest", "ArmorVellfariLegs");
+            }
+        }
+
+        [Fact]
+        public void MirewardenMistComesWithTheFullSetAndGoesWithAPiece()
+        {
+            Player p = Boot.Ensure();
+            Dress("HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs");
+            try
+            {
+                Boot.Frames(200);                   // over 3 s: Plugin.Update polls the glow
+                Assert.NotNull(p.GetComponent<MirewardenMistFx>());
+                Transform mist = p.transform.Find("MirewardenMist");
+                Assert.True(mist.GetComponent<ParticleSystem>().particleCount > 0);
+                Assert.True(mist.GetComponentInChildren<Light>(true).enabled);
+                Undress("ArmorMirewardenChest");
+                Boot.Frames(200 + 240);             // the next poll, then the last puffs fade
+                Assert.Null(p.GetComponent<MirewardenMistFx>());
+                Assert.Null(p.transform.Find("MirewardenMist"));
+            }
+            finally { Undress("HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs"); }
+        }
+
+        [Fact]
+        public void OffHandStaysClosedWhileCrouching()
+        {
+            Player p = Boot.Ensure();
+            FieldInfo crouch = typeof(Player).GetField("m_crouchToggled", BindingFlags.Instance | BindingFlags.NonPublic);
+            Transform finger = p.GetComponentsInChildren<Transform>(true).First(t => t.name == "LeftHandMiddle1");
+            Dress("ShieldWood");
+            try
+            {
+                Boot.Frames(10);
+                Quaternion standing = finger.localRotation;
+                crouch.SetValue(p, true);
+                Boot.Frames(30);
+                Assert.True(p.IsCrouching());
+                Assert.True(Quaternion.Angle(standing, finger.localRotation) < 1f);
+                // Without the fix the crouch pose opens the hand.
+                Plugin.OffHandGrip = false;
+                Boot.Frames(5);
+                Assert.True(Quaternion.Angle(standing, finger.localRotation) > 10f);
+            }
+            finally
+            {
+                Plugin.OffHandGrip = true;
+                crouch.SetValue(p, false);
+                Undress("ShieldWood");
+                Boot.Frames(5);
+            }
+        }
+    }
+}
