@@ -2,7 +2,6 @@
 // components hang off a GameObject; MonoBehaviours take part in the player loop (see Engine).
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Object: instance ids, names, equality with null once destroyed,
 // Instantiate (deep copy of a GameObject hierarchy and its components' fields), Destroy and Find.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -14,8 +13,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 
     public class Object

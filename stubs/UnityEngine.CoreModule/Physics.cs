@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's physics module as far as callers use it: colliders and rigidbodies
 // keep their settings; raycasts test the colliders' world bounds (no physics engine runs).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -25,20 +24,14 @@ namespace UnityEngine
 
         public Vector3 origin => m_Origin;
         public Vector3 direction => m_Direction;
-
-        internal Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
     public struct RaycastHit
     {
         internal Collider m_Collider;
-        internal Vector3 m_Point;
-        internal Vector3 m_Normal;
         internal float m_Distance;
 
         public Collider collider => m_Collider;
-        public Vector3 point => m_Point;
-        public Vector3 normal => m_Normal;
         public float distance => m_Distance;
     }
 
@@ -155,30 +148,15 @@ namespace UnityEngine
                 if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
                 Bounds b = c.bounds;
                 if (!b.IntersectRay(ray, out float d) || d > maxDistance) continue;
-                Vector3 p = ray.GetPoint(d);
-                hits.Add(new RaycastHit { m_Collider = c, m_Point = p, m_Distance = d, m_Normal = BoxNormal(b, p) });
+                hits.Add(new RaycastHit { m_Collider = c, m_Distance = d });
             }
             return hits;
-        }
-
-        private static Vector3 BoxNormal(Bounds b, Vector3 p)
-        {
-            Vector3 local = p - b.center;
-            Vector3 e = b.extents;
-            float bx = e.x > 0f ? Mathf.Abs(local.x) / e.x : 0f;
-            float by = e.y > 0f ? Mathf.Abs(local.y) / e.y : 0f;
-            float bz = e.z > 0f ? Mathf.Abs(local.z) / e.z : 0f;
-            if (bx >= by && bx >= bz) return new Vector3(Mathf.Sign(local.x), 0f, 0f);
-            if (by >= bz) return new Vector3(0f, Mathf.Sign(local.y), 0f);
-            return new Vector3(0f, 0f, Mathf.Sign(local.z));
         }
     }
 
     /// <summary>Layer masks and the project's layer names (Unity's built-in ones and the game's character layers).</summary>
     public struct LayerMask
     {
-        private int m_Mask;
-
         private static readonly string[] s_Names = BuildNames();
 
         private static string[] BuildNames()
