@@ -1,8 +1,9 @@
 // Stand-in for the copy behind UnityEngine.Object.Instantiate: clones a GameObject hierarchy (or a
 // single asset object) and its components' fields. Fields of script types follow Unity's rules
 // (public or [SerializeField], not [NonSerialized], not readonly; nested [Serializable] classes,
-// arrays and lists copied); fields of the engine's own types are all copied. References to objects
-// inside the cloned hierarchy point at their clones; references outside stay as they are.
+// arrays and lists copied); fields of the engine's own types (any UnityEngine.* module) are all
+// copied. References to objects inside the cloned hierarchy point at their clones; references
+// outside stay as they are.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -141,7 +142,7 @@ namespace UnityEngine
             List<FieldInfo> list = new List<FieldInfo>();
             for (Type t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
             {
-                bool engine = t.Assembly == s_EngineAssembly;
+                bool engine = t.Assembly == s_EngineAssembly || t.Assembly.GetName().Name.StartsWith("UnityEngine.", StringComparison.Ordinal);
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (engine)

@@ -17,7 +17,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<ScriptableObject> s_ScriptableObjects = new List<ScriptableObject>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
+        private static readonly List<Object> s_PendingDestroy = new List<Object>();
         private static bool s_BehavioursSorted = true;
         private static long s_Serial;
         /// <summary>Counts waits set by coroutines, so a wait set inside a phase isn't resumed by that phase.</summary>
@@ -213,17 +213,20 @@ namespace UnityEngine
 
         // Destroy
 
-        internal static void ScheduleDestroy(Object obj, float delay)
+        internal static void ScheduleDestroy(Object obj)
         {
-            s_PendingDestroy.Add(new KeyValuePair<Object, float>(obj, Time.time + delay));
+            s_PendingDestroy.Add(obj);
         }
 
         private static void ProcessPendingDestroy()
         {
-            if (s_PendingDestroy.Count == 0) return;
-            List<KeyValuePair<Object, float>> due = s_PendingDestroy.FindAll(p => p.Value <= Time.time);
-            s_PendingDestroy.RemoveAll(p => p.Value <= Time.time);
-            foreach (KeyValuePair<Object, float> p in due) DestroyNow(p.Key);
+            // OnDestroy may destroy more; those go too, this frame.
+            while (s_PendingDestroy.Count > 0)
+            {
+                Object[] due = s_PendingDestroy.ToArray();
+                s_PendingDestroy.Clear();
+                foreach (Object o in due) DestroyNow(o);
+            }
         }
 
         internal static void DestroyNow(Object obj)

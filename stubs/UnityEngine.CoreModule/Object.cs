@@ -76,14 +76,14 @@ namespace UnityEngine
 
         // Destroy
 
-        /// <summary>Destroys at the end of the current frame (or t seconds later), as Unity does.</summary>
-        public static void Destroy(Object obj, float t = 0f)
+        /// <summary>Destroys at the end of the current frame, as Unity does.</summary>
+        public static void Destroy(Object obj)
         {
             if (obj == null) return;
-            Engine.ScheduleDestroy(obj, t);
+            Engine.ScheduleDestroy(obj);
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        public static void DestroyImmediate(Object obj)
         {
             if (obj == null) return;
             Engine.DestroyNow(obj);

@@ -32,6 +32,7 @@ namespace ArmorSet.Tests
         {
             string dir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(@"C:\PeltaLixArmor\debug\agent"); // the developer folder: Plugin.Update then polls the dev tools
             File.WriteAllText(Path.Combine(dir, "PeltaLix.ArmorSet.cfg"),
                 "[Armor]\n\nArmor values version = 100\n\nHelmetMirewarden armor = " + EditedArmor + "\n");
         }

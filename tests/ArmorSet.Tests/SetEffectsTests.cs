@@ -31,9 +31,6 @@ namespace ArmorSet.Tests
                 c.SetHealth(c.GetMaxHealth());
         }
 
-        private static bool Has(Player p, string prefix) =>
-            p.GetSEMan().GetStatusEffects().Any(se => se.name.StartsWith(prefix));
-
         [Fact]
         public void MirewardenCloakRefusesWetAndTheSetPoisonsMeleeAttackers()
         {
@@ -54,9 +51,8 @@ namespace ArmorSet.Tests
             Dress("HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs");
             try
             {
-                Boot.Do("hit slash 5 10");          // too far for melee: no venom
                 HealEnemies();
-                float full = Character.GetAllCharacters().First(c => !c.IsPlayer()).GetMaxHealth();
+                float full = After(Boot.Do("hit slash 5 10"), "attacker health");   // too far for melee: no venom
                 Assert.Equal(full - Plugin.MirewardenVenomDamage.Value, After(Boot.Do("hit slash 5 1.5"), "attacker health"), 2);
                 // Within the second the same attacker is not poisoned again.
                 Assert.Equal(full - Plugin.MirewardenVenomDamage.Value, After(Boot.Do("hit slash 5 1.5"), "attacker health"), 2);

@@ -1,0 +1,46 @@
+/*
+ * Armor fitting on equip: every piece goes through the AttachArmor / AttachItem pipeline without
+ * an error, the stages log their work, and the worn mesh is the fitted copy, not the bundle's.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+namespace ArmorSet.Tests
+{
+    public class FittingTests
+    {
+        [Fact]
+        public void EveryPieceIsFittedWithoutErrorAndWornAsAFittedCopy()
+        {
+            Player p = Boot.Ensure();
+            var lines = new List<LogEventArgs>();
+            System.EventHandler<LogEventArgs> keep = (s, e) => lines.Add(e);
+            Plugin.Log.LogEvent += keep;
+            try
+            {
+                foreach (string id in PluginTests.PieceIds)
+                {
+                    Assert.Equal("equipped " + id, Boot.Do("equip " + id));
+                    if (id != "ArmorNorseBoneChest") continue;
+                    // The worn chest is the fitted copy, moved off the bundle's shape by the stages.
+                    var vis = p.GetComponent<VisEquipment>();
+                    SkinnedMeshRenderer worn = vis.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(r => r.sharedMesh != null && r.sharedMesh.name.StartsWith("NorseBoneChest_onPlayer"));
+                    Mesh bundle = ObjectDB.instance.GetItemPrefab(id).transform.Find("attach_skin").GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
+                    Assert.NotEqual(bundle.vertices, worn.sharedMesh.vertices.Take(bundle.vertexCount).ToArray());
+                }
+                Boot.Frames(10);
+            }
+            finally
+            {
+                Plugin.Log.LogEvent -= keep;
+                foreach (string id in PluginTests.PieceIds) Boot.Do("unequip " + id);
+            }
+            Assert.DoesNotContain(lines, e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
+            foreach (string stage in new[] { "Remapped ", "Worn ", "Cape physics: " })
+                Assert.True(lines.Any(e => e.Data.ToString().StartsWith(stage)), stage + " not logged");
+        }
+    }
+}
