@@ -4,6 +4,7 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
@@ -41,6 +42,32 @@ namespace ArmorSet.Tests
             Assert.DoesNotContain(lines, e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
             foreach (string stage in new[] { "Remapped ", "Worn ", "Cape physics: " })
                 Assert.True(lines.Any(e => e.Data.ToString().StartsWith(stage)), stage + " not logged");
+        }
+
+        [Fact]
+        public void PiecesAreWarmedUpForEveryPlayerWithoutTheDeveloperFolder()
+        {
+            Boot.Ensure();
+            // As for a player without the developer folder; the spawn warm-up is made to run again, from scratch.
+            FieldInfo dev = typeof(Plugin).GetField("_devFolder", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo forPlayer = typeof(EquipWarm).GetField("_for", BindingFlags.NonPublic | BindingFlags.Static);
+            object was = dev.GetValue(null);
+            var lines = new List<string>();
+            System.EventHandler<LogEventArgs> keep = (s, e) => lines.Add(e.Data.ToString());
+            Plugin.Log.LogEvent += keep;
+            try
+            {
+                dev.SetValue(null, false);
+                forPlayer.SetValue(null, null);
+                ((HashSet<int>)typeof(EquipWarm).GetField("Warmed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+                Boot.Frames(200);
+            }
+            finally
+            {
+                Plugin.Log.LogEvent -= keep;
+                dev.SetValue(null, was);
+            }
+            Assert.Contains(lines, l => l.StartsWith("Equip warm-up: "));
         }
     }
 }
