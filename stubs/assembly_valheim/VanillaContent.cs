@@ -485,6 +485,11 @@ internal static class VanillaContent
         MagicaCloth cloth = smr.gameObject.AddComponent<MagicaCloth>();
         cloth.SerializeData.clothType = ClothProcess.ClothType.MeshCloth;
         cloth.SerializeData.sourceRenderers.Add(smr);
+        // Tuned as a cape of its own, not left at the component's defaults.
+        cloth.SerializeData.gravity = 3f;
+        cloth.SerializeData.radius.value = 0.03f;
+        cloth.SerializeData.distanceConstraint.stiffness.value = 0.85f;
+        cloth.SerializeData.tetherConstraint.distanceCompression = 0.3f;
     }
 
     // A helmet is a plain mesh under the head joint (centred on the Head bone).

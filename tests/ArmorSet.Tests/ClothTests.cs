@@ -1,0 +1,122 @@
+/*
+ * Cape, skirt and kilt physics through equipping: a mod cape's game cloth takes the vanilla
+ * cape's parameters, the spring chains used without the game cloth hang and swing, and the Norse
+ * kilt's flap becomes a cloth when the experimental setting is on.
+ */
+using System.Linq;
+using System.Reflection;
+using ArmorSet;
+using MagicaCloth2;
+using UnityEngine;
+using Xunit;
+
+namespace ArmorSet.Tests
+{
+    public class ClothTests
+    {
+        private static SkinnedMeshRenderer Worn(Player p, string meshName) =>
+            p.GetComponent<VisEquipment>().GetComponentsInChildren<SkinnedMeshRenderer>(true)
+                .First(r => r.sharedMesh != null && r.sharedMesh.name.StartsWith(meshName));
+
+        // The cloth on a mod cape is built with the vanilla CapeLinen's own tuning, copied, not
+        // shared, and with this cape as its source.
+        [Fact]
+        public void ModCapeClothTakesTheVanillaCapeParameters()
+        {
+            Player p = Boot.Ensure();
+            try
+            {
+                Assert.Equal("equipped CapeNoreBlackForest", Boot.Do("equip CapeNoreBlackForest"));
+                SkinnedMeshRenderer cape = Worn(p, "NoreBlackForestCape");
+                MagicaCloth cloth = cape.GetComponent<MagicaCloth>();
+                Assert.NotNull(cloth);
+                Assert.True(cloth.Process.Result.IsSuccess(), cloth.Process.Result.GetResultString());
+                ClothSerializeData mine = cloth.SerializeData;
+                ClothSerializeData van = ObjectDB.instance.GetItemPrefab("CapeLinen").GetComponentInChildren<MagicaCloth>(true).SerializeData;
+                Assert.Equal(van.gravity, mine.gravity);
+                Assert.Equal(van.radius.value, mine.radius.value);
+                Assert.Equal(van.distanceConstraint.stiffness.value, mine.distanceConstraint.stiffness.value);
+                Assert.Equal(van.tetherConstraint.distanceCompression, mine.tetherConstraint.distanceCompression);
+                Assert.NotSame(van.distanceConstraint, mine.distanceConstraint);
+                Assert.Equal(new Renderer[] { cape }, mine.sourceRenderers);
+            }
+            finally
+            {
+                Boot.Do("unequip CapeNoreBlackForest");
+            }
+        }
+
+        // Without the game cloth a cape hangs on spring chains: with the body laid on its side the
+        // hem falls below where it rests on the body, and after a quick turn it swings out and
+        // settles back.
+        [Fact]
+        public void SpringChainsHangAndSwingBack()
+        {
+            Player p = Boot.Ensure();
+            bool magica = Plugin.CapeMagica;
+            Quaternion facing = p.transform.rotation;
+            try
+            {
+                Plugin.CapeMagica = false;
+                Boot.Do("equip CapeMirewarden");
+                SkinnedMeshRenderer cape = Worn(p, "MirewardenCape");
+                Assert.Null(cape.GetComponent<MagicaCloth>());
+                CapeSpringSim sim = cape.GetComponent<CapeSpringSim>();
+                Assert.NotNull(sim);
+                // The sim first waits on a hidden vanilla cape to drive it; the stand-in's cloth
+                // does not simulate, so that driver is set aside to see the chains' own step.
+                typeof(CapeSpringSim).GetMethod("VanFail", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(sim, new object[] { "the test" });
+                Transform hem = sim.Bones[3 * CapeSpring.Segs + CapeSpring.Segs - 1];
+                Boot.Frames(60);
+                Vector3 rest = p.transform.InverseTransformPoint(hem.position);
+
+                p.transform.rotation = facing * Quaternion.Euler(0f, 0f, 90f);
+                Boot.Frames(90);
+                // Standing still the chains are pulled firmly toward their shape, so the sag is small.
+                Assert.True(p.transform.TransformPoint(rest).y - hem.position.y > 0.01f, "the hem hangs " + (p.transform.TransformPoint(rest).y - hem.position.y) + " m below its rest");
+
+                p.transform.rotation = facing;
+                Boot.Frames(90);
+                p.transform.rotation = facing * Quaternion.Euler(0f, 90f, 0f);
+                Boot.Frames(3);
+                Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude > 0.1f, "the hem lags the turn");
+                Boot.Frames(90);
+                Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude < 0.02f, "the hem settles back");
+            }
+            finally
+            {
+                Plugin.CapeMagica = magica;
+                p.transform.rotation = facing;
+                Boot.Do("unequip CapeMirewarden");
+            }
+        }
+
+        // With "Kilt cloth physics (experimental)" on, the worn Norse kilt carries its flap on a
+        // cloth child, pinned at the hips and free at the hem.
+        [Fact]
+        public void NorseKiltWornWithKiltClothGetsItsCloth()
+        {
+            Player p = Boot.Ensure();
+            bool was = Plugin.KiltClothEnabled;
+            try
+            {
+                Plugin.KiltClothEnabled = true;
+                Assert.Equal("equipped ArmorNorseBoneLegs", Boot.Do("equip ArmorNorseBoneLegs"));
+                Boot.Frames(5);
+                Transform part = Worn(p, "NorseBoneLegs").transform.Find("ArmorSetKiltClothPart");
+                Assert.NotNull(part);
+                Cloth cloth = part.GetComponent<Cloth>();
+                Assert.Same(cloth, part.GetComponent<CapeClothSetup>().Cloth);
+                ClothSkinningCoefficient[] co = cloth.coefficients;
+                Assert.Equal(cloth.vertices.Length, co.Length);
+                Assert.Contains(co, c => c.maxDistance == 0f);
+                Assert.Contains(co, c => c.maxDistance > 0.02f);
+            }
+            finally
+            {
+                Plugin.KiltClothEnabled = was;
+                Boot.Do("unequip ArmorNorseBoneLegs");
+            }
+        }
+    }
+}
