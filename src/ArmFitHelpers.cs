@@ -41,7 +41,7 @@ namespace ArmorSet
         /// Linear search for the first bone whose name matches exactly; returns -1 when none does,
         /// and callers test for a negative result before indexing.
         /// </summary>
-        private static int Find(Transform[] bones, string name)
+        internal static int Find(Transform[] bones, string name)
         {
             for (int i = 0; i < bones.Length; i++)
                 if (bones[i] != null && bones[i].name == name) return i;
@@ -51,7 +51,7 @@ namespace ArmorSet
         /// Total weight the four slots give to one bone index; slots that repeat the bone are
         /// summed, so for slots (3:0.5, 7:0.3, 3:0.2) Share(w, 3) is 0.7.
         /// </summary>
-        private static float Share(BoneWeight w, int bone)
+        internal static float Share(BoneWeight w, int bone)
         {
             float s = 0;
             if (w.boneIndex0 == bone) s += w.weight0;
@@ -65,7 +65,7 @@ namespace ArmorSet
         /// and 1 gives 1. Callers build ramps as Smooth((edge - x) / width), which is 1 well inside
         /// the edge and 0 past it.
         /// </summary>
-        private static float Smooth(float x)
+        internal static float Smooth(float x)
         {
             x = Mathf.Clamp01(x);
             return x * x * (3f - 2f * x);

@@ -114,23 +114,14 @@ namespace ArmorSet
             Ropes[vis] = go;
         }
 
-        private static int Find(Transform[] bones, string n)
-        {
-            for (int i = 0; i < bones.Length; i++)
-            {
-                if (bones[i] != null && bones[i].name == n) return i;
-            }
-            return -1;
-        }
-
         // The cord in the cloak's mesh space, skinned to the cloak's bones.
         private static Mesh Build(Mesh cloak, Transform[] cBones, Mesh coat, Transform[] kBones)
         {
             if (!cloak.isReadable) return null;
             Matrix4x4[] bind = cloak.bindposes;
-            int hips = Find(cBones, "Hips"), neck = Find(cBones, "Neck"), chest = Find(cBones, "Spine2");
-            int armL = Find(cBones, "LeftArm"), armR = Find(cBones, "RightArm");
-            int foot = Find(cBones, "LeftFoot"), toes = Find(cBones, "LeftToeBase");
+            int hips = ArmFit.Find(cBones, "Hips"), neck = ArmFit.Find(cBones, "Neck"), chest = ArmFit.Find(cBones, "Spine2");
+            int armL = ArmFit.Find(cBones, "LeftArm"), armR = ArmFit.Find(cBones, "RightArm");
+            int foot = ArmFit.Find(cBones, "LeftFoot"), toes = ArmFit.Find(cBones, "LeftToeBase");
             foreach (int b in new[] { hips, neck, chest, armL, armR, foot, toes })
             {
                 if (b < 0 || b >= bind.Length) return null;
@@ -175,7 +166,7 @@ namespace ArmorSet
             Vector3[] kv = null;
             if (coat != null && coat.isReadable)
             {
-                int kChest = Find(kBones, "Spine2");
+                int kChest = ArmFit.Find(kBones, "Spine2");
                 Matrix4x4[] kBind = coat.bindposes;
                 if (kChest >= 0 && kChest < kBind.Length)
                 {

@@ -40,26 +40,32 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
+        /// <summary>
+        /// The neck's axis in bind space: N, the Neck joint; axis, the unit direction from it towards
+        /// the Head joint; unit, the hips-to-neck length over 0.698. False without a neck, hips or
+        /// length.
+        /// </summary>
+        internal static bool NeckAxis(Mesh mesh, Transform[] bones, out Vector3 N, out Vector3 axis, out float unit)
         {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
+            N = axis = Vector3.zero;
+            unit = 0f;
+            Matrix4x4[] bind = mesh.bindposes;
+            int neck = ArmFit.Find(bones, "Neck"), hips = ArmFit.Find(bones, "Hips"), head = ArmFit.Find(bones, "Head");
+            if (neck < 0 || hips < 0 || Mathf.Max(neck, hips) >= bind.Length) return false;
+            N = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
+            Vector3 H = bind[hips].inverse.MultiplyPoint3x4(Vector3.zero);
+            unit = (N - H).magnitude / 0.698f;
+            if (unit < 1e-6f) return false;
+            // The neck's own direction when the head is there, else the spine's.
+            axis = head >= 0 && head < bind.Length ? bind[head].inverse.MultiplyPoint3x4(Vector3.zero) - N : N - H;
+            if (axis.sqrMagnitude < 1e-12f) axis = N - H;
+            axis.Normalize();
+            return true;
         }
 
         private static void Floor(Mesh mesh, Transform[] bones)
         {
-            Matrix4x4[] bind = mesh.bindposes;
-            int neck = Find(bones, "Neck"), hips = Find(bones, "Hips"), head = Find(bones, "Head");
-            if (neck < 0 || hips < 0 || Mathf.Max(neck, hips) >= bind.Length) return;
-            Vector3 N = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 H = bind[hips].inverse.MultiplyPoint3x4(Vector3.zero);
-            float unit = (N - H).magnitude / 0.698f;
-            if (unit < 1e-6f) return;
-            // The neck's own direction when the head is there, else the spine's.
-            Vector3 axis = head >= 0 && head < bind.Length ? bind[head].inverse.MultiplyPoint3x4(Vector3.zero) - N : N - H;
-            if (axis.sqrMagnitude < 1e-12f) axis = N - H;
-            axis.Normalize();
+            if (!NeckAxis(mesh, bones, out Vector3 N, out Vector3 axis, out float unit)) return;
             // From 5 cm below the neck joint to 15 cm above it; the floor at 6.5 cm from the axis.
             float below = Dev.Get("collar.floorlow", 0.05f) * unit, above = Dev.Get("collar.floorhigh", 0.15f) * unit;
             float floor = Dev.Get("collar.floor", 0.065f) * unit;

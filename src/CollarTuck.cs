@@ -41,27 +41,9 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
-        private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
         private static void Tuck(Mesh mesh, Transform[] bones)
         {
-            Matrix4x4[] bind = mesh.bindposes;
-            int neck = Find(bones, "Neck"), hips = Find(bones, "Hips"), head = Find(bones, "Head");
-            if (neck < 0 || hips < 0 || Mathf.Max(neck, hips) >= bind.Length) return;
-            Vector3 N = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 H = bind[hips].inverse.MultiplyPoint3x4(Vector3.zero);
-            float unit = (N - H).magnitude / 0.698f;
-            if (unit < 1e-6f) return;
-            Vector3 axis = head >= 0 && head < bind.Length ? bind[head].inverse.MultiplyPoint3x4(Vector3.zero) - N : N - H;
-            if (axis.sqrMagnitude < 1e-12f) axis = N - H;
-            axis.Normalize();
+            if (!CollarFloor.NeckAxis(mesh, bones, out Vector3 N, out Vector3 axis, out float unit)) return;
             Vector3[] v = mesh.vertices;
             int n = v.Length;
             if (n == 0) return;
@@ -105,7 +87,7 @@ namespace ArmorSet
                 if (kv.Value != 1) continue;
                 int a = (int)(kv.Key >> 32), b = (int)(kv.Key & 0xffffffff);
                 rim[a] = rim[b] = true;
-                int ra = Root(par, a), rb = Root(par, b);
+                int ra = KneeCap.Root(par, a), rb = KneeCap.Root(par, b);
                 if (ra != rb) par[rb] = ra;
             }
             var sum = new Dictionary<int, Vector3>();
@@ -113,7 +95,7 @@ namespace ArmorSet
             for (int p = 0; p < m; p++)
             {
                 if (!rim[p]) continue;
-                int r = Root(par, p);
+                int r = KneeCap.Root(par, p);
                 sum.TryGetValue(r, out Vector3 s); sum[r] = s + pos[p];
                 cnt.TryGetValue(r, out int c); cnt[r] = c + 1;
             }
@@ -134,7 +116,7 @@ namespace ArmorSet
             var shift = new Dictionary<int, Vector3>();
             for (int p = 0; p < m; p++)
             {
-                if (!rim[p] || !collar.Contains(Root(par, p))) continue;
+                if (!rim[p] || !collar.Contains(KneeCap.Root(par, p))) continue;
                 Vector3 rad = Radial(pos[p]);
                 float r = rad.magnitude;
                 if (r <= reach) continue;

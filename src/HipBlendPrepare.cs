@@ -46,23 +46,14 @@ namespace ArmorSet
             return 0;
         }
 
-        private static int Find(Transform[] bones, string n)
-        {
-            for (int i = 0; i < bones.Length; i++)
-            {
-                if (bones[i] != null && bones[i].name == n) return i;
-            }
-            return -1;
-        }
-
         // Leg pieces get two bones appended to the bind poses, each at its up-leg's own bind
         // pose, left first.
         public static void Prepare(Mesh mesh, string name, Transform[] bodyBones)
         {
             // A hip.blend setting at or below zero switches the blend off for every piece.
             if (mesh == null || name == null || !name.Contains("Legs") || Dev.Get("hip.blend", 1f) <= 0f) return;
-            int upL = Find(bodyBones, "LeftUpLeg");
-            int upR = Find(bodyBones, "RightUpLeg");
+            int upL = ArmFit.Find(bodyBones, "LeftUpLeg");
+            int upR = ArmFit.Find(bodyBones, "RightUpLeg");
             Matrix4x4[] bind = mesh.bindposes;
             // The body-bone index is used on the mesh's bind poses, as in CoatPush.Prepare.
             if (upL < 0 || upR < 0 || upL >= bind.Length || upR >= bind.Length) return;
@@ -99,7 +90,7 @@ namespace ArmorSet
                 {
                     Transform[] padded = new Transform[bind.Length];
                     Array.Copy(cur, padded, cur.Length);
-                    int h0 = Find(cur, "Hips");
+                    int h0 = ArmFit.Find(cur, "Hips");
                     for (int k = cur.Length; k < padded.Length; k++) padded[k] = h0 >= 0 ? cur[h0] : cur[0];
                     smr.bones = padded;
                 }
@@ -109,7 +100,7 @@ namespace ArmorSet
             Array.Copy(cur, grown, cur.Length);
             for (int k = 0; k < extra; k++)
             {
-                int up = Find(cur, Sides[k] + "UpLeg");
+                int up = ArmFit.Find(cur, Sides[k] + "UpLeg");
                 // Without the up-leg (or its parent) the slot gets the up-leg itself or bone 0;
                 // the slot's bind pose is the up-leg's, so its vertices then simply follow it.
                 if (up < 0 || cur[up].parent == null)
@@ -179,17 +170,17 @@ namespace ArmorSet
             Matrix4x4[] bind = mesh.bindposes;
             Vector3[] v = mesh.vertices;
             BoneWeight[] bw = mesh.boneWeights;
-            int hips = Find(bones, "Hips");
-            int spine = Find(bones, "Spine");
+            int hips = ArmFit.Find(bones, "Hips");
+            int spine = ArmFit.Find(bones, "Spine");
             if (bw.Length != v.Length || hips < 0) return;
             int[] up = new int[2], blend = new int[2];
             Vector3[] joint = new Vector3[2];
             float[] len = new float[2];
             for (int k = 0; k < 2; k++)
             {
-                up[k] = Find(bones, Sides[k] + "UpLeg");
-                int knee = Find(bones, Sides[k] + "Leg");
-                blend[k] = Find(bones, BoneName + (k == 0 ? "L" : "R"));
+                up[k] = ArmFit.Find(bones, Sides[k] + "UpLeg");
+                int knee = ArmFit.Find(bones, Sides[k] + "Leg");
+                blend[k] = ArmFit.Find(bones, BoneName + (k == 0 ? "L" : "R"));
                 if (up[k] < 0 || knee < 0 || blend[k] < 0 || up[k] >= bind.Length || knee >= bind.Length || blend[k] >= bind.Length) return;
                 // Prepare left each blend bone at its up-leg's bind pose; anything else means the
                 // bone list is not the one prepared, so the weights are left alone.

@@ -20,12 +20,6 @@ namespace ArmorSet
         /// </summary>
         private static readonly HashSet<Mesh> Done = new HashSet<Mesh>();
 
-        private static float Smooth(float x)
-        {
-            x = Mathf.Clamp01(x);
-            return x * x * (3f - 2f * x);
-        }
-
         public static void Apply(SkinnedMeshRenderer part, bool[] free)
         {
             if (part == null || part.sharedMesh == null || free == null) return;
@@ -56,13 +50,7 @@ namespace ArmorSet
             Vector3[] v = mesh.vertices;
             BoneWeight[] weights = mesh.boneWeights;
             if (free.Length != v.Length || weights.Length != v.Length) throw new Exception("the moving vertices do not match the mesh");
-            Func<int, Vector3> pos = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 hip = (pos(lu) + pos(ru)) * 0.5f;
-            float thigh = (pos(ll) - pos(lu)).magnitude;
-            if (thigh < 1e-6f) return;
-            Vector3 up = (hip - (pos(ll) + pos(rl)) * 0.5f).normalized;
-            Vector3 side = pos(lu) - pos(ru);
-            side = (side - up * Vector3.Dot(side, up)).normalized;
+            if (!HipFrame(bind, lu, ru, ll, rl, out Vector3 hip, out Vector3 up, out Vector3 side, out float thigh)) return;
             float full = Mathf.Max(0.01f, Dev.Get("kilt.ridefull", 0.6f));
             float mid = Mathf.Max(0.01f, Dev.Get("kilt.ridemid", 0.15f));
             Dictionary<int, float> acc = new Dictionary<int, float>();
@@ -75,24 +63,51 @@ namespace ArmorSet
                     || Held(helper, w.boneIndex2, w.weight2) || Held(helper, w.boneIndex3, w.weight3)) continue;
                 Vector3 d = v[i] - hip;
                 // Depth below the hip line in thigh lengths; the share grows from nothing there.
-                float share = strength * Smooth(-Vector3.Dot(d, up) / thigh / full);
+                float share = strength * ArmFit.Smooth(-Vector3.Dot(d, up) / thigh / full);
                 if (share < 0.01f) continue;
                 // 1 on the left of the middle, 0 on the right, blended over mid either way.
-                float left = Smooth((Vector3.Dot(d, side) / thigh + mid) / (2f * mid));
-                acc.Clear();
-                Add(acc, w.boneIndex0, w.weight0 * (1f - share));
-                Add(acc, w.boneIndex1, w.weight1 * (1f - share));
-                Add(acc, w.boneIndex2, w.weight2 * (1f - share));
-                Add(acc, w.boneIndex3, w.weight3 * (1f - share));
-                Add(acc, lu, share * left);
-                Add(acc, ru, share * (1f - left));
-                weights[i] = NeckFit.Top4(acc, w);
+                float left = ArmFit.Smooth((Vector3.Dot(d, side) / thigh + mid) / (2f * mid));
+                weights[i] = Ride(acc, w, share, left, lu, ru);
                 moved++;
             }
             Bounds bounds = mesh.bounds;
             mesh.boneWeights = weights;
             mesh.bounds = bounds;
             Plugin.Log.LogInfo("Kilt ride: " + mesh.name + ": " + moved + " kilt vertices ride the thighs.");
+        }
+
+        /// <summary>
+        /// The hip frame in bind space, from the thigh (lu, ru) and knee (ll, rl) bind poses: hip,
+        /// the middle of the two hip joints; up, from the knees' middle to it; side, towards the
+        /// left hip joint, square to up; thigh, the left thigh's length. False when it has none.
+        /// </summary>
+        internal static bool HipFrame(Matrix4x4[] bind, int lu, int ru, int ll, int rl, out Vector3 hip, out Vector3 up, out Vector3 side, out float thigh)
+        {
+            Func<int, Vector3> pos = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
+            hip = (pos(lu) + pos(ru)) * 0.5f;
+            thigh = (pos(ll) - pos(lu)).magnitude;
+            up = side = Vector3.zero;
+            if (thigh < 1e-6f) return false;
+            up = (hip - (pos(ll) + pos(rl)) * 0.5f).normalized;
+            side = pos(lu) - pos(ru);
+            side = (side - up * Vector3.Dot(side, up)).normalized;
+            return true;
+        }
+
+        /// <summary>
+        /// The weight w with share of it handed from its own bones to bones a and b, left of the
+        /// share to a and the rest to b, cut to four bones; acc is scratch.
+        /// </summary>
+        internal static BoneWeight Ride(Dictionary<int, float> acc, BoneWeight w, float share, float left, int a, int b)
+        {
+            acc.Clear();
+            Add(acc, w.boneIndex0, w.weight0 * (1f - share));
+            Add(acc, w.boneIndex1, w.weight1 * (1f - share));
+            Add(acc, w.boneIndex2, w.weight2 * (1f - share));
+            Add(acc, w.boneIndex3, w.weight3 * (1f - share));
+            Add(acc, a, share * left);
+            Add(acc, b, share * (1f - left));
+            return NeckFit.Top4(acc, w);
         }
 
         private static bool Held(bool[] helper, int bone, float weight)

@@ -41,40 +41,20 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
+        internal static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
 
-        private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
-        private static void Fit(Mesh mesh, Transform[] bones)
+        /// <summary>
+        /// Splits a mesh into connected pieces: a vertex joins the first vertex in its weld cell,
+        /// and triangles join their corners. Returns each vertex's piece; count, lo and hi hold
+        /// each piece's vertex count and bounds, in the order the pieces are first met, and
+        /// largest the piece with the most vertices (the first met of equals).
+        /// </summary>
+        internal static int[] Pieces(Vector3[] v, int[] tris, float weld, out Dictionary<int, int> count,
+            out Dictionary<int, Vector3> lo, out Dictionary<int, Vector3> hi, out int largest)
         {
-            Matrix4x4[] bind = mesh.bindposes;
-            int neck = Find(bones, "Neck"), hips = Find(bones, "Hips");
-            int kl = Find(bones, "LeftLeg"), kr = Find(bones, "RightLeg");
-            if (neck < 0 || hips < 0 || kl < 0 || kr < 0 || Mathf.Max(Mathf.Max(neck, hips), Mathf.Max(kl, kr)) >= bind.Length) return;
-            Vector3 P(int i) => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
-            // The body unit: 0.698 of it from hips to neck, so distances below read as metres on
-            // the game's own skeleton.
-            float unit = (P(neck) - P(hips)).magnitude / 0.698f;
-            if (unit < 1e-6f) return;
-            Vector3 kneeL = P(kl), kneeR = P(kr);
-            Vector3[] v = mesh.vertices;
-            BoneWeight[] bw = mesh.boneWeights;
             int n = v.Length;
-            if (bw.Length != n || n == 0) return;
-            int[] tris = mesh.triangles;
-            Color[] cols = mesh.colors;
-            bool hc = cols != null && cols.Length == n;
-
-            // Pieces: a vertex joins the first vertex in its weld cell, and triangles join their
-            // corners.
             var par = new int[n];
             var cellOf = new Dictionary<Vector3Int, int>();
-            float weld = 0.001f * unit;
             for (int i = 0; i < n; i++)
             {
                 var k = new Vector3Int(Mathf.RoundToInt(v[i].x / weld), Mathf.RoundToInt(v[i].y / weld), Mathf.RoundToInt(v[i].z / weld));
@@ -88,24 +68,64 @@ namespace ArmorSet
                 if (a != c) par[c] = a;
             }
             var root = new int[n];
-            var count = new Dictionary<int, int>();
-            var lo = new Dictionary<int, Vector3>();
-            var hi = new Dictionary<int, Vector3>();
-            var sum = new Dictionary<int, Vector3>();
-            var taken = new HashSet<int>();
+            count = new Dictionary<int, int>();
+            lo = new Dictionary<int, Vector3>();
+            hi = new Dictionary<int, Vector3>();
             for (int i = 0; i < n; i++)
             {
                 int r = Root(par, i); root[i] = r;
-                if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; sum[r] = Vector3.zero; }
-                count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]); sum[r] += v[i];
-                // Pieces on helper bones (hang panels and the like) belong to their own rigs, and
-                // lining stays with the body.
+                if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; }
+                count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]);
+            }
+            largest = -1;
+            foreach (var kv in count) if (largest < 0 || kv.Value > count[largest]) largest = kv.Key;
+            return root;
+        }
+
+        /// <summary>
+        /// The pieces that keep their weights: those with a vertex on a helper bone (hang panels and
+        /// the like belong to their own rigs) or on the lining, which stays with the body.
+        /// </summary>
+        internal static HashSet<int> Taken(int[] root, BoneWeight[] bw, Transform[] bones, Color[] cols)
+        {
+            bool hc = cols != null && cols.Length == root.Length;
+            var taken = new HashSet<int>();
+            for (int i = 0; i < root.Length; i++)
+            {
+                int r = root[i];
                 int b0 = bw[i].boneIndex0;
                 if (b0 >= 0 && b0 < bones.Length && bones[b0] != null && bones[b0].name.StartsWith("ArmorSet")) taken.Add(r);
                 if (hc && FitWarp.IsLining(cols[i])) taken.Add(r);
             }
-            int largest = -1;
-            foreach (var kv in count) if (largest < 0 || kv.Value > count[largest]) largest = kv.Key;
+            return taken;
+        }
+
+        private static void Fit(Mesh mesh, Transform[] bones)
+        {
+            Matrix4x4[] bind = mesh.bindposes;
+            int neck = ArmFit.Find(bones, "Neck"), hips = ArmFit.Find(bones, "Hips");
+            int kl = ArmFit.Find(bones, "LeftLeg"), kr = ArmFit.Find(bones, "RightLeg");
+            if (neck < 0 || hips < 0 || kl < 0 || kr < 0 || Mathf.Max(Mathf.Max(neck, hips), Mathf.Max(kl, kr)) >= bind.Length) return;
+            Vector3 P(int i) => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
+            // The body unit: 0.698 of it from hips to neck, so distances below read as metres on
+            // the game's own skeleton.
+            float unit = (P(neck) - P(hips)).magnitude / 0.698f;
+            if (unit < 1e-6f) return;
+            Vector3 kneeL = P(kl), kneeR = P(kr);
+            Vector3[] v = mesh.vertices;
+            BoneWeight[] bw = mesh.boneWeights;
+            int n = v.Length;
+            if (bw.Length != n || n == 0) return;
+            int[] tris = mesh.triangles;
+
+            int[] root = Pieces(v, tris, 0.001f * unit, out var count, out var lo, out var hi, out int largest);
+            HashSet<int> taken = Taken(root, bw, bones, mesh.colors);
+            var sum = new Dictionary<int, Vector3>();
+            for (int i = 0; i < n; i++)
+            {
+                sum.TryGetValue(root[i], out Vector3 s);
+                sum[root[i]] = s + v[i];
+            }
 
             // A knee plate: from 5 cm (smaller ones are studs and stitches, which KneeFit lets
             // ride the surface) to 25 cm across, its middle within 15 cm of a knee joint.
@@ -152,7 +172,7 @@ namespace ArmorSet
             Plugin.Log.LogInfo("Knee cap: " + mesh.name + ": " + moved.Count + " knee plates (" + verts + " vertices) move as one over the knee.");
         }
 
-        private static void Add(Dictionary<int, float> a, int bone, float w)
+        internal static void Add(Dictionary<int, float> a, int bone, float w)
         {
             if (w <= 0f || bone < 0) return;
             a.TryGetValue(bone, out float c);

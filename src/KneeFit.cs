@@ -41,31 +41,10 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
-        private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
-        private static float Smooth(float x) { x = Mathf.Clamp01(x); return x * x * (3f - 2f * x); }
-
-        private static float Share(BoneWeight w, int bone)
-        {
-            float s = 0f;
-            if (w.boneIndex0 == bone) s += w.weight0;
-            if (w.boneIndex1 == bone) s += w.weight1;
-            if (w.boneIndex2 == bone) s += w.weight2;
-            if (w.boneIndex3 == bone) s += w.weight3;
-            return s;
-        }
-
         private static void Fit(Mesh mesh, Transform[] bones)
         {
             Matrix4x4[] bind = mesh.bindposes;
-            int neck = Find(bones, "Neck"), hips = Find(bones, "Hips");
+            int neck = ArmFit.Find(bones, "Neck"), hips = ArmFit.Find(bones, "Hips");
             if (neck < 0 || hips < 0 || Mathf.Max(neck, hips) >= bind.Length) return;
             Vector3 P(int i) => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
             float unit = (P(neck) - P(hips)).magnitude / 0.698f;
@@ -75,41 +54,10 @@ namespace ArmorSet
             int n = v.Length;
             if (bw.Length != n || n == 0) return;
             int[] tris = mesh.triangles;
-            Color[] cols = mesh.colors;
-            bool hc = cols != null && cols.Length == n;
 
             // Pieces, as in KneeCap: welded positions joined by triangles.
-            var par = new int[n];
-            var cellOf = new Dictionary<Vector3Int, int>();
-            float weld = 0.001f * unit;
-            for (int i = 0; i < n; i++)
-            {
-                var k = new Vector3Int(Mathf.RoundToInt(v[i].x / weld), Mathf.RoundToInt(v[i].y / weld), Mathf.RoundToInt(v[i].z / weld));
-                if (cellOf.TryGetValue(k, out int r)) par[i] = r; else { cellOf[k] = i; par[i] = i; }
-            }
-            for (int t = 0; t + 2 < tris.Length; t += 3)
-            {
-                int a = Root(par, tris[t]), b = Root(par, tris[t + 1]);
-                if (a != b) par[b] = a;
-                a = Root(par, tris[t]); int c = Root(par, tris[t + 2]);
-                if (a != c) par[c] = a;
-            }
-            var root = new int[n];
-            var count = new Dictionary<int, int>();
-            var lo = new Dictionary<int, Vector3>();
-            var hi = new Dictionary<int, Vector3>();
-            var taken = new HashSet<int>();
-            for (int i = 0; i < n; i++)
-            {
-                int r = Root(par, i); root[i] = r;
-                if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; }
-                count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]);
-                int b0 = bw[i].boneIndex0;
-                if (b0 >= 0 && b0 < bones.Length && bones[b0] != null && bones[b0].name.StartsWith("ArmorSet")) taken.Add(r);
-                if (hc && FitWarp.IsLining(cols[i])) taken.Add(r);
-            }
-            int largest = -1;
-            foreach (var kv in count) if (largest < 0 || kv.Value > count[largest]) largest = kv.Key;
+            int[] root = KneeCap.Pieces(v, tris, 0.001f * unit, out var count, out var lo, out var hi, out int largest);
+            HashSet<int> taken = KneeCap.Taken(root, bw, bones, mesh.colors);
             // The surface: the largest piece and every piece more than 25 cm across. Plates
             // between that and stud size keep the weights KneeCap gave them.
             float big = 0.25f * unit;
@@ -125,7 +73,7 @@ namespace ArmorSet
             if (half > 1e-6f)
                 foreach (string side in new[] { "Left", "Right" })
                 {
-                    int up = Find(bones, side + "UpLeg"), knee = Find(bones, side + "Leg"), foot = Find(bones, side + "Foot");
+                    int up = ArmFit.Find(bones, side + "UpLeg"), knee = ArmFit.Find(bones, side + "Leg"), foot = ArmFit.Find(bones, side + "Foot");
                     if (up < 0 || knee < 0 || foot < 0 || Mathf.Max(up, Mathf.Max(knee, foot)) >= bind.Length) continue;
                     Vector3 K = P(knee);
                     Vector3 thigh = (K - P(up)).normalized, shin = (P(foot) - K).normalized;
@@ -141,13 +89,13 @@ namespace ArmorSet
                         // Only this leg: within the radius of its axis.
                         if ((d - axis * a).magnitude > radius) continue;
                         BoneWeight w = bw[i];
-                        float su = Share(w, up), sk = Share(w, knee);
+                        float su = ArmFit.Share(w, up), sk = ArmFit.Share(w, knee);
                         float T = su + sk;
                         // Vertices carried mostly by something else (the other leg, the hips)
                         // are not this knee's.
                         if (T < 0.5f) continue;
                         // 0 at the top of the band (all thigh), 1 at the bottom (all shin).
-                        float f = Smooth((a + half) / (2f * half));
+                        float f = ArmFit.Smooth((a + half) / (2f * half));
                         float nu = T * (1f - f), nk = T * f;
                         if (Mathf.Abs(nu - su) < 0.01f) continue;
                         acc.Clear();

@@ -61,18 +61,6 @@ namespace ArmorSet
         private static readonly HashSet<Mesh> SpanDone = new HashSet<Mesh>();
         private static readonly HashSet<Mesh> FoldDone = new HashSet<Mesh>();
 
-        private static int Find(Transform[] bones, string n)
-        {
-            for (int i = 0; i < bones.Length; i++)
-            {
-                if (bones[i] != null && bones[i].name == n)
-                {
-                    return i;
-                }
-            }
-            return -1;
-        }
-
         private static string Coat(string name)
         {
             if (name == null) return null;
@@ -108,12 +96,12 @@ namespace ArmorSet
             Done.Add(mesh);
             if (Coat(name) == null || Dev.Get("lap.flaps", 1f) <= 0f || !mesh.isReadable) return;
             Matrix4x4[] bind = mesh.bindposes;
-            int hips = Find(bones, "Hips");
-            int neck = Find(bones, "Neck");
-            int foot = Find(bones, "LeftFoot");
-            int toes = Find(bones, "LeftToeBase");
-            int upL = Find(bones, "LeftUpLeg");
-            int upR = Find(bones, "RightUpLeg");
+            int hips = ArmFit.Find(bones, "Hips");
+            int neck = ArmFit.Find(bones, "Neck");
+            int foot = ArmFit.Find(bones, "LeftFoot");
+            int toes = ArmFit.Find(bones, "LeftToeBase");
+            int upL = ArmFit.Find(bones, "LeftUpLeg");
+            int upR = ArmFit.Find(bones, "RightUpLeg");
             if (hips < 0 || neck < 0 || foot < 0 || toes < 0 || upL < 0 || upR < 0) return;
             // The new bones take the two slots after the renderer's bones, so the bind poses must
             // line up with them one to one, as CoatPush.Attach also expects.
@@ -142,7 +130,7 @@ namespace ArmorSet
             Vector3 L = (p(upL) + p(upR)) * 0.5f;
 
             int left = bind.Length, right = bind.Length + 1;
-            int sp0 = Find(bones, "Spine"), sp1 = Find(bones, "Spine1");
+            int sp0 = ArmFit.Find(bones, "Spine"), sp1 = ArmFit.Find(bones, "Spine1");
             // Only weight on the pelvis, the lower spine and the thighs is handed over; what the
             // cloth chains, the push bones or anything else carry stays.
             Func<int, bool> floor = b => b == hips || b == sp0 || b == sp1 || b == upL || b == upR;
@@ -234,10 +222,10 @@ namespace ArmorSet
             Matrix4x4[] bind = part.bindposes;
             int extra = bind.Length - cur.Length;
             if (extra <= 0 || cur.Length == 0) return;
-            int hips = Find(cur, "Hips");
-            int neck = Find(cur, "Neck");
-            int foot = Find(cur, "LeftFoot");
-            int toes = Find(cur, "LeftToeBase");
+            int hips = ArmFit.Find(cur, "Hips");
+            int neck = ArmFit.Find(cur, "Neck");
+            int foot = ArmFit.Find(cur, "LeftFoot");
+            int toes = ArmFit.Find(cur, "LeftToeBase");
             Transform[] grownB = new Transform[bind.Length];
             Array.Copy(cur, grownB, cur.Length);
             // Slots this method cannot build get Hips (or bone 0), so the list still reaches the
@@ -265,7 +253,7 @@ namespace ArmorSet
             {
                 // Slot order is left then right, as Weights handed the weight out.
                 string sideName = k == 0 ? "Left" : "Right";
-                int upLeg = Find(cur, sideName + "UpLeg");
+                int upLeg = ArmFit.Find(cur, sideName + "UpLeg");
                 if (upLeg < 0 || upLeg >= bind.Length) continue;
                 string boneName = BoneName + (k == 0 ? "L" : "R");
                 // Find or create by name under Hips: the coat's renderer and its skirt part share
@@ -396,10 +384,10 @@ namespace ArmorSet
                 return;
             }
             Matrix4x4[] bind = part.bindposes;
-            int hips = Find(bones, "Hips");
-            int la = Find(bones, "LeftUpLeg");
-            int ra = Find(bones, "RightUpLeg");
-            int spine = Find(bones, "Spine2");
+            int hips = ArmFit.Find(bones, "Hips");
+            int la = ArmFit.Find(bones, "LeftUpLeg");
+            int ra = ArmFit.Find(bones, "RightUpLeg");
+            int spine = ArmFit.Find(bones, "Spine2");
             if (hips < 0 || la < 0 || ra < 0 || spine < 0 || Mathf.Max(Mathf.Max(hips, la), Mathf.Max(ra, spine)) >= bind.Length) return;
             // The body's axis runs up through the midpoint of the hip joints, as in BackCull; a
             // face whose normal points towards it faces in.
@@ -567,7 +555,7 @@ namespace ArmorSet
             fit = 0f;
             if (m == null || bones == null || !m.isReadable) return false;
             Matrix4x4[] bind = m.bindposes;
-            int nI = Find(bones, "Neck"), hI = Find(bones, "Hips");
+            int nI = ArmFit.Find(bones, "Neck"), hI = ArmFit.Find(bones, "Hips");
             if (nI < 0 || hI < 0 || Mathf.Max(nI, hI) >= bind.Length) return false;
             neckP = bind[nI].inverse.MultiplyPoint3x4(Vector3.zero);
             Vector3 hipP = bind[hI].inverse.MultiplyPoint3x4(Vector3.zero);

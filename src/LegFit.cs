@@ -65,18 +65,9 @@ namespace ArmorSet
             State.Clear();
         }
 
-        private static int Find(Transform[] bones, string n)
-        {
-            for (int i = 0; i < bones.Length; i++)
-            {
-                if (bones[i] != null && bones[i].name == n) return i;
-            }
-            return -1;
-        }
-
         private static Transform Bone(Transform[] bones, string n)
         {
-            int i = Find(bones, n);
+            int i = ArmFit.Find(bones, n);
             return i >= 0 ? bones[i] : null;
         }
 
@@ -191,10 +182,10 @@ namespace ArmorSet
             Matrix4x4[] bind = mesh.bindposes;
             Vector3[] v = mesh.vertices;
             BoneWeight[] bw = mesh.boneWeights;
-            int hips = Find(bones, "Hips");
-            int spine = Find(bones, "Spine");
-            int[] up = { Find(bones, "LeftUpLeg"), Find(bones, "RightUpLeg") };
-            int[] knee = { Find(bones, "LeftLeg"), Find(bones, "RightLeg") };
+            int hips = ArmFit.Find(bones, "Hips");
+            int spine = ArmFit.Find(bones, "Spine");
+            int[] up = { ArmFit.Find(bones, "LeftUpLeg"), ArmFit.Find(bones, "RightUpLeg") };
+            int[] knee = { ArmFit.Find(bones, "LeftLeg"), ArmFit.Find(bones, "RightLeg") };
             if (bw.Length != v.Length || v.Length == 0) return null;
             foreach (int b in new[] { hips, up[0], up[1], knee[0], knee[1] })
             {
@@ -208,16 +199,7 @@ namespace ArmorSet
             float[] g = new float[6];
             // The heaviest bone of each vertex.
             int[] top = new int[v.Length];
-            for (int i = 0; i < v.Length; i++)
-            {
-                BoneWeight w = bw[i];
-                int b = w.boneIndex0;
-                float bestW = w.weight0;
-                if (w.weight1 > bestW) { b = w.boneIndex1; bestW = w.weight1; }
-                if (w.weight2 > bestW) { b = w.boneIndex2; bestW = w.weight2; }
-                if (w.weight3 > bestW) { b = w.boneIndex3; }
-                top[i] = b;
-            }
+            for (int i = 0; i < v.Length; i++) top[i] = SkirtSpring.Dominant(bw[i]);
             for (int s = 0; s < 2; s++)
             {
                 Vector3 J = at(up[s]);
@@ -282,7 +264,7 @@ namespace ArmorSet
             float[] rest = new float[2];
             for (int s = 0; s < 2; s++)
             {
-                int a = Find(bones, Sides[s] + "UpLeg"), b = Find(bones, Sides[s] + "Leg");
+                int a = ArmFit.Find(bones, Sides[s] + "UpLeg"), b = ArmFit.Find(bones, Sides[s] + "Leg");
                 rest[s] = a < bind.Length && b < bind.Length
                     ? (bind[b].inverse.MultiplyPoint3x4(Vector3.zero) - bind[a].inverse.MultiplyPoint3x4(Vector3.zero)).magnitude * scale
                     : 0f;
@@ -385,8 +367,8 @@ namespace ArmorSet
             if (g == null) return;
             Done.Add(mesh);
             Matrix4x4[] bind = mesh.bindposes;
-            int hips = Find(bones, "Hips");
-            int spine = Find(bones, "Spine");
+            int hips = ArmFit.Find(bones, "Hips");
+            int spine = ArmFit.Find(bones, "Spine");
             float scale = ((Vector3)l2w.GetColumn(0)).magnitude;
             if (scale < 1e-6f || hips >= bind.Length) return;
             Func<int, Vector3> at = b => bind[b].inverse.MultiplyPoint3x4(Vector3.zero);
@@ -396,7 +378,7 @@ namespace ArmorSet
             List<float> cr = new List<float>();
             for (int s = 0; s < 2; s++)
             {
-                int up = Find(bones, Sides[s] + "UpLeg"), knee = Find(bones, Sides[s] + "Leg");
+                int up = ArmFit.Find(bones, Sides[s] + "UpLeg"), knee = ArmFit.Find(bones, Sides[s] + "Leg");
                 if (up < 0 || knee < 0 || up >= bind.Length || knee >= bind.Length) return;
                 Vector3 J = at(up), K = at(knee);
                 float L = (K - J).magnitude;
@@ -453,7 +435,7 @@ namespace ArmorSet
         {
             Matrix4x4[] bind = mesh.bindposes;
             BoneWeight[] bw = mesh.boneWeights;
-            int a = Find(bones, upper), b = Find(bones, lower);
+            int a = ArmFit.Find(bones, upper), b = ArmFit.Find(bones, lower);
             if (a < 0 || b < 0 || a >= bind.Length || b >= bind.Length || bw.Length != v.Length || to <= from) return 0;
             Vector3 P = bind[a].inverse.MultiplyPoint3x4(Vector3.zero);
             Vector3 Q = bind[b].inverse.MultiplyPoint3x4(Vector3.zero);
@@ -469,12 +451,7 @@ namespace ArmorSet
             for (int i = 0; i < v.Length; i++)
             {
                 // Only vertices that ride this arm are sleeve or cuff.
-                BoneWeight w = bw[i];
-                int top = w.boneIndex0;
-                float tw = w.weight0;
-                if (w.weight1 > tw) { top = w.boneIndex1; tw = w.weight1; }
-                if (w.weight2 > tw) { top = w.boneIndex2; tw = w.weight2; }
-                if (w.weight3 > tw) { top = w.boneIndex3; }
+                int top = SkirtSpring.Dominant(bw[i]);
                 if (top != a && top != b) continue;
                 float t = Vector3.Dot(v[i] - P, d) / L;
                 if (t < from || t > to) continue;

@@ -73,15 +73,6 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
-        private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
         /// <summary>
         /// bodyBones is the body's bone count: skin weights point into it, and the armor's bones
         /// past it are helper bones of its own rigs.
@@ -89,7 +80,7 @@ namespace ArmorSet
         private static void Fit(Mesh mesh, Transform[] bones, Mesh skin, int bodyBones)
         {
             Matrix4x4[] bind = mesh.bindposes, sb = skin.bindposes;
-            int hips = Find(bones, "Hips"), neck = Find(bones, "Neck");
+            int hips = ArmFit.Find(bones, "Hips"), neck = ArmFit.Find(bones, "Neck");
             if (hips < 0 || neck < 0 || Mathf.Max(hips, neck) >= bind.Length || Mathf.Max(hips, neck) >= sb.Length) return;
             // The armor was remapped onto the body's bones, so both meshes share bone indices and
             // the Hips bind poses carry armor bind space into skin bind space.
@@ -159,37 +150,11 @@ namespace ArmorSet
 
             // Separate plates: pieces other than the largest, at most 20 cm across, go rigid on the
             // bone that now carries most of them.
-            int[] tris = mesh.triangles;
-            var par = new int[n];
-            var cellOf = new Dictionary<Vector3Int, int>();
-            float weld = 0.001f * unit;
-            for (int i = 0; i < n; i++)
-            {
-                var k = new Vector3Int(Mathf.RoundToInt(v[i].x / weld), Mathf.RoundToInt(v[i].y / weld), Mathf.RoundToInt(v[i].z / weld));
-                if (cellOf.TryGetValue(k, out int r)) par[i] = r; else { cellOf[k] = i; par[i] = i; }
-            }
-            for (int t = 0; t + 2 < tris.Length; t += 3)
-            {
-                int a = Root(par, tris[t]), b = Root(par, tris[t + 1]);
-                if (a != b) par[b] = a;
-                a = Root(par, tris[t]); int c = Root(par, tris[t + 2]);
-                if (a != c) par[c] = a;
-            }
-            var root = new int[n];
-            var count = new Dictionary<int, int>();
-            var lo = new Dictionary<int, Vector3>();
-            var hi = new Dictionary<int, Vector3>();
+            int[] root = KneeCap.Pieces(v, mesh.triangles, 0.001f * unit, out var count, out var lo, out var hi, out int largest);
+            // A piece that kept any vertex on a helper bone is left as it is.
             var mixed = new HashSet<int>();
             for (int i = 0; i < n; i++)
-            {
-                int r = Root(par, i); root[i] = r;
-                if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; }
-                count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]);
-                // A piece that kept any vertex on a helper bone is left as it is.
-                if (!own[i]) mixed.Add(r);
-            }
-            int largest = -1;
-            foreach (var kv in count) if (largest < 0 || kv.Value > count[largest]) largest = kv.Key;
+                if (!own[i]) mixed.Add(root[i]);
             float plate = Dev.Get("reskin.plate", 0.2f) * unit;
             var load = new Dictionary<int, Dictionary<int, float>>();
             for (int i = 0; i < n; i++)
@@ -198,8 +163,8 @@ namespace ArmorSet
                 if (r == largest || mixed.Contains(r) || (hi[r] - lo[r]).magnitude > plate) continue;
                 if (!load.TryGetValue(r, out var a)) load[r] = a = new Dictionary<int, float>();
                 BoneWeight w = bw[i];
-                Add(a, w.boneIndex0, w.weight0); Add(a, w.boneIndex1, w.weight1);
-                Add(a, w.boneIndex2, w.weight2); Add(a, w.boneIndex3, w.weight3);
+                KneeCap.Add(a, w.boneIndex0, w.weight0); KneeCap.Add(a, w.boneIndex1, w.weight1);
+                KneeCap.Add(a, w.boneIndex2, w.weight2); KneeCap.Add(a, w.boneIndex3, w.weight3);
             }
             var rigid = new Dictionary<int, int>();
             foreach (var kv in load)
@@ -216,13 +181,6 @@ namespace ArmorSet
             mesh.bounds = bounds;
             FitCache.WeightsWrite("reskin", mesh, null, key);
             Plugin.Log.LogInfo("Reskin: " + mesh.name + ": " + took + " vertices take the body's weights; " + rigid.Count + " separate plates rigid on one bone.");
-        }
-
-        private static void Add(Dictionary<int, float> a, int bone, float w)
-        {
-            if (w <= 0f || bone < 0) return;
-            a.TryGetValue(bone, out float c);
-            a[bone] = c + w;
         }
     }
 }

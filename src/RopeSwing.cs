@@ -44,19 +44,10 @@ namespace ArmorSet
             StudAnchor.Apply(smr);
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
-        private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
         private static void Fit(Mesh mesh, Transform[] bones)
         {
             Matrix4x4[] bind = mesh.bindposes;
-            int neck = Find(bones, "Neck"), hips = Find(bones, "Hips");
+            int neck = ArmFit.Find(bones, "Neck"), hips = ArmFit.Find(bones, "Hips");
             if (neck < 0 || hips < 0 || Mathf.Max(neck, hips) >= bind.Length) return;
             Vector3 neckP = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
             Vector3 hipsP = bind[hips].inverse.MultiplyPoint3x4(Vector3.zero);
@@ -68,43 +59,16 @@ namespace ArmorSet
             int n = v.Length;
             if (bw.Length != n || n == 0) return;
             int[] tris = mesh.triangles;
-            Color[] cols = mesh.colors;
-            bool hc = cols != null && cols.Length == n;
 
-            var par = new int[n];
-            var cellOf = new Dictionary<Vector3Int, int>();
-            float weld = 0.001f * unit;
-            for (int i = 0; i < n; i++)
-            {
-                var k = new Vector3Int(Mathf.RoundToInt(v[i].x / weld), Mathf.RoundToInt(v[i].y / weld), Mathf.RoundToInt(v[i].z / weld));
-                if (cellOf.TryGetValue(k, out int r)) par[i] = r; else { cellOf[k] = i; par[i] = i; }
-            }
-            for (int t = 0; t + 2 < tris.Length; t += 3)
-            {
-                int a = Root(par, tris[t]), b = Root(par, tris[t + 1]);
-                if (a != b) par[b] = a;
-                a = Root(par, tris[t]); int c = Root(par, tris[t + 2]);
-                if (a != c) par[c] = a;
-            }
-            var root = new int[n];
-            var count = new Dictionary<int, int>();
-            var lo = new Dictionary<int, Vector3>();
-            var hi = new Dictionary<int, Vector3>();
+            // Pieces as in KneeCap; the coat is the largest.
+            int[] root = KneeCap.Pieces(v, tris, 0.001f * unit, out var count, out var lo, out var hi, out int coat);
+            HashSet<int> taken = KneeCap.Taken(root, bw, bones, mesh.colors);
             var top = new Dictionary<int, int>();
-            var taken = new HashSet<int>();
             for (int i = 0; i < n; i++)
             {
-                int r = Root(par, i); root[i] = r;
-                if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; top[r] = i; }
-                count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]);
                 // The top of a piece is its highest vertex along the hips-to-neck line.
-                if (Vector3.Dot(v[i] - v[top[r]], up) > 0f) top[r] = i;
-                int b0 = bw[i].boneIndex0;
-                if (b0 >= 0 && b0 < bones.Length && bones[b0] != null && bones[b0].name.StartsWith("ArmorSet")) taken.Add(r);
-                if (hc && FitWarp.IsLining(cols[i])) taken.Add(r);
+                if (!top.TryGetValue(root[i], out int at) || Vector3.Dot(v[i] - v[at], up) > 0f) top[root[i]] = i;
             }
-            int coat = -1;
-            foreach (var kv in count) if (coat < 0 || kv.Value > count[coat]) coat = kv.Key;
 
             // Hanging gear: more than 10 cm across (StudAnchor's studs are at most that), at most
             // 35 cm (a rope slung across the whole coat keeps its weights), its top within 4 cm of

@@ -24,26 +24,13 @@ namespace ArmorSet
         /// </summary>
         private static readonly Dictionary<Mesh, int> Slot = new Dictionary<Mesh, int>();
 
-        private static float Smooth(float x)
-        {
-            x = Mathf.Clamp01(x);
-            return x * x * (3f - 2f * x);
-        }
-
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
         public static void Apply(SkinnedMeshRenderer part)
         {
             if (part == null || part.sharedMesh == null) return;
             Mesh mesh = part.sharedMesh;
             Transform[] bones = part.bones;
-            int hips = Find(bones, "Hips"), lu = Find(bones, "LeftUpLeg"), ru = Find(bones, "RightUpLeg");
-            int ll = Find(bones, "LeftLeg"), rl = Find(bones, "RightLeg");
+            int hips = ArmFit.Find(bones, "Hips"), lu = ArmFit.Find(bones, "LeftUpLeg"), ru = ArmFit.Find(bones, "RightUpLeg");
+            int ll = ArmFit.Find(bones, "LeftLeg"), rl = ArmFit.Find(bones, "RightLeg");
             if (hips < 0 || lu < 0 || ru < 0 || ll < 0 || rl < 0 || Mathf.Max(Mathf.Max(hips, lu), Mathf.Max(Mathf.Max(ru, ll), rl)) >= mesh.bindposes.Length)
             {
                 Plugin.Log.LogWarning("Shirt flaps: " + mesh.name + ": no hip, thigh or knee bone.");
@@ -107,17 +94,12 @@ namespace ArmorSet
             Vector3[] v = mesh.vertices;
             BoneWeight[] weights = mesh.boneWeights;
             if (weights.Length != v.Length) return -1;
+            if (!KiltRide.HipFrame(bind, lu, ru, ll, rl, out Vector3 hip, out Vector3 up, out Vector3 side, out float thigh)) return -1;
             Func<int, Vector3> pos = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 hip = (pos(lu) + pos(ru)) * 0.5f;
-            float thigh = (pos(ll) - pos(lu)).magnitude;
-            if (thigh < 1e-6f) return -1;
-            Vector3 up = (hip - (pos(ll) + pos(rl)) * 0.5f).normalized;
-            Vector3 side = pos(lu) - pos(ru);
-            side = (side - up * Vector3.Dot(side, up)).normalized;
             // side points to the wearer's left, so up x side is forward; the left foot's toe
             // settles the sign where the skeleton has one.
             Vector3 forward = Vector3.Cross(up, side);
-            int foot = Find(bones, "LeftFoot"), toe = Find(bones, "LeftToeBase");
+            int foot = ArmFit.Find(bones, "LeftFoot"), toe = ArmFit.Find(bones, "LeftToeBase");
             if (foot >= 0 && toe >= 0 && foot < bind.Length && toe < bind.Length && Vector3.Dot(forward, pos(toe) - pos(foot)) < 0f) forward = -forward;
             // The belt straps and the leather panel are held on the hips.
             bool[] held = new bool[v.Length];
@@ -147,17 +129,10 @@ namespace ArmorSet
                     || Helper(bones, w.boneIndex2, w.weight2) || Helper(bones, w.boneIndex3, w.weight3)) continue;
                 Vector3 d = v[i] - hip;
                 // Grows below the hip line and fades out behind the hip joints.
-                float share = most * Smooth(-Vector3.Dot(d, up) / thigh / full) * Smooth((Vector3.Dot(d, forward) / thigh + 0.05f) / 0.15f);
+                float share = most * ArmFit.Smooth(-Vector3.Dot(d, up) / thigh / full) * ArmFit.Smooth((Vector3.Dot(d, forward) / thigh + 0.05f) / 0.15f);
                 if (share < 0.01f) continue;
-                float left = Smooth((Vector3.Dot(d, side) / thigh + mid) / (2f * mid));
-                acc.Clear();
-                Add(acc, w.boneIndex0, w.weight0 * (1f - share));
-                Add(acc, w.boneIndex1, w.weight1 * (1f - share));
-                Add(acc, w.boneIndex2, w.weight2 * (1f - share));
-                Add(acc, w.boneIndex3, w.weight3 * (1f - share));
-                Add(acc, slot, share * left);
-                Add(acc, slot + 1, share * (1f - left));
-                weights[i] = NeckFit.Top4(acc, w);
+                float left = ArmFit.Smooth((Vector3.Dot(d, side) / thigh + mid) / (2f * mid));
+                weights[i] = KiltRide.Ride(acc, w, share, left, slot, slot + 1);
                 moved++;
             }
             if (moved == 0) return -1;
@@ -176,14 +151,6 @@ namespace ArmorSet
         private static bool Helper(Transform[] bones, int bone, float weight)
         {
             return weight > 0.05f && bone >= 0 && bone < bones.Length && bones[bone] != null && bones[bone].name.StartsWith("ArmorSet");
-        }
-
-        private static void Add(Dictionary<int, float> acc, int bone, float weight)
-        {
-            if (weight <= 0f) return;
-            float had;
-            acc.TryGetValue(bone, out had);
-            acc[bone] = had + weight;
         }
     }
 }

@@ -478,7 +478,7 @@ namespace ArmorSet
         }
 
         /// <summary>The bone a weight set puts most of a vertex on.</summary>
-        private static int Dominant(BoneWeight w)
+        internal static int Dominant(BoneWeight w)
         {
             // Returns the bone of the largest weight; on a tie the earlier slot wins.
             int b = w.boneIndex0;

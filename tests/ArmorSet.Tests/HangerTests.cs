@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ArmorSet;
 using UnityEngine;
 using Xunit;
+using static ArmorSet.Tests.Rig;
 
 namespace ArmorSet.Tests
 {
@@ -15,20 +16,10 @@ namespace ArmorSet.Tests
         {
             Boot.Ensure();
             var root = new GameObject("HangerTestRig");
-            Transform Make(string n, Transform parent, Vector3 local)
-            {
-                var t = new GameObject(n).transform;
-                t.SetParent(parent, false);
-                t.localPosition = local;
-                return t;
-            }
-            Transform hips = Make("Hips", root.transform, new Vector3(0f, 1f, 0f));
-            Transform neck = Make("Neck", hips, new Vector3(0f, 0.6f, 0f));
-            Transform upL = Make("LeftUpLeg", hips, new Vector3(-0.1f, -0.05f, 0f));
-            Transform legL = Make("LeftLeg", upL, new Vector3(0f, -0.43f, 0f));
-            Transform upR = Make("RightUpLeg", hips, new Vector3(0.1f, -0.05f, 0f));
-            Transform legR = Make("RightLeg", upR, new Vector3(0f, -0.43f, 0f));
-            Transform[] bones = { hips, neck, upL, legL, upR, legR };
+            Transform hips = Hips(root);
+            Transform neck = Bone("Neck", hips, new Vector3(0f, 0.6f, 0f));
+            Transform[] bones = Legs(hips, neck);
+            Transform upL = bones[2];
 
             // A 3 x 3 grid hanging from the belt in front of the left thigh, weighted to Hips.
             var v = new List<Vector3>();
@@ -46,11 +37,9 @@ namespace ArmorSet.Tests
             mesh.vertices = v.ToArray();
             mesh.triangles = tris.ToArray();
             var w = new BoneWeight[v.Count];
-            for (int i = 0; i < w.Length; i++) w[i] = new BoneWeight { boneIndex0 = 0, weight0 = 1f };
+            for (int i = 0; i < w.Length; i++) w[i] = On(0);
             mesh.boneWeights = w;
-            var bind = new Matrix4x4[bones.Length];
-            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix;
-            mesh.bindposes = bind;
+            BindPoses(mesh, bones);
 
             var mask = new bool[1][] { new bool[tris.Count / 3] };
             for (int k = 0; k < mask[0].Length; k++) mask[0][k] = true;

@@ -1,6 +1,7 @@
 using ArmorSet;
 using UnityEngine;
 using Xunit;
+using static ArmorSet.Tests.Rig;
 
 namespace ArmorSet.Tests
 {
@@ -14,20 +15,10 @@ namespace ArmorSet.Tests
         {
             Boot.Ensure();
             var root = new GameObject("HipBlendTestRig");
-            Transform Make(string n, Transform parent, Vector3 local)
-            {
-                var t = new GameObject(n).transform;
-                t.SetParent(parent, false);
-                t.localPosition = local;
-                return t;
-            }
-            Transform hips = Make("Hips", root.transform, new Vector3(0f, 1f, 0f));
-            Transform spine = Make("Spine", hips, new Vector3(0f, 0.15f, 0f));
-            Transform upL = Make("LeftUpLeg", hips, new Vector3(-0.1f, -0.05f, 0f));
-            Transform legL = Make("LeftLeg", upL, new Vector3(0f, -0.43f, 0f));
-            Transform upR = Make("RightUpLeg", hips, new Vector3(0.1f, -0.05f, 0f));
-            Transform legR = Make("RightLeg", upR, new Vector3(0f, -0.43f, 0f));
-            Transform[] bones = { hips, spine, upL, legL, upR, legR };
+            Transform hips = Hips(root);
+            Transform spine = Bone("Spine", hips, new Vector3(0f, 0.15f, 0f));
+            Transform[] bones = Legs(hips, spine);
+            Transform upL = bones[2];
 
             // The crease vertex sits a little in front of and above the left hip joint.
             Vector3 crease = upL.position + new Vector3(0f, 0.04f, 0.06f);
@@ -36,9 +27,7 @@ namespace ArmorSet.Tests
             mesh.triangles = new[] { 0, 1, 2 };
             var even = new BoneWeight { boneIndex0 = 0, weight0 = 0.5f, boneIndex1 = 2, weight1 = 0.5f };
             mesh.boneWeights = new[] { even, even, even };
-            var bind = new Matrix4x4[bones.Length];
-            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix;
-            mesh.bindposes = bind;
+            BindPoses(mesh, bones);
 
             HipBlend.Prepare(mesh, "HipBlendTestLegs", bones);
             var smr = root.AddComponent<SkinnedMeshRenderer>();

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ArmorSet;
 using UnityEngine;
 using Xunit;
+using static ArmorSet.Tests.Rig;
 
 namespace ArmorSet.Tests
 {
@@ -16,50 +17,15 @@ namespace ArmorSet.Tests
             Player player = Boot.Ensure();
             var vis = player.GetComponent<VisEquipment>();
             var root = new GameObject("KiltClothTestRig");
-            Transform Make(string n, Transform parent, Vector3 local)
-            {
-                var t = new GameObject(n).transform;
-                t.SetParent(parent, false);
-                t.localPosition = local;
-                return t;
-            }
-            Transform hips = Make("Hips", root.transform, new Vector3(0f, 1f, 0f));
-            Transform spine = Make("Spine", hips, new Vector3(0f, 0.2f, 0f));
-            Transform neck = Make("Neck", spine, new Vector3(0f, 0.35f, 0f));
-            Transform upL = Make("LeftUpLeg", hips, new Vector3(-0.1f, -0.05f, 0f));
-            Transform legL = Make("LeftLeg", upL, new Vector3(0f, -0.43f, 0f));
-            Transform upR = Make("RightUpLeg", hips, new Vector3(0.1f, -0.05f, 0f));
-            Transform legR = Make("RightLeg", upR, new Vector3(0f, -0.43f, 0f));
-            Transform[] bones = { hips, spine, neck, upL, legL, upR, legR };
+            Transform hips = Hips(root);
+            Transform spine = Bone("Spine", hips, new Vector3(0f, 0.2f, 0f));
+            Transform neck = Bone("Neck", spine, new Vector3(0f, 0.35f, 0f));
+            Transform[] bones = Legs(hips, spine, neck);
 
             // A kilt: a ring of 16 columns, radius 0.2, from the Hips down 40 cm, on Hips. The
             // wearer faces +Z; the flap is the two front quads of each row.
-            var v = new List<Vector3>();
-            for (int y = 0; y < 5; y++)
-                for (int c = 0; c < 16; c++)
-                {
-                    float a = c * Mathf.PI * 2f / 16f;
-                    v.Add(new Vector3(0.2f * Mathf.Sin(a), 1f - 0.1f * y, 0.2f * Mathf.Cos(a)));
-                }
-            var tris = new List<int>();
-            for (int y = 0; y < 4; y++)
-                for (int c = 0; c < 16; c++)
-                {
-                    int a = y * 16 + c, b = y * 16 + (c + 1) % 16;
-                    tris.AddRange(new[] { a, a + 16, b, b, a + 16, b + 16 });
-                }
-            var src = new Mesh { name = "NorseBoneLegs_onPlayer" };
-            src.vertices = v.ToArray();
-            src.triangles = tris.ToArray();
-            var w = new BoneWeight[v.Count];
-            for (int i = 0; i < w.Length; i++) w[i] = new BoneWeight { boneIndex0 = 0, weight0 = 1f };
-            src.boneWeights = w;
-            var bind = new Matrix4x4[bones.Length];
-            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix;
-            src.bindposes = bind;
-            var smr = root.AddComponent<SkinnedMeshRenderer>();
-            smr.sharedMesh = src;
-            smr.bones = bones;
+            Mesh src = Ring("NorseBoneLegs_onPlayer");
+            var smr = Wear(root, bones, src);
 
             bool wasOn = Plugin.KiltClothEnabled;
             float ramp = Plugin.KiltRampLength;

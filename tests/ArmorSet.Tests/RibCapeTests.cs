@@ -3,6 +3,7 @@ using ArmorSet;
 using MagicaCloth2;
 using UnityEngine;
 using Xunit;
+using static ArmorSet.Tests.Rig;
 
 namespace ArmorSet.Tests
 {
@@ -17,19 +18,12 @@ namespace ArmorSet.Tests
         {
             Boot.Ensure();
             var root = new GameObject("RibCapeTestRig");
-            Transform Make(string n, Transform parent, Vector3 local)
-            {
-                var t = new GameObject(n).transform;
-                t.SetParent(parent, false);
-                t.localPosition = local;
-                return t;
-            }
-            Transform hips = Make("Hips", root.transform, new Vector3(0f, 1f, 0f));
-            Transform spine1 = Make("Spine1", hips, new Vector3(0f, 0.2f, 0f));
-            Transform spine2 = Make("Spine2", spine1, new Vector3(0f, 0.2f, 0f));
-            Transform neck = Make("Neck", spine2, new Vector3(0f, 0.15f, 0f));
-            Transform shL = Make("LeftShoulder", spine2, new Vector3(-0.08f, 0.1f, 0f));
-            Transform shR = Make("RightShoulder", spine2, new Vector3(0.08f, 0.1f, 0f));
+            Transform hips = Hips(root);
+            Transform spine1 = Bone("Spine1", hips, new Vector3(0f, 0.2f, 0f));
+            Transform spine2 = Bone("Spine2", spine1, new Vector3(0f, 0.2f, 0f));
+            Transform neck = Bone("Neck", spine2, new Vector3(0f, 0.15f, 0f));
+            Transform shL = Bone("LeftShoulder", spine2, new Vector3(-0.08f, 0.1f, 0f));
+            Transform shR = Bone("RightShoulder", spine2, new Vector3(0.08f, 0.1f, 0f));
             Transform[] bones = { hips, spine1, spine2, neck, shL, shR };
 
             // A 9-row, 11-column sheet behind the back (the wearer faces +Z), from 5 cm below the
@@ -49,14 +43,9 @@ namespace ArmorSet.Tests
             src.vertices = v.ToArray();
             src.triangles = tris.ToArray();
             var w = new BoneWeight[v.Count];
-            for (int i = 0; i < w.Length; i++) w[i] = new BoneWeight { boneIndex0 = 2, weight0 = 1f };
+            for (int i = 0; i < w.Length; i++) w[i] = On(2);
             src.boneWeights = w;
-            var bind = new Matrix4x4[bones.Length];
-            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix;
-            src.bindposes = bind;
-            var smr = root.AddComponent<SkinnedMeshRenderer>();
-            smr.sharedMesh = src;
-            smr.bones = bones;
+            var smr = Wear(root, bones, src);
 
             RibCape.Setup(smr);
 
