@@ -417,9 +417,18 @@ internal static class VanillaContent
         s_recipes.Add(r);
     }
 
-    private static Mesh ChestMesh(string id)
+    // Armor is skinned on the body's whole bone list in the body's order, as the game's armor
+    // shares the player skeleton's bone order, so a piece can take the body's bones as they are.
+    private static MeshBuilder OnBody()
     {
         MeshBuilder mb = new MeshBuilder();
+        foreach (BoneDef b in Skeleton()) mb.Bone(b.Name);
+        return mb;
+    }
+
+    private static Mesh ChestMesh(string id)
+    {
+        MeshBuilder mb = OnBody();
         mb.Chain(new[] { new Vector3(0f, 0.92f, 0f), P("Hips"), P("Spine"), P("Spine1"), P("Spine2"), new Vector3(0f, 1.53f, 0f) },
             new[] { 0.18f, 0.185f, 0.175f, 0.185f, 0.195f, 0.09f },
             new[] { "Hips", "Hips", "Spine", "Spine1", "Spine2", "Neck" }, 1.25f, 0.85f, false, false);
@@ -431,7 +440,7 @@ internal static class VanillaContent
 
     private static Mesh LegsMesh(string id)
     {
-        MeshBuilder mb = new MeshBuilder();
+        MeshBuilder mb = OnBody();
         mb.Chain(new[] { new Vector3(0f, 0.86f, 0f), new Vector3(0f, 1.04f, 0f) }, new[] { 0.19f, 0.18f },
             new[] { "Hips", "Hips" }, 1.2f, 0.85f, false, false);
         foreach (string side in new[] { "Left", "Right" })
@@ -475,11 +484,13 @@ internal static class VanillaContent
 
     private static void AttachCape(GameObject item, string id, Material mat)
     {
-        MeshBuilder mb = new MeshBuilder();
+        MeshBuilder mb = OnBody();
         // Seen from behind, the outer face points back.
         mb.Sheet(new Vector3(-0.22f, 1.5f, -0.14f), new Vector3(0.22f, 1.5f, -0.14f), new Vector3(-0.22f, 0.55f, -0.24f), 6, 10,
             new[] { "Spine2", "Spine2", "Spine1", "Spine1", "Spine", "Hips", "Hips" });
-        Mesh mesh = Skinned(mb, id);
+        // A plain lower-case mesh name ("cape_linen"), not the item's name: the mod takes a mesh
+        // whose name holds "Cape" for one of its own capes.
+        Mesh mesh = Skinned(mb, "cape_" + id.Substring("Cape".Length).ToLowerInvariant());
         SkinnedMeshRenderer smr = AttachSkin(item, id, mesh, mat);
         // The game's capes hang as cloth.
         MagicaCloth cloth = smr.gameObject.AddComponent<MagicaCloth>();
@@ -598,8 +609,7 @@ internal static class VanillaContent
         }
 
         // The skinned body: closed shells for torso, head, arms and legs.
-        MeshBuilder mb = new MeshBuilder();
-        foreach (BoneDef b in skeleton) mb.Bone(b.Name);
+        MeshBuilder mb = OnBody();
         mb.Chain(new[] { new Vector3(0f, 0.9f, 0f), P("Hips"), P("Spine"), P("Spine1"), P("Spine2"), new Vector3(0f, 1.5f, 0f), new Vector3(0f, 1.55f, 0f) },
             new[] { 0.14f, 0.155f, 0.145f, 0.155f, 0.165f, 0.11f, 0.05f },
             new[] { "Hips", "Hips", "Spine", "Spine1", "Spine2", "Spine2", "Neck" }, 1.2f, 0.8f, true, true, 16);
