@@ -188,23 +188,6 @@ namespace UnityEngine
             return r;
         }
 
-        private static float Determinant(Matrix4x4 m)
-        {
-            float s0 = m.m00 * m.m11 - m.m10 * m.m01;
-            float s1 = m.m00 * m.m12 - m.m10 * m.m02;
-            float s2 = m.m00 * m.m13 - m.m10 * m.m03;
-            float s3 = m.m01 * m.m12 - m.m11 * m.m02;
-            float s4 = m.m01 * m.m13 - m.m11 * m.m03;
-            float s5 = m.m02 * m.m13 - m.m12 * m.m03;
-            float c5 = m.m22 * m.m33 - m.m32 * m.m23;
-            float c4 = m.m21 * m.m33 - m.m31 * m.m23;
-            float c3 = m.m21 * m.m32 - m.m31 * m.m22;
-            float c2 = m.m20 * m.m33 - m.m30 * m.m23;
-            float c1 = m.m20 * m.m32 - m.m30 * m.m22;
-            float c0 = m.m20 * m.m31 - m.m30 * m.m21;
-            return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-        }
-
         public Matrix4x4 inverse => Inverse(this);
 
         /// <summary>General inverse by cofactors; a singular matrix gives the zero matrix.</summary>
