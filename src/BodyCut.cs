@@ -724,7 +724,7 @@ namespace ArmorSet
                     Plugin.Log.LogInfo("Throat bib: " + (kept.Count / 3) + " triangles of the throat covered in the Fellwalker scarf's colour.");
                     try
                     {
-                        var w = "C:\\TalneVex\\debug\\agent\\lap_report.txt";
+                        var w = "C:\\PeltaLixArmor\\debug\\agent\\lap_report.txt";
                         System.IO.File.AppendAllText(w, "throat bib " + kept.Count / 3 + " triangles\r\n");
                     }
                     catch (Exception) { }
@@ -1496,7 +1496,7 @@ namespace ArmorSet
             try
             {
                 // Debug switch: draws the underlay in magenta.
-                if (File.Exists("C:\\TalneVex\\debug\\agent\\underlay_magenta.flag"))
+                if (File.Exists("C:\\PeltaLixArmor\\debug\\agent\\underlay_magenta.flag"))
                 {
                     mat.mainTexture = Texture2D.whiteTexture;
                     if (mat.HasProperty("_Color")) mat.SetColor("_Color", new Color(1f, 0f, 1f, 1f));

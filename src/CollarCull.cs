@@ -78,7 +78,7 @@ namespace ArmorSet
                 if (kept.Count != tr.Length) { m.SetTriangles(kept, s); }
             }
             Plugin.Log.LogInfo("Norse bib: " + dropped + " triangles of the dark panel inside the collar's V not drawn.");
-            try { System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\lap_report.txt", "NorseBib " + m.name + " dropped " + dropped + "\r\n"); } catch (System.Exception) { }
+            try { System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\lap_report.txt", "NorseBib " + m.name + " dropped " + dropped + "\r\n"); } catch (System.Exception) { }
         }
 
         private static void VellFunnel(Mesh m, Transform[] bones)

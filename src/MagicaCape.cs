@@ -270,7 +270,7 @@ namespace ArmorSet
             // the culling never depends on the file.
             try
             {
-                System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\backcull_report.txt",
+                System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\backcull_report.txt",
                     "same-index duplicates " + duplicates + " dot hist " + string.Join(",", dotHist) + "\r\n");
             }
             catch (Exception) { }
@@ -285,7 +285,7 @@ namespace ArmorSet
             }
             try
             {
-                System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\backcull_report.txt",
+                System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\backcull_report.txt",
                     part.name + " tris " + triCount + " groups " + shared.Count
                     + " pairs " + inside + " opposite " + converging + " cell " + cell + "\r\n");
             }
@@ -654,7 +654,7 @@ namespace ArmorSet
                         Plugin.Log.LogInfo("Skirt physics: " + src.name + ": " + raised + " vertex colours had less than full alpha (set to full).");
                         try
                         {
-                            System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\alpha_report.txt", src.name + " " + raised + "\r\n");
+                            System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\alpha_report.txt", src.name + " " + raised + "\r\n");
                         }
                         catch (Exception) { }
                     }
@@ -694,7 +694,7 @@ namespace ArmorSet
                             src.name.Contains("GlodvardChest") && Dev.Get("glod.fillpaint", 0f) > 0f, new Vector2(0.6772f, 0.538f));
                         try
                         {
-                            System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\alpha_report.txt", src.name + " islands " + islands + "\r\n");
+                            System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\alpha_report.txt", src.name + " islands " + islands + "\r\n");
                         }
                         catch (Exception) { }
                         if (islands > 0)
@@ -1151,7 +1151,7 @@ namespace ArmorSet
                         report.Append("  island " + triCount[kv.Key] + " tris, corners on cloth " + cornersOnCloth[kv.Key] + "/" + kv.Value + (farCorner[kv.Key] ? ", has a far corner" : "") + "\r\n");
                 }
                 if (report.Length > 0)
-                    System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\alpha_report.txt",
+                    System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\alpha_report.txt",
                         main.name + " (tol " + tol.ToString("0.0000") + ", size " + size.ToString("0.000") + ")\r\n" + report);
             }
             catch (Exception) { }
@@ -1213,7 +1213,7 @@ namespace ArmorSet
                     }
                     try
                     {
-                        System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\alpha_report.txt", main.name + " fill triangles repainted: " + painted + " corners\r\n");
+                        System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\alpha_report.txt", main.name + " fill triangles repainted: " + painted + " corners\r\n");
                     }
                     catch (Exception) { }
                 }

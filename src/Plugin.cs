@@ -441,6 +441,7 @@ namespace ArmorSet
             _nextTestCheck = Time.unscaledTime + 3f;
             MirewardenGlow.Poll();
             if (!_devChecked) { _devChecked = true; try { _devFolder = Directory.Exists(@"C:\PeltaLixArmor\debug\agent"); } catch (Exception) { _devFolder = false; } }
+            DebugDumps = _devFolder; // ArmorBoneRemap's fit report and OBJ dumps belong to the developer folder too
             // Without the developer folder InGameTest.Poll does not run, so the warm-up is polled here.
             if (!_devFolder) { try { EquipWarm.Poll(this); } catch (Exception) { } return; }
             InGameTest.Poll(this);

@@ -1251,7 +1251,7 @@ namespace ArmorSet
                             // the frame.
                             try
                             {
-                                System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\fwpanel.txt",
+                                System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\fwpanel.txt",
                                     Time.time.ToString("0.0") + " side " + sd + " chains " + chains + " samples " + pts +
                                     " lift " + hlift.ToString("0.00") + " need " + aLean + "/" + aFold +
                                     " thighDotFace " + Vector3.Dot(fromC, outBase).ToString("0.00") +

@@ -155,7 +155,7 @@ namespace ArmorSet
       // Any failure writing the report is swallowed, so it cannot stop the anchoring.
       try
       {
-        System.IO.File.AppendAllText(@"C:\TalneVex\debug\agent\lap_report.txt",
+        System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\lap_report.txt",
           $"stud anchor {mesh.name} pieces {snapped} vertices {pieces}\r\n");
       }
       catch (System.Exception) { }

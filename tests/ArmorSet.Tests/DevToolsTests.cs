@@ -47,14 +47,18 @@ namespace ArmorSet.Tests
             else if (File.Exists(path)) File.Delete(path);
         }
 
+        // With the developer folder, equipping a chest has also written ArmorBoneRemap's OBJ dumps.
         [Fact]
         public void InventoryDumpListsTheCarriedItems()
         {
             Boot.Ensure();
             string dump = Path.Combine(Root, "inventory_dump.txt");
-            Dress("HelmetNorseBone");
+            string objs = Path.Combine(BepInEx.Paths.ConfigPath, "ArmorSetDebug");
+            Dress("HelmetNorseBone", "ArmorNorseBoneChest");
             try
             {
+                Assert.True(File.Exists(Path.Combine(objs, "armor_NorseBoneChest.obj")));
+                Assert.True(File.Exists(Path.Combine(objs, "posed_armor.obj")));
                 Place("inv_dump.trigger", "");
                 Assert.True(RunUntil(() => File.Exists(dump), 10));
                 string text = File.ReadAllText(dump);
@@ -62,7 +66,7 @@ namespace ArmorSet.Tests
                 Assert.Contains(" HelmetNorseBone x1 equipped icons ", text);
                 Assert.False(File.Exists(Path.Combine(Root, "agent", "inv_dump.trigger")));
             }
-            finally { Undress("HelmetNorseBone"); Clean(dump); }
+            finally { Undress("HelmetNorseBone", "ArmorNorseBoneChest"); Clean(dump); Clean(objs); }
         }
 
         [Fact]
