@@ -87,7 +87,7 @@ namespace ArmorSet
                 if (kv.Value != 1) continue;
                 int a = (int)(kv.Key >> 32), b = (int)(kv.Key & 0xffffffff);
                 rim[a] = rim[b] = true;
-                int ra = KneeCap.Root(par, a), rb = KneeCap.Root(par, b);
+                int ra = StudAnchor.Root(par, a), rb = StudAnchor.Root(par, b);
                 if (ra != rb) par[rb] = ra;
             }
             var sum = new Dictionary<int, Vector3>();
@@ -95,7 +95,7 @@ namespace ArmorSet
             for (int p = 0; p < m; p++)
             {
                 if (!rim[p]) continue;
-                int r = KneeCap.Root(par, p);
+                int r = StudAnchor.Root(par, p);
                 sum.TryGetValue(r, out Vector3 s); sum[r] = s + pos[p];
                 cnt.TryGetValue(r, out int c); cnt[r] = c + 1;
             }
@@ -116,7 +116,7 @@ namespace ArmorSet
             var shift = new Dictionary<int, Vector3>();
             for (int p = 0; p < m; p++)
             {
-                if (!rim[p] || !collar.Contains(KneeCap.Root(par, p))) continue;
+                if (!rim[p] || !collar.Contains(StudAnchor.Root(par, p))) continue;
                 Vector3 rad = Radial(pos[p]);
                 float r = rad.magnitude;
                 if (r <= reach) continue;

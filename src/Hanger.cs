@@ -84,15 +84,6 @@ namespace ArmorSet
             return null;
         }
 
-        private static int Find(Transform[] bones, string n)
-        {
-            for (int i = 0; i < bones.Length; i++)
-            {
-                if (bones[i] != null && bones[i].name == n) return i;
-            }
-            return -1;
-        }
-
         public static void Prepare(Mesh mesh, string name, Transform[] bodyBones)
         {
             if (mesh == null || name == null) return;
@@ -123,13 +114,13 @@ namespace ArmorSet
         /// Measures and rigs the given panels (one triangle mask per label, per sub-mesh) and
         /// records them under name. Panels with fewer than three vertices are left out.
         /// </summary>
-        internal static void Hang(Mesh mesh, string name, Transform[] bones, List<string> labels, List<bool[][]> masks)
+        private static void Hang(Mesh mesh, string name, Transform[] bones, List<string> labels, List<bool[][]> masks)
         {
             Matrix4x4[] bind = mesh.bindposes;
-            int hips = Find(bones, "Hips");
-            int neck = Find(bones, "Neck");
-            int[] up = { Find(bones, "LeftUpLeg"), Find(bones, "RightUpLeg") };
-            int[] knee = { Find(bones, "LeftLeg"), Find(bones, "RightLeg") };
+            int hips = ArmFit.Find(bones, "Hips");
+            int neck = ArmFit.Find(bones, "Neck");
+            int[] up = { ArmFit.Find(bones, "LeftUpLeg"), ArmFit.Find(bones, "RightUpLeg") };
+            int[] knee = { ArmFit.Find(bones, "LeftLeg"), ArmFit.Find(bones, "RightLeg") };
             foreach (int b in new[] { hips, neck, up[0], up[1], knee[0], knee[1] })
             {
                 if (b < 0 || b >= bind.Length) return;
@@ -286,15 +277,15 @@ namespace ArmorSet
                 {
                     Transform[] padded = new Transform[m.bindposes.Length];
                     Array.Copy(cur, padded, cur.Length);
-                    int h0 = Find(cur, "Hips");
+                    int h0 = ArmFit.Find(cur, "Hips");
                     for (int k = cur.Length; k < padded.Length; k++) padded[k] = h0 >= 0 ? cur[h0] : cur[0];
                     smr.bones = padded;
                 }
                 return;
             }
-            int hips = Find(cur, "Hips");
-            int[] up = { Find(cur, "LeftUpLeg"), Find(cur, "RightUpLeg") };
-            int[] knee = { Find(cur, "LeftLeg"), Find(cur, "RightLeg") };
+            int hips = ArmFit.Find(cur, "Hips");
+            int[] up = { ArmFit.Find(cur, "LeftUpLeg"), ArmFit.Find(cur, "RightUpLeg") };
+            int[] knee = { ArmFit.Find(cur, "LeftLeg"), ArmFit.Find(cur, "RightLeg") };
             Transform[] grown = new Transform[cur.Length + extra];
             Array.Copy(cur, grown, cur.Length);
             for (int k = 0; k < extra; k++)

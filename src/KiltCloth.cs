@@ -108,13 +108,6 @@ namespace ArmorSet
             }
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
         /// <summary>
         /// Splits the flap off, or returns null when too few triangles qualify. Throws when a leg
         /// bone is missing.
@@ -122,7 +115,7 @@ namespace ArmorSet
         private static Split Cut(Mesh src, Transform[] bones)
         {
             Matrix4x4[] bind = src.bindposes;
-            int hips = Find(bones, "Hips"), lu = Find(bones, "LeftUpLeg"), ru = Find(bones, "RightUpLeg"), ll = Find(bones, "LeftLeg"), rl = Find(bones, "RightLeg");
+            int hips = ArmFit.Find(bones, "Hips"), lu = ArmFit.Find(bones, "LeftUpLeg"), ru = ArmFit.Find(bones, "RightUpLeg"), ll = ArmFit.Find(bones, "LeftLeg"), rl = ArmFit.Find(bones, "RightLeg");
             if (hips < 0 || lu < 0 || ru < 0 || ll < 0 || rl < 0) throw new Exception("no hip, thigh or knee bone");
             if (Mathf.Max(Mathf.Max(hips, lu), Mathf.Max(Mathf.Max(ru, ll), rl)) >= bind.Length) throw new Exception("fewer bind poses than bones");
             Func<int, Vector3> pos = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
@@ -138,7 +131,7 @@ namespace ArmorSet
             // side points to the wearer's left, so up x side is forward; the left foot's toe
             // settles the sign where the skeleton has one.
             Vector3 forward = Vector3.Cross(up, side);
-            int foot = Find(bones, "LeftFoot"), toe = Find(bones, "LeftToeBase");
+            int foot = ArmFit.Find(bones, "LeftFoot"), toe = ArmFit.Find(bones, "LeftToeBase");
             if (foot >= 0 && toe >= 0 && foot < bind.Length && toe < bind.Length && Vector3.Dot(forward, pos(toe) - pos(foot)) < 0f) forward = -forward;
             // The flap runs from the belt, just above the Hips bone where CapeClothSetup pins it,
             // down to about the knees.

@@ -41,8 +41,6 @@ namespace ArmorSet
             }
         }
 
-        internal static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
-
         /// <summary>
         /// Splits a mesh into connected pieces: a vertex joins the first vertex in its weld cell,
         /// and triangles join their corners. Returns each vertex's piece; count, lo and hi hold
@@ -62,9 +60,9 @@ namespace ArmorSet
             }
             for (int t = 0; t + 2 < tris.Length; t += 3)
             {
-                int a = Root(par, tris[t]), b = Root(par, tris[t + 1]);
+                int a = StudAnchor.Root(par, tris[t]), b = StudAnchor.Root(par, tris[t + 1]);
                 if (a != b) par[b] = a;
-                a = Root(par, tris[t]); int c = Root(par, tris[t + 2]);
+                a = StudAnchor.Root(par, tris[t]); int c = StudAnchor.Root(par, tris[t + 2]);
                 if (a != c) par[c] = a;
             }
             var root = new int[n];
@@ -73,7 +71,7 @@ namespace ArmorSet
             hi = new Dictionary<int, Vector3>();
             for (int i = 0; i < n; i++)
             {
-                int r = Root(par, i); root[i] = r;
+                int r = StudAnchor.Root(par, i); root[i] = r;
                 if (!count.ContainsKey(r)) { count[r] = 0; lo[r] = v[i]; hi[r] = v[i]; }
                 count[r]++; lo[r] = Vector3.Min(lo[r], v[i]); hi[r] = Vector3.Max(hi[r], v[i]);
             }

@@ -142,7 +142,7 @@ namespace ArmorSet
             Transform[] seg = new Transform[SegNames.Length];
             for (int s = 0; s < SegNames.Length; s++)
             {
-                int b = Find(bones, SegNames[s]);
+                int b = ArmFit.Find(bones, SegNames[s]);
                 seg[s] = b >= 0 ? bones[b] : null;
             }
             smr.sharedMesh = rig.Mesh;
@@ -157,27 +157,14 @@ namespace ArmorSet
             sim.Reset();
         }
 
-        private static int Find(Transform[] bones, string name)
-        {
-            for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && bones[i].name == name) return i;
-            return -1;
-        }
-
-        private static float Smooth(float x)
-        {
-            x = Mathf.Clamp01(x);
-            return x * x * (3f - 2f * x);
-        }
-
         /// <summary>
         /// Builds the rib copy and its Data, and stores the copy's attributes. Throws when a bone is
         /// missing or no hanging part is found.
         /// </summary>
         private static Rig Build(Mesh src, Transform[] bones)
         {
-            int hips = Find(bones, "Hips"), neck = Find(bones, "Neck");
-            int leftShoulder = Find(bones, "LeftShoulder"), rightShoulder = Find(bones, "RightShoulder");
+            int hips = ArmFit.Find(bones, "Hips"), neck = ArmFit.Find(bones, "Neck");
+            int leftShoulder = ArmFit.Find(bones, "LeftShoulder"), rightShoulder = ArmFit.Find(bones, "RightShoulder");
             Matrix4x4[] bind = src.bindposes;
             if (hips < 0 || neck < 0 || leftShoulder < 0 || rightShoulder < 0) throw new Exception("no Hips, Neck or shoulder bone");
             if (Mathf.Max(Mathf.Max(hips, neck), Mathf.Max(leftShoulder, rightShoulder)) >= bind.Length) throw new Exception("fewer bind poses than bones");
@@ -206,7 +193,7 @@ namespace ArmorSet
             }
             if (counted > 0)
             {
-                int spine2 = Find(bones, "Spine2");
+                int spine2 = ArmFit.Find(bones, "Spine2");
                 Vector3 from = spine2 >= 0 && spine2 < bind.Length ? pos(spine2) : neckP;
                 if (Vector3.Dot(centre / counted - from, back) < 0f) back = -back;
             }
@@ -328,7 +315,7 @@ namespace ArmorSet
                 float c = Mathf.Clamp(q, 0.5f, Links - 0.5f);
                 // Below the root row the strips take over from the cloak's own weights over the
                 // fade depth.
-                float f = Smooth((below[i] - top) / fade);
+                float f = ArmFit.Smooth((below[i] - top) / fade);
                 acc.Clear();
                 BoneWeight w = weights[i];
                 Add(acc, w.boneIndex0, w.weight0 * (1f - f));

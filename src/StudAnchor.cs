@@ -24,7 +24,7 @@ namespace ArmorSet
     /// Union-find lookup with path halving: each step points a node at its grandparent, so repeated
     /// lookups along the same chain get shorter.
     /// </summary>
-    private static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
+    internal static int Root(int[] p, int i) { while (p[i] != i) { p[i] = p[p[i]]; i = p[i]; } return i; }
 
     internal static void Apply(SkinnedMeshRenderer smr)
     {

@@ -84,7 +84,7 @@ namespace ArmorSet
             return subs;
         }
 
-        private static HashSet<long> Set(params string[] data)
+        internal static HashSet<long> Set(params string[] data)
         {
             // The combined key makes Set(FellwalkerKeys) and Set(FellwalkerKeys, FellwalkerHook)
             // separate cache entries.
@@ -112,7 +112,7 @@ namespace ArmorSet
         /// (0.25, 1.0) gives 16384 and 65535, so 1073807359, the same key the byte example above
         /// decodes to.
         /// </summary>
-        private static long Key(Vector2 p) =>
+        internal static long Key(Vector2 p) =>
             (long)Mathf.Clamp(Mathf.RoundToInt(p.x * 65535f), 0, 65535) * 65536L +
             Mathf.Clamp(Mathf.RoundToInt(p.y * 65535f), 0, 65535);
 

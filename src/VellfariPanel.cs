@@ -4,9 +4,9 @@
  * (thighs, shins, feet) to Hips, keeping the shares of every other bone, so the leather rides the
  * hips as the belt does instead of being stretched by the thighs. IsShirt tells, from a texture
  * coordinate alone, whether a vertex is on the linen tunic rather than the leather: every location
- * of the vest's vertex list (UvParts.VellfariVest, decoded once here in UvParts' packing) is
- * leather. ArmFit reads it before Apply ever runs, so it depends on nothing Apply does. Each shared
- * mesh is handled once.
+ * of the vest's vertex list (UvParts.VellfariVest, decoded by UvParts.Set) is leather. ArmFit
+ * reads it before Apply ever runs, so it depends on nothing Apply does. Each shared mesh is
+ * handled once.
  */
 using System;
 using System.Collections.Generic;
@@ -22,26 +22,10 @@ namespace ArmorSet
         /// unreadable is not tried again.
         /// </summary>
         private static readonly HashSet<Mesh> Done = new HashSet<Mesh>();
-        /// <summary>
-        /// The vest's atlas locations as UvParts keys, decoded on first use.
-        /// </summary>
-        private static HashSet<long> _leather;
 
         internal static bool IsShirt(Vector2 uv)
         {
-            if (_leather == null)
-            {
-                // Four bytes per location: u then v, each a little-endian 16-bit value.
-                var set = new HashSet<long>();
-                byte[] b = Convert.FromBase64String(UvParts.VellfariVest);
-                for (int i = 0; i + 3 < b.Length; i += 4)
-                    set.Add(((long)b[i] | ((long)b[i + 1] << 8)) * 65536L + ((long)b[i + 2] | ((long)b[i + 3] << 8)));
-                _leather = set;
-            }
-            // The key UvParts gives a texture coordinate.
-            long key = (long)Mathf.Clamp(Mathf.RoundToInt(uv.x * 65535f), 0, 65535) * 65536L
-                     + Mathf.Clamp(Mathf.RoundToInt(uv.y * 65535f), 0, 65535);
-            return !_leather.Contains(key);
+            return !UvParts.Set(UvParts.VellfariVest).Contains(UvParts.Key(uv));
         }
 
         internal static void Apply(SkinnedMeshRenderer smr)

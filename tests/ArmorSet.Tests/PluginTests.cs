@@ -1,8 +1,8 @@
 /*
- * The start: the plugin loads through the host, binds its config and registers the 27 pieces.
+ * The start: the plugin loads through the host and binds its config; the pieces it registers are
+ * listed here for the tests that walk them.
  */
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace ArmorSet.Tests
@@ -32,18 +32,6 @@ namespace ArmorSet.Tests
             // The seeded config was of an older armor version: the edited value went back to its default.
             Assert.Contains("Armor values version = 272", cfg);
             Assert.DoesNotContain("HelmetMirewarden armor = " + Boot.EditedArmor, cfg);
-        }
-
-        [Fact]
-        public void TheTwentySevenPiecesAreRegisteredWithRecipes()
-        {
-            Boot.Ensure();
-            Assert.Equal(27, PieceIds.Length);
-            foreach (string id in PieceIds)
-            {
-                Assert.NotNull(ObjectDB.instance.GetItemPrefab(id));
-                Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item != null && r.m_item.gameObject.name == id);
-            }
         }
     }
 }

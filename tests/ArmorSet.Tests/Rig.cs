@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 namespace ArmorSet.Tests
@@ -84,6 +85,22 @@ namespace ArmorSet.Tests
             return mesh;
         }
 
+        // UvParts' cache of decoded triangle lists. The placeholder lists are all empty, so each
+        // caches under the empty list's length and hash.
+        public static Dictionary<string, HashSet<ulong>> TriangleLists =>
+            (Dictionary<string, HashSet<ulong>>)typeof(UvParts).GetField("SetsT", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        public static readonly string EmptyList = "".Length + ":" + "".GetHashCode();
+
+        // The hash UvParts makes of a triangle: its three corner keys sorted, FNV-1a style.
+        public static ulong TriangleHash(Vector2 a, Vector2 b, Vector2 c)
+        {
+            var k = new List<ulong> { (ulong)UvParts.Key(a), (ulong)UvParts.Key(b), (ulong)UvParts.Key(c) };
+            k.Sort();
+            ulong h = 1469598103934665603UL;
+            foreach (ulong x in k) h = (h ^ x) * 1099511628211UL;
+            return h;
+        }
+
         public static BoneWeight On(int bone, float w = 1f, int other = 0, float wo = 0f) =>
             new BoneWeight { boneIndex0 = bone, weight0 = w, boneIndex1 = other, weight1 = wo };
 
@@ -113,9 +130,5 @@ namespace ArmorSet.Tests
             mesh.boneWeights = w;
             return mesh;
         }
-
-        /// <summary>The key UvParts gives a texture coordinate.</summary>
-        public static long Key(Vector2 p) =>
-            (long)Mathf.Clamp(Mathf.RoundToInt(p.x * 65535f), 0, 65535) * 65536L + Mathf.Clamp(Mathf.RoundToInt(p.y * 65535f), 0, 65535);
     }
 }

@@ -21,7 +21,7 @@ namespace ArmorSet.Tests
             // Set(ThokScar) caches under the hash of the (empty) list.
             string key = string.Join("|", new[] { "" }).GetHashCode().ToString();
             var scarUv = new Vector2(0.5f, 0.5f);
-            cache[key] = new HashSet<long> { Key(scarUv) };
+            cache[key] = new HashSet<long> { UvParts.Key(scarUv) };
             var root = new GameObject("UvPatchTestRig");
             try
             {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using ArmorSet;
 using UnityEngine;
 using Xunit;
@@ -16,17 +15,8 @@ namespace ArmorSet.Tests
         public void PanelRidesTheHips()
         {
             Boot.Ensure();
-            var cache = (Dictionary<string, HashSet<ulong>>)typeof(UvParts)
-                .GetField("SetsT", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            // SetT(VellfariPanelT) caches under the length and hash of the (empty) list.
-            string key = "".Length + ":" + "".GetHashCode();
             var panelUv = new[] { new Vector2(0.3f, 0.3f), new Vector2(0.31f, 0.3f), new Vector2(0.3f, 0.31f) };
-            // The hash UvParts makes of a triangle: its three corner keys sorted, FNV-1a style.
-            var k = new List<ulong> { (ulong)Key(panelUv[0]), (ulong)Key(panelUv[1]), (ulong)Key(panelUv[2]) };
-            k.Sort();
-            ulong h = 1469598103934665603UL;
-            foreach (ulong c in k) h = (h ^ c) * 1099511628211UL;
-            cache[key] = new HashSet<ulong> { h };
+            TriangleLists[EmptyList] = new HashSet<ulong> { TriangleHash(panelUv[0], panelUv[1], panelUv[2]) };
             var root = new GameObject("VellfariPanelTestRig");
             try
             {
@@ -50,7 +40,7 @@ namespace ArmorSet.Tests
             }
             finally
             {
-                cache.Remove(key);
+                TriangleLists.Remove(EmptyList);
                 Object.Destroy(root);
             }
         }
