@@ -73,13 +73,29 @@ namespace ArmorSet
                 // it.
                 UnityEngine.Object.DestroyImmediate(cloth);
             }
-            if (Plugin.CapePhysics)
+            // The ribs go with the game cloth, so the Unity cloth below leaves them out.
+            if (Plugin.CapePhysics && !Plugin.CapeClothEnabled)
             {
                 RibCape.Setup(smr);
             }
             // CapeArm.Apply runs whether or not cape physics is on.
             CapeArm.Apply(smr);
-            if (Plugin.CapePhysics)
+            if (Plugin.CapeClothEnabled)
+            {
+                // "Cape cloth physics (experimental)": a Unity Cloth in place of the game cloth
+                // and the spring chains. CapeClothSetup's depth, ramp and swing stay negative, so
+                // it takes the cape settings.
+                CapsuleCollider[] colliders = FindGameColliders(vis);
+                string source = colliders.Length > 0 ? "the game's cloth capsules" : "body capsules";
+                cloth = smr.gameObject.AddComponent<Cloth>();
+                cloth.capsuleColliders = colliders.Length > 0 ? colliders : BodyColliders(smr, "Cape");
+                CapeClothSetup setup = smr.gameObject.AddComponent<CapeClothSetup>();
+                setup.Cloth = cloth;
+                setup.Smr = smr;
+                setup.ColliderCount = cloth.capsuleColliders.Length;
+                setup.ColliderSource = source;
+            }
+            else if (Plugin.CapePhysics)
             {
                 // MagicaCape is tried first when it is enabled; CapeSpring takes over when it is
                 // off or when its Setup returns false.

@@ -118,5 +118,40 @@ namespace ArmorSet.Tests
                 Boot.Do("unequip ArmorNorseBoneLegs");
             }
         }
+
+        // With "Cape cloth physics (experimental)" on, a worn cape is a Unity cloth in place of
+        // the game cloth, and its vertex limits follow "Cape swing (m)": all pinned at 0, the hem
+        // free by the full swing at 0.5.
+        [Fact]
+        public void CapeClothLimitsFollowCapeSwing()
+        {
+            Player p = Boot.Ensure();
+            bool was = Plugin.CapeClothEnabled;
+            float swing = Plugin.CapeSwing;
+            try
+            {
+                Plugin.CapeClothEnabled = true;
+                foreach (float s in new[] { 0f, 0.5f })
+                {
+                    Plugin.CapeSwing = s;
+                    // Each equip makes a new cape, whose CapeClothSetup reads the swing afresh.
+                    Boot.Do("equip CapeMirewarden");
+                    Boot.Frames(5);
+                    SkinnedMeshRenderer cape = Worn(p, "MirewardenCape");
+                    Assert.Null(cape.GetComponent<MagicaCloth>());
+                    Cloth cloth = cape.GetComponent<Cloth>();
+                    Assert.Same(cloth, cape.GetComponent<CapeClothSetup>().Cloth);
+                    Assert.Equal(s, cloth.coefficients.Max(c => c.maxDistance), 4);
+                    Boot.Do("unequip CapeMirewarden");
+                }
+            }
+            finally
+            {
+                Plugin.CapeClothEnabled = was;
+                Plugin.CapeSwing = swing;
+                // Both capes leave the inventory too, which the other tests fill.
+                ItemsAndSetsTests.Undress("CapeMirewarden");
+            }
+        }
     }
 }
