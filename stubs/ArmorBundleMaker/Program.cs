@@ -9,7 +9,8 @@
  *    For each of the 27 pieces of Plugin.cs: '<Id>_visual' with its 'attach' (helmets) or
  *    'attach_skin' child, which holds a skeleton named as the game's player skeleton and a
  *    SkinnedMeshRenderer whose mesh, named '<TexBase>', is a plain low-poly shell around the body
- *    part the piece covers (head; torso and arms; hips and legs; a sheet down the back for capes);
+ *    part the piece covers (head; torso and arms, on to the knees for the coats; hips and legs; a
+ *    sheet down the back for capes);
  *    blank textures '<TexBase>_d', '_n', '_mg' ('_e' for the Mirewarden pieces); a blank icon
  *    sprite '<IconName>'.
  *  - 'BlackForestCuff.png', a blank image for CuffWrap.
@@ -27,7 +28,7 @@ namespace ArmorBundleMaker
 {
     internal static class Program
     {
-        private enum Part { Head, Torso, Legs, Cape }
+        private enum Part { Head, Torso, Coat, Legs, Cape }
 
         /// <summary>Id, TexBase, IconName and covered part of each piece, as Plugin.cs's PieceDef table has them.</summary>
         private static readonly (string Id, string TexBase, string Icon, Part Part)[] Pieces =
@@ -40,7 +41,7 @@ namespace ArmorBundleMaker
             ("ArmorNoreBlackForestLegs", "NoreBlackForestLegs", "ArmorNoreBlackForestLegs_icon", Part.Legs),
             ("CapeNoreBlackForest", "NoreBlackForestCape", "CapeNoreBlackForest_icon", Part.Cape),
             ("HelmetMirewarden", "MirewardenHelm", "HelmetMirewarden_icon", Part.Head),
-            ("ArmorMirewardenChest", "MirewardenChest", "ArmorMirewardenChest_icon", Part.Torso),
+            ("ArmorMirewardenChest", "MirewardenChest", "ArmorMirewardenChest_icon", Part.Coat),
             ("ArmorMirewardenLegs", "MirewardenLegs", "ArmorMirewardenLegs_icon", Part.Legs),
             ("CapeMirewarden", "MirewardenCape", "CapeMirewarden_icon", Part.Cape),
             ("HelmetFellwalker", "FellwalkerHelm", "HelmetFellwalker_icon", Part.Head),
@@ -48,16 +49,16 @@ namespace ArmorBundleMaker
             ("ArmorFellwalkerLegs", "FellwalkerLegs", "ArmorFellwalkerLegs_icon", Part.Legs),
             ("CapeFellwalker", "FellwalkerCape", "CapeFellwalker_icon", Part.Cape),
             ("HelmetVellfari", "VellfariHelm", "HelmetVellfari_icon", Part.Head),
-            ("ArmorVellfariChest", "VellfariChest", "ArmorVellfariChest_icon", Part.Torso),
+            ("ArmorVellfariChest", "VellfariChest", "ArmorVellfariChest_icon", Part.Coat),
             ("ArmorVellfariLegs", "VellfariLegs", "ArmorVellfariLegs_icon", Part.Legs),
             ("HelmetThokufari", "ThokufariHelm", "HelmetThokufari_icon", Part.Head),
-            ("ArmorThokufariChest", "ThokufariChest", "ArmorThokufariChest_icon", Part.Torso),
+            ("ArmorThokufariChest", "ThokufariChest", "ArmorThokufariChest_icon", Part.Coat),
             ("ArmorThokufariLegs", "ThokufariLegs", "ArmorThokufariLegs_icon", Part.Legs),
             ("HelmetHuldr", "HuldrHelm", "HelmetHuldr_icon", Part.Head),
-            ("ArmorHuldrChest", "HuldrChest", "ArmorHuldrChest_icon", Part.Torso),
+            ("ArmorHuldrChest", "HuldrChest", "ArmorHuldrChest_icon", Part.Coat),
             ("ArmorHuldrLegs", "HuldrLegs", "ArmorHuldrLegs_icon", Part.Legs),
             ("HelmetGlodvard", "GlodvardHelm", "HelmetGlodvard_icon", Part.Head),
-            ("ArmorGlodvardChest", "GlodvardChest", "ArmorGlodvardChest_icon", Part.Torso),
+            ("ArmorGlodvardChest", "GlodvardChest", "ArmorGlodvardChest_icon", Part.Coat),
             ("ArmorGlodvardLegs", "GlodvardLegs", "ArmorGlodvardLegs_icon", Part.Legs),
         };
 
@@ -99,7 +100,7 @@ namespace ArmorBundleMaker
             {
                 foreach (var p in Pieces)
                 {
-                    Shell shell = p.Part == Part.Head ? Helmet() : p.Part == Part.Torso ? Torso() : p.Part == Part.Legs ? Legs() : Cape();
+                    Shell shell = p.Part == Part.Head ? Helmet() : p.Part == Part.Torso ? Torso(false) : p.Part == Part.Coat ? Torso(true) : p.Part == Part.Legs ? Legs() : Cape();
                     Add(zip, "meshes/" + p.TexBase + ".json", shell.ToJson(p.TexBase).ToJsonString());
                     Add(zip, "objects/" + p.Id + "_visual.json", Visual(p.Id, p.TexBase, p.Part, shell).ToJsonString());
                     Add(zip, "textures/" + p.TexBase + "_d.png", Png(16, 16, 200, 200, 200, 255));
@@ -207,17 +208,32 @@ namespace ArmorBundleMaker
             return s;
         }
 
-        /// <summary>A tube round the trunk from the hips to the neck, and a sleeve down each arm to the wrist.</summary>
-        private static Shell Torso()
+        /// <summary>
+        /// A tube round the trunk from the hips to the neck, and a sleeve down each arm to the wrist.
+        /// A coat's trunk goes on below the hips to about the knees, widening a little, its lower
+        /// rings on Hips and both thighs.
+        /// </summary>
+        private static Shell Torso(bool coat)
         {
             string[] spine = { "Hips", "Spine", "Spine1", "Spine2", "Neck" };
-            var s = new Shell(spine.Concat(ArmBones("Left")).Concat(ArmBones("Right")).ToArray());
+            string[] thighs = coat ? new[] { "LeftUpLeg", "RightUpLeg" } : new string[0];
+            var s = new Shell(spine.Concat(ArmBones("Left")).Concat(ArmBones("Right")).Concat(thighs).ToArray());
             var chain = Chain(spine, b => Pos(b).Y);
             float[] ys = { 0.95f, 1.1f, 1.25f, 1.4f, 1.5f, 1.58f };
             float[] rx = { 0.17f, 0.16f, 0.17f, 0.19f, 0.17f, 0.09f };
             float[] rz = { 0.12f, 0.115f, 0.12f, 0.13f, 0.12f, 0.08f };
-            var trunk = ys.Select((y, i) => new Ring(new V3(0f, y, 0f), rx[i], rz[i], Weights(chain, y))).ToArray();
-            s.Tube(trunk, V3.Right, V3.Forward, 14, 0f, 0.5f, 0f, 1f, null);
+            var trunk = ys.Select((y, i) => new Ring(new V3(0f, y, 0f), rx[i], rz[i], Weights(chain, y))).ToList();
+            if (coat)
+            {
+                // Hem first, so the rings still rise along the tube.
+                trunk.InsertRange(0, new[]
+                {
+                    new Ring(new V3(0f, 0.5f, 0f), 0.23f, 0.17f, new[] { ("Hips", 0.4f), ("LeftUpLeg", 0.3f), ("RightUpLeg", 0.3f) }),
+                    new Ring(new V3(0f, 0.65f, 0f), 0.215f, 0.155f, new[] { ("Hips", 0.4f), ("LeftUpLeg", 0.3f), ("RightUpLeg", 0.3f) }),
+                    new Ring(new V3(0f, 0.8f, 0f), 0.2f, 0.14f, new[] { ("Hips", 0.5f), ("LeftUpLeg", 0.25f), ("RightUpLeg", 0.25f) }),
+                });
+            }
+            s.Tube(trunk.ToArray(), V3.Right, V3.Forward, 14, 0f, 0.5f, 0f, 1f, null);
             for (int side = 0; side < 2; side++)
             {
                 string pre = side == 0 ? "Left" : "Right";

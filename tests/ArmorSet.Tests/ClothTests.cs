@@ -19,7 +19,9 @@ namespace ArmorSet.Tests
                 .First(r => r.sharedMesh != null && r.sharedMesh.name.StartsWith(meshName));
 
         // The cloth on a mod cape is built with the vanilla CapeLinen's own tuning, copied, not
-        // shared, and with this cape as its source.
+        // shared, and with this cape as its source. A coat worn over its set's legs has its skirt
+        // cut into a renderer of its own, whose cloth hangs free below the hips and collides with
+        // the thigh and hip capsules fitted to the leg armor.
         [Fact]
         public void ModCapeClothTakesTheVanillaCapeParameters()
         {
@@ -39,10 +41,37 @@ namespace ArmorSet.Tests
                 Assert.Equal(van.tetherConstraint.distanceCompression, mine.tetherConstraint.distanceCompression);
                 Assert.NotSame(van.distanceConstraint, mine.distanceConstraint);
                 Assert.Equal(new Renderer[] { cape }, mine.sourceRenderers);
+
+                Assert.Equal("equipped ArmorThokufariLegs", Boot.Do("equip ArmorThokufariLegs"));
+                Assert.Equal("equipped ArmorThokufariChest", Boot.Do("equip ArmorThokufariChest"));
+                Transform part = Worn(p, "ThokufariChest").transform.Find("ArmorSetSkirtClothPart");
+                Assert.NotNull(part);
+                SkinnedMeshRenderer skirt = part.GetComponent<SkinnedMeshRenderer>();
+                MagicaCloth skirtCloth = part.GetComponent<MagicaCloth>();
+                Assert.NotNull(skirtCloth);
+                Assert.True(skirtCloth.Process.Result.IsSuccess(), skirtCloth.Process.Result.GetResultString());
+                Assert.Equal(new Renderer[] { skirt }, skirtCloth.SerializeData.sourceRenderers);
+                VertexAttribute[] attrs = skirtCloth.GetSerializeData2().selectionData.attributes;
+                Assert.Contains(attrs, a => a.IsMove());
+                Assert.Contains(attrs, a => a.IsFixed());
+                var caps = skirtCloth.SerializeData.colliderCollisionConstraint.colliderList;
+                foreach (string side in new[] { "Left", "Right" })
+                {
+                    Transform upLeg = skirt.bones.First(b => b.name == side + "UpLeg");
+                    foreach (string band in new[] { "ArmorSetClothThigh0", "ArmorSetClothThigh1" })
+                    {
+                        Transform holder = upLeg.Find(band);
+                        Assert.NotNull(holder);
+                        Assert.NotNull(holder.GetComponent<CapBreathe>());
+                        Assert.Contains(holder.GetComponent<MagicaCapsuleCollider>(), caps);
+                    }
+                }
+                Assert.Equal(2, caps.Count(c => c.name.StartsWith("ArmorSetClothHip")));
+                Assert.DoesNotContain(caps, c => c.transform.parent.name.EndsWith("UpLeg") && c.name == "ArmorSetClothLeg");
             }
             finally
             {
-                Boot.Do("unequip CapeNoreBlackForest");
+                ItemsAndSetsTests.Undress("ArmorThokufariChest", "ArmorThokufariLegs", "CapeNoreBlackForest");
             }
         }
 
