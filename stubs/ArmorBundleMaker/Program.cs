@@ -288,7 +288,7 @@ namespace ArmorBundleMaker
                     float u = i / (float)(nx - 1);
                     float x = -0.25f - 0.05f * v + (0.5f + 0.1f * v) * u;
                     float xn = x / (0.25f + 0.05f * v);
-                    var p = new V3(x, y, -0.16f - 0.03f * (1f - xn * xn) - 0.04f * v);
+                    var p = new V3(x, y, -0.135f - 0.03f * (1f - xn * xn) - 0.04f * v);
                     var n = new V3(0.12f * xn, 0f, -1f).Normalized;
                     s.Vertex(p, n, V3.Left, V3.Down, u, 1f - v, w);
                 }
