@@ -59,8 +59,10 @@ namespace ArmorSet.Host
                 {
                     GameObject prefab = ObjectDB.instance.GetItemPrefab(a[1]);
                     if (prefab == null) return "no item " + a[1];
-                    p.GetInventory().AddItem(prefab, 1);
-                    ItemDrop.ItemData item = p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == prefab);
+                    // An item of that prefab already carried is worn again, so repeated equips don't fill the inventory.
+                    ItemDrop.ItemData item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab == prefab);
+                    if (item == null && p.GetInventory().AddItem(prefab, 1)) item = p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == prefab);
+                    if (item == null) return "inventory full";
                     bool ok = p.EquipItem(item);
                     Frames(2);
                     return (ok ? "equipped " : "could not equip ") + a[1];
