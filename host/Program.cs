@@ -57,15 +57,19 @@ namespace ArmorSet.Host
             {
                 case "equip":
                 {
-                    GameObject prefab = ObjectDB.instance.GetItemPrefab(a[1]);
-                    if (prefab == null) return "no item " + a[1];
-                    // An item of that prefab already carried is worn again, so repeated equips don't fill the inventory.
-                    ItemDrop.ItemData item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab == prefab);
-                    if (item == null && p.GetInventory().AddItem(prefab, 1)) item = p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == prefab);
+                    // equip <prefab> [quality]
+                    GameObject prefab = a.Length > 1 ? ObjectDB.instance.GetItemPrefab(a[1]) : null;
+                    if (prefab == null) return a.Length > 1 ? "no item " + a[1] : "equip <prefab> [quality]";
+                    int max = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality, quality = 1;
+                    if (a.Length > 2 && (!int.TryParse(a[2], NumberStyles.None, Ci, out quality) || quality < 1 || quality > max))
+                        return "quality 1 to " + max;
+                    // An item of that prefab and quality already carried is worn again, so repeated equips don't fill the inventory.
+                    ItemDrop.ItemData item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab == prefab && i.m_quality == quality)
+                        ?? p.GetInventory().AddItem(a[1], 1, quality, 0);
                     if (item == null) return "inventory full";
                     bool ok = p.EquipItem(item);
                     Frames(2);
-                    return (ok ? "equipped " : "could not equip ") + a[1];
+                    return (ok ? "equipped " : "could not equip ") + a[1] + (a.Length > 2 ? " at quality " + quality : "");
                 }
                 case "unequip":
                 {
@@ -104,10 +108,80 @@ namespace ArmorSet.Host
                 }
                 case "fall":
                 {
+                    if (!Num(a, 1, out float height)) return "fall <height>";
                     float before = p.GetHealth();
-                    p.Fall(float.Parse(a[1], Ci));
+                    float seconds = p.Fall(height);
                     Frames(1);
-                    return "fell " + a[1] + " m: " + (before - p.GetHealth()).ToString("0.##", Ci) + " damage";
+                    return "fell " + a[1] + " m: " + (before - p.GetHealth()).ToString("0.##", Ci) + " damage; the fall took " + seconds.ToString("0.##", Ci) + " s";
+                }
+                case "crouch":
+                {
+                    // A crouch press toggles crouching, as the game's input does; pressed only when it changes something.
+                    if (a.Length < 2 || (a[1] != "on" && a[1] != "off")) return "crouch on|off";
+                    if (p.IsCrouching() != (a[1] == "on")) p.SetControls(Vector3.zero, false, false, true, false);
+                    Frames(2);
+                    return p.IsCrouching() ? "crouching" : "standing";
+                }
+                case "turn":
+                {
+                    if (!Num(a, 1, out float degrees)) return "turn <degrees>";
+                    p.SetLookDir(Quaternion.Euler(0f, degrees, 0f) * p.transform.forward);
+                    Frames(1);
+                    return "facing " + p.transform.eulerAngles.y.ToString("0.#", Ci) + " degrees";
+                }
+                case "run":
+                {
+                    // Forward and run held for that long; the stamina used is summed frame by frame, as it comes back once spent.
+                    if (!Num(a, 1, out float seconds) || seconds <= 0f) return "run <seconds>";
+                    Vector3 from = p.transform.position;
+                    float used = 0f;
+                    int frames = Mathf.RoundToInt(seconds / Time.deltaTime);
+                    p.SetControls(p.transform.forward, false, false, false, true);
+                    for (int i = 0; i < frames; i++)
+                    {
+                        float stamina = p.GetStamina();
+                        Frames(1);
+                        used += Mathf.Max(0f, stamina - p.GetStamina());
+                    }
+                    p.SetControls(Vector3.zero, false, false, false, false);
+                    return "ran " + Vector3.Distance(from, p.transform.position).ToString("0.##", Ci) + " m; stamina used " + used.ToString("0.##", Ci);
+                }
+                case "jump":
+                {
+                    float stamina = p.GetStamina();
+                    p.SetControls(Vector3.zero, false, true, false, false);
+                    if (p.IsOnGround()) return "could not jump; stamina " + stamina.ToString("0.##", Ci);
+                    float used = stamina - p.GetStamina();
+                    // Down again before the next action.
+                    for (int i = 0; i < 600 && !p.IsOnGround(); i++) Frames(1);
+                    return "jumped; stamina used " + used.ToString("0.##", Ci);
+                }
+                case "attack":
+                {
+                    float stamina = p.GetStamina();
+                    p.SetControls(Vector3.zero, true, false, false, false);
+                    float used = stamina - p.GetStamina();
+                    Frames(1);
+                    return used > 0f ? "attacked; stamina used " + used.ToString("0.##", Ci) : "could not attack; stamina " + stamina.ToString("0.##", Ci);
+                }
+                case "recipe":
+                {
+                    // Per quality: the station level and what the craft (1) or the upgrade to it takes.
+                    GameObject prefab = a.Length > 1 ? ObjectDB.instance.GetItemPrefab(a[1]) : null;
+                    if (prefab == null) return a.Length > 1 ? "no item " + a[1] : "recipe <prefab>";
+                    ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData;
+                    Recipe r = ObjectDB.instance.GetRecipe(data);
+                    if (r == null) return "no recipe for " + a[1];
+                    var sb = new StringBuilder();
+                    for (int q = 1; q <= data.m_shared.m_maxQuality; q++)
+                    {
+                        if (q > 1) sb.AppendLine();
+                        sb.Append(q == 1 ? "craft" : "upgrade to " + q);
+                        sb.Append(r.m_craftingStation != null ? " at " + r.m_craftingStation.name + " level " + r.GetRequiredStationLevel(q) : " by hand").Append(':');
+                        foreach (Piece.Requirement req in r.m_resources)
+                            if (req.m_resItem != null && req.GetAmount(q) > 0) sb.Append(' ').Append(req.m_resItem.name).Append(" x").Append(req.GetAmount(q));
+                    }
+                    return sb.ToString();
                 }
                 case "se":
                 {
@@ -140,6 +214,9 @@ namespace ArmorSet.Host
             sb.AppendLine();
             sb.Append("status effects:");
             foreach (StatusEffect se in p.GetSEMan().GetStatusEffects()) sb.Append(' ').Append(se.name);
+            // The off-hand grip as the frame left it: the bend of the left middle finger's first joint.
+            Transform finger = p.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "LeftHandMiddle1");
+            if (finger != null) sb.AppendLine().Append("left hand: middle finger bent ").Append(Quaternion.Angle(Quaternion.identity, finger.localRotation).ToString("0.#", Ci)).Append(" degrees");
             return sb.ToString();
         }
 
@@ -151,6 +228,13 @@ namespace ArmorSet.Host
                 _enemy = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf")).GetComponent<Character>();
             _enemy.transform.position = Player.transform.position + Player.transform.forward * distance;
             return _enemy;
+        }
+
+        // A number argument; false when it is missing or not a finite number.
+        private static bool Num(string[] a, int i, out float v)
+        {
+            v = 0f;
+            return a.Length > i && float.TryParse(a[i], NumberStyles.Float, Ci, out v) && float.IsFinite(v);
         }
 
         private static HitData.DamageTypes Damage(string type, float amount)

@@ -51,6 +51,24 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Adds a stack of the named item at that quality; returns it, or null when there is no such item or no room.</summary>
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null || !FindEmptySlot(out Vector2i slot)) return null;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_durability = item.GetMaxDurability();
+        item.m_equipped = false;
+        item.m_gridPos = slot;
+        m_inventory.Add(item);
+        return item;
+    }
+
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || m_inventory.Contains(item) || !FindEmptySlot(out Vector2i slot)) return false;

@@ -14,6 +14,9 @@ public class Recipe : ScriptableObject
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+
+    /// <summary>The station level needed to make the item at that quality: one more per upgrade.</summary>
+    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + quality - 1;
 }
 
 public class Piece : MonoBehaviour
@@ -27,6 +30,9 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
         /// <summary>Needed only to upgrade the item, never to craft it (the idols).</summary>
         public bool m_upgraderResource;
+
+        /// <summary>How many the craft (quality 1) or the upgrade to that quality takes.</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 
@@ -75,6 +81,14 @@ public class ObjectDB : MonoBehaviour
         // Items added straight into m_items are picked up without an explicit UpdateRegisters.
         if (m_itemByHash.Count != m_items.Count) UpdateRegisters();
         return m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
+    }
+
+    /// <summary>The recipe that makes an item of that name.</summary>
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+    {
+        foreach (Recipe r in m_recipes)
+            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
+        return null;
     }
 
     public StatusEffect GetStatusEffect(int nameHash)

@@ -1,8 +1,9 @@
 // Stand-in for the game's Player: the local player's character. Its maximum health, stamina and
 // eitr come from the food totals (a base with nothing eaten), it regains stamina, spends it
 // running, carries up to a weight that status effects raise, and has skills, crouching, god and
-// ghost mode and teleporting. Also the player's plain companions: PlayerController (input; there is
-// none here), ZSyncAnimation (animator parameters) and PlayerClothWindShelter.
+// ghost mode and teleporting; SetControls takes the input. Also the player's plain companions:
+// PlayerController (input; there is none here), ZSyncAnimation (animator parameters) and
+// PlayerClothWindShelter.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -168,6 +169,19 @@ public class Player : Humanoid
     }
 
     public override bool IsCrouching() => m_crouchToggled && IsOnGround();
+
+    /// <summary>
+    /// The input PlayerController passes on: the direction to move and whether to run are held,
+    /// a crouch press toggles crouching, an attack press swings and a jump press jumps.
+    /// </summary>
+    public void SetControls(Vector3 movedir, bool attack, bool jump, bool crouch, bool run)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+        if (crouch) m_crouchToggled = !m_crouchToggled;
+        if (attack) StartAttack(null, false);
+        if (jump) Jump();
+    }
 
     public void SetGodMode(bool godMode)
     {

@@ -20,6 +20,13 @@ namespace ArmorSet.Tests
             var lines = new List<LogEventArgs>();
             System.EventHandler<LogEventArgs> keep = (s, e) => lines.Add(e);
             Plugin.Log.LogEvent += keep;
+            // A piece is remapped and reported once per process; forgotten here, so the stages run
+            // and log in this test whichever tests wore the pieces before.
+            foreach (string f in new[] { "Cache", "Reported" })
+            {
+                object done = typeof(ArmorBoneRemap).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                done.GetType().GetMethod("Clear").Invoke(done, null);
+            }
             try
             {
                 foreach (string id in PluginTests.PieceIds)

@@ -67,6 +67,17 @@ namespace ArmorSet.Tests
             var crafted = recipe.m_resources.Where(r => !r.m_upgraderResource)
                 .Select(r => r.m_resItem.name + " " + r.m_amount + "+" + r.m_amountPerLevel).ToArray();
             Assert.Equal(new[] { "Iron 6+3", "Chain 2+1", "Guck 8+4", "TrollHide 4+2" }, crafted);
+
+            // Worn upgraded to quality 3, the chest gives two steps of the configured armor more.
+            Player p = Boot.Ensure();
+            Dress("ArmorMirewardenChest");
+            try
+            {
+                float armor = p.GetBodyArmor();
+                Assert.Equal("equipped ArmorMirewardenChest at quality 3", Boot.Do("equip ArmorMirewardenChest 3"));
+                Assert.Equal(armor + 2f * config.Bind("Armor", "Armor per upgrade level", 0f).Value, p.GetBodyArmor());
+            }
+            finally { Undress("ArmorMirewardenChest"); }
         }
 
         [Fact]

@@ -1,11 +1,11 @@
 /*
  * The coded set and cloak effects, each shown by the host's typed actions on the spawned player:
  * Mirewarden (no Wet, venom), Fellwalker (glide, stamina), Glodvard (health, fury), the Mistlands
- * sets (skills, eitr, mist clearing), Vellfari (tar), the Mirewarden mist and the off-hand grip.
+ * sets (skills, eitr, mist clearing), Vellfari (tar), the Mirewarden mist, the off-hand grip, and
+ * the stamina the Beinhamr, Þokufari and Myrkviðr sets save on runs, jumps and swings.
  */
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 using static ArmorSet.Tests.ItemsAndSetsTests;
@@ -85,6 +85,45 @@ namespace ArmorSet.Tests
             finally { Undress("HelmetFellwalker", "ArmorFellwalkerChest", "ArmorFellwalkerLegs"); }
             Boot.Frames(2);
             Assert.Equal(stamina, p.GetMaxStamina());
+        }
+
+        // Through the host's run, jump, attack and fall: the Beinhamr set runs, the Þokufari set
+        // jumps and the Myrkviðr set swings with less stamina, and the wing cloak falls slower.
+        [Fact]
+        public void SetsSpendLessStaminaAndTheWingCloakFallsSlower()
+        {
+            Player p = Boot.Ensure();
+            Vector3 at = p.transform.position;
+            // Stamina back to full before each action, so none runs short.
+            void Rest() { for (int i = 0; i < 100 && p.GetStamina() < p.GetMaxStamina(); i++) Boot.Frames(10); }
+            float Used(string action) { Rest(); return After(Boot.Do(action), "stamina used"); }
+            try
+            {
+                float run = Used("run 1"), jump = Used("jump"), attack = Used("attack");
+                Assert.True(run > 0f && jump > 0f && attack > 0f);
+                Dress("HelmetNorseBone", "ArmorNorseBoneChest", "ArmorNorseBoneLegs");
+                try { Assert.Equal(run * (1f - Plugin.BeinhamrRunStamina.Value), Used("run 1"), 2); }
+                finally { Undress("HelmetNorseBone", "ArmorNorseBoneChest", "ArmorNorseBoneLegs"); }
+                Dress("HelmetThokufari", "ArmorThokufariChest", "ArmorThokufariLegs");
+                try { Assert.Equal(jump * (1f - Plugin.ThokufariJumpStamina.Value), Used("jump"), 2); }
+                finally { Undress("HelmetThokufari", "ArmorThokufariChest", "ArmorThokufariLegs"); }
+                Dress("HelmetNoreBlackForest", "ArmorNoreBlackForestChest", "ArmorNoreBlackForestLegs");
+                try { Assert.Equal(attack * (1f - Plugin.MyrkvidrAttackStamina.Value), Used("attack"), 2); }
+                finally { Undress("HelmetNoreBlackForest", "ArmorNoreBlackForestChest", "ArmorNoreBlackForestLegs"); }
+
+                // A fall long enough to reach the cloak's speed cap; god mode keeps the player alive.
+                p.SetGodMode(true);
+                float bare = After(Boot.Do("fall 30"), "took");
+                Dress("CapeFellwalker");
+                try { Assert.True(After(Boot.Do("fall 30"), "took") > bare + 0.5f); }
+                finally { Undress("CapeFellwalker"); }
+            }
+            finally
+            {
+                p.SetGodMode(false);
+                p.transform.position = at;
+                Rest();
+            }
         }
 
         [Fact]
@@ -190,14 +229,13 @@ namespace ArmorSet.Tests
         public void OffHandStaysClosedWhileCrouching()
         {
             Player p = Boot.Ensure();
-            FieldInfo crouch = typeof(Player).GetField("m_crouchToggled", BindingFlags.Instance | BindingFlags.NonPublic);
             Transform finger = p.GetComponentsInChildren<Transform>(true).First(t => t.name == "LeftHandMiddle1");
             Dress("ShieldWood");
             try
             {
                 Boot.Frames(10);
                 Quaternion standing = finger.localRotation;
-                crouch.SetValue(p, true);
+                Assert.Equal("crouching", Boot.Do("crouch on"));
                 Boot.Frames(30);
                 Assert.True(p.IsCrouching());
                 Assert.True(Quaternion.Angle(standing, finger.localRotation) < 1f);
@@ -209,7 +247,7 @@ namespace ArmorSet.Tests
             finally
             {
                 Plugin.OffHandGrip = true;
-                crouch.SetValue(p, false);
+                Boot.Do("crouch off");
                 Undress("ShieldWood");
                 Boot.Frames(5);
             }
