@@ -106,8 +106,8 @@ namespace ArmorSet.Tests
 
                 p.transform.rotation = facing;
                 Boot.Frames(90);
-                p.transform.rotation = facing * Quaternion.Euler(0f, 90f, 0f);
-                Boot.Frames(3);
+                Boot.Do("turn 90");
+                Boot.Frames(2);
                 Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude > 0.1f, "the hem lags the turn");
                 Boot.Frames(90);
                 Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude < 0.02f, "the hem settles back");
