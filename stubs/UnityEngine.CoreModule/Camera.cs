@@ -6,25 +6,19 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     public enum LightType
     {
         Spot = 0,
         Directional = 1,
-        Point = 2,
-        Area = 3,
-        Disc = 4
+        Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public sealed class Camera : Behaviour

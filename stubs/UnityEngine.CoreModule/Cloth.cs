@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Cloth, ClothSkinningCoefficient and ClothSphereColliderPair. Plain: the
+// Stand-in for UnityEngine.Cloth and ClothSkinningCoefficient. Plain: the
 // component keeps the settings the mod gives it and no cloth is simulated, so its vertices stay
 // where skinning puts them (the SkinnedMeshRenderer beside it, posed, in that renderer's local space).
 using System;
@@ -11,24 +11,11 @@ namespace UnityEngine
         public float collisionSphereDistance;
     }
 
-    public struct ClothSphereColliderPair
-    {
-        public SphereCollider first { get; set; }
-        public SphereCollider second { get; set; }
-
-        public ClothSphereColliderPair(SphereCollider a, SphereCollider b)
-        {
-            first = a;
-            second = b;
-        }
-    }
-
     [RequireComponent(typeof(SkinnedMeshRenderer))]
     public sealed class Cloth : Component
     {
         private ClothSkinningCoefficient[] m_Coefficients;
         private CapsuleCollider[] m_CapsuleColliders = new CapsuleCollider[0];
-        private ClothSphereColliderPair[] m_SphereColliders = new ClothSphereColliderPair[0];
 
         public bool enabled { get; set; } = true;
         public bool useGravity { get; set; } = true;
@@ -84,12 +71,6 @@ namespace UnityEngine
         {
             get => (CapsuleCollider[])m_CapsuleColliders.Clone();
             set => m_CapsuleColliders = value == null ? new CapsuleCollider[0] : (CapsuleCollider[])value.Clone();
-        }
-
-        public ClothSphereColliderPair[] sphereColliders
-        {
-            get => (ClothSphereColliderPair[])m_SphereColliders.Clone();
-            set => m_SphereColliders = value == null ? new ClothSphereColliderPair[0] : (ClothSphereColliderPair[])value.Clone();
         }
 
         /// <summary>Forgets the transform's motion so a teleport doesn't fling the cloth (nothing moves here).</summary>

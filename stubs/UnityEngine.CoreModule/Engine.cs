@@ -106,8 +106,6 @@ namespace UnityEngine
             s_GameObjects.Add(go);
         }
 
-        internal static IEnumerable<GameObject> AllGameObjects() => s_GameObjects.ToArray();
-
         internal static Component CreateComponent(Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract) throw new ArgumentException("AddComponent asking for invalid type " + type.FullName);

@@ -117,8 +117,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
@@ -180,32 +178,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default(T);
-        }
-
-        // Find
-
-        /// <summary>An active object by name, or by path from a root when the name holds '/'.</summary>
-        public static GameObject Find(string name)
-        {
-            if (name == null) return null;
-            if (name.Contains("/"))
-            {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                string rootName = slash < 0 ? path : path.Substring(0, slash);
-                foreach (GameObject go in Engine.AllGameObjects())
-                {
-                    if (!(go.m_Transform.m_Parent is null) || go.m_Name != rootName) continue;
-                    Transform t = slash < 0 ? go.m_Transform : go.m_Transform.Find(path.Substring(slash + 1));
-                    if (!(t is null) && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-                }
-                return null;
-            }
-            foreach (GameObject go in Engine.AllGameObjects())
-            {
-                if (go.m_Name == name && go.activeInHierarchy) return go;
-            }
-            return null;
         }
     }
 }

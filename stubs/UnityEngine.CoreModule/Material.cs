@@ -26,9 +26,6 @@ namespace UnityEngine
     public enum MaterialGlobalIlluminationFlags
     {
         None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        AnyEmissive = 3,
         EmissiveIsBlack = 4
     }
 
@@ -51,7 +48,6 @@ namespace UnityEngine
         };
 
         private static Dictionary<string, Shader> s_Shaders;
-        private static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>();
 
         private string[] m_Names;
         private ShaderPropertyType[] m_Types;
@@ -95,16 +91,6 @@ namespace UnityEngine
                 defaults.Add(d);
             }
             return new Shader { name = name, renderQueue = queue, m_Names = names.ToArray(), m_Types = types.ToArray(), m_Defaults = defaults.ToArray() };
-        }
-
-        public static int PropertyToID(string name)
-        {
-            if (!s_PropertyIds.TryGetValue(name, out int id))
-            {
-                id = s_PropertyIds.Count + 1;
-                s_PropertyIds[name] = id;
-            }
-            return id;
         }
 
         public int GetPropertyCount() => m_Names.Length;
@@ -227,13 +213,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-
-        public string[] shaderKeywords
-        {
-            get { var k = new string[m_Keywords.Count]; m_Keywords.CopyTo(k); return k; }
-            set => m_Keywords = new HashSet<string>(value ?? new string[0]);
-        }
 
         /// <summary>Takes every value and keyword of mat (the shader stays).</summary>
         public void CopyPropertiesFromMaterial(Material mat)

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Mesh, BoneWeight and UnityEngine.Rendering.IndexFormat: real vertex
-// arrays (positions, normals, tangents, uv..uv4, colours), submesh triangles, bone weights, bind
+// arrays (positions, normals, tangents, uv channels, colours), submesh triangles, bone weights, bind
 // poses, blend shapes and bounds, with Unity's copy-on-read arrays and RecalculateNormals /
 // RecalculateBounds / RecalculateTangents. Object.Instantiate (Cloner) copies every field.
 using System;
@@ -19,11 +19,7 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     [Serializable]
@@ -46,8 +42,6 @@ namespace UnityEngine
             m_Weight0 == other.m_Weight0 && m_Weight1 == other.m_Weight1 && m_Weight2 == other.m_Weight2 && m_Weight3 == other.m_Weight3;
         public override bool Equals(object other) => other is BoneWeight b && Equals(b);
         public override int GetHashCode() => m_BoneIndex0.GetHashCode() ^ (m_BoneIndex1.GetHashCode() << 2) ^ (m_BoneIndex2.GetHashCode() >> 2) ^ (m_BoneIndex3.GetHashCode() >> 1) ^ m_Weight0.GetHashCode();
-        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
-        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
     public sealed class Mesh : Object
@@ -74,8 +68,6 @@ namespace UnityEngine
         private BlendShape[] m_BlendShapes = new BlendShape[0];
         private Bounds m_Bounds;
         private bool m_Readable = true;
-        /// <summary>The MeshFilter whose .mesh copy this is (Unity makes that copy once per filter).</summary>
-        internal Component m_InstanceOwner;
 
         public Mesh()
         {
@@ -167,29 +159,8 @@ namespace UnityEngine
             set { var a = value ?? new Color[0]; if (Fits(a.Length, "colors")) m_Colors = (Color[])a.Clone(); }
         }
 
-        public Color32[] colors32
-        {
-            get
-            {
-                CheckReadable("colors32");
-                var r = new Color32[m_Colors.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = m_Colors[i];
-                return r;
-            }
-            set
-            {
-                var a = value ?? new Color32[0];
-                if (!Fits(a.Length, "colors32")) return;
-                var c = new Color[a.Length];
-                for (int i = 0; i < a.Length; i++) c[i] = a[i];
-                m_Colors = c;
-            }
-        }
-
         public Vector2[] uv { get => GetUV2(0); set => SetUV(0, ToV4(value), 2); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV(1, ToV4(value), 2); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV(2, ToV4(value), 2); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV(3, ToV4(value), 2); }
 
         private Vector2[] GetUV2(int channel)
         {
@@ -209,14 +180,6 @@ namespace UnityEngine
             return r;
         }
 
-        private static Vector4[] ToV4(IList<Vector3> a)
-        {
-            if (a == null) return null;
-            var r = new Vector4[a.Count];
-            for (int i = 0; i < r.Length; i++) r[i] = new Vector4(a[i].x, a[i].y, a[i].z, 0f);
-            return r;
-        }
-
         private void SetUV(int channel, Vector4[] a, int dim)
         {
             if (channel < 0 || channel > 7) throw new ArgumentOutOfRangeException(nameof(channel), "The uv index is invalid. Must be in the range 0 to 7.");
@@ -232,10 +195,6 @@ namespace UnityEngine
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, ToV4(uvs), 2);
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, ToV4(uvs), 2);
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, ToV4(uvs), 3);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, ToV4(uvs), 3);
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs?.ToArray(), 4);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, (Vector4[])uvs?.Clone(), 4);
 
         public void GetUVs(int channel, List<Vector2> uvs)
         {
@@ -246,34 +205,10 @@ namespace UnityEngine
             if (a != null) foreach (Vector4 v in a) uvs.Add(new Vector2(v.x, v.y));
         }
 
-        public void GetUVs(int channel, List<Vector3> uvs)
-        {
-            if (uvs == null) throw new ArgumentNullException(nameof(uvs));
-            uvs.Clear();
-            CheckReadable("uv");
-            Vector4[] a = m_UVs[channel];
-            if (a != null) foreach (Vector4 v in a) uvs.Add(new Vector3(v.x, v.y, v.z));
-        }
-
-        public void GetUVs(int channel, List<Vector4> uvs)
-        {
-            if (uvs == null) throw new ArgumentNullException(nameof(uvs));
-            uvs.Clear();
-            CheckReadable("uv");
-            Vector4[] a = m_UVs[channel];
-            if (a != null) uvs.AddRange(a);
-        }
-
         public void SetVertices(List<Vector3> inVertices) => SetVertexArray(inVertices?.ToArray());
-        public void SetVertices(Vector3[] inVertices) => SetVertexArray(inVertices);
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
 
         public BoneWeight[] boneWeights
         {
@@ -354,17 +289,6 @@ namespace UnityEngine
             return m_Topologies[submesh] == MeshTopology.Triangles ? (int[])m_SubMeshes[submesh].Clone() : new int[0];
         }
 
-        public int[] GetIndices(int submesh)
-        {
-            CheckReadable("indices");
-            if (submesh < 0 || submesh >= m_SubMeshes.Length)
-            {
-                Debug.LogError("Failed getting indices. Submesh index is out of bounds.");
-                return new int[0];
-            }
-            return (int[])m_SubMeshes[submesh].Clone();
-        }
-
         public uint GetIndexCount(int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Length) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
@@ -372,12 +296,7 @@ namespace UnityEngine
         }
 
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, true, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
         {
@@ -406,22 +325,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < m_BlendShapes.Length; i++) if (m_BlendShapes[i].Name == blendShapeName) return i;
             return -1;
-        }
-
-        public string GetBlendShapeName(int shapeIndex) => Shape(shapeIndex).Name;
-        public int GetBlendShapeFrameCount(int shapeIndex) => Shape(shapeIndex).Weights.Length;
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => Shape(shapeIndex).Weights[frameIndex];
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            BlendShape s = Shape(shapeIndex);
-            if (frameIndex < 0 || frameIndex >= s.Weights.Length) throw new ArgumentException("Frame index out of range.");
-            int n = m_Vertices.Length;
-            if ((deltaVertices != null && deltaVertices.Length < n) || (deltaNormals != null && deltaNormals.Length < n) || (deltaTangents != null && deltaTangents.Length < n))
-                throw new ArgumentException("Size of the delta arrays must be at least vertexCount.");
-            if (deltaVertices != null) Array.Copy(s.DV[frameIndex], deltaVertices, n);
-            if (deltaNormals != null) Array.Copy(s.DN[frameIndex], deltaNormals, n);
-            if (deltaTangents != null) Array.Copy(s.DT[frameIndex], deltaTangents, n);
         }
 
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
@@ -453,14 +356,6 @@ namespace UnityEngine
             if (a != null) Array.Copy(a, r, a.Length);
             r[r.Length - 1] = x;
             return r;
-        }
-
-        public void ClearBlendShapes() => m_BlendShapes = new BlendShape[0];
-
-        private BlendShape Shape(int i)
-        {
-            if (i < 0 || i >= m_BlendShapes.Length) throw new ArgumentException("Blend shape index out of range.");
-            return m_BlendShapes[i];
         }
 
         /// <summary>
@@ -566,16 +461,6 @@ namespace UnityEngine
                 result[i] = new Vector4(t.x, t.y, t.z, w);
             }
             m_Tangents = result;
-        }
-
-        public void MarkDynamic()
-        {
-        }
-
-        /// <summary>Uploads to the (absent) GPU; with markNoLongerReadable the CPU copy is no longer readable.</summary>
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) m_Readable = false;
         }
 
         public void Clear() => Clear(true);

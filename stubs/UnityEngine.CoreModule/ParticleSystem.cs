@@ -15,36 +15,23 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
-        Cone = 4,
-        Box = 5,
-        Circle = 10,
-        Edge = 12
+        Cone = 4
     }
 
     public enum ParticleSystemRenderMode
     {
-        Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Billboard = 0
     }
 
     public enum ParticleSystemForceFieldShape
     {
-        Sphere = 0,
-        Hemisphere = 1,
-        Cylinder = 2,
-        Box = 3
+        Sphere = 0
     }
 
     public struct GradientColorKey
@@ -97,9 +84,7 @@ namespace UnityEngine
         private MinMaxGradient m_StartColor = Color.white;
         private ParticleSystemSimulationSpace m_SimulationSpace;
         private int m_MaxParticles = 1000;
-        private bool m_EmissionEnabled = true;
         private MinMaxCurve m_RateOverTime = 10f;
-        private bool m_ShapeEnabled = true;
         private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         private float m_Radius = 1f;
         private bool m_ColorEnabled;
@@ -144,7 +129,6 @@ namespace UnityEngine
             }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct MainModule
@@ -169,7 +153,6 @@ namespace UnityEngine
             private readonly ParticleSystem m_System;
             internal EmissionModule(ParticleSystem system) { m_System = system; }
 
-            public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value; }
         }
 
@@ -178,7 +161,6 @@ namespace UnityEngine
             private readonly ParticleSystem m_System;
             internal ShapeModule(ParticleSystem system) { m_System = system; }
 
-            public bool enabled { get => m_System.m_ShapeEnabled; set => m_System.m_ShapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => m_System.m_ShapeType; set => m_System.m_ShapeType = value; }
             public float radius { get => m_System.m_Radius; set => m_System.m_Radius = value; }
         }
@@ -226,7 +208,7 @@ namespace UnityEngine
                 float life = Mathf.Max(0f, m_StartLifetime.m_Max);
                 if (m_Emitting)
                 {
-                    float rate = m_EmissionEnabled ? Mathf.Max(0f, m_RateOverTime.m_Max) : 0f;
+                    float rate = Mathf.Max(0f, m_RateOverTime.m_Max);
                     float t = Mathf.Min(Time.time - m_PlayStart, life);
                     return Mathf.Min(m_MaxParticles, m_CountAtStop + Mathf.FloorToInt(rate * t));
                 }

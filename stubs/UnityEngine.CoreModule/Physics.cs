@@ -7,8 +7,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public struct Ray
@@ -107,7 +106,6 @@ namespace UnityEngine
         }
 
         public Vector3 linearVelocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public static class Physics

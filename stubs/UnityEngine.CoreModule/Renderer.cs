@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Renderer, MeshRenderer, MeshFilter, SkinnedMeshRenderer,
-// MaterialPropertyBlock, SkinQuality, QualitySettings' skin weights and
+// SkinQuality, QualitySettings' skin weights and
 // UnityEngine.Rendering.ShadowCastingMode. Nothing is drawn: renderers keep their materials
-// (instancing them on .material/.materials as Unity does) and bounds, and
+// (instancing them on .materials as Unity does) and bounds, and
 // SkinnedMeshRenderer.BakeMesh does real linear blend skinning (blend shapes first, then the bones'
 // localToWorldMatrix times the bind poses, into the renderer's own space).
 using System;
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -13,9 +12,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 }
 
@@ -23,19 +20,13 @@ namespace UnityEngine
 {
     public enum SkinQuality
     {
-        Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
-        Bone4 = 4
+        Auto = 0
     }
 
     public enum SkinWeights
     {
         None = 0,
-        OneBone = 1,
-        TwoBones = 2,
-        FourBones = 4,
-        Unlimited = 255
+        FourBones = 4
     }
 
     public static class QualitySettings
@@ -44,34 +35,10 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
-    /// <summary>Per-renderer property overrides (kept, not drawn).</summary>
-    public sealed class MaterialPropertyBlock
-    {
-        internal Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-        internal Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
-        internal Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
-
-        public void Clear() { m_Floats.Clear(); m_Vectors.Clear(); m_Textures.Clear(); }
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public void SetColor(string name, Color value) => m_Vectors[name] = value;
-        public void SetTexture(string name, Texture value) => m_Textures[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float f) ? f : 0f;
-        public Color GetColor(string name) => m_Vectors.TryGetValue(name, out Vector4 v) ? (Color)v : default(Color);
-        public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out Texture t) ? t : null;
-
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            m_Floats = new Dictionary<string, float>(other.m_Floats);
-            m_Vectors = new Dictionary<string, Vector4>(other.m_Vectors);
-            m_Textures = new Dictionary<string, Texture>(other.m_Textures);
-        }
-    }
-
     public class Renderer : Component
     {
         private bool m_Enabled = true;
         private Material[] m_Materials = new Material[0];
-        private MaterialPropertyBlock m_PropertyBlock;
         private bool m_HasLocalBounds;
         private Bounds m_LocalBounds;
 
@@ -102,18 +69,6 @@ namespace UnityEngine
             set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        /// <summary>The first material as this renderer's own copy (made on first use, as Unity does).</summary>
-        public Material material
-        {
-            get
-            {
-                if (m_Materials.Length == 0 || m_Materials[0] == null) return null;
-                if (!ReferenceEquals(m_Materials[0].m_InstanceOwner, this)) sharedMaterial = Instance(m_Materials[0]);
-                return m_Materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-
         /// <summary>All materials as this renderer's own copies, named "&lt;name&gt; (Instance)".</summary>
         public Material[] materials
         {
@@ -135,20 +90,6 @@ namespace UnityEngine
             var copy = new Material(shared) { name = shared.name + " (Instance)" };
             copy.m_InstanceOwner = this;
             return copy;
-        }
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) { m_PropertyBlock = null; return; }
-            m_PropertyBlock = new MaterialPropertyBlock();
-            m_PropertyBlock.CopyFrom(properties);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            dest.Clear();
-            if (m_PropertyBlock != null) dest.CopyFrom(m_PropertyBlock);
         }
 
         /// <summary>Bounds in the space of BoundsSpace (the renderer's own, or a skinned renderer's root bone).</summary>
@@ -183,25 +124,6 @@ namespace UnityEngine
         public Mesh sharedMesh
         {
             get => m_Mesh;
-            set => m_Mesh = value;
-        }
-
-        /// <summary>The mesh as this filter's own copy (made on first use, as Unity does).</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) return null;
-                if (!ReferenceEquals(m_Mesh.m_InstanceOwner, this))
-                {
-                    string n = m_Mesh.name;
-                    Mesh copy = Object.Instantiate(m_Mesh);
-                    copy.name = n + " Instance";
-                    copy.m_InstanceOwner = this;
-                    m_Mesh = copy;
-                }
-                return m_Mesh;
-            }
             set => m_Mesh = value;
         }
     }

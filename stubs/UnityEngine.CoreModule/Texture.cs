@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Sprite and their enums. Textures
-// keep their pixels (8 bits a channel, row 0 at the bottom as in Unity): Get/SetPixels, Apply,
+// keep their pixels (8 bits a channel, row 0 at the bottom as in Unity): SetPixels, Get/SetPixels32, Apply,
 // ReadPixels from the active RenderTexture, readability. A RenderTexture holds pixels that a camera
 // render clears to its background colour (nothing is drawn).
 using System;
@@ -12,7 +12,6 @@ namespace UnityEngine
         ARGB32 = 5,
         RGB24 = 3,
         RGBA32 = 4,
-        BGRA32 = 14,
         DXT1 = 10,
         DXT5 = 12
     }
@@ -20,9 +19,7 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum FilterMode
@@ -35,10 +32,7 @@ namespace UnityEngine
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11
+        Default = 7
     }
 
     public class Texture : Object
@@ -48,7 +42,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public virtual bool isReadable => false;
     }
 
     public sealed class Texture2D : Texture
@@ -83,7 +76,6 @@ namespace UnityEngine
         public override int width => m_Width;
         public override int height => m_Height;
         public TextureFormat format => m_Format;
-        public override bool isReadable => m_Readable;
         public int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
 
         /// <summary>A 4x4 white texture shared by all callers.</summary>
@@ -102,8 +94,6 @@ namespace UnityEngine
                 return s_White;
             }
         }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_MipChain);
 
         /// <summary>New size and format; the pixels start out clear.</summary>
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
@@ -127,33 +117,6 @@ namespace UnityEngine
             if (m_Format == TextureFormat.RGB24 || m_Format == TextureFormat.DXT1) c.a = 255;
             else if (m_Format == TextureFormat.Alpha8) { c.r = 255; c.g = 255; c.b = 255; }
             return c;
-        }
-
-        private int Wrap(int v, int size)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) return ((v % size) + size) % size;
-            return v < 0 ? 0 : v >= size ? size - 1 : v;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = Store(color);
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
         }
 
         public Color32[] GetPixels32()
@@ -247,27 +210,11 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            var rt = new RenderTexture(width, height, depthBuffer, format);
-            rt.Create();
-            return rt;
-        }
-
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp == null) return;
-            temp.Release();
-            if (active == temp) active = null;
-        }
-
         public bool Create()
         {
             if (m_Pixels == null) m_Pixels = new Color32[m_Width * m_Height];
             return true;
         }
-
-        public void Release() => m_Pixels = null;
 
         internal void Clear(Color c)
         {

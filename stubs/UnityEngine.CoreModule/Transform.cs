@@ -163,8 +163,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (!(parent is null) && parent.m_Destroyed) parent = null;

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         /// <summary>
         /// Decodes a PNG or JPG (or another format stb reads) into tex: new size, PNG as ARGB32 and
         /// JPG as RGB24 as Unity does, pixels uploaded; markNonReadable then drops the CPU copy.
@@ -54,8 +52,6 @@ namespace UnityEngine
                 return ms.ToArray();
             }
         }
-
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
 
         /// <summary>The texture as JPG at quality 1..100 (alpha dropped).</summary>
         public static byte[] EncodeToJPG(this Texture2D tex, int quality)

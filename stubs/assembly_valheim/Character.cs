@@ -10,7 +10,6 @@ public class Character : MonoBehaviour
     private static readonly List<Character> s_characters = new List<Character>();
     private static uint s_nextId = 1;
 
-    public string m_name = "";
     /// <summary>Maximum health of a creature (players get theirs from food).</summary>
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;

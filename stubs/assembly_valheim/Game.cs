@@ -104,8 +104,6 @@ public class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public PlayerProfile GetPlayerProfile() => m_profile;
-
     /// <summary>Puts the profile's character into the world on the ground at the point and makes it the local player.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
@@ -193,7 +191,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 

@@ -41,16 +41,11 @@ public struct ZDOID : IEquatable<ZDOID>
         m_id = id;
     }
 
-    public long UserID => m_userID;
-    public uint ID => m_id;
-
     public bool IsNone() => m_userID == 0L && m_id == 0U;
 
     public bool Equals(ZDOID other) => m_userID == other.m_userID && m_id == other.m_id;
     public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
     public override int GetHashCode() => m_userID.GetHashCode() ^ (int)m_id;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => m_userID + ":" + m_id;
 }
 

@@ -42,7 +42,6 @@ public class Inventory
             item.m_dropPrefab = prefab;
             item.m_stack = Mathf.Min(left, Mathf.Max(1, shared.m_maxStackSize));
             item.m_quality = 1;
-            item.m_durability = item.GetMaxDurability();
             item.m_equipped = false;
             item.m_gridPos = slot;
             m_inventory.Add(item);
@@ -62,29 +61,13 @@ public class Inventory
         item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
         item.m_quality = quality;
         item.m_variant = variant;
-        item.m_durability = item.GetMaxDurability();
         item.m_equipped = false;
         item.m_gridPos = slot;
         m_inventory.Add(item);
         return item;
     }
 
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null || m_inventory.Contains(item) || !FindEmptySlot(out Vector2i slot)) return false;
-        item.m_gridPos = slot;
-        m_inventory.Add(item);
-        return true;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
-
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (ItemDrop.ItemData it in m_inventory) w += it.GetWeight();
-        return w;
-    }
 
     // Row by row, the first cell no item holds.
     private bool FindEmptySlot(out Vector2i slot)

@@ -51,7 +51,6 @@ public class ItemDrop : MonoBehaviour
             public float m_armorPerLevel = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public bool m_useDurability;
             public float m_movementModifier;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             /// <summary>Weapons: the damage of a hit.</summary>
@@ -69,7 +68,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
         public bool m_equipped;
@@ -85,12 +83,6 @@ public class ItemDrop : MonoBehaviour
         public float GetArmor() => GetArmor(m_quality);
 
         public float GetArmor(int quality) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
-
-        public float GetMaxDurability() => GetMaxDurability(m_quality);
-
-        public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-
-        public float GetWeight() => m_shared.m_weight * m_stack;
 
         public bool IsWeapon()
         {

@@ -9,8 +9,6 @@ using UnityEngine;
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
@@ -38,7 +36,6 @@ public class Piece : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class ObjectDB : MonoBehaviour

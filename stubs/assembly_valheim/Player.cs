@@ -10,15 +10,6 @@ using UnityEngine;
 
 public class Player : Humanoid
 {
-    public class Food
-    {
-        public string m_name = "";
-        public float m_time;
-        public float m_health;
-        public float m_stamina;
-        public float m_eitr;
-    }
-
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 
@@ -31,7 +22,6 @@ public class Player : Humanoid
     /// <summary>Stamina spent per second of running.</summary>
     public float m_runStaminaDrain = 10f;
 
-    private readonly List<Food> m_foods = new List<Food>();
     private float m_stamina;
     private float m_maxStamina;
     private float m_eitr;
@@ -57,7 +47,7 @@ public class Player : Humanoid
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
         m_zanim = GetComponent<ZSyncAnimation>();
-        UpdateFood(0f);
+        UpdateFood();
         SetHealth(GetMaxHealth());
         m_stamina = m_maxStamina;
         m_eitr = m_maxEitr;
@@ -77,7 +67,7 @@ public class Player : Humanoid
         if (IsDead()) return;
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
-        UpdateFood(dt);
+        UpdateFood();
         UpdateStats(dt);
         if (m_zanim != null) m_zanim.SetBool("crouching", IsCrouching());
     }
@@ -98,29 +88,18 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public override Skills GetSkills() => m_skills;
 
-    /// <summary>The maximum health, stamina and eitr the eaten foods give, on top of the base.</summary>
+    /// <summary>The maximum health, stamina and eitr from food: the base, as nothing is eaten here.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_baseHP;
         stamina = m_baseStamina;
         eitr = 0f;
-        foreach (Food food in m_foods)
-        {
-            hp += food.m_health;
-            stamina += food.m_stamina;
-            eitr += food.m_eitr;
-        }
     }
 
-    // Foods wear off; the maxima follow the food totals.
-    private void UpdateFood(float dt)
+    // The maxima follow the food totals.
+    private void UpdateFood()
     {
-        foreach (Food food in m_foods.ToArray())
-        {
-            food.m_time -= dt;
-            if (food.m_time <= 0f) m_foods.Remove(food);
-        }
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
         SetMaxHealth(hp);
         m_maxStamina = stamina;
@@ -194,8 +173,6 @@ public class Player : Humanoid
     {
         m_ghostMode = ghostmode;
     }
-
-    public bool InGhostMode() => m_ghostMode;
 
     /// <summary>Moves the player after a short wait (longer for a distant teleport); false while one is under way.</summary>
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

@@ -33,13 +33,7 @@ public class Skills : MonoBehaviour
 
     public class Skill
     {
-        public SkillType m_type;
         public float m_level;
-
-        public Skill(SkillType type)
-        {
-            m_type = type;
-        }
     }
 
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
@@ -63,7 +57,7 @@ public class Skills : MonoBehaviour
     {
         if (!m_skillData.TryGetValue(skillType, out Skill skill))
         {
-            skill = new Skill(skillType);
+            skill = new Skill();
             m_skillData[skillType] = skill;
         }
         return skill;

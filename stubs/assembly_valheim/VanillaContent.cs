@@ -242,7 +242,6 @@ internal static class VanillaContent
         {
             GameObject go = Prefab(station);
             CraftingStation cs = go.AddComponent<CraftingStation>();
-            cs.m_name = "$" + (station.StartsWith("piece_") ? station : "piece_" + station);
             s_stations[station] = cs;
         }
 
@@ -302,9 +301,6 @@ internal static class VanillaContent
     }
 
     private static ItemDrop ItemByName(string id) => s_items.Find(g => g.name == id).GetComponent<ItemDrop>();
-
-    /// <summary>The upgrade idol of each tier, by the tier's material.</summary>
-    private static readonly Dictionary<string, string> IdolOf = new Dictionary<string, string>();
 
     private static void AddMaterials()
     {
@@ -389,7 +385,6 @@ internal static class VanillaContent
             s.m_maxQuality = 4;
             s.m_maxDurability = d.Type == S ? 500f : 1000f;
             s.m_durabilityPerLevel = 200f;
-            s.m_useDurability = true;
             s.m_movementModifier = d.Move;
             if (d.Resist.HasValue)
                 s.m_damageModifiers.Add(new HitData.DamageModPair { m_type = d.Resist.Value, m_modifier = HitData.DamageModifier.Resistant });
@@ -537,7 +532,6 @@ internal static class VanillaContent
         ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
         s.m_maxQuality = 4;
         s.m_maxDurability = 100f;
-        s.m_useDurability = true;
         s.m_damages = damage;
         s.m_attackStamina = stamina;
         MeshBuilder mb = new MeshBuilder();
@@ -641,10 +635,8 @@ internal static class VanillaContent
         animator.runtimeAnimatorController = new RuntimeAnimatorController(PoseClip("idle", false, paths), PoseClip("crouch", true, paths));
 
         Player player = root.AddComponent<Player>();
-        player.m_name = "Human";
         player.m_health = 25f;
         VisEquipment vis = root.AddComponent<VisEquipment>();
-        vis.m_isPlayer = true;
         vis.m_bodyModel = body;
         vis.m_models = new[] { new VisEquipment.PlayerModel { m_mesh = bodyMesh, m_baseMaterial = skin } };
         vis.m_helmet = Joint("Helmet_attach", "Head", Vector3.zero);
@@ -714,7 +706,6 @@ internal static class VanillaContent
         col.radius = 0.4f;
         col.height = 1.6f;
         Character c = root.AddComponent<Character>();
-        c.m_name = "$enemy_greydwarf";
         c.m_health = 40f;
         return root;
     }

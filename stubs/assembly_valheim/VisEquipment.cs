@@ -19,7 +19,6 @@ public class VisEquipment : MonoBehaviour
         public Material m_baseMaterial;
     }
 
-    public bool m_isPlayer;
     /// <summary>The character's skinned body; armor is bound to its bones.</summary>
     public SkinnedMeshRenderer m_bodyModel;
     public PlayerModel[] m_models = new PlayerModel[0];

@@ -1,5 +1,5 @@
 // Stand-in for the game's world pieces: the terrain generator (WorldGenerator, Heightmap biomes),
-// the zone system (ground height, water level), the environment manager (time of day, wind),
+// the zone system (ground height, water level), the environment manager (debug time of day, wind),
 // grass (ClutterSystem) and the Wisplight's mist clearer (Demister).
 using UnityEngine;
 
@@ -96,8 +96,6 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
 
-    /// <summary>Seconds in one day.</summary>
-    public long m_dayLengthSec = 1200L;
     /// <summary>Wind direction turns once round in this many seconds.</summary>
     public float m_windPeriod = 600f;
 
@@ -113,13 +111,6 @@ public class EnvMan : MonoBehaviour
     private void OnDestroy()
     {
         if (instance == this) instance = null;
-    }
-
-    /// <summary>0 at midnight, 0.5 at noon; the debug time when it is fixed.</summary>
-    public float GetDayFraction()
-    {
-        if (m_debugTimeOfDay) return m_debugTime;
-        return Time.time / m_dayLengthSec % 1f;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -6,17 +6,8 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         /// <summary>The nearest acceptable value to the one given.</summary>
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
 
         /// <summary>The comment line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
@@ -27,7 +18,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
             if (minValue == null) throw new ArgumentNullException(nameof(minValue));
@@ -43,8 +34,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx.Configuration.ConfigEntryBase and ConfigEntry<T>: one bound setting, its
-// value kept within its acceptable values; a change raises SettingChanged and tells the file.
+// value kept within its acceptable values; a change tells the file.
 using System;
 
 namespace BepInEx.Configuration
@@ -52,8 +52,6 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public event EventHandler SettingChanged;
-
         private T _typedValue;
 
         public T Value
@@ -64,7 +62,6 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }

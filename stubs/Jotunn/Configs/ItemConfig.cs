@@ -35,8 +35,6 @@ namespace Jotunn.Configs
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + item.name;
             recipe.m_item = item;
-            recipe.m_amount = 1;
-            recipe.m_enabled = true;
             recipe.m_minStationLevel = MinStationLevel;
             return new CustomRecipe(recipe, CraftingStation, Requirements);
         }
