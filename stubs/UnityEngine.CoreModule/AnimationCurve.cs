@@ -31,7 +31,6 @@ namespace UnityEngine
         public float time
         {
             get => m_Time;
-            set => m_Time = value;
         }
 
         public float value
@@ -43,13 +42,11 @@ namespace UnityEngine
         public float inTangent
         {
             get => m_InTangent;
-            set => m_InTangent = value;
         }
 
         public float outTangent
         {
             get => m_OutTangent;
-            set => m_OutTangent = value;
         }
     }
 

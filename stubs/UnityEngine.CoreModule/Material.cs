@@ -123,7 +123,7 @@ namespace UnityEngine
         private Dictionary<string, Vector4> m_TextureST = new Dictionary<string, Vector4>();
         private HashSet<string> m_Keywords = new HashSet<string>();
         private int m_RenderQueue = -1;
-        /// <summary>The renderer whose .material copy this is (Unity makes that copy once per renderer).</summary>
+        /// <summary>The renderer whose .materials copy this is (Unity makes that copy once per renderer).</summary>
         internal Renderer m_InstanceOwner;
 
         /// <summary>For Object.Instantiate, which fills in every field.</summary>

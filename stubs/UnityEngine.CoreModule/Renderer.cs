@@ -31,7 +31,7 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
+        public static SkinWeights skinWeights { get; } = SkinWeights.FourBones;
         public static int vSyncCount { get; set; } = 1;
     }
 
@@ -144,7 +144,7 @@ namespace UnityEngine
         private Transform m_RootBone;
         private float[] m_BlendShapeWeights = new float[0];
 
-        public SkinQuality quality { get; set; } = SkinQuality.Auto;
+        public SkinQuality quality { get; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
 
         public Mesh sharedMesh

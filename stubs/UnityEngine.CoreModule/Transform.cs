@@ -160,7 +160,6 @@ namespace UnityEngine
         public Transform parent
         {
             get => m_Parent;
-            set => SetParent(value, true);
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)

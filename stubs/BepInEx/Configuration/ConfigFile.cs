@@ -26,7 +26,7 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
 
         /// <summary>Write the file each time a setting is bound or changed.</summary>
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
