@@ -26,9 +26,6 @@ namespace UnityEngine
     public enum MaterialGlobalIlluminationFlags
     {
         None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        AnyEmissive = 3,
         EmissiveIsBlack = 4
     }
 
@@ -51,7 +48,6 @@ namespace UnityEngine
         };
 
         private static Dictionary<string, Shader> s_Shaders;
-        private static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>();
 
         private string[] m_Names;
         private ShaderPropertyType[] m_Types;
@@ -97,16 +93,6 @@ namespace UnityEngine
             return new Shader { name = name, renderQueue = queue, m_Names = names.ToArray(), m_Types = types.ToArray(), m_Defaults = defaults.ToArray() };
         }
 
-        public static int PropertyToID(string name)
-        {
-            if (!s_PropertyIds.TryGetValue(name, out int id))
-            {
-                id = s_PropertyIds.Count + 1;
-                s_PropertyIds[name] = id;
-            }
-            return id;
-        }
-
         public int GetPropertyCount() => m_Names.Length;
         public string GetPropertyName(int propertyIndex) => m_Names[Check(propertyIndex)];
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Types[Check(propertyIndex)];
@@ -137,7 +123,7 @@ namespace UnityEngine
         private Dictionary<string, Vector4> m_TextureST = new Dictionary<string, Vector4>();
         private HashSet<string> m_Keywords = new HashSet<string>();
         private int m_RenderQueue = -1;
-        /// <summary>The renderer whose .material copy this is (Unity makes that copy once per renderer).</summary>
+        /// <summary>The renderer whose .materials copy this is (Unity makes that copy once per renderer).</summary>
         internal Renderer m_InstanceOwner;
 
         /// <summary>For Object.Instantiate, which fills in every field.</summary>
@@ -227,13 +213,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-
-        public string[] shaderKeywords
-        {
-            get { var k = new string[m_Keywords.Count]; m_Keywords.CopyTo(k); return k; }
-            set => m_Keywords = new HashSet<string>(value ?? new string[0]);
-        }
 
         /// <summary>Takes every value and keyword of mat (the shader stays).</summary>
         public void CopyPropertiesFromMaterial(Material mat)

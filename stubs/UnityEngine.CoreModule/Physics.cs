@@ -7,8 +7,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public struct Ray
@@ -76,7 +75,7 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
+        public Vector3 center { get; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
 
         internal override Bounds LocalBounds() => new Bounds(center, Vector3.one * (radius * 2f));
@@ -107,7 +106,6 @@ namespace UnityEngine
         }
 
         public Vector3 linearVelocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public static class Physics

@@ -160,10 +160,7 @@ namespace UnityEngine
         public Transform parent
         {
             get => m_Parent;
-            set => SetParent(value, true);
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
