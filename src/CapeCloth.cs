@@ -85,15 +85,7 @@ namespace ArmorSet
                 // "Cape cloth physics (experimental)": a Unity Cloth in place of the game cloth
                 // and the spring chains. CapeClothSetup's depth, ramp and swing stay negative, so
                 // it takes the cape settings.
-                CapsuleCollider[] colliders = FindGameColliders(vis);
-                string source = colliders.Length > 0 ? "the game's cloth capsules" : "body capsules";
-                cloth = smr.gameObject.AddComponent<Cloth>();
-                cloth.capsuleColliders = colliders.Length > 0 ? colliders : BodyColliders(smr, "Cape");
-                CapeClothSetup setup = smr.gameObject.AddComponent<CapeClothSetup>();
-                setup.Cloth = cloth;
-                setup.Smr = smr;
-                setup.ColliderCount = cloth.capsuleColliders.Length;
-                setup.ColliderSource = source;
+                AddCloth(smr, vis, "Cape");
             }
             else if (Plugin.CapePhysics)
             {
@@ -122,6 +114,29 @@ namespace ArmorSet
             }
             // Written back so the renderer uses the edited array.
             r.materials = materials;
+        }
+
+        /// <summary>
+        /// Gives the renderer a Unity Cloth on the game's cloth capsules, or on body capsules under
+        /// the tag when the game has none, and the CapeClothSetup that tunes it.
+        /// </summary>
+        internal static CapeClothSetup AddCloth(SkinnedMeshRenderer smr, VisEquipment vis, string tag)
+        {
+            CapsuleCollider[] colliders = FindGameColliders(vis);
+            string source = "the game's cloth capsules";
+            if (colliders.Length == 0)
+            {
+                colliders = BodyColliders(smr, tag);
+                source = "body capsules";
+            }
+            Cloth cloth = smr.gameObject.AddComponent<Cloth>();
+            cloth.capsuleColliders = colliders;
+            CapeClothSetup setup = smr.gameObject.AddComponent<CapeClothSetup>();
+            setup.Cloth = cloth;
+            setup.Smr = smr;
+            setup.ColliderCount = colliders.Length;
+            setup.ColliderSource = source;
+            return setup;
         }
 
         internal static CapsuleCollider[] FindGameColliders(VisEquipment vis)

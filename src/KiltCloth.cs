@@ -81,26 +81,13 @@ namespace ArmorSet
                 // draw both sides.
                 if (!Plugin.DoubleSided) CapeCloth.TwoSided(c);
                 smr.sharedMesh = split.Main;
-                Cloth cloth = child.AddComponent<Cloth>();
-                CapsuleCollider[] colliders = CapeCloth.FindGameColliders(vis);
-                string source = "the game's cloth capsules";
-                if (colliders.Length == 0)
-                {
-                    colliders = CapeCloth.BodyColliders(c, "Kilt");
-                    source = "body capsules";
-                }
-                cloth.capsuleColliders = colliders;
-                CapeClothSetup setup = child.AddComponent<CapeClothSetup>();
-                setup.Cloth = cloth;
-                setup.Smr = c;
-                setup.ColliderCount = colliders.Length;
-                setup.ColliderSource = source;
+                CapeClothSetup setup = CapeCloth.AddCloth(c, vis, "Kilt");
                 setup.Label = "Kilt";
                 setup.PinBone = "Hips";
                 setup.PinnedDepth = Plugin.KiltPinnedDepth;
                 setup.RampLength = Plugin.KiltRampLength;
                 setup.Swing = Plugin.KiltSwing;
-                Plugin.Log.LogInfo("Kilt cloth: " + src.name + ": " + split.Flap + " flap triangles simulated as cloth (" + colliders.Length + " colliders, " + source + ").");
+                Plugin.Log.LogInfo("Kilt cloth: " + src.name + ": " + split.Flap + " flap triangles simulated as cloth (" + setup.ColliderCount + " colliders, " + setup.ColliderSource + ").");
             }
             catch (Exception ex)
             {
