@@ -818,7 +818,7 @@ namespace ArmorSet
             for (var i = 0; i < total; i++)
             {
                 _rest[i] = bind.MultiplyPoint3x4(Rig.Joints[i]);
-                if (follow)
+                if (follow && RowT[i % per] != null)
                 {
                     var row = i % per;
                     var rm = RowT[row].localToWorldMatrix * Rig.RowBind[row];

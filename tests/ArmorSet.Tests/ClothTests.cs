@@ -111,6 +111,17 @@ namespace ArmorSet.Tests
                 Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude > 0.1f, "the hem lags the turn");
                 Boot.Frames(90);
                 Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude < 0.02f, "the hem settles back");
+
+                // Without its hips bone the lowest row rides the chest, and the chains still hang
+                // when the body lies on its side.
+                Transform[] rows = sim.RowT;
+                sim.RowT = (Transform[])rows.Clone();
+                sim.RowT[CapeSpring.Segs] = null;
+                Vector3 settled = p.transform.InverseTransformPoint(hem.position);
+                p.transform.rotation *= Quaternion.Euler(0f, 0f, 90f);
+                Boot.Frames(90);
+                sim.RowT = rows;
+                Assert.True((p.transform.InverseTransformPoint(hem.position) - settled).magnitude > 0.005f, "the hem hangs without a row bone");
             }
             finally
             {
