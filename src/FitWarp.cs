@@ -258,7 +258,7 @@ internal static class FitWarp
             // pieces may begin.
             int w = 32 + N * 24;
             // A table without a weight block may still carry added pieces right after the samples.
-            if (d.Length < w + 8 || d[w] != 'W' || d[w+1] != 'G' || d[w+2] != 'T' || d[w+3] != '1') { AddPieces(mesh, name, bones, d, w); return; }
+            if (d.Length < w + 8 || d[w] != 'W' || d[w+1] != 'G' || d[w+2] != 'T' || d[w+3] != '1') { AddPieces(mesh, name, bones, d, w); Tables.Remove(name); return; }
             // Next come S bone names, each stored as one length byte followed by that many ASCII
             // bytes, then eight bytes per sample.
             int S = BitConverter.ToInt32(d, w + 4); w += 8;
