@@ -25,6 +25,9 @@ namespace ArmorSet
         /// <summary>The rebuilt mesh for each source mesh; a null result is remembered as well.</summary>
         private static readonly Dictionary<Mesh, Mesh> Done = new Dictionary<Mesh, Mesh>();
 
+        /// <summary>The source mesh of each rebuilt mesh; kept across ResetDev.</summary>
+        private static readonly Dictionary<Mesh, Mesh> Origin = new Dictionary<Mesh, Mesh>();
+
         /// <summary>
         /// Linear search by bone name: null slots are skipped, the first match wins, and -1 means
         /// the bone is absent, which makes Build give up.
@@ -89,12 +92,17 @@ namespace ArmorSet
                 // check that mesh would be taken as a new source and rebuilt from itself.
                 if (Done.ContainsValue(src))
                     return; // this is our mesh already
+                Mesh orig;
+                if (Origin.TryGetValue(src, out orig))
+                    src = orig;
                 Mesh built;
                 if (!Done.TryGetValue(src, out built))
                 {
                     // If Build throws, nothing is stored, so the next call tries again.
                     built = Build(src, smr.bones);
                     Done[src] = built; // null is remembered as well: no point repeating it every sync
+                    if (built != null)
+                        Origin[built] = src;
                 }
                 if (built != null)
                     smr.sharedMesh = built;
