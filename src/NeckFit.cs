@@ -460,7 +460,7 @@ namespace ArmorSet
                 fwd -= up * Vector3.Dot(fwd, up);
                 fwd = fwd.sqrMagnitude > 1e-12f ? fwd.normalized : Vector3.zero;
                 dU = -up * (0.020f * unit);
-                dDown = (-up * 0.035f - fwd * 0.025f) * unit;
+                dDown = (-up * 0.035f + fwd * 0.025f) * unit;
                 for (int v = 0; v < sv.Length; v++)
                 {
                     if (!z[v]) continue;
