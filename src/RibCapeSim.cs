@@ -84,7 +84,7 @@ namespace ArmorSet
             float bt = 0f;
             // With the defaults 15 and 35, a 25° tilt gives bt=0.5, which eases to 0.5; the
             // divisor is kept at one degree or more.
-            if (Seg[0] != null && Seg[8] != null) { Vector3 h = Seg[8].position - Seg[0].position; float a0 = h.sqrMagnitude > 1e-8f ? Vector3.Angle(h, Vector3.up) : 0f; bt = Mathf.Clamp01((a0 - Dev.Get("ribcape.bendfrom", 15f)) / Mathf.Max(1f, Dev.Get("ribcape.bendto", 35f) - Dev.Get("ribcape.bendfrom", 15f))); bt = bt * bt * (3f - 2f * bt); }
+            if (Seg[0] != null && Seg[8] != null) { Vector3 h = Seg[0].position - Seg[8].position; float a0 = h.sqrMagnitude > 1e-8f ? Vector3.Angle(h, Vector3.up) : 0f; bt = Mathf.Clamp01((a0 - Dev.Get("ribcape.bendfrom", 15f)) / Mathf.Max(1f, Dev.Get("ribcape.bendto", 35f) - Dev.Get("ribcape.bendfrom", 15f))); bt = bt * bt * (3f - 2f * bt); }
             float g = Dev.Get("ribcape.grow", 0.15f);
             // the length over which a strip that hangs inside a capsule grows its keep-out radius in, shorter as the torso tilts.
             growNow = Mathf.Lerp(0.3f, g, bt);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using ArmorSet;
 using MagicaCloth2;
 using UnityEngine;
@@ -92,6 +93,12 @@ namespace ArmorSet.Tests
                 if (attrs[i].IsMove()) free++;
             }
             Assert.InRange(free, 40, 77);
+
+            // Upright, the torso tube keeps its narrow radius: a strip point 0.2 m behind the
+            // chest axis is left where it is.
+            MethodInfo outOfBody = typeof(RibCapeSim).GetMethod("OutOfBody", BindingFlags.Instance | BindingFlags.NonPublic);
+            Vector3 back = (spine1.position + spine2.position) * 0.5f + new Vector3(0f, 0f, -0.2f);
+            Assert.Equal(back, (Vector3)outOfBody.Invoke(sim, new object[] { back, -Vector3.forward, back, 1f }));
             Object.Destroy(root);
         }
     }
