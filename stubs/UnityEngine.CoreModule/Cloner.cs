@@ -23,7 +23,7 @@ namespace UnityEngine
             if (original is GameObject go) return CloneTree(go, parent, worldSpace, position, rotation);
             if (original is Component comp)
             {
-                GameObject copy = CloneTree(comp.gameObject, parent, worldSpace, position, rotation, out Dictionary<object, object> map);
+                CloneTree(comp.gameObject, parent, worldSpace, position, rotation, out Dictionary<object, object> map);
                 return (Object)map[comp];
             }
             Dictionary<object, object> m = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);

@@ -159,10 +159,10 @@ namespace UnityEngine
             set { var a = value ?? new Color[0]; if (Fits(a.Length, "colors")) m_Colors = (Color[])a.Clone(); }
         }
 
-        public Vector2[] uv { get => GetUV2(0); set => SetUV(0, ToV4(value), 2); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV(1, ToV4(value), 2); }
+        public Vector2[] uv { get => GetUV(0); set => SetUV(0, ToV4(value), 2); }
+        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, ToV4(value), 2); }
 
-        private Vector2[] GetUV2(int channel)
+        private Vector2[] GetUV(int channel)
         {
             CheckReadable("uv");
             Vector4[] a = m_UVs[channel];
