@@ -56,9 +56,9 @@ namespace ArmorSet.Tests
             Mesh rig = smr.sharedMesh;
             Assert.NotSame(src, rig);
             Assert.Equal(src.vertexCount, rig.vertexCount);
-            Assert.Equal(bones.Length + 20, rig.bindposes.Length);
+            Assert.Equal(bones.Length + RibCape.Strips * RibCape.Links, rig.bindposes.Length);
             Assert.Equal(rig.bindposes.Length, smr.bones.Length);
-            for (int b = 0; b < 20; b++)
+            for (int b = 0; b < RibCape.Strips * RibCape.Links; b++)
             {
                 Assert.Same(sim.Bone[b], smr.bones[bones.Length + b]);
                 Assert.Same(hips, sim.Bone[b].parent);
@@ -66,10 +66,10 @@ namespace ArmorSet.Tests
 
             // Joints run down each strip from a root row behind the shoulder blades; the strips
             // are ordered along LatL, and OutL points away from the back.
-            for (int h = 0; h < 5; h++)
+            for (int h = 0; h < RibCape.Strips; h++)
             {
                 Assert.Equal(1.4f, hips.TransformPoint(sim.D.JointL[h, 0]).y, 2);
-                for (int k = 0; k < 4; k++)
+                for (int k = 0; k < RibCape.Links; k++)
                     Assert.True(hips.TransformPoint(sim.D.JointL[h, k + 1]).y < hips.TransformPoint(sim.D.JointL[h, k]).y - 0.1f);
                 if (h > 0) Assert.True(Vector3.Dot(sim.D.JointL[h, 2] - sim.D.JointL[h - 1, 2], sim.D.LatL) > 0.05f);
             }
