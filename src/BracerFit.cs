@@ -251,12 +251,12 @@ namespace ArmorSet
                     // fraction times 12; for example, tt0 = 0.5 falls in band 6.
                     byT[Mathf.Clamp((int)(tt0 * 12f), 0, 11)].Add(d);
                 }
-                float[] rad0 = new float[12];
+                float[] bandScale = new float[12];
                 for (int t = 0; t < 12; t++)
                 {
                     // A factor of 1 means no change. A band needs at least 8 samples to get a
                     // median, so bands with few vertices are not shrunk on their own.
-                    rad0[t] = 1f;
+                    bandScale[t] = 1f;
                     if (byT[t].Count >= 8)
                     {
                         byT[t].Sort();
@@ -264,7 +264,7 @@ namespace ArmorSet
                         // The median is the upper one for even counts. For example, with warp at
                         // 0.10 unit and a band median of 0.125 unit, the factor is 0.8, which
                         // draws that band's median onto the target.
-                        if (med > warp) rad0[t] = warp / med;
+                        if (med > warp) bandScale[t] = warp / med;
                     }
                 }
                 // Each pass applies a 1-2-1 kernel and repeats the end bands. A single band at 0.8
@@ -273,9 +273,9 @@ namespace ArmorSet
                 {
                     // Each pass reads from a copy, so values changed in a pass do not feed back
                     // into the same pass.
-                    var prev = (float[])rad0.Clone();
+                    var prev = (float[])bandScale.Clone();
                     for (int t = 0; t < 12; t++)
-                        rad0[t] = (prev[Mathf.Max(0, t - 1)] + 2f * prev[t] + prev[Mathf.Min(11, t + 1)]) * 0.25f;
+                        bandScale[t] = (prev[Mathf.Max(0, t - 1)] + 2f * prev[t] + prev[Mathf.Min(11, t + 1)]) * 0.25f;
                 }
                 for (int k = 0; k < cv.Count; k++)
                 {
@@ -284,7 +284,7 @@ namespace ArmorSet
                     float pos = tt[k] * 12f - 0.5f;                   // fade at the ends
                     int fl = Mathf.Clamp(Mathf.FloorToInt(pos), 0, 11);
                     int ce = Mathf.Min(11, fl + 1);
-                    float fr = Mathf.Lerp(rad0[fl], rad0[ce], Mathf.Clamp01(pos - fl));
+                    float fr = Mathf.Lerp(bandScale[fl], bandScale[ce], Mathf.Clamp01(pos - fl));
                     // edge rises from 0 at fraction 0.08 to 1 at 0.22, and falls from 1 at 0.85 to
                     // 0 at 0.97. After the smoothstep on the next line, vertices near either joint
                     // keep their radius.
@@ -338,7 +338,7 @@ namespace ArmorSet
             if (iHips < 0 || iNeck < 0 || bw == null || bw.Length != n) return null;
             Func<int, Vector3> R = (i) => bp[i].inverse.MultiplyPoint3x4(Vector3.zero);
             float unit = (R(iNeck) - R(iHips)).magnitude / 0.698f;
-            int nsend = 0, ngpull = 0, nwide = 0;
+            int nsend = 0, nwidened = 0, npulled = 0;
 
             foreach (string side in new[] { "Left", "Right" })
             {
@@ -427,7 +427,7 @@ namespace ArmorSet
                             // limit, is pulled in by 0.010 unit.
                             float pull = Mathf.Min(r - med[bin] - blend, 0.025f * unit)    // 2.5 cm at most
                                 * Mathf.Clamp01((Dev.Get("huldr.cuffreach", 0.65f) * segLen - t) / (0.12f * segLen));
-                            delta -= pull; nwide++;
+                            delta -= pull; npulled++;
                         }
                     }
 
@@ -459,7 +459,7 @@ namespace ArmorSet
                                 // huldr.taperpull (default 0.035 unit). The check uses r + delta,
                                 // so moves from earlier steps count.
                                 delta -= Mathf.Min(r + delta - target, Dev.Get("huldr.taperpull", 0.035f) * unit);
-                                nwide++;
+                                npulled++;
                             }
                         }
                     }
@@ -482,7 +482,7 @@ namespace ArmorSet
                             // The widening grows with the current radius. With r + delta = 0.05
                             // unit, fw = 0.15 and all weights at 1, it adds 0.0075 unit.
                             float widen = (r + delta) * fw * end * midW * hugW;
-                            if (widen > 1e-6f) { delta += widen; ngpull++; }
+                            if (widen > 1e-6f) { delta += widen; nwidened++; }
                         }
                     }
 
@@ -525,7 +525,7 @@ namespace ArmorSet
 
             // When nothing changed, null is returned, and Apply caches it so the mesh is not tried
             // again.
-            if (nsend + nwide + ngpull + vsmooth == 0) return null;
+            if (nsend + npulled + nwidened + vsmooth == 0) return null;
             Mesh m = UnityEngine.Object.Instantiate(src);
             m.name = src.name;
             m.vertices = v;
@@ -570,8 +570,8 @@ namespace ArmorSet
                 }
             }
             Plugin.Log.LogInfo("Bracer fit: " + src.name + ": " + nsend + " vertices of the sleeve ends opened out at the wrists; "
-                + nwide + " jutting vertices at the elbow end of the guards drawn back"
-                + (ngpull > 0 ? "; " + ngpull + " forearm vertices widened" : "")
+                + npulled + " jutting vertices at the elbow end of the guards drawn back"
+                + (nwidened > 0 ? "; " + nwidened + " forearm vertices widened" : "")
                 + (vsmooth > 0 ? "; " + vsmooth + " guard vertices smoothed" : "") + ".");
             return m;
 
@@ -875,7 +875,7 @@ namespace ArmorSet
         {
             int n = v.Length;
             int nmoved = 0;
-            int nRings = Mathf.RoundToInt(20f);
+            int nRings = 20;
             // lA0..lA1 is the band and lSB the source ring, both on an arm scale where 0 is the
             // Arm head, 1 the ForeArm head and 2 the Hand head. lK limits the radius change, and
             // elbowAir adds a small gap to the source ring.
