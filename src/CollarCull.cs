@@ -85,12 +85,12 @@ namespace ArmorSet
         {
             if (Dev.Get("vell.funnel", 1f) <= 0f) { return; }
             Matrix4x4[] bind = m.bindposes;
-            int nI = Find(bones, "Neck"), hi2 = Find(bones, "Hips");
-            if (nI < 0 || hi2 < 0 || Mathf.Max(nI, hi2) >= bind.Length) { return; }
+            int nI = Find(bones, "Neck"), hI = Find(bones, "Hips");
+            if (nI < 0 || hI < 0 || Mathf.Max(nI, hI) >= bind.Length) { return; }
             // Bone indices line up with bind pose indices, so the inverse bind pose carries the
             // bone's origin to its rest position in mesh space.
             Vector3 neckP = bind[nI].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 hipP = bind[hi2].inverse.MultiplyPoint3x4(Vector3.zero);
+            Vector3 hipP = bind[hI].inverse.MultiplyPoint3x4(Vector3.zero);
             // fit is the neck-to-hip distance divided by a fixed 0.698, and it scales all of this
             // pass's height and radius settings.
             float fit = (neckP - hipP).magnitude / 0.698f;
@@ -112,18 +112,18 @@ namespace ArmorSet
             if (uv == null || uv.Length != v.Length) { return; }
             List<float> ratios = new List<float>();
             int[][] tris = new int[m.subMeshCount][];
-            for (int s2 = 0; s2 < tris.Length; s2++) { tris[s2] = m.GetTriangles(s2); }
-            foreach (int[] t2 in tris) { for (int i2 = 0; i2 + 2 < t2.Length; i2 += 3) { ratios.Add(Ratio(t2[i2], t2[i2 + 1], t2[i2 + 2])); } }
+            for (int s = 0; s < tris.Length; s++) { tris[s] = m.GetTriangles(s); }
+            foreach (int[] t in tris) { for (int i = 0; i + 2 < t.Length; i += 3) { ratios.Add(Ratio(t[i], t[i + 1], t[i + 2])); } }
             if (ratios.Count == 0) { return; }
             ratios.Sort();
             // The cut is a fraction of the median ratio over all triangles. With a median of 2.0
             // and the default 0.15, triangles below 0.3 are candidates.
             float cut = ratios[ratios.Count / 2] * Dev.Get("vell.funnelq", 0.15f);
             float h0 = Dev.Get("vell.funnelh0", -0.10f) * fit, h1 = Dev.Get("vell.funnelh1", 0.14f) * fit, rad = Dev.Get("vell.funnelr", 0.17f) * fit;
-            int n2 = 0;
-            for (int k2 = 0; k2 < tris.Length; k2++)
+            int dropped = 0;
+            for (int s = 0; s < tris.Length; s++)
             {
-                int[] tk = tris[k2];
+                int[] tk = tris[s];
                 List<int> kept = new List<int>(tk.Length);
                 for (int c = 0; c + 2 < tk.Length; c += 3)
                 {
@@ -131,12 +131,12 @@ namespace ArmorSet
                     // each centroid: height from h0 to h1 and radial distance under rad.
                     Vector3 ce = (v[tk[c]] + v[tk[c + 1]] + v[tk[c + 2]]) / 3f - neckP;
                     float height = Vector3.Dot(ce, up), rr = (ce - up * height).magnitude;
-                    if (height >= h0 && height <= h1 && rr < rad && Ratio(tk[c], tk[c + 1], tk[c + 2]) < cut) { n2++; continue; }
+                    if (height >= h0 && height <= h1 && rr < rad && Ratio(tk[c], tk[c + 1], tk[c + 2]) < cut) { dropped++; continue; }
                     kept.Add(tk[c]); kept.Add(tk[c + 1]); kept.Add(tk[c + 2]);
                 }
-                if (kept.Count != tk.Length) { m.SetTriangles(kept, k2); }
+                if (kept.Count != tk.Length) { m.SetTriangles(kept, s); }
             }
-            Plugin.Log.LogInfo("Vellfari funnel: " + m.name + ": " + n2 + " fan triangles inside the collar not drawn.");
+            Plugin.Log.LogInfo("Vellfari funnel: " + m.name + ": " + dropped + " fan triangles inside the collar not drawn.");
         }
 
         private static int Find(Transform[] bones, string name)
