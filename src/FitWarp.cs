@@ -130,7 +130,7 @@ internal static class FitWarp
             foreach (var v in verts) { vmin = Vector3.Min(vmin, v); vmax = Vector3.Max(vmax, v); }
             // The first value is the centre of the mesh's box, not a corner; the body's centre and
             // size below are found the same way from the header corners.
-            var mmin = (vmin + vmax) * 0.5f; var mext = vmax - vmin;        // the mesh, in its own space
+            var mcen = (vmin + vmax) * 0.5f; var mext = vmax - vmin;        // the mesh, in its own space
             var mid = (fc + mc) * 0.5f; var ext = fc - mc;                  // the body it was made on
 
             // The piece may have been turned in the modelling program. Work out which mesh axis is each body axis
@@ -174,7 +174,7 @@ internal static class FitWarp
                     int hits = 0;
                     for (int j = 0; j < verts.Length; j += P)
                     {
-                        var u = verts[j] - mmin;
+                        var u = verts[j] - mcen;
                         // Into body space: centre the vertex, reorder and flip its axes, scale,
                         // then add the body centre.
                         var p = new Vector3(sg[0] * u[cand[0]], sg[1] * u[cand[1]], sg[2] * u[cand[2]]) * s + mid;
@@ -192,7 +192,7 @@ internal static class FitWarp
             var dragged = new Vector3[verts.Length];     // how far each vertex was moved
             for (int i = 0; i < verts.Length; i++)
             {
-                var u = verts[i] - mmin;
+                var u = verts[i] - mcen;
                 var p = new Vector3(Sign[0] * u[Perm[0]], Sign[1] * u[Perm[1]], Sign[2] * u[Perm[2]]) * s + mid;
                 int row = nearest(p); rowOf[i] = row;
                 if (row < 0) { missed++; continue; }
@@ -236,7 +236,7 @@ internal static class FitWarp
             Applied.Add(name); RowOf[name] = rowOf;
             Tables[name] = d;
             // AddPieces uses this to run the mapping above in reverse.
-            Maps[name] = new Map { Perm = Perm, Sign = Sign, Scale = s, MC = mmin, FC = mid };
+            Maps[name] = new Map { Perm = Perm, Sign = Sign, Scale = s, MC = mcen, FC = mid };
             Plugin.Log.LogInfo("Refit: " + name + ": " + moved + " of " + verts.Length + " vertices moved onto the body (most " + (bigMove * 1000).ToString("F0") + " mm" +
                 (missed > 0 ? "; " + missed + " not in the table, " + stuck + " of them moved with their nearest neighbour" : "") + ").");
         }
@@ -307,16 +307,16 @@ internal static class FitWarp
             }
             mesh.boneWeights = weights;
 
-            var head = new bool[weights.Length];
+            var locked = new bool[weights.Length];
             for (int i = 0; i < weights.Length; i++)
             {
                 int row = rowOf[i];
                 if (row < 0) continue;
                 int o = w + row * 8;
-                head[i] = (d[o + 4] + d[o + 5] + d[o + 6] + d[o + 7]) > 0;
+                locked[i] = (d[o + 4] + d[o + 5] + d[o + 6] + d[o + 7]) > 0;
             }
             // LockedFor hands this out to other code under the same name.
-            Locked[name] = head;
+            Locked[name] = locked;
             Plugin.Log.LogInfo("Refit: " + name + ": " + done + " vertices follow the body's bones the way the skin under them does.");
 
             // Added pieces, if present, follow the per-sample weight records.
@@ -344,8 +344,8 @@ internal static class FitWarp
             o += 16;
             var slot = new Dictionary<string, int>();
             for (int i = 0; i < bones.Length; i++) if (bones[i] != null && !slot.ContainsKey(bones[i].name)) slot[bones[i].name] = i;
-            var weldBone = new int[S];
-            for (int k = 0; k < S; k++) { int n = d[o]; o++; string bn = System.Text.Encoding.ASCII.GetString(d, o, n); o += n; weldBone[k] = slot.TryGetValue(bn, out int b) ? b : -1; }
+            var slotBone = new int[S];
+            for (int k = 0; k < S; k++) { int n = d[o]; o++; string bn = System.Text.Encoding.ASCII.GetString(d, o, n); o += n; slotBone[k] = slot.TryGetValue(bn, out int b) ? b : -1; }
             // Each added vertex is 40 bytes: position, normal, UV, four slot bytes and four weight
             // bytes. Each triangle is three 4-byte indices into the added vertices.
             if (d.Length < o + V0 * 40 + T * 12) { Plugin.Log.LogWarning("Refit: " + name + ": the added pieces are cut short."); return; }
@@ -405,7 +405,7 @@ internal static class FitWarp
                     int col = d[r + 32 + k];
                     // A slot number past the table's name list, or a bone the skeleton lacks,
                     // gives no weight.
-                    bi[k] = col < S ? weldBone[col] : -1;
+                    bi[k] = col < S ? slotBone[col] : -1;
                     bw[k] = bi[k] >= 0 ? d[r + 36 + k] / 255f : 0f; sum += bw[k];
                 }
                 nw[n0 + i] = sum > 1e-6f
