@@ -126,7 +126,7 @@ namespace ArmorSet
                 }
                 prov[v2] = idk;
             }
-            float[] loss = new float[cells];
+            float[] push = new float[cells];
             Vector3[] dirs = new Vector3[cells];
             bool[] moved = new bool[cells], seen = new bool[cells];
             for (int i = 0; i < n; i++)
@@ -161,7 +161,7 @@ namespace ArmorSet
                 // outside gets no push but stays marked as moved, so it still takes part in the
                 // spreading.
                 float dx = Vector3.Dot(p - c, dir);
-                if (dx < ex) loss[w] = ex - dx;
+                if (dx < ex) push[w] = ex - dx;
             }
 
             // The push is spread to neighbouring cells over five rounds, so the rim eases out.
@@ -187,33 +187,33 @@ namespace ArmorSet
             {
                 // Each round reads the previous round's values, so the order of the cells does not
                 // matter.
-                float[] next = (float[])loss.Clone();
+                float[] next = (float[])push.Clone();
                 for (int w = 0; w < cells; w++)
                     if (moved[w] && nb[w] != null)
                     {
                         float s = 0;
-                        foreach (int k in nb[w]) s += loss[k];
+                        foreach (int k in nb[w]) s += push[k];
                         // A cell keeps whichever is larger, its own push or 70% of its neighbours'
                         // average; neighbours at 0.01, 0.01 and 0 give about 0.0047. Pushes never
                         // shrink.
-                        next[w] = Mathf.Max(loss[w], 0.7f * s / nb[w].Count);
+                        next[w] = Mathf.Max(push[w], 0.7f * s / nb[w].Count);
                     }
-                loss = next;
+                push = next;
             }
 
             // Each vertex is moved by its own amount along the skin normal found for it.
-            int k2 = 0;
+            int pushed = 0;
             Vector3[] vs = (Vector3[])src.Clone();
             for (int i = 0; i < n; i++)
             {
                 int w = prov[i];
                 // Pushes under 0.0004·h are dropped.
-                if (!moved[w] || loss[w] < 0.0004f * h) continue;
+                if (!moved[w] || push[w] < 0.0004f * h) continue;
                 // The move is made in body space, then carried back to helm bind space with Inv.
-                vs[i] = Inv.MultiplyPoint3x4(o[i] + dirs[w] * loss[w]);
-                k2++;
+                vs[i] = Inv.MultiplyPoint3x4(o[i] + dirs[w] * push[w]);
+                pushed++;
             }
-            if (k2 == 0)
+            if (pushed == 0)
             {
                 Plugin.Log.LogInfo("Helm chin: " + helm.name + ": nothing lies in the chin or neck.");
                 return null;
@@ -225,7 +225,7 @@ namespace ArmorSet
             r.name = helm.name;
             r.vertices = vs;
             r.RecalculateBounds();
-            Plugin.Log.LogInfo("Helm chin: " + helm.name + ": " + k2 + " vertices of the scarf moved out to lie on the vanilla chin and neck.");
+            Plugin.Log.LogInfo("Helm chin: " + helm.name + ": " + pushed + " vertices of the scarf moved out to lie on the vanilla chin and neck.");
             return r;
         }
     }
