@@ -196,10 +196,10 @@ namespace ArmorSet
             // The inverse bind pose maps a bone's origin back into mesh space, giving the bone's
             // rest position in the mesh.
             Func<int, Vector3> w = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero);
-            // inward is the midpoint between the upper legs. A triangle centre measured from it,
+            // hipMid is the midpoint between the upper legs. A triangle centre measured from it,
             // with its up component removed, gives the outward direction from the body's vertical
             // axis.
-            Vector3 inward = (w(la) + w(ra)) * 0.5f;
+            Vector3 hipMid = (w(la) + w(ra)) * 0.5f;
             Vector3 up = w(spine) - w(hips);
             Vector3 upN = up.normalized;
             // scale compares the leg spacing with 0.195, so the hash cell follows the rig's size.
@@ -229,7 +229,7 @@ namespace ArmorSet
                 // Degenerate triangles get a zero normal. Every dot product with them is then 0,
                 // so the pair test below never drops them.
                 normals[t] = mag > 0f ? cr / mag : Vector3.zero;
-                Vector3 rel = (A + B + C) / 3f - inward;
+                Vector3 rel = (A + B + C) / 3f - hipMid;
                 rel -= upN * Vector3.Dot(rel, upN);
                 float e = rel.magnitude;
                 // sign is positive when the triangle faces away from the body axis and negative
@@ -274,20 +274,20 @@ namespace ArmorSet
                     "same-index duplicates " + duplicates + " dot hist " + string.Join(",", dotHist) + "\r\n");
             }
             catch (Exception) { }
-            // inside counts groups of two or more triangles, and converging counts those whose
+            // pairs counts groups of two or more triangles, and opposite counts those whose
             // first two are nearly opposite. Both feed only the report.
-            int inside = 0, converging = 0;
+            int pairs = 0, opposite = 0;
             foreach (List<int> l in shared.Values)
             {
                 if (l.Count < 2) continue;
-                inside++;
-                if (Vector3.Dot(normals[l[0]], normals[l[1]]) < -0.9f) converging++;
+                pairs++;
+                if (Vector3.Dot(normals[l[0]], normals[l[1]]) < -0.9f) opposite++;
             }
             try
             {
                 System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\backcull_report.txt",
                     part.name + " tris " + triCount + " groups " + shared.Count
-                    + " pairs " + inside + " opposite " + converging + " cell " + cell + "\r\n");
+                    + " pairs " + pairs + " opposite " + opposite + " cell " + cell + "\r\n");
             }
             catch (Exception) { }
             foreach (List<int> l in shared.Values)
