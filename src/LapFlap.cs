@@ -392,7 +392,7 @@ namespace ArmorSet
             // The body's axis runs up through the midpoint of the hip joints, as in BackCull; a
             // face whose normal points towards it faces in.
             Func<int, Vector3> p = b => bind[b].inverse.MultiplyPoint3x4(Vector3.zero);
-            Vector3 inward = (p(la) + p(ra)) * 0.5f;
+            Vector3 hipMid = (p(la) + p(ra)) * 0.5f;
             Vector3 upN = (p(spine) - p(hips)).normalized;
             float cell = 0.001f * (p(la) - p(ra)).magnitude / 0.195f;
             if (cell <= 0f) return;
@@ -417,7 +417,7 @@ namespace ArmorSet
                     Vector3 cr = Vector3.Cross(B - A, C - A);
                     float mag = cr.magnitude;
                     Vector3 nf = mag > 0f ? cr / mag : Vector3.zero;
-                    Vector3 rel = (A + B + C) / 3f - inward;
+                    Vector3 rel = (A + B + C) / 3f - hipMid;
                     rel -= upN * Vector3.Dot(rel, upN);
                     float e = rel.magnitude;
                     int f = faceSub.Count;
