@@ -130,8 +130,7 @@ namespace ArmorSet
             // Uploads without mipmaps and marks the texture non-readable, which drops its CPU
             // copy.
             tex.Apply(false, true);
-            var mat = new Material(sh) { name = "MirewardenMist", mainTexture = tex };
-            _material = mat;
+            _material = new Material(sh) { name = "MirewardenMist", mainTexture = tex };
             Plugin.Log.LogInfo("Mirewarden mist: particle shader '" + (sh != null ? sh.name : "<none>") + "'.");
             return _material;
         }
