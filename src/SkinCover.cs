@@ -120,7 +120,7 @@ namespace ArmorSet
             // A bindpose maps mesh space into bone space. So the armor's Neck bindpose takes an
             // armor point into neck-local space, and the inverse of the skin's Neck bindpose
             // brings it out into skin mesh space. The two meshes are aligned at the neck joint.
-            Matrix4x4 s2a = sPose[sNeck].inverse * aPose[aNeck];
+            Matrix4x4 a2s = sPose[sNeck].inverse * aPose[aNeck];
             // The inverse bindpose applied to the origin gives the joint's position in skin mesh
             // space. The same is done for the hips below.
             Vector3 neckP = sPose[sNeck].inverse.MultiplyPoint3x4(Vector3.zero);
@@ -139,7 +139,7 @@ namespace ArmorSet
             Vector3[] av = new Vector3[a0.Length];
             // These skin-space copies feed every ray test. PushOut updates them in place for the
             // vertices it moves, so the grids below see the pushed armor.
-            for (int i = 0; i < a0.Length; i++) av[i] = s2a.MultiplyPoint3x4(a0[i]);
+            for (int i = 0; i < a0.Length; i++) av[i] = a2s.MultiplyPoint3x4(a0[i]);
 
             int[] sTris = skin.triangles;
             BoneWeight[] sW = skin.boneWeights;
@@ -148,7 +148,7 @@ namespace ArmorSet
             // PushOut receives a0 as its armor-space array and av as its skin-space array, plus
             // the inverse matrix to map back. An exception inside it is only logged, and Compute
             // carries on with whatever it had already moved.
-            try { pushed = PushOut(armor, a0, av, tris, s2a.inverse,
+            try { pushed = PushOut(armor, a0, av, tris, a2s.inverse,
                                    s0, sNorm, sTris, sW, sBones, hipsP, neckP, up, unit); }
             catch (System.Exception e) { Plugin.Log.LogWarning("Skin cover: push: " + e.GetType().Name + ": " + e.Message); }
 
@@ -303,23 +303,22 @@ namespace ArmorSet
                     if (e1.sqrMagnitude < 1e-4f) e1 = Vector3.Cross(up, Vector3.right);
                     e1.Normalize();
                     Vector3 e2 = Vector3.Cross(up, e1);
-                    Vector3 fitNeck = neckP;
                     // Shifts atan2 from -pi..pi into 0..2pi and splits it into 24 columns of 15
                     // degrees each. An offset along +e1 has angle 0, shifted to pi, which gives
                     // column 12. An angle of exactly 2pi would give 24, and the modulo folds that
                     // to 0.
-                    System.Func<Vector3, int> fitOf = off =>
+                    System.Func<Vector3, int> columnOf = off =>
                         (Mathf.FloorToInt((Mathf.Atan2(Vector3.Dot(off, e2), Vector3.Dot(off, e1)) + Mathf.PI)
                                           / (2f * Mathf.PI) * 24f) % 24 + 24) % 24;
                     for (int v = 0; v < a0.Length; v++)
                     {
-                        Vector3 d = av[v] - fitNeck; float y = Vector3.Dot(d, up);
+                        Vector3 d = av[v] - neckP; float y = Vector3.Dot(d, up);
                         Vector3 rr = d - up * y; float rad = rr.magnitude;
                         // With unit 1, only armor within 3 to 14 cm of the neck axis and from 10
                         // cm below to 16 cm above the joint counts toward the rim.
                         if (rad < 0.03f * unit || rad > 0.14f * unit) continue;
                         if (y < -0.10f * unit || y > 0.16f * unit) continue;
-                        int i = fitOf(rr);
+                        int i = columnOf(rr);
                         if (y > colR[i]) colR[i] = y;
                     }
                     // Each column takes the highest of itself and its two neighbours.
@@ -348,10 +347,10 @@ namespace ArmorSet
                         for (int i = 0; i < 24; i++) colVReach[i] = float.PositiveInfinity;
                         for (int v = 0; v < av.Length; v++)
                         {
-                            Vector3 d = av[v] - fitNeck; float y = Vector3.Dot(d, up);
+                            Vector3 d = av[v] - neckP; float y = Vector3.Dot(d, up);
                             Vector3 rr = d - up * y; float rad = rr.magnitude;
                             if (rad < 0.03f * unit || rad > 0.14f * unit) continue;
-                            int i = fitOf(rr);
+                            int i = columnOf(rr);
                             // Only armor vertices from 2.5 cm below up to 0.1 cm above the
                             // column's own unwidened rim height count toward its reach. Columns
                             // with no rim are skipped.
@@ -426,7 +425,7 @@ namespace ArmorSet
                             Vector3 radial = rel - up * y;
                             // The vertex is under the collar when it sits more than 0.8 cm below
                             // the widened rim height of its column.
-                            bool under = y < colMax[fitOf(radial)] - 0.008f * unit;
+                            bool under = y < colMax[columnOf(radial)] - 0.008f * unit;
                             // The underlay: a point just inside the skin that has armor behind it but open space in front.
                             Vector3 inner = s0[v] - nrm * inward;
                             // The poke test starts 2 cm inside the skin. It needs no armor along
@@ -467,7 +466,7 @@ namespace ArmorSet
                                 // column's reach but never closer than 2 cm. With unit 1, a reach
                                 // of 0.09 gives 0.078, so a vertex at radius 0.10 moves 0.022
                                 // inward.
-                                float reach = Mathf.Max(0.02f * unit, colVReach[fitOf(radial)] - 0.012f * unit);
+                                float reach = Mathf.Max(0.02f * unit, colVReach[columnOf(radial)] - 0.012f * unit);
                                 if (rad > reach && rad > 1e-6f)
                                 {
                                     seal[v] = -radial / rad * (rad - reach);
@@ -773,15 +772,15 @@ namespace ArmorSet
                     if (!cover.TryGetValue(key, out l)) { l = new List<int>(); cover[key] = l; }
                     l.Add(t);
                 }
-                int skin2 = 0;
-                var seen2 = new HashSet<int>();
+                int layered = 0;
+                var seen = new HashSet<int>();
                 for (int g = 0; g < ng; g++)
                 {
                     if (!isBand[g] || push[g] <= 0) continue;
                     var pos2 = gPos[g] + normal[g] * (0.001f * unit);
                     var d = normal[g];
                     bool block = false;
-                    seen2.Clear();
+                    seen.Clear();
                     for (float q = 0; q <= step && !block; q += clear * 0.5f)
                     {
                         Vector3 o2 = pos2 + d * q;
@@ -796,7 +795,7 @@ namespace ArmorSet
                             for (int i = 0; i < l.Count && !block; i++)
                             {
                                 int t = l[i];
-                                if (!seen2.Add(t)) continue;
+                                if (!seen.Add(t)) continue;
                                 if (group[at[t]] == g || group[at[t + 1]] == g || group[at[t + 2]] == g) continue;
                                 block = Ray(pos2, d, step, p[at[t]], p[at[t + 1]], p[at[t + 2]]);
                             }
@@ -804,9 +803,9 @@ namespace ArmorSet
                     }
                     if (!block) continue;
                     push[g] = 0f;
-                    skin2++;
+                    layered++;
                 }
-                Plugin.Log.LogInfo("Skin cover: " + armor.name + ": " + skin2.ToString() + " places under another layer of the armor left where they are.");
+                Plugin.Log.LogInfo("Skin cover: " + armor.name + ": " + layered.ToString() + " places under another layer of the armor left where they are.");
             }
             // Smooth the push over neighbouring weld groups (adjacency via the armor's own triangles).
             var nbr = new List<int>[ng];
