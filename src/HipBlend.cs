@@ -196,7 +196,7 @@ namespace ArmorSet
             System.Array.Copy(cur, grownB, cur.Length);
             // True for the trousers' two-bone kind; it picks the CrotchPush names and the crotch
             // settings below.
-            bool swing = extra == 2;
+            bool crotchPush = extra == 2;
 
             if (extra == 1)
             {
@@ -271,7 +271,7 @@ namespace ArmorSet
                 }
 
                 Transform hipsT = cur[hips];
-                string bone = "ArmorSet" + (back ? "CoatSwing_" : swing ? "CrotchPush_" : "CoatPush_") + (left ? "L" : "R");
+                string bone = "ArmorSet" + (back ? "CoatSwing_" : crotchPush ? "CrotchPush_" : "CoatPush_") + (left ? "L" : "R");
                 Transform t = hipsT.Find(bone);
                 if (t == null)
                 {
@@ -314,7 +314,7 @@ namespace ArmorSet
                     c.Dist = 0f;
                     c.SwingPart = Dev.Get("coat.swingpart", 1.55f);
                 }
-                else if (swing)
+                else if (crotchPush)
                 {
                     c.Dead = Dev.Get("crotch.pushdead", 30f);
                     c.Full = Dev.Get("crotch.pushfull", 85f);
@@ -334,7 +334,7 @@ namespace ArmorSet
                 {
                     c.SwingPart = Dev.Get("huldr.swingpart", 1.55f);
                 }
-                if (!swing && !back && name.Contains("HuldrChest"))
+                if (!crotchPush && !back && name.Contains("HuldrChest"))
                 {
                     c.Lift = Dev.Get("huldr.pushlift", 0.6f);
                 }
@@ -381,8 +381,8 @@ namespace ArmorSet
 
             // The first added bone is the left push bone and the second the right one. The swing
             // pair exists only for coats.
-            int aF = baseBone, aB = baseBone + 1;
-            int bF = extra >= 4 ? baseBone + 2 : -1, bB = extra >= 4 ? baseBone + 3 : -1;    // swing pair's bones, if it's there
+            int pushL = baseBone, pushR = baseBone + 1;
+            int swingL = extra >= 4 ? baseBone + 2 : -1, swingR = extra >= 4 ? baseBone + 3 : -1;    // swing pair's bones, if it's there
 
             // The middle bone gets weight only when crotch.midweights is positive; otherwise it
             // stays in the bone list with no weight.
@@ -420,7 +420,7 @@ namespace ArmorSet
             float swMax = Dev.Get("coat.swingmax", 0.95f);
             int sp0 = Find(bones, "Spine"), sp1 = Find(bones, "Spine1");
 
-            int touched = 0, guDn_t = 0, upn = 0;
+            int touched = 0, swung = 0, pushed = 0;
             for (int i = 0; i < verts.Length; i++)
             {
                 Vector3 rel = verts[i] - L;
@@ -451,14 +451,14 @@ namespace ArmorSet
                     float first0 = firstMax * Mathf.Clamp01((a - 0.04f) / 0.05f);
                     float ax = Mathf.Clamp01((0.28f - Mathf.Abs(l)) / 0.06f);
                     float ux = Mathf.Clamp01((u + 0.02f) / 0.04f);
-                    float vwStart = Mathf.Clamp01((0.18f - u) / 0.06f);
-                    first = first0 * ax * ux * vwStart;
+                    float uTop = Mathf.Clamp01((0.18f - u) / 0.06f);
+                    first = first0 * ax * ux * uTop;
                     if (huldrT)
                     {
-                        float huldrWallFloor = Dev.Get("coat.pushmidfloor", 0.5f);
+                        float midFloor = Dev.Get("coat.pushmidfloor", 0.5f);
                         // With the default floor of 0.5, a vertex at l = 0 keeps half its push
                         // weight, rising to full once |l| reaches 0.09.
-                        first *= huldrWallFloor + (1f - huldrWallFloor) * Mathf.Clamp01((Mathf.Abs(l) - 0.03f) / 0.06f);
+                        first *= midFloor + (1f - midFloor) * Mathf.Clamp01((Mathf.Abs(l) - 0.03f) / 0.06f);
                     }
                     // Swing band: in front from a = -0.02 (full at 0.04) and below the joint line,
                     // full from u = -0.06 and zero at -0.02.
@@ -495,26 +495,26 @@ namespace ArmorSet
                 Func<int, bool> floor = b => b == hips || b == sp0 || b == sp1 || (legsT && (b == upLeg[0] || b == upLeg[1]));
                 // Share of the vertex's normalised weight that sits on bones which may give weight
                 // up. The push bones can take no more than this share.
-                float roomHadWall = 0f;
+                float room = 0f;
                 foreach (KeyValuePair<int, float> kv in acc)
                 {
                     if (floor(kv.Key))
                     {
-                        roomHadWall += kv.Value / total;
+                        room += kv.Value / total;
                     }
                 }
 
-                if (roomHadWall <= 0.01f)
+                if (room <= 0.01f)
                 {
                     continue;
                 }
                 // Example: touch 0.8 with only 0.5 available scales first and sw by 0.625, so
                 // touch becomes 0.5.
-                if (touch > roomHadWall)
+                if (touch > room)
                 {
-                    first *= roomHadWall / touch;
-                    sw *= roomHadWall / touch;
-                    touch = roomHadWall;
+                    first *= room / touch;
+                    sw *= room / touch;
+                    touch = room;
                 }
                 Dictionary<int, float> deducted = new Dictionary<int, float>();
                 foreach (KeyValuePair<int, float> kv in acc)
@@ -522,7 +522,7 @@ namespace ArmorSet
                     // Example: Hips 0.6 and LeftUpLeg 0.4 on a coat with touch 0.3 give room 0.6.
                     // Hips drops to 0.6 × (1 − 0.5) = 0.3, LeftUpLeg stays 0.4, and 0.3 goes to
                     // the push bones, so the sum stays 1.
-                    deducted[kv.Key] = floor(kv.Key) ? kv.Value / total * (1f - touch / roomHadWall) : kv.Value / total;
+                    deducted[kv.Key] = floor(kv.Key) ? kv.Value / total * (1f - touch / room) : kv.Value / total;
                 }
                 Action<int, float> add = (b, x) =>
                 {
@@ -536,16 +536,16 @@ namespace ArmorSet
                 float fSide = 1f - sideness;
                 // The left bone of each pair gets sideness of the amount and the right bone the
                 // rest.
-                add(aF, first * sideness); add(aB, first * fSide);
-                if (bF >= 0)
+                add(pushL, first * sideness); add(pushR, first * fSide);
+                if (swingL >= 0)
                 {
-                    add(bF, sw * sideness); add(bB, sw * fSide);
+                    add(swingL, sw * sideness); add(swingR, sw * fSide);
                 }
                 if (first > 0f)
                 {
-                    upn++;
+                    pushed++;
                 }
-                if (sw > 0f) guDn_t++;
+                if (sw > 0f) swung++;
 
                 // The merged map is handed to NeckFit.Top4 together with the original weight to
                 // build the vertex's new BoneWeight.
@@ -562,7 +562,7 @@ namespace ArmorSet
             Bounds b2 = mesh.bounds;
             mesh.boneWeights = bws;
             mesh.bounds = b2;
-            Plugin.Log.LogInfo("Coat push: " + name + ": " + upn + " vertices ride the push bones, " + guDn_t + " the swing bones.");
+            Plugin.Log.LogInfo("Coat push: " + name + ": " + pushed + " vertices ride the push bones, " + swung + " the swing bones.");
         }
 
         // Vertices close to the point between the thighs are moved onto the
@@ -598,12 +598,12 @@ namespace ArmorSet
             for (int i = 0; i < v.Length; i++)
             {
                 Vector3 rel = v[i] - joint;
-                float depthAlong = Mathf.Abs(Vector3.Dot(rel, T)) / thigh;
+                float across = Mathf.Abs(Vector3.Dot(rel, T)) / thigh;
                 float along = Vector3.Dot(rel, up) / thigh;
                 // Example with maxW 0.9: a vertex on the joint (along 0) gets 0.9 × 0.4 = 0.36.
                 // One 0.03 below it gets the full 0.9. Weight fades out beyond half across and
                 // below depth.
-                float w = maxW * Mathf.Clamp01((half - depthAlong) / half) * Mathf.Clamp01((0.020f - along) / 0.050f) * Mathf.Clamp01((along + depth) / 0.040f);
+                float w = maxW * Mathf.Clamp01((half - across) / half) * Mathf.Clamp01((0.020f - along) / 0.050f) * Mathf.Clamp01((along + depth) / 0.040f);
                 if (w <= 0.005f)
                 {
                     continue;
@@ -762,14 +762,14 @@ namespace ArmorSet
             // zero.
             float meter = Mathf.Clamp01((angle - Dead) / Mathf.Max(1f, Full - Dead));
             float phase = meter * meter * (3f - 2f * meter);
-            Vector3 tutB = Hips.TransformDirection(this.Fwd);
-            Vector3 em = tutB.normalized;
-            tutB = Hips.TransformDirection(this.Up);
+            Vector3 pushDir = Hips.TransformDirection(this.Fwd);
+            Vector3 fwdWorld = pushDir.normalized;
+            pushDir = Hips.TransformDirection(this.Up);
             // Fwd and Up are Hips-space directions, taken to world space and combined so Lift
             // tilts the push upward. With Lift 0.6 and perpendicular axes, the push points about
             // 31° above forward.
-            tutB = em + tutB.normalized * Lift;
-            Vector3 wld = tutB.normalized * Dist * phase;
+            pushDir = fwdWorld + pushDir.normalized * Lift;
+            Vector3 wld = pushDir.normalized * Dist * phase;
             // The world offset is turned back into Hips-local space, so the distance is kept in
             // world units whatever the Hips scale is.
             transform.localPosition = Hips.InverseTransformVector(wld);
