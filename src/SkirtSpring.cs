@@ -544,7 +544,7 @@ namespace ArmorSet
             float plate = norse ? 0.21f : SegLen; // natural plate length, in body units
             Matrix4x4[] bind = src.bindposes;
             int hipsI = Find(bones, "Hips");
-            int headI = Find(bones, "Neck");
+            int neckI = Find(bones, "Neck");
             int shoulderLI = Find(bones, "LeftShoulder");
             int shoulderRI = Find(bones, "RightShoulder");
             int upLegL = Find(bones, "LeftUpLeg");
@@ -556,11 +556,11 @@ namespace ArmorSet
             // The body's axes, taken from the bind pose rather than assumed: the spine
             // up to the neck, the shoulders' line across it. Distances are measured in
             // units of her hip-to-neck length so that they follow her proportions.
-            Vector3 head = bindPos(headI), hip = bindPos(hipsI);
+            Vector3 neck = bindPos(neckI), hip = bindPos(hipsI);
             // Every height, distance and threshold below is divided by seat, so a limit such as
             // 0.07 scales with the body's hip-to-neck length.
-            float seat = (head - hip).magnitude / 0.698f;
-            Vector3 up = (head - hip).normalized;
+            float seat = (neck - hip).magnitude / 0.698f;
+            Vector3 up = (neck - hip).normalized;
             Vector3 side = bindPos(shoulderLI) - bindPos(shoulderRI);
             // Removes the up component from the shoulder line, so side is perpendicular to the
             // spine even when the shoulders are tilted in the bind pose.
