@@ -724,8 +724,7 @@ namespace ArmorSet
                     Plugin.Log.LogInfo("Throat bib: " + (kept.Count / 3) + " triangles of the throat covered in the Fellwalker scarf's colour.");
                     try
                     {
-                        var w = "C:\\PeltaLixArmor\\debug\\agent\\lap_report.txt";
-                        System.IO.File.AppendAllText(w, "throat bib " + kept.Count / 3 + " triangles\r\n");
+                        System.IO.File.AppendAllText("C:\\PeltaLixArmor\\debug\\agent\\lap_report.txt", "throat bib " + kept.Count / 3 + " triangles\r\n");
                     }
                     catch (Exception) { }
                 }
@@ -1284,23 +1283,23 @@ namespace ArmorSet
         }
 
         // A copy of the body's chest, shoulders and upper arms drawn inside the skin under a coat.
-        private static void SyncChestUnderlay(VisEquipment vis, SkinnedMeshRenderer body, bool wanted, string legsName, float inset, Vector2 texel)
+        private static void SyncChestUnderlay(VisEquipment vis, SkinnedMeshRenderer body, bool wanted, string coatName, float inset, Vector2 texel)
         {
             // For Thokufari and Fellwalker the inset defaults to 0.035 instead of the caller's
             // value; a Dev key per coat can override it for any coat.
-            if (wanted && legsName != null)
-                inset = Dev.Get("under.inset." + legsName, legsName == "ThokufariChest" || legsName == "FellwalkerChest" ? 0.035f : inset);
+            if (wanted && coatName != null)
+                inset = Dev.Get("under.inset." + coatName, coatName == "ThokufariChest" || coatName == "FellwalkerChest" ? 0.035f : inset);
             var parent = body.transform.parent != null ? body.transform.parent : body.transform;
             for (int i = 0; i < parent.childCount; i++)
             {
                 var child = parent.GetChild(i);
                 // Other chest underlays are switched off first, and with wanted false all of them
                 // are.
-                if (child.name.StartsWith(ChestUnderName) && child.name != ChestUnderName + legsName && child.gameObject.activeSelf)
+                if (child.name.StartsWith(ChestUnderName) && child.name != ChestUnderName + coatName && child.gameObject.activeSelf)
                     child.gameObject.SetActive(false);
             }
             if (!wanted) return;
-            var existing = parent.Find(ChestUnderName + legsName);
+            var existing = parent.Find(ChestUnderName + coatName);
             if (existing != null)
             {
                 if (!existing.gameObject.activeSelf) existing.gameObject.SetActive(true);
@@ -1316,7 +1315,7 @@ namespace ArmorSet
                 if (r == null || r == body || r.sharedMaterial == null) continue;
                 string meshName = r.sharedMesh != null ? r.sharedMesh.name : "";
                 string texName = r.sharedMaterial.mainTexture != null ? r.sharedMaterial.mainTexture.name : "";
-                if (meshName.IndexOf(legsName, StringComparison.OrdinalIgnoreCase) >= 0 || texName.IndexOf(legsName, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (meshName.IndexOf(coatName, StringComparison.OrdinalIgnoreCase) >= 0 || texName.IndexOf(coatName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     coatMat = r.sharedMaterial;
                     coat = r;
@@ -1325,12 +1324,12 @@ namespace ArmorSet
             }
             if (coatMat == null) return;
             // These coats wait a while for their skin cover before building without it.
-            if ((legsName == "GlodvardChest" || legsName == "ThokufariChest" || legsName == "FellwalkerChest")
-                && SkinCover.UnderlayPoke(legsName) == null && ++_underWait < 300)
+            if ((coatName == "GlodvardChest" || coatName == "ThokufariChest" || coatName == "FellwalkerChest")
+                && SkinCover.UnderlayPoke(coatName) == null && ++_underWait < 300)
                 return;
             var orig = Original(body.sharedMesh);
             if (orig == null || !orig.isReadable) return;
-            var key = new KeyValuePair<Mesh, string>(orig, legsName);
+            var key = new KeyValuePair<Mesh, string>(orig, coatName);
             if (!UnderMesh.TryGetValue(key, out var mesh))
             {
                 mesh = null;
@@ -1351,18 +1350,18 @@ namespace ArmorSet
                         string name = bi0 >= 0 && bi0 < bones.Length && bones[bi0] != null ? bones[bi0].name : "";
                         // Vertices whose first bone is an upper spine, shoulder or upper arm bone
                         // are kept, and Spine as well except under the Vellfari chest.
-                        keep[k] = name == "Spine1" || name == "Spine2" || name == "LeftShoulder" || name == "RightShoulder" || name == "LeftArm" || name == "RightArm" || (name == "Spine" && legsName != "VellfariChest");
+                        keep[k] = name == "Spine1" || name == "Spine2" || name == "LeftShoulder" || name == "RightShoulder" || name == "LeftArm" || name == "RightArm" || (name == "Spine" && coatName != "VellfariChest");
                     }
                     var tris = orig.triangles;
                     var kept = new List<int>(tris.Length / 2);
                     // poke marks vertices that SkinCover reports for this coat, and is dropped
                     // when its length does not match the mesh. Triangles touching a marked vertex
                     // are left out.
-                    var poke = SkinCover.UnderlayPoke(legsName);
+                    var poke = SkinCover.UnderlayPoke(coatName);
                     int leftOut = 0;
                     // Only Glodvard cuts around the neck by default: any triangle with a corner
                     // within 0.13 units of the Neck bone is dropped.
-                    float neckCut = Dev.Get("under.neckcut." + legsName, legsName == "GlodvardChest" ? 0.13f : 0f) * unit;
+                    float neckCut = Dev.Get("under.neckcut." + coatName, coatName == "GlodvardChest" ? 0.13f : 0f) * unit;
                     var neckP = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
                     if (poke != null && poke.Length != verts.Length) poke = null;
                     int headIdx = Array.FindIndex(bones, b => b != null && b.name == "Head");
@@ -1379,7 +1378,7 @@ namespace ArmorSet
                     }
                     // Glodvard's front notch: a triangle with any corner within 0.16 units of the
                     // neck, more than 0.07 in front and less than 0.07 to either side is dropped.
-                    float frontCut = legsName == "GlodvardChest" ? Dev.Get("under.neckcutfront", 0.16f) * unit : 0f;
+                    float frontCut = coatName == "GlodvardChest" ? Dev.Get("under.neckcutfront", 0.16f) * unit : 0f;
                     var across = Vector3.Cross(spineUp, fwd);
                     for (int t = 0; t + 2 < tris.Length; t += 3)
                     {
@@ -1407,7 +1406,7 @@ namespace ArmorSet
                         // (forward below −0.02 units), within glod.underbackw to either side and
                         // between 0.06 and 0.6 units below the neck is dropped. A centroid 0.3
                         // below, 0.1 behind and 0.05 to the side falls inside it.
-                        if (legsName == "GlodvardChest" && fwd != Vector3.zero && Dev.Get("glod.underback", 1f) > 0f)
+                        if (coatName == "GlodvardChest" && fwd != Vector3.zero && Dev.Get("glod.underback", 1f) > 0f)
                         {
                             var rel = (verts[tris[t]] + verts[tris[t + 1]] + verts[tris[t + 2]]) / 3f - neckP;
                             float rise = Vector3.Dot(rel, spineUp) / unit;
@@ -1439,8 +1438,8 @@ namespace ArmorSet
                     for (int k = 0; k < uvs.Length; k++) uvs[k] = texel;
                     // Glodvard, Fellwalker and Thokufari take coat coordinates by default; other
                     // coats keep the flat texel unless their Dev key is set.
-                    float texDefault = legsName == "GlodvardChest" || legsName == "FellwalkerChest" || legsName == "ThokufariChest" ? 1f : 0f;
-                    if (coat != null && Dev.Get("under.tex." + legsName, texDefault) > 0f)
+                    float texDefault = coatName == "GlodvardChest" || coatName == "FellwalkerChest" || coatName == "ThokufariChest" ? 1f : 0f;
+                    if (coat != null && Dev.Get("under.tex." + coatName, texDefault) > 0f)
                     {
                         try
                         {
@@ -1448,22 +1447,22 @@ namespace ArmorSet
                             // then puts every vertex near the Neck bone back on the texel,
                             // including points that took a coat coordinate; the logged count is
                             // taken before that.
-                            int textured = UnderTexture(coat, body, uvs, kept.ToArray(), texel, Dev.Get("under.texr", legsName == "GlodvardChest" ? 0.1f : 0.06f));
-                            float flat = Dev.Get("under.neckflat." + legsName, 0f) * unit;
+                            int textured = UnderTexture(coat, body, uvs, kept.ToArray(), texel, Dev.Get("under.texr", coatName == "GlodvardChest" ? 0.1f : 0.06f));
+                            float flat = Dev.Get("under.neckflat." + coatName, 0f) * unit;
                             if (flat > 0f)
                             {
                                 var neckAt = bind[neck].inverse.MultiplyPoint3x4(Vector3.zero);
                                 for (int k = 0; k < uvs.Length; k++)
                                     if ((verts[k] - neckAt).magnitude < flat) uvs[k] = texel;
                             }
-                            Plugin.Log.LogInfo("Chest underlay: " + textured + " points take the texture of " + legsName + " next to them.");
+                            Plugin.Log.LogInfo("Chest underlay: " + textured + " points take the texture of " + coatName + " next to them.");
                         }
                         catch (Exception e)
                         {
                             Plugin.Log.LogWarning("Chest underlay texture: " + e.GetType().Name + ": " + e.Message);
                         }
                     }
-                    mesh = new Mesh { name = ChestUnderName + legsName };
+                    mesh = new Mesh { name = ChestUnderName + coatName };
                     mesh.vertices = inner;
                     if (haveNormals) mesh.normals = nrm;
                     mesh.uv = uvs;
@@ -1472,15 +1471,15 @@ namespace ArmorSet
                     mesh.triangles = kept.ToArray();
                     mesh.RecalculateBounds();
                     if (leftOut > 0)
-                        Plugin.Log.LogInfo("Chest underlay: " + leftOut + " triangles left out under " + legsName + " (they would stand outside the coat).");
-                    Plugin.Log.LogInfo("Chest underlay: " + (kept.Count / 3) + " triangles of the body's chest, shoulders and upper arms drawn " + (inset * 100f).ToString("0.0") + " cm inside the skin under " + legsName + ".");
+                        Plugin.Log.LogInfo("Chest underlay: " + leftOut + " triangles left out under " + coatName + " (they would stand outside the coat).");
+                    Plugin.Log.LogInfo("Chest underlay: " + (kept.Count / 3) + " triangles of the body's chest, shoulders and upper arms drawn " + (inset * 100f).ToString("0.0") + " cm inside the skin under " + coatName + ".");
                 }
                 // A failed build stores null under this coat, so it is not retried for the same
                 // original mesh.
                 UnderMesh[key] = mesh;
             }
             if (mesh == null) return;
-            var go = new GameObject(ChestUnderName + legsName) { layer = body.gameObject.layer };
+            var go = new GameObject(ChestUnderName + coatName) { layer = body.gameObject.layer };
             go.transform.SetParent(parent, false);
             go.transform.localPosition = body.transform.localPosition;
             go.transform.localRotation = body.transform.localRotation;
@@ -2512,12 +2511,12 @@ namespace ArmorSet
         private static readonly int CapHelmHash = StableHash("HelmetNoreBlackForest");
         private static readonly HashSet<int> LegsHashes = new HashSet<int>
         {
-            StableHash("ArmorNorseBoneLegs"), StableHash("ArmorNoreBlackForestLegs"), StableHash("ArmorMirewardenLegs"), StableHash("ArmorFellwalkerLegs"),
+            StableHash(LegsItemId), StableHash("ArmorNoreBlackForestLegs"), StableHash("ArmorMirewardenLegs"), StableHash("ArmorFellwalkerLegs"),
             StableHash("ArmorVellfariLegs"), StableHash("ArmorThokufariLegs"), StableHash("ArmorHuldrLegs"), StableHash("ArmorGlodvardLegs")
         };
         private static readonly HashSet<int> HelmHashes = new HashSet<int>
         {
-            StableHash("HelmetNorseBone"), StableHash("HelmetMirewarden"), StableHash("HelmetFellwalker"), StableHash("HelmetVellfari")
+            StableHash(HelmItemId), StableHash("HelmetMirewarden"), StableHash("HelmetFellwalker"), StableHash("HelmetVellfari")
         };
         private static readonly HashSet<int> ChestHashes = new HashSet<int>
         {
