@@ -73,11 +73,11 @@ namespace ArmorSet
                 return;
             }
             int bnCount = rd.ReadInt32();
-            string[] letterByBone = new string[bnCount];
+            string[] boneNames = new string[bnCount];
             Matrix4x4[] post = new Matrix4x4[bnCount];   // bake-time frame -> this glb's frame
             for (int i = 0; i < bnCount; i++)
             {
-                letterByBone[i] = rd.ReadString();
+                boneNames[i] = rd.ReadString();
                 Matrix4x4 m = new Matrix4x4();
                 // Matrix4x4's integer indexer is column-major, so the sixteen floats fill the
                 // matrix column by column.
@@ -87,19 +87,19 @@ namespace ArmorSet
             }
             Transform[] bones = smr.bones;
             Matrix4x4[] bindposes = mesh.bindposes;
-            Dictionary<string, int> slotByLetter = new Dictionary<string, int>();
+            Dictionary<string, int> slotByName = new Dictionary<string, int>();
             // Renderer bone names map to slots. Null bones are ignored, and for duplicate names
             // the first slot is kept.
             for (int i = 0; i < bones.Length; i++)
-                if (bones[i] != null && !slotByLetter.ContainsKey(bones[i].name))
-                    slotByLetter[bones[i].name] = i;
+                if (bones[i] != null && !slotByName.ContainsKey(bones[i].name))
+                    slotByName[bones[i].name] = i;
             int[] slotOf = new int[bnCount];
             for (int i = 0; i < bnCount; i++)
             {
                 int s;
                 // A data bone with no renderer bone of that name gets -1, and rows that give it
                 // weight are skipped later.
-                slotOf[i] = slotByLetter.TryGetValue(letterByBone[i], out s) ? s : -1;
+                slotOf[i] = slotByName.TryGetValue(boneNames[i], out s) ? s : -1;
             }
             // Effective binds: post * bindpose.
             Matrix4x4[] eff = new Matrix4x4[bones.Length];
