@@ -525,7 +525,7 @@ namespace ArmorSet
             var ss = 0f;
             foreach (var v in start) ss += (v - sc).magnitude;
             ss /= nv;
-            var bestY = float.MaxValue;
+            var bestScore = float.MaxValue;
             var sb = new System.Text.StringBuilder();
             for (var m = 0; m < 3; m++)
             {
@@ -543,7 +543,7 @@ namespace ArmorSet
                 // centre with a mean radius of 0.30 m against 0.25 m scores 0.15.
                 var score = (cc - sc).magnitude + Mathf.Abs(cs - ss);
                 sb.Append(" mode" + m + ": centre off " + (cc - sc).magnitude.ToString("0.000") + " m, size " + cs.ToString("0.000") + "/" + ss.ToString("0.000"));
-                if (score < bestY) { bestY = score; cv = c; }
+                if (score < bestScore) { bestScore = score; cv = c; }
             }
             // The comparison goes to the log on the first try and every 60th.
             if (_bindTries == 0 || _bindTries % 60 == 0) Plugin.Log.LogInfo("Cape physics: baked readings (try " + _bindTries + "):" + sb);
