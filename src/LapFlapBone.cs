@@ -50,22 +50,22 @@ public class LapFlapBone : MonoBehaviour
             // vectors ignores sideways leg spread.
             Vector3 bx = Quaternion.Inverse(UpLeg.parent.rotation) * base.transform.root.right;
             rest -= bx * Vector3.Dot(rest, bx); now -= bx * Vector3.Dot(now, bx);
-            float side = 0; Vector3 sax = Vector3.right; Quaternion d = Quaternion.identity;
+            float angle = 0; Vector3 axis = Vector3.right; Quaternion d = Quaternion.identity;
             // Only knee motion toward FwdH swings the flap. A backward swing leaves it at
             // identity.
             if (rest.sqrMagnitude > 1e-8f && now.sqrMagnitude > 1e-8f && Vector3.Dot(now.normalized - rest.normalized, FwdH) > 0)
             {
-                d = Quaternion.FromToRotation(rest, now); d.ToAngleAxis(out side, out sax);
+                d = Quaternion.FromToRotation(rest, now); d.ToAngleAxis(out angle, out axis);
                 // Angles above 180 are folded onto the shorter path. For example, 350 degrees
                 // becomes 10 degrees about the negated axis.
-                if (side > 180f) { side = 360f - side; sax = -sax; }
-                d = side > .01f ? Quaternion.AngleAxis(side * Dev.Get("fw.tk", Kf), sax) : Quaternion.identity;
+                if (angle > 180f) { angle = 360f - angle; axis = -axis; }
+                d = angle > .01f ? Quaternion.AngleAxis(angle * Dev.Get("fw.tk", Kf), axis) : Quaternion.identity;
             }
             base.transform.localScale = Vector3.one;
             base.transform.localRotation = d;
             // The lift grows with the sine of the clamped angle. A 30 degree swing gives half the
             // lift, and 90 degrees gives all of it.
-            base.transform.localPosition = Pivot - d * Pivot + Lift * (Dev.Get("fw.tlift", 0f) / .08f) * Mathf.Sin(Mathf.Clamp(side, 0f, 90f) * Mathf.Deg2Rad);
+            base.transform.localPosition = Pivot - d * Pivot + Lift * (Dev.Get("fw.tlift", 0f) / .08f) * Mathf.Sin(Mathf.Clamp(angle, 0f, 90f) * Mathf.Deg2Rad);
             return;
         }
         if (Sag && Dev.Get("thok.sag", 0f) > 0 && UpLeg.childCount > 0 && UpLeg.parent)
