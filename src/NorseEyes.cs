@@ -256,9 +256,8 @@ namespace ArmorSet
                         }
                     }
                 }
-                Mesh liner = new Mesh();
-                liner.name = mesh.name + "_eyeLining";
-                sub = liner;
+                sub = new Mesh();
+                sub.name = mesh.name + "_eyeLining";
                 sub.SetVertices(v);
                 sub.boneWeights = w.ToArray();
                 // Reusing the helmet's bindposes keeps the copied bone indices valid against the
