@@ -194,8 +194,7 @@ namespace ArmorSet
             if (Dev.Get("norse.oldmodel", 0f) > 0f)
             {
                 // Fewer than 20 matched triangles leaves the kilt plates unchanged.
-                var pieces = Pieces(src, weld, "Norse plates", "kept rigid on the kilt", 20, NorsePlateA, NorsePlateB);
-                return pieces;
+                return Pieces(src, weld, "Norse plates", "kept rigid on the kilt", 20, NorsePlateA, NorsePlateB);
             }
             return new List<List<int>>();
         }
