@@ -57,8 +57,8 @@ public class HideShellSync : MonoBehaviour
             if (_shell == null)
             {
                 // Reuses an existing child with this name, so a second one is not created.
-                var existing = transform.Find("ArmorSetHideShell");
-                var go = existing != null ? existing.gameObject : new GameObject("ArmorSetHideShell");
+                var existing = transform.Find(HideShell.ChildName);
+                var go = existing != null ? existing.gameObject : new GameObject(HideShell.ChildName);
                 go.layer = gameObject.layer;
                 go.transform.SetParent(transform, false);
                 _shell = go.GetComponent<SkinnedMeshRenderer>();
