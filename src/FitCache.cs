@@ -35,7 +35,7 @@ namespace ArmorSet
         /// Closing marker that WriteFile appends after every payload. Readers check it last, so a
         /// file whose body was cut short or shifted fails the check.
         /// </summary>
-        private const int TOTAL = 0x454E4421;
+        private const int END = 0x454E4421;
 
         /// <summary>
         /// Cached DLL hash. 0 means not yet computed, which is why CodeHash never stores 0.
@@ -45,7 +45,7 @@ namespace ArmorSet
         /// The last readable original body seen by ChestBefore. It is reused as the skin when a
         /// later lookup finds no readable one and the standcache setting is above 0.
         /// </summary>
-        private static Mesh lastSkin118;
+        private static Mesh lastSkin;
 
         /// <summary>Fingerprint of this DLL's own bytes, computed on first use.</summary>
         internal static long CodeHash
@@ -145,7 +145,7 @@ namespace ArmorSet
             using (var w = new BinaryWriter(File.Create(tmp)))
             {
                 body(w);
-                w.Write(TOTAL);
+                w.Write(END);
             }
             // File.Move throws when the target exists, so the old file is removed first.
             if (File.Exists(file)) File.Delete(file);
@@ -350,7 +350,7 @@ namespace ArmorSet
                     else if (b != null) return false;
                     // Nothing is assigned until the closing marker checks out, so a miss at any
                     // step leaves both meshes as they were.
-                    if (r.ReadInt32() != TOTAL) return false;
+                    if (r.ReadInt32() != END) return false;
                     // With keepBounds set, the bounds taken before the assignment are put back, so
                     // the mesh keeps the bounds it had.
                     Bounds ba = a.bounds;
@@ -426,8 +426,8 @@ namespace ArmorSet
                 if (NeckFit.IsDone(mesh) || ArmFit.IsDone(mesh)) return false;
 
                 Mesh skin = BodyCut.OriginalBody(body.sharedMesh);
-                if (skin != null && skin.isReadable) lastSkin118 = skin;
-                else if (lastSkin118 != null && Dev.Get("standcache", 1f) > 0f) skin = lastSkin118;
+                if (skin != null && skin.isReadable) lastSkin = skin;
+                else if (lastSkin != null && Dev.Get("standcache", 1f) > 0f) skin = lastSkin;
                 if (skin == null || !skin.isReadable) return false;
                 key = ChestKey(mesh, skin);
                 // The file name carries the skin's vertex count, so different bodies keep separate
@@ -475,7 +475,7 @@ namespace ArmorSet
                         b.weight0 = r.ReadSingle(); b.weight1 = r.ReadSingle(); b.weight2 = r.ReadSingle(); b.weight3 = r.ReadSingle();
                         plateEntries.Add(new KeyValuePair<string, BoneWeight>(pk, b));
                     }
-                    if (r.ReadInt32() != TOTAL) return false;
+                    if (r.ReadInt32() != END) return false;
 
                     // everything read; only now change the item
                     md.Apply(mesh);
