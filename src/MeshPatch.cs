@@ -151,12 +151,12 @@ internal static class MeshPatch
         if (hips < 0 || neck < 0 || lu < 0 || ru < 0 || Mathf.Max(Mathf.Max(hips, neck), Mathf.Max(lu, ru)) >= bp.Length) return;
         // Inverting a bind pose and mapping the origin gives that bone's position in mesh space.
         // Every bone position in this class is taken this way.
-        var spine = bp[hips].inverse.MultiplyPoint3x4(Vector3.zero);
-        var chestAt = bp[neck].inverse.MultiplyPoint3x4(Vector3.zero);
+        var hipsAt = bp[hips].inverse.MultiplyPoint3x4(Vector3.zero);
+        var neckAt = bp[neck].inverse.MultiplyPoint3x4(Vector3.zero);
         // h is the hips-to-neck distance divided by 0.698, and every threshold below is a multiple
         // of it. Example: a distance of 0.5 gives h ≈ 0.716.
-        float h = (chestAt - spine).magnitude / 0.698f;
-        var up = (chestAt - spine).normalized;
+        float h = (neckAt - hipsAt).magnitude / 0.698f;
+        var up = (neckAt - hipsAt).normalized;
         var l2 = bp[lu].inverse.MultiplyPoint3x4(Vector3.zero);
         var r2 = bp[ru].inverse.MultiplyPoint3x4(Vector3.zero);
         var side = (l2 - r2);
@@ -208,28 +208,28 @@ internal static class MeshPatch
         int maxC = 0;
         foreach (var kv0 in cnt) maxC = Mathf.Max(maxC, kv0.Value);
         // If any edge has four or more faces, the mesh is taken as two welded copies of one
-        // surface. An open edge then shows two faces rather than one, and zclass is the count that
+        // surface. An open edge then shows two faces rather than one, and openFaces is the count that
         // marks open edges.
-        int zclass = maxC >= 4 ? 2 : 1;
+        int openFaces = maxC >= 4 ? 2 : 1;
         // Open-edge points in the crotch band or on the slit side at the back.
         var mark = new List<int>();
         var used = new bool[attach.Count];
         foreach (var kv in cnt)
         {
-            // Only edges with exactly zclass faces are open. Both their ends become candidates,
+            // Only edges with exactly openFaces faces are open. Both their ends become candidates,
             // each examined once thanks to used.
-            if (kv.Value != zclass) continue;
+            if (kv.Value != openFaces) continue;
             int a = (int)(kv.Key >> 32), b = (int)(kv.Key & 0xffffffff);
             foreach (int m in new[] { a, b })
             {
                 if (used[m]) continue;
-                var wm = attach[m] - spine;
+                var wm = attach[m] - hipsAt;
                 float hm = Vector3.Dot(wm, up);
                 var across = wm - up * hm;
-                float along = Vector3.Dot(wm, side);
+                float lateral = Vector3.Dot(wm, side);
                 // Crotch band: within glod.zipcrotchw·h of the midline sideways, and between 0.04
                 // h and 0.32 h below the hips.
-                bool crotch = Mathf.Abs(along) < Dev.Get("glod.zipcrotchw", 0.035f) * h && hm < -0.04f * h && hm > -0.32f * h;
+                bool crotch = Mathf.Abs(lateral) < Dev.Get("glod.zipcrotchw", 0.035f) * h && hm < -0.04f * h && hm > -0.32f * h;
                 // Back side: from 0.03 h below to 0.3 h above the hips, at least Gap·h from the
                 // vertical hip axis, and within glod.zipang degrees of outDir (60 by default, a
                 // cosine of 0.5).
@@ -281,7 +281,7 @@ internal static class MeshPatch
             var sb = new StringBuilder();
             foreach (int a in mark)
             {
-                var rel = attach[a] - spine;
+                var rel = attach[a] - hipsAt;
                 sb.Append(" (" + (Vector3.Dot(rel, up) / h).ToString("0.00") + "," + (Vector3.Dot(rel, side) / h).ToString("0.00") + "," + (Vector3.Dot(rel, backDir) / h).ToString("0.00") + ")");
             }
             Plugin.Log.LogInfo("Mesh patch: " + mesh.name + ": slit zip: " + mark.Count + " open-edge places at the back left, none with a partner across:" + sb);
@@ -444,17 +444,17 @@ internal static class MeshPatch
         // Distances into the bridge are measured from the midpoint between the hip joints.
         var hip = (lp + rp) * 0.5f;
         var rOut = (lp - rp).normalized;
-        var rBack = knee - lp;
-        // rBack runs from the left hip towards the left knee, with its left-right part removed. A
+        var thighDir = knee - lp;
+        // thighDir runs from the left hip towards the left knee, with its left-right part removed. A
         // centroid's progress along it says how far below the crotch a triangle lies.
-        rBack -= rOut * Vector3.Dot(rBack, rOut);
-        // halfW is the thigh length divided by 0.43. Example: a thigh of 0.43 gives halfW = 1, so
+        thighDir -= rOut * Vector3.Dot(thighDir, rOut);
+        // scale is the thigh length divided by 0.43. Example: a thigh of 0.43 gives scale = 1, so
         // the cut starts 0.1 past the hip midpoint.
-        float halfW = (knee - lp).magnitude / 0.43f;
+        float scale = (knee - lp).magnitude / 0.43f;
         // A zero-length thigh direction or width would make the measure meaningless, so nothing is
         // cut.
-        if (rBack.sqrMagnitude < 1e-12f || halfW <= 0f) return 0;
-        rBack.Normalize();
+        if (thighDir.sqrMagnitude < 1e-12f || scale <= 0f) return 0;
+        thighDir.Normalize();
         var v = mesh.vertices;
         var side = LegSides(mesh, bones);
         int tris = 0;
@@ -465,13 +465,13 @@ internal static class MeshPatch
             for (int i = 0; i + 2 < ids.Length; i += 3)
             {
                 int a = ids[i], b = ids[i + 1], c = ids[i + 2];
-                bool legged = side[a] > 0 || side[b] > 0 || side[c] > 0;
-                bool cutting = side[a] < 0 || side[b] < 0 || side[c] < 0;
-                float height = Vector3.Dot((v[a] + v[b] + v[c]) / 3f - hip, rBack) / halfW;
+                bool hasLeft = side[a] > 0 || side[b] > 0 || side[c] > 0;
+                bool hasRight = side[a] < 0 || side[b] < 0 || side[c] < 0;
+                float height = Vector3.Dot((v[a] + v[b] + v[c]) / 3f - hip, thighDir) / scale;
                 // A triangle is dropped only when it has a left-leg corner, a right-leg corner,
-                // and a centroid more than 0.1 halfW along rBack. Triangles nearer the crotch, and
+                // and a centroid more than 0.1 scale along thighDir. Triangles nearer the crotch, and
                 // those touching one leg only, are kept.
-                if (legged && cutting && height > 0.1f) { tris++; continue; }
+                if (hasLeft && hasRight && height > 0.1f) { tris++; continue; }
                 keep.Add(a); keep.Add(b); keep.Add(c);
             }
             // Only submeshes that lost triangles are rewritten. Vertices are never removed; they
@@ -493,16 +493,16 @@ internal static class MeshPatch
         // Without Hips and Neck bind poses the mesh is returned unchanged.
         if (hips < 0 || neck < 0 || hips >= bp.Length || neck >= bp.Length) return;
         string name = mesh.name;
-        var pit = bp[hips].inverse.MultiplyPoint3x4(Vector3.zero);
-        var chestAt = bp[neck].inverse.MultiplyPoint3x4(Vector3.zero);
+        var hipsAt = bp[hips].inverse.MultiplyPoint3x4(Vector3.zero);
+        var neckAt = bp[neck].inverse.MultiplyPoint3x4(Vector3.zero);
         // h is computed as in ZipSlit, and every zone and size below is a multiple of it.
-        float h = (chestAt - pit).magnitude / 0.698f;
+        float h = (neckAt - hipsAt).magnitude / 0.698f;
         bool tunic = name.Contains("ThokufariChest");
         bool felwalkerChest = name.Contains("FellwalkerChest");
-        var up = (chestAt - pit).normalized;
+        var up = (neckAt - hipsAt).normalized;
         // waist is the left thigh joint's height along up relative to the hips, or 0 when that
         // bone is missing. The chest exclusions below are measured from it.
-        float waist = lThigh < 0 || lThigh >= bp.Length ? 0f : Vector3.Dot(bp[lThigh].inverse.MultiplyPoint3x4(Vector3.zero) - pit, up);
+        float waist = lThigh < 0 || lThigh >= bp.Length ? 0f : Vector3.Dot(bp[lThigh].inverse.MultiplyPoint3x4(Vector3.zero) - hipsAt, up);
 
         var v = mesh.vertices;
         int n = v.Length;
@@ -568,9 +568,9 @@ internal static class MeshPatch
             if (hasCols && !cape && cols[i].r > 0.5f && cols[i].g < 0.5f) { stitched[c] = true; occupied[c] = true; }
             if (hasCols && FitWarp.IsLining(cols[i])) { stitched[c] = true; occupied[c] = true; }
             // On skirted chests, points below waist + 0.03 h are never bridged.
-            if (skirtedChest && Vector3.Dot(v[i] - pit, up) < waist + 0.03f * h) stitched[c] = true;
+            if (skirtedChest && Vector3.Dot(v[i] - hipsAt, up) < waist + 0.03f * h) stitched[c] = true;
             // On FellwalkerChest, points below waist + 0.18 h are never capped.
-            if (felwalkerChest && Vector3.Dot(v[i] - pit, up) < waist + 0.18f * h) occupied[c] = true;
+            if (felwalkerChest && Vector3.Dot(v[i] - hipsAt, up) < waist + 0.18f * h) occupied[c] = true;
         }
 
         // Edges of the welded triangles: how many faces each has, the submesh it was first seen
@@ -679,7 +679,7 @@ internal static class MeshPatch
                 var ctr = Vector3.zero;
                 foreach (int a in ring) ctr += attach[a];
                 ctr /= ring.Count;
-                var rel = ctr - pit;
+                var rel = ctr - hipsAt;
                 float rh = Vector3.Dot(rel, up);
                 // On the ThokufariChest, a ring is a belt ring when its centre lies between 0.02 h
                 // below and 0.25 h above the hips and within 0.24 h of the vertical axis.
@@ -746,7 +746,7 @@ internal static class MeshPatch
                 armSide = lArm - rArm;
                 armSide -= up * Vector3.Dot(armSide, up);
                 armSide.Normalize();
-                armH = Vector3.Dot(lArm - pit, up);
+                armH = Vector3.Dot(lArm - hipsAt, up);
                 // armSide is the horizontal left-right axis between the arm joints, armH is the
                 // left arm's height above the hips, and armHalf is half the horizontal span
                 // between the arm joints.
@@ -785,7 +785,7 @@ internal static class MeshPatch
                 var ctr = Vector3.zero;
                 foreach (int a in grp) ctr += attach[a];
                 ctr /= grp.Count;
-                float gh = (Vector3.Dot(ctr - pit, up) - armH) / h;
+                float gh = (Vector3.Dot(ctr - hipsAt, up) - armH) / h;
                 if (gh < -0.6f || gh > 0.2f) continue;
                 int nCapped = 0;
                 foreach (int a in grp)
@@ -885,7 +885,7 @@ internal static class MeshPatch
                         foreach (int a in grp)
                         {
                             ctr += attach[a];
-                            float ah = Vector3.Dot(attach[a] - pit, up);
+                            float ah = Vector3.Dot(attach[a] - hipsAt, up);
                             float aside = Mathf.Abs(Vector3.Dot(attach[a] - armMid, armSide));
                             if (ah > armH + top || ah < armH - down || aside < (wide ? 0.1f : glod ? 0.2f : 0.3f) * armHalf || aside > (wide ? 2.6f : 2f) * armHalf)
                                 inZone = false;
@@ -898,7 +898,7 @@ internal static class MeshPatch
                             float hLo = 9f, hHi = -9f, oLo = 9f, oHi = -9f;
                             foreach (int a in grp)
                             {
-                                float ah = (Vector3.Dot(attach[a] - pit, up) - armH) / h;
+                                float ah = (Vector3.Dot(attach[a] - hipsAt, up) - armH) / h;
                                 float ao = Mathf.Abs(Vector3.Dot(attach[a] - armMid, armSide)) / Mathf.Max(1e-6f, armHalf);
                                 hLo = Mathf.Min(hLo, ah);
                                 hHi = Mathf.Max(hHi, ah);
@@ -915,7 +915,7 @@ internal static class MeshPatch
                         // still sees a length.
                         if (nrm.sqrMagnitude < 1e-12f && wide)
                         {
-                            var flat = ctr - pit;
+                            var flat = ctr - hipsAt;
                             flat -= up * Vector3.Dot(flat, up);
                             if (flat.sqrMagnitude > 1e-12f) nrm = flat.normalized * 0.001f;
                         }
@@ -944,7 +944,7 @@ internal static class MeshPatch
                         var ctr = Vector3.zero;
                         foreach (int a in grp) ctr += attach[a];
                         ctr /= grp.Count;
-                        var rel = ctr - pit;
+                        var rel = ctr - hipsAt;
                         float th = Vector3.Dot(rel, up);
                         // A group on the tunic must sit in the same belt zone used for simple
                         // rings.
@@ -1092,7 +1092,7 @@ internal static class MeshPatch
                 var outDir = (side + back).normalized;
                 foreach (int a in bdeg.Keys)
                 {
-                    var rel = attach[a] - pit;
+                    var rel = attach[a] - hipsAt;
                     float ah = Vector3.Dot(rel, up);
                     var flat = rel - up * ah;
                     // Slit points lie from 0.03 h below to 0.27 h above the hips, at least 0.06 h
@@ -1126,7 +1126,7 @@ internal static class MeshPatch
             hopRing.Clear(); hopRing.Add(a);
             // Five rings of neighbours out from a are excluded, so a point can only pair with one
             // across the slit, not one along its own side.
-            for (int hop = 0; hop < 5; hop++)
+            for (int hop = 0; hop < MinHops; hop++)
             {
                 hopNext.Clear();
                 foreach (int r0 in hopRing)
