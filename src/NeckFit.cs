@@ -354,15 +354,15 @@ namespace ArmorSet
             Patch root = MakePatch(sv, st, z, core);
             int rT = root.Tri.Length / 3;
             if (rT == 0) return null;
-            Vector3 rawOut = Vector3.zero;
+            Vector3 coreCentre = Vector3.zero;
             int rawN = 0;
             // The centroid of the core vertices is the neck's centre used to orient the normals.
-            for (int v = 0; v < sv.Length; v++) if (core[v]) { rawOut += sv[v]; rawN++; }
-            rawOut /= Mathf.Max(1, rawN);
+            for (int v = 0; v < sv.Length; v++) if (core[v]) { coreCentre += sv[v]; rawN++; }
+            coreCentre /= Mathf.Max(1, rawN);
             float flip = 0f;
             for (int t = 0; t < rT; t++)
             {
-                Vector3 c = (sv[root.Tri[t * 3]] + sv[root.Tri[t * 3 + 1]] + sv[root.Tri[t * 3 + 2]]) / 3f - rawOut;
+                Vector3 c = (sv[root.Tri[t * 3]] + sv[root.Tri[t * 3 + 1]] + sv[root.Tri[t * 3 + 2]]) / 3f - coreCentre;
                 // Each face's normal is scored against the horizontal direction from the centre to
                 // the face; a negative total means most normals face inward, so all are flipped.
                 flip += Vector3.Dot(root.N[t], (c - up * Vector3.Dot(c, up)).normalized);
@@ -544,18 +544,17 @@ namespace ArmorSet
                 }
             }
 
-            Vector3[] adjacent = (Vector3[])sv.Clone();
-            foreach (var kv in warped) adjacent[kv.Key] = kv.Value;
+            Vector3[] drawn = (Vector3[])sv.Clone();
+            foreach (var kv in warped) drawn[kv.Key] = kv.Value;
             // The lowered copy gets the same draw-back by adding its lowering offset to each
             // warped position.
-            Vector3[] adjacentL = (Vector3[])svD.Clone();
-            foreach (var kv in warped) adjacentL[kv.Key] = kv.Value + (svD[kv.Key] - sv[kv.Key]);
+            Vector3[] drawnL = (Vector3[])svD.Clone();
+            foreach (var kv in warped) drawnL[kv.Key] = kv.Value + (svD[kv.Key] - sv[kv.Key]);
 
             // SkelMap maps a skin bone index to the armour bone with the same name, or -1.
             int[] skelMap = new int[sBones.Length];
             for (int i = 0; i < sBones.Length; i++)
                 skelMap[i] = sBones[i] != null ? Find(aBones, sBones[i].name) : -1;
-            int aNeckF = jNeck;
             int pushed = 0, pushedL = 0;
             float worst = 0;
             var acc = new Dictionary<int, float>();
@@ -564,13 +563,13 @@ namespace ArmorSet
                 if (detached.Contains(Root(comp, v))) continue;
                 // Collar vertices are measured against the drawn-back skin, so they are pushed
                 // only where the skin change leaves too little room.
-                if (!Nearest(root, adjacent, avRaw[v], reach, out int t, out Vector3 b, out _)) continue;
-                Vector3 p = adjacent[root.Tri[t * 3]] * b.x + adjacent[root.Tri[t * 3 + 1]] * b.y + adjacent[root.Tri[t * 3 + 2]] * b.z;
+                if (!Nearest(root, drawn, avRaw[v], reach, out int t, out Vector3 b, out _)) continue;
+                Vector3 p = drawn[root.Tri[t * 3]] * b.x + drawn[root.Tri[t * 3 + 1]] * b.y + drawn[root.Tri[t * 3 + 2]] * b.z;
                 float gap = Vector3.Dot(avRaw[v] - p, root.N[t]);
 
-                if (body && Nearest(root, adjacentL, avRaw[v] + dU * ShareOf(aw[v], jNeck), reach, out int tL, out Vector3 bL, out _) && root.TriCore[tL])
+                if (body && Nearest(root, drawnL, avRaw[v] + dU * ShareOf(aw[v], jNeck), reach, out int tL, out Vector3 bL, out _) && root.TriCore[tL])
                 {
-                    Vector3 pL = adjacentL[root.Tri[tL * 3]] * bL.x + adjacentL[root.Tri[tL * 3 + 1]] * bL.y + adjacentL[root.Tri[tL * 3 + 2]] * bL.z;
+                    Vector3 pL = drawnL[root.Tri[tL * 3]] * bL.x + drawnL[root.Tri[tL * 3 + 1]] * bL.y + drawnL[root.Tri[tL * 3 + 2]] * bL.z;
                     // For the three coats the smaller of the rest and lowered gaps is used, and
                     // only when the lowered match is on core skin.
                     gap = Mathf.Min(gap, Vector3.Dot(avRaw[v] + dU * ShareOf(aw[v], jNeck) - pL, root.N[tL]));
@@ -591,27 +590,27 @@ namespace ArmorSet
 
                 if (!root.TriCore[t]) continue;
                 float out2 = Mathf.Max(0f, gap) / unit;
-                // Far is 1 up to a 0.01-unit gap and 0 from 0.03, easing in between; at 0.02 it is
+                // skinShare is 1 up to a 0.01-unit gap and 0 from 0.03, easing in between; at 0.02 it is
                 // 0.5. It is the share of skin weights blended into the collar.
-                float far = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((out2 - Margin) / 0.02f));
-                if (far <= Margin) continue;
+                float skinShare = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((out2 - Margin) / 0.02f));
+                if (skinShare <= Margin) continue;
                 acc.Clear();
                 BoneWeight wb = aw[v];
-                // The armour's own weights keep the remaining share, 1 minus far.
-                Add(acc, wb.boneIndex0, wb.weight0 * (1f - far));
-                Add(acc, wb.boneIndex1, wb.weight1 * (1f - far));
-                Add(acc, wb.boneIndex2, wb.weight2 * (1f - far));
-                Add(acc, wb.boneIndex3, wb.weight3 * (1f - far));
+                // The armour's own weights keep the remaining share, 1 minus skinShare.
+                Add(acc, wb.boneIndex0, wb.weight0 * (1f - skinShare));
+                Add(acc, wb.boneIndex1, wb.weight1 * (1f - skinShare));
+                Add(acc, wb.boneIndex2, wb.weight2 * (1f - skinShare));
+                Add(acc, wb.boneIndex3, wb.weight3 * (1f - skinShare));
                 // Each skin corner adds its weights scaled by its corner weight; Head and Jaw
                 // weight is given to the armour's Neck bone.
                 for (int k = 0; k < 3; k++)
                 {
                     BoneWeight s = sw[root.Tri[t * 3 + k]];
-                    float wk = b[k] * far;
-                    AddS(acc, skelMap, iHead, iJaw, aNeckF, s.boneIndex0, s.weight0 * wk);
-                    AddS(acc, skelMap, iHead, iJaw, aNeckF, s.boneIndex1, s.weight1 * wk);
-                    AddS(acc, skelMap, iHead, iJaw, aNeckF, s.boneIndex2, s.weight2 * wk);
-                    AddS(acc, skelMap, iHead, iJaw, aNeckF, s.boneIndex3, s.weight3 * wk);
+                    float wk = b[k] * skinShare;
+                    AddS(acc, skelMap, iHead, iJaw, jNeck, s.boneIndex0, s.weight0 * wk);
+                    AddS(acc, skelMap, iHead, iJaw, jNeck, s.boneIndex1, s.weight1 * wk);
+                    AddS(acc, skelMap, iHead, iJaw, jNeck, s.boneIndex2, s.weight2 * wk);
+                    AddS(acc, skelMap, iHead, iJaw, jNeck, s.boneIndex3, s.weight3 * wk);
                 }
                 // The blend is cut to four bones and normalised; an empty blend keeps the old
                 // weights.
