@@ -157,7 +157,7 @@ namespace ArmorSet
             float hspan = Dev.Get(src.name, "hspan", 0.050f) * scale;
             // Belt height above the hips along axis: 0.168 for Huldr and 0.06 for Vellfari.
             // Vertices at or above it are skipped by the weight loop.
-            float hems = Dev.Get(src.name, "belt",
+            float belt = Dev.Get(src.name, "belt",
                 src.name.Contains("VellfariChest") ? 0.06f : 0.168f) * scale;
             // The thigh handover fades in from 0 at the belt to full over this depth.
             float blendLen = 0.20f * scale;
@@ -189,23 +189,23 @@ namespace ArmorSet
             {
                 Vector3 off = pos[i] - h;
                 float a = Vector3.Dot(off, axis); // height above the hips, m
-                if (a >= hems)
+                if (a >= belt)
                     continue;
                 // how much of this vertex follows the legs: fades in below the belt, stronger towards the front.
-                float strength01 = Smooth((hems - a) / blendLen);
+                float strength01 = Smooth((belt - a) / blendLen);
                 float side_c = Vector3.Dot(off, side) / scale;
                 float fwd_c = Vector3.Dot(off, fwd) / scale;
                 // Front factor: 0 at 0.02 behind the hips, 1 at 0.04 in front. Example: fwd_c 0.01
-                // gives pleated 0.5, Lerp gives 0.525, and with strength01 0.5 and strength 1 w01
+                // gives front 0.5, Lerp gives 0.525, and with strength01 0.5 and strength 1 w01
                 // is 0.2625.
-                float pleated = Smooth((fwd_c + 0.02f) / 0.06f);
-                float w01 = Mathf.Lerp(0.35f, 0.70f, pleated) * strength01 * strength;
+                float front = Smooth((fwd_c + 0.02f) / 0.06f);
+                float w01 = Mathf.Lerp(0.35f, 0.70f, front) * strength01 * strength;
                 // just under the belt part of the thigh weight is handed to the hips.
                 if (hipsShare > 0.01f)
                 {
                     // The pull rises from 0 at the belt to the full hipsShare once the vertex is
                     // hspan below it, and stays full for every lower vertex.
-                    float pull = hipsShare * Smooth((hems - a) / hspan);
+                    float pull = hipsShare * Smooth((belt - a) / hspan);
                     if (pull > 0.01f)
                     {
                         BoneWeight bn = bw[i];
@@ -241,10 +241,10 @@ namespace ArmorSet
                         }
                     }
                 }
-                // Front vertices (pleated above 0.5) go wholly to the thigh on their side, with
+                // Front vertices (front above 0.5) go wholly to the thigh on their side, with
                 // positive side_c meaning the left one. Behind, the share blends from right at
                 // side_c -0.04 to left at +0.04, and is 0.5 exactly in the middle.
-                float thighShare = pleated > 0.5f ? (side_c >= 0.0f ? 1.0f : 0.0f) : Smooth((side_c + 0.04f) / 0.08f);
+                float thighShare = front > 0.5f ? (side_c >= 0.0f ? 1.0f : 0.0f) : Smooth((side_c + 0.04f) / 0.08f);
                 // This test comes after the hips step, so vertices with a tiny thigh handover
                 // still get their hips pull.
                 if (w01 <= 0.01f)
@@ -256,11 +256,11 @@ namespace ArmorSet
                 // Old weights are scaled by 1 - w01 and w01 is split between the thighs, so a
                 // total of 1 stays 1; e.g. w01 0.3 keeps 0.7 spread as before and adds 0.3 to the
                 // thighs.
-                float hipide = 1.0f - w01;
-                AddTo(b0.boneIndex0, b0.weight0 * hipide);
-                AddTo(b0.boneIndex1, b0.weight1 * hipide);
-                AddTo(b0.boneIndex2, b0.weight2 * hipide);
-                AddTo(b0.boneIndex3, b0.weight3 * hipide);
+                float keepShare = 1.0f - w01;
+                AddTo(b0.boneIndex0, b0.weight0 * keepShare);
+                AddTo(b0.boneIndex1, b0.weight1 * keepShare);
+                AddTo(b0.boneIndex2, b0.weight2 * keepShare);
+                AddTo(b0.boneIndex3, b0.weight3 * keepShare);
                 AddTo(ll, w01 * thighShare);
                 AddTo(rl, w01 * (1.0f - thighShare));
                 bw[i] = NeckFit.Top4(acc, b0);
@@ -292,7 +292,7 @@ namespace ArmorSet
                         // 0.20*scale sideways, and from 0.30*scale below the belt to 0.01*scale
                         // above it. Every other vertex keeps map -1 and is ignored from here on.
                         if (Vector3.Dot(off, fwd) < 0.05f * scale || Mathf.Abs(Vector3.Dot(off, side)) > 0.20f * scale ||
-                            a > hems + 0.01f * scale || a < hems - 0.30f * scale)
+                            a > belt + 0.01f * scale || a < belt - 0.30f * scale)
                             continue;
                         Vector3Int key2 = new Vector3Int(Mathf.RoundToInt(pos[i].x * inv), Mathf.RoundToInt(pos[i].y * inv), Mathf.RoundToInt(pos[i].z * inv));
                         int id;
@@ -344,7 +344,7 @@ namespace ArmorSet
                     }
                     // the fringe of the front slit: open edges along the body axis, near the front middle, below the belt.
                     var fringe = new HashSet<int>();
-                    var fheight = new List<float>();
+                    var fringeSide = new List<float>();
                     float hmax = float.MinValue, hmin = float.MaxValue;
                     foreach (KeyValuePair<long, int> kv in edges)
                     {
@@ -367,7 +367,7 @@ namespace ArmorSet
                             // 0.09*scale forward, and 0.005*scale below the belt; otherwise the
                             // edge is not part of the fringe.
                             if (Mathf.Abs(Vector3.Dot(pp, side)) > 0.15f * scale || Vector3.Dot(pp, fwd) < 0.09f * scale ||
-                                Vector3.Dot(pp, axis) > hems - 0.005f * scale)
+                                Vector3.Dot(pp, axis) > belt - 0.005f * scale)
                                 ok = false;
                         }
                         if (!ok)
@@ -380,7 +380,7 @@ namespace ArmorSet
                             if (!fringe.Add(v))
                                 continue;
                             Vector3 off = pts[v] - h;
-                            fheight.Add(Vector3.Dot(off, side));
+                            fringeSide.Add(Vector3.Dot(off, side));
                             float fa = Vector3.Dot(off, axis);
                             if (fa > hmax) hmax = fa;
                             if (fa < hmin) hmin = fa;
@@ -390,10 +390,10 @@ namespace ArmorSet
                     // height; otherwise nothing is moved and only a note is logged.
                     if (fringe.Count >= 8 && hmax - hmin > 0.03f * scale)
                     {
-                        fheight.Sort();
+                        fringeSide.Sort();
                         // The upper median of the fringe's side coordinates is taken as the slit's
                         // sideways centre; e.g. for 9 values it is the fifth.
-                        float mid = fheight[fheight.Count / 2];
+                        float mid = fringeSide[fringeSide.Count / 2];
                         {
                             // Vertices at or above this cut are left out of the fill, so the
                             // closed skirt above the opening cannot join the two flaps into one
