@@ -77,11 +77,11 @@ namespace ArmorSet
             lat.Normalize();
             // The axis points from the midpoint of the knees to the midpoint of the hips, and
             // removing its lateral part keeps it perpendicular to lat.
-            Vector3 fwd = mid - (bp(iLoL) + bp(iLoR)) * 0.5f;
-            fwd -= lat * Vector3.Dot(fwd, lat);
-            float flen = fwd.magnitude;
-            fwd /= flen;
-            Vector3 up = Vector3.Cross(fwd, lat).normalized;
+            Vector3 axis = mid - (bp(iLoL) + bp(iLoR)) * 0.5f;
+            axis -= lat * Vector3.Dot(axis, lat);
+            float flen = axis.magnitude;
+            axis /= flen;
+            Vector3 fb = Vector3.Cross(axis, lat).normalized;
             // k sets the lateral pull and k2 the pull along the third axis; Fellwalker gets no
             // pull on the third axis.
             float k = mesh.name.Contains("HuldrLegs") ? Dev.Get("huldr.slimout", 0.18f) : mesh.name.Contains("FellwalkerLegs") ? Dev.Get("fw.slimout", 0.55f) : Dev.Get("slim.out", 0.35f);
@@ -93,12 +93,12 @@ namespace ArmorSet
                 Vector3 d = v[i] - mid;
                 // The offset along the thigh axis is measured in thigh lengths, so the hip
                 // midpoint gives 0 and the knee midpoint gives -1.
-                float down = Vector3.Dot(d, fwd) / flen;
+                float height = Vector3.Dot(d, axis) / flen;
                 // The weight is 1 from 0.05 down to -0.35 thigh lengths, and fades to 0 at 0.3
                 // (the "slim.top" default) and at -0.8.
-                float wgt = S(Dev.Get("slim.top", 0.3f), 0.05f, down) * S(-0.8f, -0.35f, down);
+                float wgt = S(Dev.Get("slim.top", 0.3f), 0.05f, height) * S(-0.8f, -0.35f, height);
                 if (wgt <= 0f) continue;
-                float x = Vector3.Dot(d, lat), z = Vector3.Dot(d, up);
+                float x = Vector3.Dot(d, lat), z = Vector3.Dot(d, fb);
                 float sgn = Mathf.Sign(x) * halfw;
                 // Only the part of the offset beyond the hip joint is pulled in: with x = halfw +
                 // 0.1, k = 0.35 and wgt = 1, dx = -0.035, which leaves 0.065 beyond; vertices
@@ -106,7 +106,7 @@ namespace ArmorSet
                 float dx = Mathf.Abs(x) > halfw ? -(x - sgn) * k * wgt : 0f;
                 // With z = 0.1, k2 = 0.12 and wgt = 1, dz = -0.012.
                 float dz = -z * k2 * wgt;
-                if (dx != 0f || dz != 0f) { v[i] += lat * dx + up * dz; cnt++; }
+                if (dx != 0f || dz != 0f) { v[i] += lat * dx + fb * dz; cnt++; }
             }
             mesh.vertices = v;
             // Bounds are recomputed because vertices moved and culling uses the mesh bounds.
