@@ -103,12 +103,12 @@ namespace ArmorSet
                 // The upper arm in bind space; its length scales all distances.
                 var P = bind[ar].inverse.MultiplyPoint3x4(Vector3.zero);
                 var Q = bind[fa].inverse.MultiplyPoint3x4(Vector3.zero);
-                // lerp is the upper-arm length, and an arm of zero length skips the side.
-                float lerp = (Q - P).magnitude; if (lerp < 1e-6f) continue;
+                // armLen is the upper-arm length, and an arm of zero length skips the side.
+                float armLen = (Q - P).magnitude; if (armLen < 1e-6f) continue;
                 // by rescales so that 0.32 stands for this skeleton's upper-arm length, and all
                 // distances below are in that unit.
-                float by = lerp / 0.32f;
-                var dir = (Q - P) / lerp;
+                float by = armLen / 0.32f;
+                var dir = (Q - P) / armLen;
                 for (int i = 0; i < n; i++)
                 {
                     var d = v[i] - P;
@@ -116,15 +116,15 @@ namespace ArmorSet
                     // 0.30 units is considered.
                     float s = Vector3.Dot(d, dir) / by;
                     if (s < -0.02f || s > 0.30f) continue;
-                    // along is the distance from the arm's axis.
-                    float along = (d - dir * Vector3.Dot(d, dir)).magnitude / by;
+                    // fromAxis is the distance from the arm's axis.
+                    float fromAxis = (d - dir * Vector3.Dot(d, dir)).magnitude / by;
                     if (nl > 0)
                     {
                         int j = Plugin.DoubleSided && i >= n / 2 ? i - n / 2 : i;
                         if (j < nl && lockNames[j]) continue;
                     }
                     // wide is 1 within 0.09 units of the axis and falls to 0 at 0.16.
-                    float wide = 1f - Smooth((along - 0.09f) / 0.07f);
+                    float wide = 1f - Smooth((fromAxis - 0.09f) / 0.07f);
                     if (wide <= 0f) continue;
                     var w = bw[i];
                     float spk = spine >= 0 ? Share(w, spine) : 0f;
