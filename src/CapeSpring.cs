@@ -83,14 +83,14 @@ namespace ArmorSet
     private static Rig Build(Mesh src, Transform[] bones)
     {
       Matrix4x4[] bind = src.bindposes;
-      int spine, neck, spine2, lsh, rsh;
-      spine = Find(bones, "Hips"); neck = Find(bones, "Neck"); spine2 = Find(bones, "Spine2");
+      int hips, neck, spine2, lsh, rsh;
+      hips = Find(bones, "Hips"); neck = Find(bones, "Neck"); spine2 = Find(bones, "Spine2");
       lsh = Find(bones, "LeftShoulder"); rsh = Find(bones, "RightShoulder");
       // A bone's rest position is the translation of its inverse bindpose.
       Func<int, Vector3> Bp = i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero); // world under rest bind
-      Vector3 nk = Bp(neck), sp = Bp(spine);
-      float torso = (nk - sp).magnitude / 0.698f;
-      Vector3 up = (nk - sp).normalized;
+      Vector3 nk = Bp(neck), hp = Bp(hips);
+      float torso = (nk - hp).magnitude / 0.698f;
+      Vector3 up = (nk - hp).normalized;
       // Shoulder direction with its component along up removed, so right is perpendicular to up.
       Vector3 right = Bp(lsh) - Bp(rsh); right = (right - up * Vector3.Dot(right, up)).normalized;
       Vector3 fwd = Vector3.Cross(up, right).normalized;
