@@ -49,12 +49,12 @@ namespace ArmorSet
         private static void Build(Mesh m, int rings)
         {
             // Key of one triangle (submesh and its three corners), packed into a long
-            long TK(int ru, int a, int sb, int se)
+            long TK(int sub, int a, int b, int mid)
             {
                 // Packs the submesh and three corners in the order the fan stored them (rim, rim,
                 // middle). The removal pass rebuilds keys in the same rotation, so a triangle
                 // matches only with its own winding.
-                return ((ru * 4000037L + a) * 4000037L + sb) * 4000037L + se;
+                return ((sub * 4000037L + a) * 4000037L + b) * 4000037L + mid;
             }
             if (m.blendShapeCount > 0) { Plugin.Log.LogInfo("Cap rings: " + m.name + ": has blend shapes, left as it is."); return; }
             Vector3[] vertices = m.vertices;
@@ -160,14 +160,14 @@ namespace ArmorSet
 
                 // Fan normal: the sum of the fan's triangle normals, replaced by the
                 // rim normals' sum when it is degenerate or points the other way
-                Vector3 fanN = Vector3.zero, armN = Vector3.zero;
+                Vector3 fanN = Vector3.zero, rimN = Vector3.zero;
                 // Each cross product uses offsets scaled by 1000, so it grows by 1e6 and small
                 // caps stay well above the 1e-20 degeneracy threshold.
                 foreach (FanTri tri in fan) { fanN += Vector3.Cross((vertices[tri.A] - capP) * 1000f, (vertices[tri.B] - capP) * 1000f); }
-                foreach (int r in rim) { if (hasN) { armN += normals[r]; } }
-                // Without normals armN stays zero, so the dot is 0 and never negative. In that
+                foreach (int r in rim) { if (hasN) { rimN += normals[r]; } }
+                // Without normals rimN stays zero, so the dot is 0 and never negative. In that
                 // case only a degenerate fan sum is rejected on the next line.
-                if (fanN.sqrMagnitude < 1e-20f || Vector3.Dot(fanN, armN) < 0f) { fanN = armN.sqrMagnitude > 0f ? armN : fanN; }
+                if (fanN.sqrMagnitude < 1e-20f || Vector3.Dot(fanN, rimN) < 0f) { fanN = rimN.sqrMagnitude > 0f ? rimN : fanN; }
                 if (fanN.sqrMagnitude < 1e-20f) { skipped++; continue; }
                 fanN.Normalize();
 
@@ -260,7 +260,7 @@ namespace ArmorSet
                 List<int> tris = idx[fan[0].Sub];
                 // Emits each triangle in both windings, so every ring face is drawn from either
                 // side whichever way the angle sort ran.
-                void QuadRev(int ra, int rb, int rc)
+                void AddBothWindings(int ra, int rb, int rc)
                 {
                     tris.Add(ra); tris.Add(rb); tris.Add(rc);
                     tris.Add(ra); tris.Add(rc); tris.Add(rb);
@@ -276,12 +276,12 @@ namespace ArmorSet
                         // doubling.
                         if (c < rings - 1)
                         {
-                            QuadRev(circ[c, k], circ[c, k2], circ[c + 1, k2]);
-                            QuadRev(circ[c, k], circ[c + 1, k2], circ[c + 1, k]);
+                            AddBothWindings(circ[c, k], circ[c, k2], circ[c + 1, k2]);
+                            AddBothWindings(circ[c, k], circ[c + 1, k2], circ[c + 1, k]);
                         }
                         else
                         {
-                            QuadRev(circ[c, k], circ[c, k2], center);
+                            AddBothWindings(circ[c, k], circ[c, k2], center);
                         }
                     }
                 }
