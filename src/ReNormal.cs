@@ -164,7 +164,7 @@ namespace ArmorSet {
                     }
                 }
 
-                Vector3[] avg2 = new Vector3[nv];
+                Vector3[] outN = new Vector3[nv];
                 int replaced = 0; float agree = 0f; int agreeN = 0, twinned = 0;
                 bool[] twin = null; Vector3[] twinN = null;
                 if (sumSigned != null) {
@@ -183,33 +183,33 @@ namespace ArmorSet {
                 for (int i = 0; i < nv; i++) {
                     if (twin != null && twin[i]) {
                         float len = n[i].magnitude;
-                        avg2[i] = twinN[i] * (len > 1e-20f ? len : 1f);
+                        outN[i] = twinN[i] * (len > 1e-20f ? len : 1f);
                         twinned++;
                         replaced++;
                         continue;
                     }
                     float lenI = n[i].magnitude;
-                    Vector3 ntang = lenI > 1e-20f ? n[i] / lenI : Vector3.zero;
+                    Vector3 nUnit = lenI > 1e-20f ? n[i] / lenI : Vector3.zero;
                     // Vertices without a usable average or stored normal keep the stored value.
-                    if (avg[i] == Vector3.zero || ntang == Vector3.zero) { avg2[i] = n[i]; continue; }
+                    if (avg[i] == Vector3.zero || nUnit == Vector3.zero) { outN[i] = n[i]; continue; }
                     Vector3 nrot = q.MultiplyVector(avg[i]).normalized;
                     if (nearNeck != null) {
                         // In neck mode, vertices outside the sphere keep their stored normal, and
                         // inside it the single global sign replaces per-vertex flipping; agreement
                         // is not counted here, so the logged mean can read 0.
-                        if (!nearNeck[i]) { avg2[i] = n[i]; continue; }
+                        if (!nearNeck[i]) { outN[i] = n[i]; continue; }
                         nrot *= neckSign;
-                        if (Vector3.Dot(nrot, ntang) < 0f) replaced++;
-                        avg2[i] = nrot * lenI;
+                        if (Vector3.Dot(nrot, nUnit) < 0f) replaced++;
+                        outN[i] = nrot * lenI;
                         continue;
                     }
-                    if (Vector3.Dot(nrot, ntang) < 0f) nrot = -nrot;
-                    float cosr = Vector3.Dot(nrot, ntang);
+                    if (Vector3.Dot(nrot, nUnit) < 0f) nrot = -nrot;
+                    float cosr = Vector3.Dot(nrot, nUnit);
                     agree += cosr; agreeN++;
                     // The stored normal is kept when it is already within the allowed angle of the
                     // smoothed one.
-                    if (cosr >= cosMax) { avg2[i] = n[i]; continue; }
-                    avg2[i] = nrot * lenI;
+                    if (cosr >= cosMax) { outN[i] = n[i]; continue; }
+                    outN[i] = nrot * lenI;
                     replaced++;
                 }
                 if (nm.Contains("GlodvardChest") && Dev.Get("glod.facefix", 1f) > 0f && sumMag != null) {
@@ -220,20 +220,20 @@ namespace ArmorSet {
                         // total weight) are candidates.
                         if (sumMag[i] <= 0f || sum[i].magnitude < 0.5f * sumMag[i]) continue;
                         Vector3 rr = q.MultiplyVector(sum[i]).normalized;
-                        float lenI2 = avg2[i].magnitude;
+                        float lenI2 = outN[i].magnitude;
                         if (lenI2 < 1e-20f) continue;
                         // A new normal more than about 101 degrees from the rotated face direction
                         // (cosine below -0.2) is replaced by that direction, keeping the stored
                         // length.
-                        if (Vector3.Dot(rr, avg2[i] / lenI2) >= -0.2f) continue;
-                        avg2[i] = rr * lenI2;
+                        if (Vector3.Dot(rr, outN[i] / lenI2) >= -0.2f) continue;
+                        outN[i] = rr * lenI2;
                         facefix++;
                     }
                     if (facefix > 0) replaced += facefix;
                     try { System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\renorm_report.txt", nm + " facefix " + facefix + "\r\n"); } catch {}
                 }
 
-                m.normals = avg2;
+                m.normals = outN;
                 if (nm.Contains("GlodvardChest") && Dev.Get("glod.white", 1f) > 0f) {
                     try {
                         Color[] col = m.colors; int colNote = 0;
@@ -243,8 +243,7 @@ namespace ArmorSet {
                             for (int i = 0; i < nv; i++) if (col[i].r < 0.9f || col[i].g < 0.9f || col[i].b < 0.9f) { colNote++; col[i] = new Color(1, 1, 1, col[i].a); }
                             if (colNote > 0) m.colors = col;
                         }
-                        string writePath = @"C:\PeltaLixArmor\debug\agent\renorm_report.txt";
-                        System.IO.File.AppendAllText(writePath, nm + " colours " + (col != null ? col.Length.ToString() : "none") + " dark " + colNote + "\r\n");
+                        System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\renorm_report.txt", nm + " colours " + (col != null ? col.Length.ToString() : "none") + " dark " + colNote + "\r\n");
                     } catch {}
                 }
 
