@@ -675,11 +675,11 @@ namespace ArmorSet
                 itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_armorMaterial = null;
 
             // Best armor-looking base: another game armor's own material (carries its real shader + props).
-            var germinal = FindArmorBaseMaterial(vanillaMaterial);
-            var armorShader = germinal != null ? germinal.shader : Shader.Find("Custom/Creature");
+            var baseMaterial = FindArmorBaseMaterial(vanillaMaterial);
+            var armorShader = baseMaterial != null ? baseMaterial.shader : Shader.Find("Custom/Creature");
 
             LogShaderProperties(armorShader);
-            LogMaterialValues(germinal);
+            LogMaterialValues(baseMaterial);
 
             foreach (var smr in child2.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -697,10 +697,9 @@ namespace ArmorSet
                     // Seed with the base material's own properties but clear its textures;
                     // the piece's own textures are set below.
                     Material m;
-                    if (germinal != null)
+                    if (baseMaterial != null)
                     {
-                        var viaCopy = new Material(germinal) { name = def.Id + "_game" };
-                        m = viaCopy;
+                        m = new Material(baseMaterial) { name = def.Id + "_game" };
                         foreach (var prop in new[] { "_MainTex", "_BumpMap", "_MetallicGlossMap", "_EmissionMap", "_StyleTex" })
                         {
                             if (m.HasProperty(prop)) m.SetTexture(prop, null);
@@ -710,10 +709,9 @@ namespace ArmorSet
                     }
                     else
                     {
-                        var viaCopy = mats[i] != null
+                        m = mats[i] != null
                             ? new Material(mats[i]) { name = def.Id + "_game", shader = armorShader }
                             : new Material(armorShader) { name = def.Id + "_game" };
-                        m = viaCopy;
                     }
 
                     if (mats[i] != null)
