@@ -1968,18 +1968,18 @@ namespace ArmorSet
                         if (s.Length > 3) dkeep.Add(s);
                     }
 
-                    var dyingOut = dkeep.ToArray();
+                    var ownNames = dkeep.ToArray();
                     var offNames = new List<string>();
                     foreach (var l in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
                         if (l != null && l.enabled && l.type != LightType.Directional && Vector3.Distance(l.transform.position, player.transform.position) < 6f
-                            && !OwnFx(l.transform, dyingOut))
+                            && !OwnFx(l.transform, ownNames))
                         {
                             l.enabled = false;
                             offNames.Add(l.name);
                         }
 
                     foreach (var ps in UnityEngine.Object.FindObjectsByType<ParticleSystemRenderer>(FindObjectsSortMode.None))
-                        if (ps != null && ps.enabled && ps.transform.root == player.transform.root && !OwnFx(ps.transform, dyingOut))
+                        if (ps != null && ps.enabled && ps.transform.root == player.transform.root && !OwnFx(ps.transform, ownNames))
                         {
                             ps.enabled = false;
                             offNames.Add(ps.name);
