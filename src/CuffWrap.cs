@@ -290,12 +290,12 @@ namespace ArmorSet
                     wrappedUV[k] = new Vector2((around / (2f * Mathf.PI) + 0.5f) * Repeats, (along - z0) / span);
                 }
                 // a triangle whose corners straddle the angle's branch cut: move its low corners up one turn
-                float wrapLo = Mathf.Max(wrappedUV[0].x, Mathf.Max(wrappedUV[1].x, wrappedUV[2].x));
-                float wrapHi = Mathf.Min(wrappedUV[0].x, Mathf.Min(wrappedUV[1].x, wrappedUV[2].x));
+                float uMax = Mathf.Max(wrappedUV[0].x, Mathf.Max(wrappedUV[1].x, wrappedUV[2].x));
+                float uMin = Mathf.Min(wrappedUV[0].x, Mathf.Min(wrappedUV[1].x, wrappedUV[2].x));
                 // A spread of more than half of Repeats means the triangle crosses the ±π seam;
                 // for example, U values 1.95, 1.9 and 0.05 become 1.95, 1.9 and 2.05, and repeat
                 // wrapping maps 2.05 back onto 0.05.
-                if (wrapLo - wrapHi > Repeats * 0.5f)
+                if (uMax - uMin > Repeats * 0.5f)
                     for (int k = 0; k < 3; k++) if (wrappedUV[k].x < Repeats * 0.5f) wrappedUV[k].x += Repeats;
                 for (int k = 0; k < 3; k++)
                 {
