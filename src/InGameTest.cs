@@ -72,8 +72,8 @@ namespace ArmorSet
                 try
                 {
                     string trigger = Path.Combine(Root, "agent", "save_quit.trigger");
-                    if (File.Exists(trigger) && Player.m_localPlayer != (UnityEngine.Object)null &&
-                        ObjectDB.instance != (UnityEngine.Object)null)
+                    if (File.Exists(trigger) && Player.m_localPlayer != null &&
+                        ObjectDB.instance != null)
                     {
                         // The trigger is deleted before the coroutine starts, so the next Poll
                         // call cannot start a second SaveAndQuit from the same file.
@@ -95,7 +95,7 @@ namespace ArmorSet
                 // The inventory dump runs at once and does not set _running, so it can happen in
                 // the same call as a test start further down.
                 string dump = Path.Combine(Root, "agent", "inv_dump.trigger");
-                if (File.Exists(dump) && Player.m_localPlayer != (UnityEngine.Object)null)
+                if (File.Exists(dump) && Player.m_localPlayer != null)
                 {
                     File.Delete(dump);
                     DumpInventory(Player.m_localPlayer, Path.Combine(Root, "inventory_dump.txt"));
@@ -108,8 +108,8 @@ namespace ArmorSet
                 // its test and returns, and the others wait on disk for a later call after
                 // _running is cleared.
                 string show = Path.Combine(Root, "agent", "showcase.trigger");
-                if (File.Exists(show) && Player.m_localPlayer != (UnityEngine.Object)null &&
-                    ObjectDB.instance != (UnityEngine.Object)null)
+                if (File.Exists(show) && Player.m_localPlayer != null &&
+                    ObjectDB.instance != null)
                 {
                     File.Delete(show);
                     _running = true;
@@ -117,8 +117,8 @@ namespace ArmorSet
                     return;
                 }
                 string pose = Path.Combine(Root, "agent", "posedump.trigger");
-                if (File.Exists(pose) && Player.m_localPlayer != (UnityEngine.Object)null &&
-                    ObjectDB.instance != (UnityEngine.Object)null)
+                if (File.Exists(pose) && Player.m_localPlayer != null &&
+                    ObjectDB.instance != null)
                 {
                     // This trigger carries the outfit spec, so it is read before it is deleted;
                     // PoseDump describes the format.
@@ -129,8 +129,8 @@ namespace ArmorSet
                     return;
                 }
                 string grip = Path.Combine(Root, "agent", "grip_test.trigger");
-                if (File.Exists(grip) && Player.m_localPlayer != (UnityEngine.Object)null &&
-                    ObjectDB.instance != (UnityEngine.Object)null)
+                if (File.Exists(grip) && Player.m_localPlayer != null &&
+                    ObjectDB.instance != null)
                 {
                     File.Delete(grip);
                     _running = true;
@@ -152,8 +152,8 @@ namespace ArmorSet
                     File.Exists(Path.Combine(Root, "agent", "grip_test.trigger")) ||
                     File.Exists(Path.Combine(Root, "agent", "posedump.trigger")) ||
                     ReviewShots.Pending()) &&
-                    FejdStartup.instance != (UnityEngine.Object)null &&
-                    Player.m_localPlayer == (UnityEngine.Object)null)
+                    FejdStartup.instance != null &&
+                    Player.m_localPlayer == null)
                 {
                     // Set before the coroutine starts. If AutoStart never reaches the world, the
                     // menu is not tried again this session and the triggers stay where they are.
@@ -167,8 +167,8 @@ namespace ArmorSet
             try
             {
                 string trigger = Path.Combine(Root, "agent", "save_quit.trigger");
-                if (File.Exists(trigger) && Player.m_localPlayer != (UnityEngine.Object)null &&
-                    ObjectDB.instance != (UnityEngine.Object)null)
+                if (File.Exists(trigger) && Player.m_localPlayer != null &&
+                    ObjectDB.instance != null)
                 {
                     File.Delete(trigger);
                     // Marked as running so the ingame_test trigger below cannot start Run during
@@ -183,8 +183,8 @@ namespace ArmorSet
             {
                 // Run needs both a spawned player and ObjectDB. Without them the trigger is left
                 // in place for a later call.
-                if (!File.Exists(trig) || Player.m_localPlayer == (UnityEngine.Object)null ||
-                    ObjectDB.instance == (UnityEngine.Object)null)
+                if (!File.Exists(trig) || Player.m_localPlayer == null ||
+                    ObjectDB.instance == null)
                     return;
                 // Only the exact text review, after trimming whitespace, selects review mode;
                 // empty or any other content gives the normal run. The flag is static, and Run
@@ -231,18 +231,18 @@ namespace ArmorSet
                         // Items are matched by drop-prefab name and the first entry found is used,
                         // so an owned copy is preferred over adding a new one.
                         ItemDrop.ItemData it = inv.GetAllItems().FirstOrDefault(
-                            i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                            i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                         if (it == null)
                         {
                             GameObject pref = ObjectDB.instance.GetItemPrefab(id);
-                            if (pref == (UnityEngine.Object)null) { log.Add(id + ": no such item"); continue; }
+                            if (pref == null) { log.Add(id + ": no such item"); continue; }
                             // Items added here stay in the inventory after the run; only the
                             // equipped set is restored at the end.
                             inv.AddItem(pref, 1);
                             // Looked up again because AddItem's return value is not used. If
                             // nothing was added, the search finds nothing and this id gets no log
                             // line.
-                            it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                            it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                         }
                         // EquipItem's boolean result is logged, so a refused equip shows up as
                         // "equipped False".
@@ -311,14 +311,14 @@ namespace ArmorSet
                 Material m = smr.sharedMaterial;
                 sb.Append("# renderer ").Append(smr.name)
                     .Append(" mesh ").Append(smr.sharedMesh.name)
-                    .Append(" material ").Append(m != (UnityEngine.Object)null
-                        ? m.name + " shader " + (m.shader != (UnityEngine.Object)null ? m.shader.name : "?") : "<none>")
+                    .Append(" material ").Append(m != null
+                        ? m.name + " shader " + (m.shader != null ? m.shader.name : "?") : "<none>")
                     .Append('\n');
                 // The cull and cutoff header lines appear only when the material has those
                 // properties.
-                if (m != (UnityEngine.Object)null && m.HasProperty("_Cull"))
+                if (m != null && m.HasProperty("_Cull"))
                     sb.Append("# _Cull ").Append(m.GetFloat("_Cull").ToString(inv)).Append('\n');
-                if (m != (UnityEngine.Object)null && m.HasProperty("_Cutoff"))
+                if (m != null && m.HasProperty("_Cutoff"))
                     sb.Append("# _Cutoff ").Append(m.GetFloat("_Cutoff").ToString(inv)).Append('\n');
                 // Both the renderer's own skin quality and the global skin-weight setting are
                 // recorded, since either limits how many bones move a vertex.
@@ -395,7 +395,7 @@ namespace ArmorSet
             // A fixed fifteen-second delay before the dump and the save.
             yield return new WaitForSeconds(15f);
             Player player = Player.m_localPlayer;
-            if (player != (UnityEngine.Object)null)
+            if (player != null)
             {
                 // The inventory is dumped before saving so the file shows the state that is about
                 // to be written; the save result is then appended to the same file.
@@ -405,7 +405,7 @@ namespace ArmorSet
                     // Looked up by name at any visibility, public or not.
                     MethodInfo save = typeof(Game).GetMethod("SavePlayerProfile",
                         BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (save != null && Game.instance != (UnityEngine.Object)null)
+                    if (save != null && Game.instance != null)
                     {
                         // Arguments are built from the parameter list: every bool gets true, and
                         // any other parameter gets its default value or null. Example: for
@@ -438,7 +438,7 @@ namespace ArmorSet
             yield return new WaitForSeconds(8f);
             FejdStartup fejd = FejdStartup.instance;
             // If the menu is gone by now, the coroutine stops, and _menuStarted stays set.
-            if (fejd == (UnityEngine.Object)null) yield break;
+            if (fejd == null) yield break;
             try
             {
                 const BindingFlags bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -475,7 +475,7 @@ namespace ArmorSet
             // Read again after the wait, because the menu object may have changed or gone while
             // the character screen was opening.
             fejd = FejdStartup.instance;
-            if (fejd == (UnityEngine.Object)null) yield break;
+            if (fejd == null) yield break;
             Note("menu: starting the selected world");
             // The world that starts is whichever one the menu has selected at this point.
             Call(fejd, "OnWorldStart");
@@ -523,7 +523,7 @@ namespace ArmorSet
                 // as "2,1 Wood x50 equipped icons 1".
                 foreach (ItemDrop.ItemData it in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
                     sb.AppendLine(it.m_gridPos.x + "," + it.m_gridPos.y + " " +
-                        (it.m_dropPrefab != (UnityEngine.Object)null ? it.m_dropPrefab.name : "?") +
+                        (it.m_dropPrefab != null ? it.m_dropPrefab.name : "?") +
                         " x" + it.m_stack + (it.m_equipped ? " equipped" : "") +
                         " icons " + (it.m_shared.m_icons != null ? it.m_shared.m_icons.Length : -1));
                 File.WriteAllText(path, sb.ToString());
@@ -568,7 +568,7 @@ namespace ArmorSet
             FieldInfo f = typeof(VisEquipment).GetField("m_helmetItemInstance",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             GameObject helm = f != null ? f.GetValue(ve) as GameObject : null;
-            if (helm == (UnityEngine.Object)null) { log.Add("dump: no helmet instance"); return; }
+            if (helm == null) { log.Add("dump: no helmet instance"); return; }
             // Every point is given in the Head bone's local space, so helmets of different size or
             // placement can be compared directly.
             Transform head = Bone(player, "Head");
@@ -579,11 +579,11 @@ namespace ArmorSet
             int n = 0;
             foreach (MeshFilter mf in helm.GetComponentsInChildren<MeshFilter>(true))
             {
-                if (mf.sharedMesh == (UnityEngine.Object)null) continue;
+                if (mf.sharedMesh == null) continue;
                 Renderer r = mf.GetComponent<Renderer>();
                 // A mesh filter whose renderer is disabled is skipped, but a filter with no
                 // renderer at all is still dumped.
-                if (r != (UnityEngine.Object)null && !r.enabled) continue;
+                if (r != null && !r.enabled) continue;
                 Bounds b = mf.sharedMesh.bounds;
                 // The low three bits of i choose the sign of each axis: bit 0 for x, bit 1 for y,
                 // bit 2 for z. Example: i = 5 (binary 101) gives the corner at +x, -y, +z.
@@ -613,7 +613,7 @@ namespace ArmorSet
                 // With true the renderer's scale is baked in, so only the position and rotation
                 // are applied by hand below.
                 smr.BakeMesh(baked, true);
-                sb.AppendLine("o " + smr.name + " " + (smr.sharedMesh != (UnityEngine.Object)null ? smr.sharedMesh.name : "?"));
+                sb.AppendLine("o " + smr.name + " " + (smr.sharedMesh != null ? smr.sharedMesh.name : "?"));
                 Transform t = smr.transform;
                 foreach (Vector3 v in baked.vertices)
                 {
@@ -627,7 +627,7 @@ namespace ArmorSet
             foreach (string name in new[] { "Head", "Neck", "Spine2", "LeftShoulder", "RightShoulder" })
             {
                 Transform bone = Bone(player, name);
-                if (bone == (UnityEngine.Object)null) continue;
+                if (bone == null) continue;
                 Vector3 p = head.InverseTransformPoint(bone.position);
                 sb.AppendLine("b " + name + " " + F(p.x) + " " + F(p.y) + " " + F(p.z));
             }
@@ -650,13 +650,13 @@ namespace ArmorSet
             // Inactive renderers are included too.
             foreach (SkinnedMeshRenderer smr in player.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                if (smr.sharedMesh == (UnityEngine.Object)null) continue;
+                if (smr.sharedMesh == null) continue;
                 // A renderer is kept when its mesh name contains Cape or its own name contains
                 // Kilt; both checks are case-sensitive.
                 if (!smr.sharedMesh.name.Contains("Cape") && !smr.name.Contains("Kilt")) continue;
                 foreach (Material m in smr.sharedMaterials)
                 {
-                    if (m == (UnityEngine.Object)null) continue;
+                    if (m == null) continue;
                     // Reports n/a when the shader has no _Cull property.
                     string cull = m.HasProperty("_Cull")
                         ? m.GetFloat("_Cull").ToString() : "n/a";
@@ -667,7 +667,7 @@ namespace ArmorSet
                 // capsule colliders it uses.
                 Cloth cloth = smr.GetComponent<Cloth>();
                 log.Add("  " + smr.name + " mesh " + smr.sharedMesh.name + " verts " + smr.sharedMesh.vertexCount
-                    + " cloth " + (cloth != (UnityEngine.Object)null ? cloth.enabled.ToString() + " colliders " + (cloth.capsuleColliders != null ? cloth.capsuleColliders.Length : 0) : "none"));
+                    + " cloth " + (cloth != null ? cloth.enabled.ToString() + " colliders " + (cloth.capsuleColliders != null ? cloth.capsuleColliders.Length : 0) : "none"));
             }
         }
 
@@ -718,7 +718,7 @@ namespace ArmorSet
         private static void Capture(Player player, string path, string shot)
         {
             Camera main = Camera.main;
-            if (main == (UnityEngine.Object)null) throw new Exception("no main camera");
+            if (main == null) throw new Exception("no main camera");
             Transform t = player.transform;
             // The default aim point is one metre above the character's feet.
             Vector3 center = t.position + Vector3.up * 1.0f;
@@ -738,10 +738,10 @@ namespace ArmorSet
             if (shot == "sideclose") { view = (t.right - t.forward * 0.4f).normalized; dist = 1.5f; center = t.position + Vector3.up * 1.4f; }
             if (shot == "handclose")
             {
-                Transform lh = player.GetComponentsInChildren<Transform>().FirstOrDefault(x => x.name == "RightHand");
+                Transform rightHand = player.GetComponentsInChildren<Transform>().FirstOrDefault(x => x.name == "RightHand");
                 // When the bone is found, the shot centres on it at 0.85 m; otherwise it keeps the
                 // 1.4 m diagonal at body height.
-                if (lh != (UnityEngine.Object)null) { center = lh.position; dist = 0.85f; }
+                if (rightHand != null) { center = rightHand.position; dist = 0.85f; }
             }
             GameObject camObj = new GameObject("ArmorSetTestCam");
             Camera cam = camObj.AddComponent<Camera>();
@@ -829,13 +829,13 @@ namespace ArmorSet
             Inventory inv = player.GetInventory();
             // This snapshot is both logged and used for the re-dress at the end.
             List<ItemDrop.ItemData> worn = inv.GetAllItems().Where(i => i.m_equipped).ToList();
-            log.Add("worn before: " + string.Join(", ", worn.Select(i => i.m_dropPrefab != (UnityEngine.Object)null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
+            log.Add("worn before: " + string.Join(", ", worn.Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
             string[] set = { "HelmetMirewarden", "ArmorMirewardenChest", "ArmorMirewardenLegs", "CapeMirewarden" };
             // The set pieces are only equipped when already owned and not worn; none are added
             // here.
             foreach (string id in set)
             {
-                ItemDrop.ItemData it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                ItemDrop.ItemData it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                 if (it != null && !it.m_equipped) player.EquipItem(it, false);
             }
             // Holds only the items this test created, so the clean-up removes those and nothing
@@ -847,18 +847,18 @@ namespace ArmorSet
                 try
                 {
                     GameObject pref = ObjectDB.instance.GetItemPrefab(weapon);
-                    if (pref == (UnityEngine.Object)null) { log.Add(weapon + ": no such item"); continue; }
+                    if (pref == null) { log.Add(weapon + ": no such item"); continue; }
                     inv.AddItem(pref, 1);
-                    ItemDrop.ItemData it = inv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == weapon);
+                    ItemDrop.ItemData it = inv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == weapon);
                     if (it != null) { added.Add(it); log.Add(weapon + " equipped " + player.EquipItem(it, false)); }
                     // Only the axe round also adds and equips a wood shield.
                     if (weapon == "AxeBronze")
                     {
                         GameObject shield = ObjectDB.instance.GetItemPrefab("ShieldWood");
-                        if (shield != (UnityEngine.Object)null)
+                        if (shield != null)
                         {
                             inv.AddItem(shield, 1);
-                            ItemDrop.ItemData it2 = inv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == "ShieldWood");
+                            ItemDrop.ItemData it2 = inv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "ShieldWood");
                             if (it2 != null) { added.Add(it2); log.Add("ShieldWood equipped " + player.EquipItem(it2, false)); }
                         }
                     }
@@ -908,7 +908,7 @@ namespace ArmorSet
                 yield return new WaitForSeconds(0.3f);
             }
             // And again with only the helmet on.
-            foreach (ItemDrop.ItemData eq in inv.GetAllItems().Where(i => i.m_equipped && i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name != "HelmetMirewarden").ToList())
+            foreach (ItemDrop.ItemData eq in inv.GetAllItems().Where(i => i.m_equipped && i.m_dropPrefab != null && i.m_dropPrefab.name != "HelmetMirewarden").ToList())
                 player.UnequipItem(eq, false);
             yield return new WaitForSeconds(2f);
             yield return new WaitForEndOfFrame();
@@ -926,7 +926,7 @@ namespace ArmorSet
                     player.UnequipItem(it, false);
                 foreach (ItemDrop.ItemData it in added) inv.RemoveItem(it);
                 foreach (ItemDrop.ItemData it in worn) if (inv.ContainsItem(it)) player.EquipItem(it, false);
-                log.Add("worn after: " + string.Join(", ", inv.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_dropPrefab != (UnityEngine.Object)null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
+                log.Add("worn after: " + string.Join(", ", inv.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
             }
             catch (Exception ex) { log.Add("re-dress: " + ex.Message); }
             // done.txt holds the whole log followed by a DONE line with the local time.
@@ -965,9 +965,9 @@ namespace ArmorSet
             {
                 // Example: owning one HelmetMirewarden and none of the test pieces gives occ =
                 // {HelmetMirewarden: 1}.
-                foreach (ItemDrop.ItemData existingTh in player.GetInventory().GetAllItems()
-                    .Where(i => i.m_dropPrefab != (UnityEngine.Object)null && (i.m_dropPrefab.name.Contains("Mirewarden") || allTestIds.Contains(i.m_dropPrefab.name))))
-                    occ[existingTh.m_dropPrefab.name] = (occ.TryGetValue(existingTh.m_dropPrefab.name, out int na) ? na : 0) + 1;
+                foreach (ItemDrop.ItemData piece in player.GetInventory().GetAllItems()
+                    .Where(i => i.m_dropPrefab != null && (i.m_dropPrefab.name.Contains("Mirewarden") || allTestIds.Contains(i.m_dropPrefab.name))))
+                    occ[piece.m_dropPrefab.name] = (occ.TryGetValue(piece.m_dropPrefab.name, out int na) ? na : 0) + 1;
             }
             catch (Exception) { }
             foreach (string[] outfit in outfits)
@@ -987,14 +987,14 @@ namespace ArmorSet
                         Inventory pinv = player.GetInventory();
                         // An owned copy is used first; a new copy is added only when none exists.
                         ItemDrop.ItemData existing = pinv.GetAllItems().FirstOrDefault(
-                            i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                            i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                         if (existing == null)
                         {
                             GameObject pref = ObjectDB.instance.GetItemPrefab(id);
-                            if (pref == (UnityEngine.Object)null) { log.Add(id + ": no such item"); continue; }
+                            if (pref == null) { log.Add(id + ": no such item"); continue; }
                             pinv.AddItem(pref, 1);
                             existing = pinv.GetAllItems().FirstOrDefault(
-                                i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                                i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                         }
                         if (existing == null) { log.Add(id + ": could not be added (inventory full?)"); continue; }
                         bool eq = player.EquipItem(existing, false);
@@ -1082,7 +1082,7 @@ namespace ArmorSet
                     {
                         GameObject bp = ObjectDB.instance.GetItemPrefab("HelmetBronze");
                         player.GetInventory().AddItem(bp, 1);
-                        bronzeRef = player.GetInventory().GetAllItems().LastOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == "HelmetBronze");
+                        bronzeRef = player.GetInventory().GetAllItems().LastOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "HelmetBronze");
                         log.Add("HelmetBronze equipped " + player.EquipItem(bronzeRef, false));
                     }
                     catch (Exception ebr) { log.Add("bronze: " + ebr.Message); }
@@ -1097,8 +1097,8 @@ namespace ArmorSet
                         // The bronze helmet is removed from the inventory entirely, and the first
                         // HelmetMirewarden found is worn again.
                         if (bronzeRef != null) { player.UnequipItem(bronzeRef, false); player.GetInventory().RemoveItem(bronzeRef); }
-                        ItemDrop.ItemData th = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == "HelmetMirewarden");
-                        if (th != null) player.EquipItem(th, false);
+                        ItemDrop.ItemData helmet = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "HelmetMirewarden");
+                        if (helmet != null) player.EquipItem(helmet, false);
                     }
                     catch (Exception er) { log.Add("re-equip: " + er.Message); }
                     yield return new WaitForSeconds(1f);
@@ -1118,7 +1118,7 @@ namespace ArmorSet
                     {
                         // The controller is disabled for the whole run and enabled again after the
                         // loop.
-                        if (pc != (UnityEngine.Object)null) pc.enabled = false;
+                        if (pc != null) pc.enabled = false;
                         float runStarted = Time.time;
                         int step = 0;
                         // The loop lasts about 2.4 seconds, and the move direction and run flag
@@ -1149,7 +1149,7 @@ namespace ArmorSet
                         try { fMoveDir.SetValue(player, Vector3.zero); fRun.SetValue(player, false); } catch (Exception) { }
                         // The distance from the start is logged with one decimal.
                         log.Add(outfit[0] + " ran " + Vector3.Distance(runStart, player.transform.position).ToString("0.0") + " m");
-                        if (pc != (UnityEngine.Object)null) pc.enabled = true;
+                        if (pc != null) pc.enabled = true;
                         yield return new WaitForSeconds(0.5f);
                         try
                         {
@@ -1157,7 +1157,7 @@ namespace ArmorSet
                             // zeroed, so the character is back at the start and does not keep
                             // moving.
                             Rigidbody body = player.GetComponent<Rigidbody>();
-                            if (body != (UnityEngine.Object)null)
+                            if (body != null)
                             {
                                 body.position = runStart;
                                 body.linearVelocity = Vector3.zero;
@@ -1178,10 +1178,10 @@ namespace ArmorSet
                         Inventory winv = player.GetInventory();
                         // Falls back to KnifeFlint when the first lookup returns null.
                         GameObject wp = ObjectDB.instance.GetItemPrefab("KnifeCopper") ?? ObjectDB.instance.GetItemPrefab("KnifeFlint");
-                        if (wp != (UnityEngine.Object)null)
+                        if (wp != null)
                         {
                             winv.AddItem(wp, 1);
-                            weapon = winv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == wp.name);
+                            weapon = winv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == wp.name);
                             if (weapon != null) log.Add("weapon " + wp.name + ": equipped " + player.EquipItem(weapon, false));
                         }
                     } catch (Exception ew) { log.Add("weapon: " + ew.Message); }
@@ -1239,10 +1239,10 @@ namespace ArmorSet
                         Inventory tinv = player.GetInventory();
                         // Falls back to AxeStone when AxeBronze is not found.
                         GameObject tp = ObjectDB.instance.GetItemPrefab("AxeBronze") ?? ObjectDB.instance.GetItemPrefab("AxeStone");
-                        if (tp != (UnityEngine.Object)null)
+                        if (tp != null)
                         {
                             tinv.AddItem(tp, 1);
-                            tool = tinv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == tp.name);
+                            tool = tinv.GetAllItems().LastOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == tp.name);
                             if (tool != null) log.Add("tool " + tp.name + ": equipped " + player.EquipItem(tool, false));
                         }
                     } catch (Exception et) { log.Add("tool: " + et.Message); }
@@ -1276,7 +1276,7 @@ namespace ArmorSet
                 // Equipped copies are visited first, so when only some copies are kept, the worn
                 // ones stay.
                 foreach (ItemDrop.ItemData i in pinv.GetAllItems()
-                    .Where(x => x.m_dropPrefab != (UnityEngine.Object)null && (x.m_dropPrefab.name.Contains("Mirewarden") || allTestIds.Contains(x.m_dropPrefab.name)))
+                    .Where(x => x.m_dropPrefab != null && (x.m_dropPrefab.name.Contains("Mirewarden") || allTestIds.Contains(x.m_dropPrefab.name)))
                     .OrderByDescending(x => x.m_equipped).ToList())
                 {
                     string key = i.m_dropPrefab.name;
@@ -1295,7 +1295,7 @@ namespace ArmorSet
                 // The result is saved into the profile, or logging out reverts it.
                 MethodInfo save = typeof(Game).GetMethod("SavePlayerProfile",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (save != null && Game.instance != (UnityEngine.Object)null)
+                if (save != null && Game.instance != null)
                 {
                     // Same argument building as in SaveAndQuit: every bool gets true, anything
                     // else its default or null.
@@ -1319,7 +1319,7 @@ namespace ArmorSet
         private static void CaptureClean(Player player, string path, string shot)
         {
             Camera main = Camera.main;
-            if (main == (UnityEngine.Object)null) throw new Exception("no main camera");
+            if (main == null) throw new Exception("no main camera");
             Transform t = player.transform;
             Vector3 forward = t.forward;
             Vector3 right = t.right;
@@ -1366,7 +1366,7 @@ namespace ArmorSet
                         Transform lh = player.GetComponentsInChildren<Transform>().FirstOrDefault(x => x.name == "LeftHand");
                         // When the LeftHand bone is missing, the shot falls back to one metre
                         // above the feet.
-                        center = lh != (UnityEngine.Object)null ? lh.position : t.position + Vector3.up;
+                        center = lh != null ? lh.position : t.position + Vector3.up;
                         view = (forward - right * 0.35f + Vector3.up * 0.2f).normalized;
                         dist = 1.25f;
                         break;
@@ -1445,7 +1445,7 @@ namespace ArmorSet
             Inventory inv = player.GetInventory();
             // This snapshot is both logged and used for the re-dress at the end.
             List<ItemDrop.ItemData> worn = inv.GetAllItems().Where(i => i.m_equipped).ToList();
-            log.Add("worn before: " + string.Join(", ", worn.Select(i => i.m_dropPrefab != (UnityEngine.Object)null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
+            log.Add("worn before: " + string.Join(", ", worn.Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
             // a clear noon sky for the shots, put back where it was
             EnvMan env = EnvMan.instance;
             // Both fields stay null when the lookup fails, and the restore step below then leaves
@@ -1457,7 +1457,7 @@ namespace ArmorSet
                 const BindingFlags nf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
                 fDbgOn = typeof(EnvMan).GetField("m_debugTimeOfDay", nf);
                 fDbgTime = typeof(EnvMan).GetField("m_debugTime", nf);
-                if (env != (UnityEngine.Object)null && fDbgOn != null && fDbgTime != null)
+                if (env != null && fDbgOn != null && fDbgTime != null)
                 {
                     // The old values are kept as boxed objects, so they can be written back
                     // unchanged.
@@ -1491,7 +1491,7 @@ namespace ArmorSet
                     foreach (string id in outfit.Skip(1))
                     {
                         ItemDrop.ItemData it = inv.GetAllItems().FirstOrDefault(
-                            i => i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == id);
+                            i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
                         if (it == null) { log.Add(id + ": not in the inventory"); continue; }
                         player.EquipItem(it, false);
                     }
@@ -1520,12 +1520,12 @@ namespace ArmorSet
                     player.UnequipItem(e, false);
                 // Only pieces still in the inventory are put back on.
                 foreach (ItemDrop.ItemData w in worn) if (inv.ContainsItem(w)) player.EquipItem(w, false);
-                log.Add("worn after: " + string.Join(", ", inv.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_dropPrefab != (UnityEngine.Object)null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
+                log.Add("worn after: " + string.Join(", ", inv.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name).ToArray()));
             }
             catch (Exception e) { log.Add("re-dress: " + e.Message); }
             try
             {
-                if (env != (UnityEngine.Object)null && fDbgOn != null)
+                if (env != null && fDbgOn != null)
                 {
                     // The debug flag and the time are restored to the values read before the
                     // shots.
