@@ -291,15 +291,15 @@ namespace ArmorSet
                     // Each joint's radius is the mean distance of hood vertices within 0.035 units
                     // of its depth in the sector; an empty band reuses the radius above, starting
                     // from 0.1.
-                    float depth = s * SegLen, max = 0;
+                    float depth = s * SegLen, total = 0;
                     int cnt = 0;
                     for (int i = 0; i < n; i++)
                     {
                         if (!hood[i] || Mathf.Abs(hp[i] - depth) > 0.035f) continue;
                         if (Mathf.Abs(Mathf.DeltaAngle(ang[i] * Mathf.Rad2Deg, ca * Mathf.Rad2Deg)) > 22.5f) continue;
-                        max += dis[i]; cnt++;
+                        total += dis[i]; cnt++;
                     }
-                    float reach = cnt > 0 ? max / cnt : r;
+                    float reach = cnt > 0 ? total / cnt : r;
                     r = reach;
                     joints[c * (Segs + 1) + s] = anchor + (-up * depth + (axis0 * Mathf.Cos(ca) + axis1 * Mathf.Sin(ca)) * reach) * unit;
                 }
@@ -501,15 +501,15 @@ namespace ArmorSet
                         // Caps drift from rest at 0.05 world units for the middle joint and 0.10
                         // for the tip.
                         if (l > MaxDev[s]) { _pos[i] = _target[i] + dev * (MaxDev[s] / l); dev = _pos[i] - _target[i]; }
-                        // up is the horizontal outward direction from the neck to the joint's rest
+                        // outward is the horizontal outward direction from the neck to the joint's rest
                         // spot; a joint may sit at most 0.003 inward of rest along it.
-                        Vector3 up = _target[i] - anchor;
-                        up -= upRest * Vector3.Dot(up, upRest);
-                        float ul = up.magnitude;
-                        if (ul < 1e-4f) continue;
-                        up /= ul;
-                        float over = Vector3.Dot(dev, up);
-                        if (over < -0.003f) _pos[i] += up * (-0.003f - over);
+                        Vector3 outward = _target[i] - anchor;
+                        outward -= upRest * Vector3.Dot(outward, upRest);
+                        float outLen = outward.magnitude;
+                        if (outLen < 1e-4f) continue;
+                        outward /= outLen;
+                        float over = Vector3.Dot(dev, outward);
+                        if (over < -0.003f) _pos[i] += outward * (-0.003f - over);
                     }
             }
 
@@ -526,15 +526,15 @@ namespace ArmorSet
                     Vector3 curAxis = (_pos[i + 1] - _pos[i]).normalized;
                     Quaternion swing = Quaternion.FromToRotation(rAxis, curAxis);
                     int la = a * nc + s, lb = b * nc + s;
-                    // fold and grow are the direction round the ring at rest and now, taken from
+                    // ringRest and ringNow are the direction round the ring at rest and now, taken from
                     // the neighbouring columns and made perpendicular to each axis; when both are
                     // usable, the rotation also carries twist about the chain.
-                    Vector3 fold = _target[lb] + _target[lb + 1] - (_target[la] + _target[la + 1]);
-                    Vector3 grow = _pos[lb] + _pos[lb + 1] - (_pos[la] + _pos[la + 1]);
-                    fold -= rAxis * Vector3.Dot(fold, rAxis);
-                    grow -= curAxis * Vector3.Dot(grow, curAxis);
-                    if (fold.sqrMagnitude > 1e-8f && grow.sqrMagnitude > 1e-8f)
-                        swing = Quaternion.LookRotation(curAxis, grow) * Quaternion.Inverse(Quaternion.LookRotation(rAxis, fold));
+                    Vector3 ringRest = _target[lb] + _target[lb + 1] - (_target[la] + _target[la + 1]);
+                    Vector3 ringNow = _pos[lb] + _pos[lb + 1] - (_pos[la] + _pos[la + 1]);
+                    ringRest -= rAxis * Vector3.Dot(ringRest, rAxis);
+                    ringNow -= curAxis * Vector3.Dot(ringNow, curAxis);
+                    if (ringRest.sqrMagnitude > 1e-8f && ringNow.sqrMagnitude > 1e-8f)
+                        swing = Quaternion.LookRotation(curAxis, ringNow) * Quaternion.Inverse(Quaternion.LookRotation(rAxis, ringRest));
                     Transform bone = Bones[c * Segs + s];
                     bone.position = _pos[i];
                     // Applied on top of Spine2's rotation, the orientation baked into the bind
