@@ -129,11 +129,11 @@ namespace ArmorSet
         // distance test later.
         singleD[r] = best;
       }
-      int snapped = 0, pieces = 0;
+      int snapped = 0, snappedVerts = 0;
 
       // 3. Pieces close enough take over the bone weights of their coat vertex; the weights are written
       //    back with the bounds kept as they were.
-      float sep = 0.03f * torso;
+      float sep = snapR;
       // Squared, because the searched distances are squared magnitudes; for example, a torso of 1
       // gives 0.0009.
       sep *= sep;
@@ -143,20 +143,20 @@ namespace ArmorSet
       // Nothing is written when no piece is close enough.
       if (snapped == 0) return;
       for (int i = 0; i < n; i++)
-        if (snap.TryGetValue(rootOf[i], out int a)) { weights[i] = weights[a]; pieces++; }
+        if (snap.TryGetValue(rootOf[i], out int a)) { weights[i] = weights[a]; snappedVerts++; }
 
       Bounds bounds = mesh.bounds;
       mesh.boneWeights = weights;
       mesh.bounds = bounds;
       // Reassigned so the renderer picks up the edited shared mesh.
       smr.sharedMesh = mesh;
-      Plugin.Log.LogInfo($"Stud anchor: {mesh.name}: {snapped} small pieces ({pieces} vertices) " +
+      Plugin.Log.LogInfo($"Stud anchor: {mesh.name}: {snapped} small pieces ({snappedVerts} vertices) " +
         "ride on the coat vertex nearest to them.");
       // Any failure writing the report is swallowed, so it cannot stop the anchoring.
       try
       {
         System.IO.File.AppendAllText(@"C:\PeltaLixArmor\debug\agent\lap_report.txt",
-          $"stud anchor {mesh.name} pieces {snapped} vertices {pieces}\r\n");
+          $"stud anchor {mesh.name} pieces {snapped} vertices {snappedVerts}\r\n");
       }
       catch (System.Exception) { }
     }
