@@ -265,12 +265,12 @@ namespace ArmorSet
             // distances below are all in that unit; a hips-to-neck distance of 1.396 gives unit 2.
             float unit = (P(neckI) - P(hipsI)).magnitude / 0.698f;
             Vector3 L = P(lA), R = P(rA);
-            bool valk = mesh.name.Contains("HuldrChest");
+            bool huldr = mesh.name.Contains("HuldrChest");
             // The Huldr chest gets a wider zone, a larger radius and more passes.
-            float zone = valk ? Dev.Get("huldr.pitzone", 0.27f) : 0.22f;
-            float rad = valk ? Dev.Get("huldr.pitrad", 0.08f) : 0.06f;
+            float zone = huldr ? Dev.Get("huldr.pitzone", 0.27f) : 0.22f;
+            float rad = huldr ? Dev.Get("huldr.pitrad", 0.08f) : 0.06f;
             // The pass count is read as a float and rounded, so 7.6 gives 8 passes.
-            int passes = valk ? Mathf.RoundToInt(Dev.Get("huldr.pitpasses", 8f)) : 5;
+            int passes = huldr ? Mathf.RoundToInt(Dev.Get("huldr.pitpasses", 8f)) : 5;
             // nb follows the bind poses, and slots whose bone index is nb or more are ignored when
             // weights are summed.
             int nb = bind.Length;
@@ -489,7 +489,7 @@ namespace ArmorSet
             if (normals == null || normals.Length != n) return 0;
             var idx = mesh.triangles;
             int claimed = 0;
-            bool sold = mesh.name.Contains("GlodvardChest");
+            bool glodvard = mesh.name.Contains("GlodvardChest");
             foreach (string side in new[] { "Left", "Right" })
             {
                 int sh = Find(bones, side + "Shoulder"), arm = Find(bones, side + "Arm");
@@ -541,7 +541,7 @@ namespace ArmorSet
                 // Any member's weight can stand for the group, because members were grouped by the
                 // same rounded key.
                 var pdW = bw[pd[0]]; // all share one weight
-                if (sold)
+                if (glodvard)
                 {
                     // On this mesh the pauldron hands part of its arm weight to the shoulder.
                     float a = Share(pdW, arm);
@@ -586,7 +586,7 @@ namespace ArmorSet
                     if (!hit) continue;
                     BoneWeight final = pdW;
                     // A vertex mostly on the arm keeps up to half of its own weights.
-                    if (sold)
+                    if (glodvard)
                     {
                         // lift is 1 up to an arm share of 0.4 and falls linearly to 0.5 at 0.6 and
                         // beyond; an arm share of 0.5 gives 0.75, so a quarter of the result comes
@@ -605,7 +605,7 @@ namespace ArmorSet
                     inPd[i] = true; // not eased again below
                     n2++;
                 }
-                if (sold)
+                if (glodvard)
                 {
                     // Second pass: what lies within the margin of the pauldron is faded in
                     // toward its weights, fully right beside it.
@@ -840,14 +840,14 @@ namespace ArmorSet
             // direction, in units; only the left side is measured, and its height serves both
             // sides.
             float raiseL = Vector3.Dot(bind[aL].inverse.MultiplyPoint3x4(Vector3.zero) - bind[hi].inverse.MultiplyPoint3x4(Vector3.zero), up) / unit;
-            var v0 = new float[v.Length];
+            var hold = new float[v.Length];
             for (int i = 0; i < v.Length; i++)
             {
                 if (!hv[i]) continue;
                 float y = Vector3.Dot(v[i] - bind[hi].inverse.MultiplyPoint3x4(Vector3.zero), up) / unit;
-                v0[i] = Smooth((raiseL + 0.08f - y) / 0.05f);
+                hold[i] = Smooth((raiseL + 0.08f - y) / 0.05f);
             }
-            return v0;
+            return hold;
         }
         /// <summary>
         /// For sleeve vertices outside the vest (hold at most 0.001) with at least 0.05 on arm or
@@ -1344,16 +1344,16 @@ namespace ArmorSet
                             }
                         }
                 if (bj < 0) continue;
-                float d2 = Mathf.Sqrt(best);
-                if (d2 >= sBand) continue;
+                float dist = Mathf.Sqrt(best);
+                if (dist >= sBand) continue;
                 // Only a vest vertex on the same side of the centre plane passes its pull on.
                 if (Mathf.Sign(Vector3.Dot(q - mid, lat)) != Mathf.Sign(Vector3.Dot(v[bj] - mid, lat))) continue;
                 // lerp is 1 beside the vest vertex, 0.5 at half the band and 0 at its edge.
-                float lerp = 1f - Smooth(d2 / sBand);
+                float lerp = 1f - Smooth(dist / sBand);
                 fAmt[i] = amt[bj] * lerp;
                 fSign[i] = Mathf.Sign(Vector3.Dot(v[bj] - mid, lat));
             }
-            int n3 = 0;
+            int moved = 0;
             for (int i = 0; i < nv; i++)
             {
                 float a = done[i] ? amt[i] : fAmt[i];
@@ -1362,9 +1362,9 @@ namespace ArmorSet
                 // Each moved vertex shifts toward the centre plane; the sign follows its side, so
                 // both sides move inward by a.
                 v[i] -= lat * (s * a);
-                n3++;
+                moved++;
             }
-            return n3;
+            return moved;
         }
         /// <summary>
         /// Adds a slot's weight unless it is zero or one of the three excluded bones; passes use it
