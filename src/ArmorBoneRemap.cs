@@ -484,11 +484,11 @@ namespace ArmorSet
                 int[] tris = m.GetTriangles(s);
                 // Front copies first, then the reversed back copies. In the one-sided zone a
                 // triangle keeps only the side that faces away from the nearest thigh.
-                var half = new List<int>(tris.Length);
-                var zone = new List<int>(tris.Length);
+                var front = new List<int>(tris.Length);
+                var back = new List<int>(tris.Length);
                 for (int t = 0; t < tris.Length; t += 3)
                 {
-                    bool oneSideKeep = true, zoneKeep = true;
+                    bool keepFront = true, keepBack = true;
                     if (oneSide)
                     {
                         Vector3 p1 = v[tris[t]], p2 = v[tris[t + 1]], p3 = v[tris[t + 2]];
@@ -517,27 +517,27 @@ namespace ArmorSet
                                 // Example with oD 0.2: a cosine of 0.5 means the front faces away
                                 // from the thigh, so the back copy is dropped. A cosine of -0.5
                                 // drops the front copy. Anything between keeps both.
-                                if (dd > oD) zoneKeep = false;
-                                else if (dd < -oD) oneSideKeep = false;
+                                if (dd > oD) keepBack = false;
+                                else if (dd < -oD) keepFront = false;
                             }
                         }
                     }
-                    if (oneSideKeep)
+                    if (keepFront)
                     {
-                        half.Add(tris[t]); half.Add(tris[t + 1]); half.Add(tris[t + 2]);
+                        front.Add(tris[t]); front.Add(tris[t + 1]); front.Add(tris[t + 2]);
                     }
-                    if (zoneKeep)
+                    if (keepBack)
                     {
                         // Indices 0, 2, 1 reverse the winding of the back copy.
-                        zone.Add(tris[t] + n);
-                        zone.Add(tris[t + 2] + n);
-                        zone.Add(tris[t + 1] + n);
+                        back.Add(tris[t] + n);
+                        back.Add(tris[t + 2] + n);
+                        back.Add(tris[t + 1] + n);
                     }
-                    if (!oneSideKeep || !zoneKeep) zoneHalved++;
+                    if (!keepFront || !keepBack) zoneHalved++;
                 }
                 // Each submesh lists its front triangles first and then its back triangles.
-                half.AddRange(zone);
-                result.SetTriangles(half, s);
+                front.AddRange(back);
+                result.SetTriangles(front, s);
             }
             if (oneSide) Plugin.Log.LogInfo("Fellwalker trousers one-sided on the inner thighs: " + zoneHalved + " triangles keep their outer side only.");
             result.RecalculateBounds();
