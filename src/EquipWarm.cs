@@ -64,7 +64,7 @@ namespace ArmorSet
             {
                 _for = p; _ready = false;
                 float alpha0 = ScreenAlpha();
-                System.Diagnostics.Stopwatch frame1 = System.Diagnostics.Stopwatch.StartNew();
+                System.Diagnostics.Stopwatch warmTime = System.Diagnostics.Stopwatch.StartNew();
                 int n = 0;
                 try
                 {
@@ -81,7 +81,7 @@ namespace ArmorSet
                 _ready = true; _nextScan = Time.unscaledTime + 3f;
                 // The frame-by-frame loading-screen report runs only when a fixed debug directory
                 // exists.
-                if (System.IO.Directory.Exists(@"C:\PeltaLixArmor\debug\agent")) host.StartCoroutine(Report(n, frame1.ElapsedMilliseconds, alpha0));
+                if (System.IO.Directory.Exists(@"C:\PeltaLixArmor\debug\agent")) host.StartCoroutine(Report(n, warmTime.ElapsedMilliseconds, alpha0));
                 return;
             }
             // testBusy returns only after the spawn branch, so the warm-up itself still happens.
