@@ -624,7 +624,7 @@ namespace ArmorSet
         /// Clamps t to 0..1 and returns 3t² − 2t³: 0 at 0, 0.5 at 0.5 and 1 at 1, with zero slope
         /// at both ends, so ramps built from it start and stop smoothly.
         /// </summary>
-        internal static float Smooth83(float t)
+        internal static float Smooth(float t)
         {
             t = Mathf.Clamp01(t);
             return t * t * (3f - 2f * t);
@@ -713,8 +713,8 @@ namespace ArmorSet
                         // 0.7), not upward (up component below 0.15), and lies past 30% of the
                         // upper arm. Each factor ramps smoothly to 0 at 0.35, 0.45 and 0.1
                         // respectively.
-                        float fade = Smooth83((backness - 0.35f) / 0.35f) * Smooth83((0.45f - upness) / 0.3f)
-                                     * Smooth83((along - 0.1f) / 0.2f);
+                        float fade = Smooth((backness - 0.35f) / 0.35f) * Smooth((0.45f - upness) / 0.3f)
+                                     * Smooth((along - 0.1f) / 0.2f);
                         armWeight *= 1f - behind * fade;
                     }
                     if (armWeight <= 0.01f) continue;

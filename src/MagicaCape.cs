@@ -2765,15 +2765,15 @@ namespace ArmorSet
                         float dist = off.magnitude;
                         if (dist >= 0.14f * unit || onArm[i]) continue;
                         // When bfcape.behind is positive, a vertex is exempt and stays eligible
-                        // for cloth when the product of three CapeArm.Smooth83 terms passes 0.5.
+                        // for cloth when the product of three CapeArm.Smooth terms passes 0.5.
                         // The terms grow as the vertex lies more behind the arm, lower against up,
                         // and farther along the segment.
                         if (dist > 1e-06f && Dev.Get("bfcape.behind", 1f) > 0f)
                         {
                             Vector3 dir = off / dist;
-                            if (CapeArm.Smooth83((Vector3.Dot(dir, back) - 0.35f) / 0.35f)
-                                * CapeArm.Smooth83((0.45f - Vector3.Dot(dir, up)) / 0.3f)
-                                * CapeArm.Smooth83((t - 0.1f) / 0.2f) > 0.5f)
+                            if (CapeArm.Smooth((Vector3.Dot(dir, back) - 0.35f) / 0.35f)
+                                * CapeArm.Smooth((0.45f - Vector3.Dot(dir, up)) / 0.3f)
+                                * CapeArm.Smooth((t - 0.1f) / 0.2f) > 0.5f)
                                 continue;
                         }
                         onArm[i] = true;
