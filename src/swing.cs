@@ -501,8 +501,8 @@ namespace ArmorSet
                         // Caps drift from rest at 0.05 world units for the middle joint and 0.10
                         // for the tip.
                         if (l > MaxDev[s]) { _pos[i] = _target[i] + dev * (MaxDev[s] / l); dev = _pos[i] - _target[i]; }
-                        // outward is the horizontal outward direction from the neck to the joint's rest
-                        // spot; a joint may sit at most 0.003 inward of rest along it.
+                        // outward is the horizontal direction from the neck to the joint's rest spot;
+                        // a joint may sit at most 0.003 inward of rest along it.
                         Vector3 outward = _target[i] - anchor;
                         outward -= upRest * Vector3.Dot(outward, upRest);
                         float outLen = outward.magnitude;
@@ -526,8 +526,8 @@ namespace ArmorSet
                     Vector3 curAxis = (_pos[i + 1] - _pos[i]).normalized;
                     Quaternion swing = Quaternion.FromToRotation(rAxis, curAxis);
                     int la = a * nc + s, lb = b * nc + s;
-                    // ringRest and ringNow are the direction round the ring at rest and now, taken from
-                    // the neighbouring columns and made perpendicular to each axis; when both are
+                    // ringRest and ringNow are the direction round the ring at rest and now, taken
+                    // from the neighbouring columns and made perpendicular to each axis; when both are
                     // usable, the rotation also carries twist about the chain.
                     Vector3 ringRest = _target[lb] + _target[lb + 1] - (_target[la] + _target[la + 1]);
                     Vector3 ringNow = _pos[lb] + _pos[lb + 1] - (_pos[la] + _pos[la + 1]);
