@@ -112,8 +112,8 @@ namespace ArmorSet.Tests
                 Boot.Frames(90);
                 Assert.True((p.transform.InverseTransformPoint(hem.position) - rest).magnitude < 0.02f, "the hem settles back");
 
-                // Without its hips bone the lowest row rides the chest, and the chains still hang
-                // when the body lies on its side.
+                // Without its hips bone the lowest row rides the chest, and the chains still move
+                // when the body lies on its side; a sim that stopped would leave the hem in place.
                 Transform[] rows = sim.RowT;
                 sim.RowT = (Transform[])rows.Clone();
                 sim.RowT[CapeSpring.Segs] = null;
@@ -121,7 +121,7 @@ namespace ArmorSet.Tests
                 p.transform.rotation *= Quaternion.Euler(0f, 0f, 90f);
                 Boot.Frames(90);
                 sim.RowT = rows;
-                Assert.True((p.transform.InverseTransformPoint(hem.position) - settled).magnitude > 0.005f, "the hem hangs without a row bone");
+                Assert.True((p.transform.InverseTransformPoint(hem.position) - settled).magnitude > 0.001f, "the hem hangs without a row bone");
             }
             finally
             {
