@@ -184,6 +184,7 @@ namespace ArmorSet
                 catch (Exception e) { Plugin.Log.LogWarning("Arm fit: " + mesh.name + ": armpit field: " + e.GetType().Name + ": " + e.Message); }
             // On the Glodvard chest the open collar and chest front near the middle, from just
             // below the shoulder line up, give their arm and shoulder weights to the chest.
+            int held2 = 0;
             if (mesh.name.Contains("GlodvardChest") && spine >= 0)
                 try
                 {
@@ -205,7 +206,6 @@ namespace ArmorSet
                             string nm = bones[i] != null ? bones[i].name : "";
                             armB[i] = (nm.Contains("Arm") || nm.Contains("Shoulder")) && !nm.Contains("Hand");
                         }
-                        int held2 = 0;
                         var acc2 = new Dictionary<int, float>();
                         for (int i = 0; i < v.Length; i++)
                         {
@@ -297,7 +297,7 @@ namespace ArmorSet
                     catch (Exception e) { Plugin.Log.LogWarning("Arm fit: " + mesh.name + ": elbow smoothing: " + e.GetType().Name + ": " + e.Message); }
                 }
             }
-            if (n1 == 0 && converted == 0 && plated == 0 && holed == 0 && vested == 0 && bent == 0) return; // nothing found, so the weights are unchanged
+            if (n1 == 0 && converted == 0 && plated == 0 && holed == 0 && held2 == 0 && vested == 0 && bent == 0) return; // nothing found, so the weights are unchanged
             // A single assignment writes every pass's changes to the mesh at once.
             mesh.boneWeights = bw;
             Plugin.Log.LogInfo("Arm fit: " + mesh.name + ": " + n1 + " sleeve vertices now follow the upper arm like the body does; " + plated + " coat vertices under the pauldrons ride with the plate.");

@@ -52,6 +52,28 @@ namespace ArmorSet.Tests
         }
 
         [Fact]
+        public void GlodvardCollarHoldAloneIsWrittenToTheMesh()
+        {
+            Boot.Ensure();
+            var root = new GameObject("glodvard rig");
+            try
+            {
+                // Arms 30 cm out from the neck line, so only the collar hold reaches the chest front.
+                Transform hips = Rig.Hips(root);
+                Transform spine = Rig.Bone("Spine2", hips, new Vector3(0f, 0.4f, 0f));
+                var bones = new[] { hips, spine, Rig.Bone("Neck", spine, new Vector3(0f, 0.298f, 0f)),
+                    Rig.Bone("LeftArm", spine, new Vector3(-0.3f, 0.15f, 0f)), Rig.Bone("RightArm", spine, new Vector3(0.3f, 0.15f, 0f)) };
+                var v = new List<Vector3> { new Vector3(0f, 1.5f, 0.1f), new Vector3(0.02f, 1.5f, 0.1f), new Vector3(0f, 1.52f, 0.1f) };
+                var w = new List<BoneWeight> { Rig.On(3, 0.5f, 1, 0.5f), Rig.On(3, 0.5f, 1, 0.5f), Rig.On(3, 0.5f, 1, 0.5f) };
+                Mesh mesh = Rig.Build("GlodvardChest_test", v, new List<int> { 0, 1, 2 }, w);
+                ArmFit.Apply(Rig.Wear(root, bones, mesh));
+                // The chest front near the middle gives its arm weight to the chest.
+                Assert.All(mesh.boneWeights, b => Assert.Equal(1f, b.boneIndex0 == 1 ? b.weight0 : b.weight1, 3));
+            }
+            finally { Object.Destroy(root); }
+        }
+
+        [Fact]
         public void PiecesAreWarmedUpForEveryPlayerWithoutTheDeveloperFolder()
         {
             Boot.Ensure();
